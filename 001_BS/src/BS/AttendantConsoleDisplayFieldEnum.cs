@@ -1,0 +1,20 @@
+namespace BS
+{
+    [System.SerializableAttribute()]
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("xsd", "4.6.1055.0")]
+    [System.Xml.Serialization.XmlTypeAttribute(Namespace="http://schema.broadsoft.com/xsi")]
+    public enum AttendantConsoleDisplayFieldEnum
+    {
+        Action,
+        Department,
+        Email,
+        Extension,
+        Mobile,
+        Name,
+        [System.Xml.Serialization.XmlEnumAttribute("Phone Number")]
+        PhoneNumber,
+        Pager,
+        Status,
+        Title,
+    }
+}

@@ -1,0 +1,18 @@
+namespace BS
+{
+    [System.SerializableAttribute()]
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("xsd", "4.6.1055.0")]
+    [System.Xml.Serialization.XmlTypeAttribute(Namespace="http://schema.broadsoft.com/xsi")]
+    public enum CallingPresentationNumberSource
+    {
+        [System.Xml.Serialization.XmlEnumAttribute("Configurable CLID")]
+        ConfigurableCLID,
+        DNIS,
+        Emergency,
+        Group,
+        [System.Xml.Serialization.XmlEnumAttribute("Trunk Group")]
+        TrunkGroup,
+        User,
+        Department,
+    }
+}

@@ -1,0 +1,15 @@
+namespace BS
+{
+    [System.SerializableAttribute()]
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("xsd", "4.6.1055.0")]
+    [System.Xml.Serialization.XmlTypeAttribute(Namespace="http://schema.broadsoft.com/xsi")]
+    public enum CommPilotExpressProfile
+    {
+        [System.Xml.Serialization.XmlEnumAttribute("Available In Office")]
+        AvailableInOffice,
+        [System.Xml.Serialization.XmlEnumAttribute("Available Out Of Office")]
+        AvailableOutOfOffice,
+        Busy,
+        Unavailable,
+    }
+}

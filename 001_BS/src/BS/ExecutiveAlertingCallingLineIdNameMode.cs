@@ -1,0 +1,16 @@
+namespace BS
+{
+    [System.SerializableAttribute()]
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("xsd", "4.6.1055.0")]
+    [System.Xml.Serialization.XmlTypeAttribute(Namespace="http://schema.broadsoft.com/xsi")]
+    public enum ExecutiveAlertingCallingLineIdNameMode
+    {
+        Executive,
+        [System.Xml.Serialization.XmlEnumAttribute("Executive-Originator")]
+        ExecutiveOriginator,
+        [System.Xml.Serialization.XmlEnumAttribute("Originator-Executive")]
+        OriginatorExecutive,
+        Originator,
+        Custom,
+    }
+}

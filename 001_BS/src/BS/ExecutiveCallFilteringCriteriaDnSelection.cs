@@ -1,0 +1,16 @@
+namespace BS
+{
+    [System.SerializableAttribute()]
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("xsd", "4.6.1055.0")]
+    [System.Xml.Serialization.XmlTypeAttribute(Namespace="http://schema.broadsoft.com/xsi")]
+    public enum ExecutiveCallFilteringCriteriaDnSelection
+    {
+        Any,
+        [System.Xml.Serialization.XmlEnumAttribute("Any Internal")]
+        AnyInternal,
+        [System.Xml.Serialization.XmlEnumAttribute("Any External")]
+        AnyExternal,
+        [System.Xml.Serialization.XmlEnumAttribute("Specified Only")]
+        SpecifiedOnly,
+    }
+}

@@ -1,0 +1,64 @@
+using System;
+using System.CodeDom.Compiler;
+using System.Xml.Serialization;
+using System.Xml.XPath;
+
+namespace CALBEREL.Atlas.Federation.EnhancedPresence.Device
+{
+    [GeneratedCodeAttribute("xsd", "4.6.1055.0")]
+    [SerializableAttribute()]
+    [XmlTypeAttribute(Namespace="http://schemas.microsoft.com/2006/09/sip/device", IncludeInSchema=false)]
+    public enum ItemsChoiceType {
+        
+        /// <remarks/>
+        CCCP,
+        
+        /// <remarks/>
+        applicationSharing,
+        
+        /// <remarks/>
+        breakthrough,
+        
+        /// <remarks/>
+        calendar,
+        
+        /// <remarks/>
+        containerIntegrity,
+        
+        /// <remarks/>
+        contentNativeFile,
+        
+        /// <remarks/>
+        contentPoll,
+        
+        /// <remarks/>
+        contentPowerPoint,
+        
+        /// <remarks/>
+        contentSharedNotes,
+        
+        /// <remarks/>
+        contentWhiteboard,
+        
+        /// <remarks/>
+        gifInk,
+        
+        /// <remarks/>
+        isfInk,
+        
+        /// <remarks/>
+        remoteCallControl,
+        
+        /// <remarks/>
+        text,
+        
+        /// <remarks/>
+        ucs,
+        
+        /// <remarks/>
+        video,
+        
+        /// <remarks/>
+        voice,
+    }
+}

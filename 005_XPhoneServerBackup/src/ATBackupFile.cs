@@ -4,7 +4,7 @@ using System.Linq;
 namespace XPhoneServerBackup
 {
     /// <summary>
-    /// Describes one entry to back up. UC and CTI are plain flags stored as given.
+    /// Describes one entry to back up: a single file, or a folder taken recursively.
     /// </summary>
     class ATBackupFile
     {
@@ -13,6 +13,8 @@ namespace XPhoneServerBackup
         public Boolean Mandatory;
         public Boolean UC;
         public Boolean CTI;
+        public Boolean Backup;
+        public Boolean Overwrite;
 
         /// <summary>
         /// IsFile is simply the inverse of IsDirectory, so setting either one sets both.
@@ -28,13 +30,13 @@ namespace XPhoneServerBackup
                 IsDirectory = !value;
             }
         }
-        public ATBackupFile(string a_fileName, Boolean a_mandatory, Boolean a_uc, Boolean a_cti, Boolean a_directory)
+        public ATBackupFile(string a_fileName, Boolean a_mandatory, Boolean a_backup, Boolean overwrite, Boolean a_recursive)
         {
             this.FileName = a_fileName;
             this.Mandatory = a_mandatory;
-            this.UC = a_uc;
-            this.CTI = a_cti;
-            this.IsDirectory = a_directory;
+            this.Backup = a_backup;
+            this.Overwrite = overwrite;
+            this.IsDirectory = a_recursive;
         }
     }
     class ATBackupFileCollection : System.Collections.ArrayList

@@ -97,7 +97,7 @@ namespace XPhoneServerBackup
 			// Single files come last. A file already added through a folder list keeps its
 			// existing entry.
 			var singeFiles2Backup = GetSingleFiles2Backup(a_configuration, OutLog);
-			foreach(var file in singeFiles2Backup)
+			foreach(ATBackupFile file in singeFiles2Backup)
 			{
 				if (!sc.Contains(file.FileName))
 				{

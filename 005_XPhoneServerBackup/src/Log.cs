@@ -5,18 +5,9 @@ using System.IO;
 namespace XPhoneServerBackup
 {
     /// <summary>
-    /// Log, LogAndEvent and Warning write to the file. The Event* modes write only to the event
+    /// Log, LogAndEvent, Warning and Error write to the file. The Event* modes write only to the event
     /// log.
     /// </summary>
-    public enum enLogMode
-    {
-        Log,
-        LogAndEvent,
-        Event,
-        EventWarning,
-        EventError,
-        Warning
-    };
     public class Log
     {
         private TextWriter tw = null;
@@ -111,6 +102,8 @@ namespace XPhoneServerBackup
                 WriteToFile(a_message, MsgType.Debug);
             if (a_mode == enLogMode.Warning)
                 WriteToFile(a_message, MsgType.Warning);
+            if (a_mode == enLogMode.Error)
+                WriteToFile(a_message, MsgType.Error);
             if (a_mode == enLogMode.Event)
                 WriteToEventLog(a_message, EventLogEntryType.Information);
             if (a_mode == enLogMode.EventWarning)

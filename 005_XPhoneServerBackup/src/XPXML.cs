@@ -85,7 +85,7 @@ namespace XPhoneServerBackup
             return Convert.ToInt32(ReadXMLElement(myzipentry, a_elementName, a_startElement, OutErrorLog));
         }
 
-        public static string ReadXMLElement(ZipArchiveEntry myzipentry, string a_elementName, string a_startElement, Action<string> OutErrorLog)
+        public static string ReadXMLElement(ZipArchiveEntry myzipentry, string a_elementName, string a_startElement, Action<string> OutErrorLog = null)
         {
             string ElementContent = "";
             bool ElementFound = false;
@@ -111,7 +111,7 @@ namespace XPhoneServerBackup
             }
             catch (Exception e)
             {
-                OutErrorLog($"Error reading XML-File {myzipentry.Name}. Message: {e.Message}");
+                OutErrorLog?.Invoke($"Error reading XML-File {myzipentry.Name}. Message: {e.Message}");
             }
             if (ElementFound)
             {

@@ -353,7 +353,7 @@ namespace XPhoneServerBackup.Model
                     // GetDirectoryName drops the last path segment, e.g. "C:\A\XPhoneServer\"
                     // gives "C:\A\XPhoneServer\" but "C:\A\XPhoneServer" gives "C:\A\" so the
                     // registry value must end in a separator.
-                    instDir = $"{Path.GetDirectoryName(instDir)}\\";
+                    instDir = $"{Path.GetDirectoryName(instDir)}{Path.DirectorySeparatorChar}";
                     _configResult.Config.IsXPhoneServerInstalled = true;
                 }
                 else

@@ -11,6 +11,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Microsoft.Win32.TaskScheduler;
+using Action = System.Action;
 using XPhoneServerBackup.contracts;
 
 namespace XPhoneServerBackup.View

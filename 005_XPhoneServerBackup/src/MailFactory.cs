@@ -126,7 +126,7 @@ namespace XPhoneServerBackup
                     // The log is copied into a "tmp" subfolder and attached from there, so the
                     // attachment does not hold the log file that is still being written. File.Copy
                     // throws if an old copy is still there.
-                    sendErrorFilePath = string.Format(@"{0}\tmp\{1}", Path.GetDirectoryName(ErrorLog), Path.GetFileName(ErrorLog));
+                    sendErrorFilePath = Path.Combine(Path.GetDirectoryName(ErrorLog), "tmp", Path.GetFileName(ErrorLog));
                     if (!Directory.Exists(Path.GetDirectoryName(sendErrorFilePath)))
                     {
                         Directory.CreateDirectory(Path.GetDirectoryName(sendErrorFilePath));

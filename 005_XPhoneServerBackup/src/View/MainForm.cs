@@ -309,7 +309,7 @@ namespace XPhoneServerBackup.View
 
             // The file may have been removed since the list was filled, so existence is checked
             // again right before restoring.
-            if (!File.Exists(string.Format("{0}\\{1}", _config.BackupDir, lb_Backuplist.SelectedItem.ToString())))
+            if (!File.Exists(Path.Combine(_config.BackupDir, lb_Backuplist.SelectedItem.ToString())))
             {
                 MessageBox.Show(string.Format(ResX.Cap_SelectedArchiveDoesNotExist, lb_Backuplist.SelectedItem.ToString()), ResX.Err_ErrorOccurred, MessageBoxButtons.OK, MessageBoxIcon.Error);
                 return;
@@ -394,9 +394,9 @@ namespace XPhoneServerBackup.View
                 {
                     // The path is built from the text box contents, which FillBackupList keeps in
                     // sync with _config.BackupDir.
-                    if (File.Exists(string.Format("{0}\\{1}", txt_BackupDir.Text, lb_Backuplist.SelectedItem)))
+                    if (File.Exists(Path.Combine(txt_BackupDir.Text, lb_Backuplist.SelectedItem.ToString())))
                     {
-                        File.Delete(string.Format("{0}\\{1}", txt_BackupDir.Text, lb_Backuplist.SelectedItem));
+                        File.Delete(Path.Combine(txt_BackupDir.Text, lb_Backuplist.SelectedItem.ToString()));
                     }
 
                     // The reload runs on a worker thread. The code below reads the list from the
@@ -699,7 +699,7 @@ namespace XPhoneServerBackup.View
             {
                 // The zip is disposed before leaving, so the archive file is not kept locked for a
                 // later delete or restore.
-                using (var zip = ZipFile.Open(string.Format(@"{0}\{1}", txt_BackupDir.Text, a_archive), ZipArchiveMode.Read))
+                using (var zip = ZipFile.Open(Path.Combine(txt_BackupDir.Text, a_archive), ZipArchiveMode.Read))
                 {
                     var infofile = zip.GetEntry("ArchiveInfo.xml");
 

@@ -56,6 +56,7 @@ namespace SqlServerStandIn
         void Done(ushort curCmd, int? count, bool more);
         void Info(int number, string message);
         void Flush();
+        void DatabaseChanged(string from, string to);
     }
 
     internal class Binding
@@ -298,6 +299,7 @@ namespace SqlServerStandIn
                         {
                             var db = _e.GetDatabase(u.Name);
                             _e.CheckAccess(_s, db);
+                            _resp.DatabaseChanged(_s.Database, db.Name);
                             _s.Database = db.Name;
                             return;
                         }

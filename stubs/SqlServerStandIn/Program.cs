@@ -116,6 +116,7 @@ namespace SqlServerStandIn
 
             public void Info(int number, string message) => Console.WriteLine(message);
             public void Flush() { }
+            public void DatabaseChanged(string from, string to) { }
         }
     }
 }

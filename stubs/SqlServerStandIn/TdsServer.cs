@@ -145,6 +145,9 @@ namespace SqlServerStandIn
             catch (Exception) { }
             finally
             {
+                // a connection that drops ends its running request, as the server does
+                var req = _session.Current;
+                if (req != null) req.Cancelled = true;
                 _queue.CompleteAdding();
             }
         }
@@ -276,6 +279,12 @@ namespace SqlServerStandIn
         }
 
         public void Info(int number, string message) => Message(0xAB, number, 1, 0, message);
+
+        public void DatabaseChanged(string from, string to)
+        {
+            EnvChange(1, BStr(to), BStr(from));
+            Info(5701, "Changed database context to '" + to + "'.");
+        }
 
         private void Error(SqlError e)
         {

@@ -281,6 +281,19 @@ namespace SqlServerStandIn
                             return;
                         }
                         break;
+                    case IfStmt ifs:
+                        {
+                            bool cond;
+                            lock (_e.Lock) cond = True(Eval(ifs.Condition, new RowCtx()));
+                            var chosen = cond ? ifs.Then : ifs.Else;
+                            if (chosen != null) Run(chosen, more);
+                            else _resp.Done(0, null, more);
+                            return;
+                        }
+                    case BlockStmt block:
+                        for (int i = 0; i < block.Body.Count; i++) Run(block.Body[i], more || i < block.Body.Count - 1);
+                        if (block.Body.Count == 0) _resp.Done(0, null, more);
+                        return;
                     case KillStmt k:
                         _e.Kill(_s, Convert.ToInt32(Values.ConvertTo(Eval(k.Spid, new RowCtx()), typeof(int))));
                         break;
@@ -348,6 +361,43 @@ namespace SqlServerStandIn
                             if (!db.Tables.Remove(name) && !dt.IfExists)
                                 throw new SqlError(3701, "Cannot drop the table '" + name + "', because it does not exist or you do not have permission.");
                             db.Save();
+                            return;
+                        }
+                    case TruncateStmt tr:
+                        TableOf(tr.Table).Rows.Clear();
+                        DbOf(tr.Table).Save();
+                        return;
+                    case AlterTableStmt at:
+                        {
+                            var t = TableOf(at.Table);
+                            foreach (var c in at.Add)
+                            {
+                                if (t.IndexOf(c.Name) >= 0) throw new SqlError(2705, "Column names in each table must be unique. Column name '" + c.Name + "' in table '" + t.Name + "' is specified more than once.");
+                                if ((!c.Nullable || c.Identity) && t.Rows.Count > 0)
+                                    throw new SqlError(4901, "ALTER TABLE only allows columns to be added that can contain nulls, or have a DEFAULT definition specified, or the column being added is an identity or timestamp column, or alternatively if none of the previous conditions are satisfied the table must be empty to allow addition of this column. Column '" + c.Name + "' cannot be added to non-empty table '" + t.Name + "' because it does not satisfy these conditions.");
+                                t.Columns.Add(new Column { Name = c.Name, Type = c.Type, Nullable = c.Nullable, Identity = c.Identity, PrimaryKey = c.PrimaryKey, Step = c.Step });
+                                for (int i = 0; i < t.Rows.Count; i++)
+                                {
+                                    var r = t.Rows[i];
+                                    Array.Resize(ref r, t.Columns.Count);
+                                    t.Rows[i] = r;
+                                }
+                            }
+                            DbOf(at.Table).Save();
+                            return;
+                        }
+                    case CreateIndexStmt ci:
+                        {
+                            var t = TableOf(ci.Table);
+                            if (t.Indexes.Any(x => string.Equals(x.Name, ci.Name, StringComparison.OrdinalIgnoreCase)))
+                                throw new SqlError(1913, "The operation failed because an index or statistics with name '" + ci.Name + "' already exists on table '" + t.Name + "'.");
+                            foreach (var c in ci.Columns)
+                                if (t.IndexOf(c) < 0) throw new SqlError(1911, "Column name '" + c + "' does not exist in the target table or view.");
+                            var ix = new Index { Name = ci.Name, Unique = ci.Unique, Columns = ci.Columns };
+                            if (ix.Unique)
+                                foreach (var row in t.Rows) CheckUnique(t, ix, row, t.Rows);
+                            t.Indexes.Add(ix);
+                            DbOf(ci.Table).Save();
                             return;
                         }
                     case AlterDatabaseStmt ad:
@@ -440,6 +490,14 @@ namespace SqlServerStandIn
                 var key = Enumerable.Range(0, t.Columns.Count).Where(i => t.Columns[i].PrimaryKey).ToList();
                 if (key.Count > 0 && others.Any(o => o != row && key.All(k => Values.Compare(o[k], row[k]) == 0)))
                     throw new SqlError(2627, "Violation of PRIMARY KEY constraint 'PK_" + t.Name + "'. Cannot insert duplicate key in object 'dbo." + t.Name + "'.", 14);
+                foreach (var ix in t.Indexes.Where(x => x.Unique)) CheckUnique(t, ix, row, others);
+            }
+
+            private static void CheckUnique(Table t, Index ix, object[] row, IEnumerable<object[]> others)
+            {
+                var cols = ix.Columns.Select(t.IndexOf).ToList();
+                if (others.Any(o => o != row && cols.All(k => (o[k] == null && row[k] == null) || (o[k] != null && row[k] != null && Values.Compare(o[k], row[k]) == 0))))
+                    throw new SqlError(2601, "Cannot insert duplicate key row in object 'dbo." + t.Name + "' with unique index '" + ix.Name + "'.", 14);
             }
 
             private Binding TableBinding(Table t, string alias, object[] values)
@@ -577,10 +635,17 @@ namespace SqlServerStandIn
                             return View(
                                 new[] { "name", "object_id", "create_date" },
                                 new[] { typeof(string), typeof(int), typeof(DateTime) },
-                                db.Tables.Values.Select(t => new object[] { t.Name, t.Name.GetHashCode() & 0x7fffffff, t.Created }));
+                                db.Tables.Values.Select(t => new object[] { t.Name, ObjectId(t), t.Created }));
                         }
                 }
                 return null;
+            }
+
+            private static int ObjectId(Table t)
+            {
+                int h = 17;
+                foreach (char ch in t.Name.ToUpperInvariant()) h = unchecked(h * 31 + ch);
+                return h & 0x7fffffff;
             }
 
             private static bool HasAggregate(Expr e)

@@ -106,6 +106,13 @@ namespace SqlServerStandIn
                             return ce.Else == null ? null : Eval(ce.Else, ctx);
                         }
                     case FuncExpr f: return Call(f, ctx);
+                    case SubqueryExpr sub:
+                        {
+                            var rs = Select(sub.Select);
+                            if (sub.Exists) return rs.Rows.Count > 0;
+                            if (rs.Rows.Count > 1) throw new SqlError(512, "Subquery returned more than 1 value. This is not permitted when the subquery follows =, !=, <, <= , >, >= or when the subquery is used as an expression.");
+                            return rs.Rows.Count == 0 ? null : rs.Rows[0][0];
+                        }
                 }
                 throw new SqlError(102, "Incorrect syntax.");
             }
@@ -148,6 +155,13 @@ namespace SqlServerStandIn
                         }
                     case "DB_ID": return a.Count == 0 ? DbId(_s.Database) : _e.FindDatabase(a[0] as string)?.Id;
                     case "SERVERPROPERTY": return ServerProperty(a[0] as string);
+                    case "OBJECT_ID":
+                        {
+                            if (a[0] == null || (a.Count > 1 && a[1] != null && !string.Equals(((string)a[1]).Trim(), "U", StringComparison.OrdinalIgnoreCase))) return null;
+                            var parts = ((string)a[0]).Split('.').Select(x => x.Trim().Trim('[', ']')).ToArray();
+                            var db = _e.FindDatabase(parts.Length >= 3 && parts[parts.Length - 3] != "" ? parts[parts.Length - 3] : _s.Database);
+                            return db != null && db.Tables.TryGetValue(parts[parts.Length - 1], out var t) ? (object)ObjectId(t) : null;
+                        }
                     case "ISNULL": return a[0] ?? a[1];
                     case "COALESCE": return a.FirstOrDefault(x => x != null);
                     case "NULLIF": return a[0] != null && a[1] != null && Values.Compare(a[0], a[1]) == 0 ? null : a[0];

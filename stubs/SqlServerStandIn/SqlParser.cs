@@ -153,6 +153,11 @@ namespace SqlServerStandIn
     internal class UseStmt : Stmt { public string Name; }
     internal class SetStmt : Stmt { public string Option; public string Value; }
     internal class KillStmt : Stmt { public Expr Spid; }
+    internal class IfStmt : Stmt { public Expr Condition; public Stmt Then, Else; }
+    internal class BlockStmt : Stmt { public List<Stmt> Body = new List<Stmt>(); }
+    internal class TruncateStmt : Stmt { public string[] Table; }
+    internal class AlterTableStmt : Stmt { public string[] Table; public List<ColumnDef> Add = new List<ColumnDef>(); }
+    internal class CreateIndexStmt : Stmt { public string Name; public bool Unique; public string[] Table; public List<string> Columns = new List<string>(); }
     internal class AlterDatabaseStmt : Stmt { public string Name; public string Access; public bool RollbackImmediate; }
 
     internal class BackupStmt : Stmt { public string Database; public Expr Disk; public Dictionary<string, Expr> Options = new Dictionary<string, Expr>(StringComparer.OrdinalIgnoreCase); }
@@ -179,6 +184,7 @@ namespace SqlServerStandIn
     internal class BetweenExpr : Expr { public Expr Value, Low, High; public bool Not; }
     internal class CastExpr : Expr { public Expr Value; public SqlType Type; }
     internal class CaseExpr : Expr { public Expr Operand; public List<KeyValuePair<Expr, Expr>> Whens = new List<KeyValuePair<Expr, Expr>>(); public Expr Else; }
+    internal class SubqueryExpr : Expr { public SelectStmt Select; public bool Exists; }
     internal class FuncExpr : Expr { public string Name; public List<Expr> Args = new List<Expr>(); public bool Star; public bool Distinct; }
 
     internal class SqlParser
@@ -249,6 +255,28 @@ namespace SqlServerStandIn
         {
             var t = Peek;
             if (IsWord("SELECT")) return Select();
+            if (Accept("IF"))
+            {
+                var s = new IfStmt { Condition = Expression(), Then = Statement() };
+                while (Accept(";")) { }
+                if (Accept("ELSE")) s.Else = Statement();
+                return s;
+            }
+            if (Accept("BEGIN"))
+            {
+                var s = new BlockStmt();
+                while (true)
+                {
+                    while (Accept(";")) { }
+                    if (Accept("END")) return s;
+                    s.Body.Add(Statement());
+                }
+            }
+            if (Accept("TRUNCATE"))
+            {
+                Expect("TABLE");
+                return new TruncateStmt { Table = MultiName() };
+            }
             if (Accept("INSERT"))
             {
                 Accept("INTO");
@@ -302,45 +330,44 @@ namespace SqlServerStandIn
             if (Accept("CREATE"))
             {
                 if (Accept("DATABASE")) return new CreateDatabaseStmt { Name = Ident() };
+                bool unique = Accept("UNIQUE");
+                if (!Accept("CLUSTERED")) Accept("NONCLUSTERED");
+                if (Accept("INDEX"))
+                {
+                    var ix = new CreateIndexStmt { Unique = unique, Name = Ident() };
+                    Expect("ON");
+                    ix.Table = MultiName();
+                    Expect("(");
+                    do
+                    {
+                        ix.Columns.Add(Ident());
+                        if (!Accept("ASC")) Accept("DESC");
+                    } while (Accept(","));
+                    Expect(")");
+                    return ix;
+                }
                 Expect("TABLE");
                 var s = new CreateTableStmt { Table = MultiName() };
                 Expect("(");
                 do
                 {
+                    if (Accept("CONSTRAINT")) Ident();
                     if (Accept("PRIMARY"))
                     {
                         Expect("KEY");
+                        if (!Accept("CLUSTERED")) Accept("NONCLUSTERED");
                         Expect("(");
                         do
                         {
                             string col = Ident();
+                            if (!Accept("ASC")) Accept("DESC");
                             foreach (var c in s.Columns)
                                 if (string.Equals(c.Name, col, StringComparison.OrdinalIgnoreCase)) { c.PrimaryKey = true; c.Nullable = false; }
                         } while (Accept(","));
                         Expect(")");
                         continue;
                     }
-                    var d = new ColumnDef { Name = Ident(), Type = TypeName() };
-                    while (true)
-                    {
-                        if (Accept("NOT")) { Expect("NULL"); d.Nullable = false; }
-                        else if (Accept("NULL")) d.Nullable = true;
-                        else if (Accept("PRIMARY")) { Expect("KEY"); d.PrimaryKey = true; d.Nullable = false; }
-                        else if (Accept("IDENTITY"))
-                        {
-                            d.Identity = true;
-                            d.Nullable = false;
-                            if (Accept("("))
-                            {
-                                d.Seed = Convert.ToInt64(Literal(Next()));
-                                Expect(",");
-                                d.Step = Convert.ToInt64(Literal(Next()));
-                                Expect(")");
-                            }
-                        }
-                        else break;
-                    }
-                    s.Columns.Add(d);
+                    s.Columns.Add(ColumnDefinition());
                 } while (Accept(","));
                 Expect(")");
                 return s;
@@ -365,6 +392,13 @@ namespace SqlServerStandIn
             if (Accept("KILL")) return new KillStmt { Spid = Expression() };
             if (Accept("ALTER"))
             {
+                if (Accept("TABLE"))
+                {
+                    var at = new AlterTableStmt { Table = MultiName() };
+                    Expect("ADD");
+                    do at.Add.Add(ColumnDefinition()); while (Accept(","));
+                    return at;
+                }
                 Expect("DATABASE");
                 var s = new AlterDatabaseStmt { Name = Ident() };
                 Expect("SET");
@@ -407,6 +441,30 @@ namespace SqlServerStandIn
                 return s;
             }
             throw Syntax();
+        }
+
+        private ColumnDef ColumnDefinition()
+        {
+            var d = new ColumnDef { Name = Ident(), Type = TypeName() };
+            while (true)
+            {
+                if (Accept("NOT")) { Expect("NULL"); d.Nullable = false; }
+                else if (Accept("NULL")) d.Nullable = true;
+                else if (Accept("PRIMARY")) { Expect("KEY"); d.PrimaryKey = true; d.Nullable = false; if (!Accept("CLUSTERED")) Accept("NONCLUSTERED"); }
+                else if (Accept("IDENTITY"))
+                {
+                    d.Identity = true;
+                    d.Nullable = false;
+                    if (Accept("("))
+                    {
+                        d.Seed = Convert.ToInt64(Literal(Next()));
+                        Expect(",");
+                        d.Step = Convert.ToInt64(Literal(Next()));
+                        Expect(")");
+                    }
+                }
+                else return d;
+            }
         }
 
         private void Options(Dictionary<string, Expr> options, List<KeyValuePair<Expr, Expr>> moves)
@@ -534,7 +592,7 @@ namespace SqlServerStandIn
             "FROM", "WHERE", "GROUP", "ORDER", "CROSS", "INNER", "LEFT", "JOIN", "ON", "AS", "AND", "OR", "NOT", "UNION",
             "SELECT", "INSERT", "UPDATE", "DELETE", "SET", "VALUES", "INTO", "BY", "HAVING", "APPLY", "OUTER", "CREATE",
             "DROP", "USE", "KILL", "ALTER", "BACKUP", "RESTORE", "IS", "LIKE", "IN", "BETWEEN", "ASC", "DESC", "WITH",
-            "THEN", "WHEN", "ELSE", "END", "CASE",
+            "THEN", "WHEN", "ELSE", "END", "CASE", "IF", "BEGIN", "TRUNCATE", "EXISTS",
         };
 
         private static bool IsReserved(Tok t) => !t.Quoted && Reserved.Contains(t.Text);
@@ -673,6 +731,12 @@ namespace SqlServerStandIn
                     if (t.Text == "(")
                     {
                         _p++;
+                        if (IsWord("SELECT"))
+                        {
+                            var sub = new SubqueryExpr { Select = Select() };
+                            Expect(")");
+                            return sub;
+                        }
                         var e = Expression();
                         Expect(")");
                         return e;
@@ -681,6 +745,13 @@ namespace SqlServerStandIn
                 case TokKind.Ident:
                     if (IsWord("NULL")) { _p++; return new LiteralExpr { Value = null }; }
                     if (IsWord("CASE")) return Case();
+                    if (IsWord("EXISTS") && PeekAt(1).Text == "(")
+                    {
+                        _p += 2;
+                        var sub = new SubqueryExpr { Select = Select(), Exists = true };
+                        Expect(")");
+                        return sub;
+                    }
                     if (IsReserved(t)) throw Syntax();
                     var name = MultiName();
                     if (Peek.Kind == TokKind.Symbol && Peek.Text == "(") return Call(string.Join(".", name));

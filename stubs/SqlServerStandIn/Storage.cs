@@ -20,11 +20,19 @@ namespace SqlServerStandIn
         public long Step = 1;
     }
 
+    internal class Index
+    {
+        public string Name;
+        public bool Unique;
+        public List<string> Columns = new List<string>();
+    }
+
     internal class Table
     {
         public string Name;
         public List<Column> Columns = new List<Column>();
         public List<object[]> Rows = new List<object[]>();
+        public List<Index> Indexes = new List<Index>();
         public long NextIdentity = 1;
         public DateTime Created = DateTime.Now;
 
@@ -43,7 +51,7 @@ namespace SqlServerStandIn
         public Dictionary<string, Table> Tables = new Dictionary<string, Table>(StringComparer.OrdinalIgnoreCase);
         public bool IsMaster => string.Equals(Name, "master", StringComparison.OrdinalIgnoreCase);
 
-        private const string Magic = "SQLSTANDIN-MDF-1";
+        private const string Magic = "SQLSTANDIN-MDF-2";
 
         public byte[] Image()
         {
@@ -69,6 +77,13 @@ namespace SqlServerStandIn
                         w.Write(c.Identity);
                         w.Write(c.PrimaryKey);
                         w.Write(c.Step);
+                    }
+                    w.Write(t.Indexes.Count);
+                    foreach (var ix in t.Indexes)
+                    {
+                        w.Write(ix.Name);
+                        w.Write(ix.Unique);
+                        w.Write(string.Join("\t", ix.Columns));
                     }
                     w.Write(t.Rows.Count);
                     foreach (var r in t.Rows)
@@ -103,6 +118,9 @@ namespace SqlServerStandIn
                             PrimaryKey = r.ReadBoolean(),
                             Step = r.ReadInt64(),
                         });
+                    int indexes = r.ReadInt32();
+                    for (int x = 0; x < indexes; x++)
+                        t.Indexes.Add(new Index { Name = r.ReadString(), Unique = r.ReadBoolean(), Columns = r.ReadString().Split('\t').ToList() });
                     int rows = r.ReadInt32();
                     for (int k = 0; k < rows; k++)
                     {

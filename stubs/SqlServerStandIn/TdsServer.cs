@@ -148,6 +148,7 @@ namespace SqlServerStandIn
                 // a connection that drops ends its running request, as the server does
                 var req = _session.Current;
                 if (req != null) req.Cancelled = true;
+                _engine.EndSession(_session);
                 _queue.CompleteAdding();
             }
         }

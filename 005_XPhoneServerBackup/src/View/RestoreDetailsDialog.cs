@@ -76,7 +76,7 @@ namespace XPhoneServerBackup.View
 
         private void PreviewFiles()
         {
-            using (ZipArchive archive = ZipFile.Open($@"{_configuration.BackupDir}\{_archiveName}", ZipArchiveMode.Read))
+            using (ZipArchive archive = ZipFile.Open(Path.Combine(_configuration.BackupDir, _archiveName), ZipArchiveMode.Read))
             {
                 if (archive == null)
                     return;
@@ -110,7 +110,7 @@ namespace XPhoneServerBackup.View
                         if (!item.EndsWith("Atlas.dll")
                             && !item.EndsWith("ArchiveInfo.xml")
                             && !item.EndsWith("Registrykeys.xml")
-                            && !item.EndsWith(_configuration.DatabaseAnalyticsRaw)
+                            && (_configuration.DatabaseAnalyticsRaw.Length == 0 || !item.EndsWith(_configuration.DatabaseAnalyticsRaw))
                             && !item.StartsWith("XPhoneServerBackup_")
                             && !item.EndsWith(".log"))
                             InsertNode(item, startNode);
@@ -231,7 +231,7 @@ namespace XPhoneServerBackup.View
 
         private bool FileExists(TreeNode a_node)
         {
-            return File.Exists(a_node.FullPath);
+            return File.Exists(a_node.FullPath.Replace(m_tvFiles2Restore.PathSeparator, Path.DirectorySeparatorChar.ToString()));
         }
     }
 }

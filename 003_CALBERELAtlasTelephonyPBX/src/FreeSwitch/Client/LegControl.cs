@@ -288,7 +288,7 @@ namespace CALBEREL.Atlas.Telephony.PBX.FreeSwitch
 
         /// <summary>Stops the switch from sending these events (custom: subclass names).</summary>
         public bool SuppressEvents(List<string> a_events, bool a_custom = false)
-            => IsOk(m_session.Api($"{Module} nixevent {(a_custom ? "CUSTOM " : "")}{string.Join(" ", a_events)}"));
+            => IsOk(m_session.SocketCommand($"nixevent {(a_custom ? "CUSTOM " : "")}{string.Join(" ", a_events)}"));
 
         /// <summary>Deletes files of a folder of the switch older than a_olderThan (by access or creation time).</summary>
         public async Task<bool> TryCleanUpFolderAsync(FsFolder a_folder, DeleteCriteria a_criteria, TimeSpan a_olderThan)
@@ -304,7 +304,10 @@ namespace CALBEREL.Atlas.Telephony.PBX.FreeSwitch
         public async Task<ExternalIpResult> TryGetExternalIpAsync(string a_stunServer)
         {
             string reply = await m_session.ApiAsync("stun " + a_stunServer).ConfigureAwait(false);
-            bool ok = IPAddress.TryParse((reply ?? "").Trim(), out var address);
+            string text = (reply ?? "").Trim();
+            if (text.Count(c => c == ':') == 1)
+                text = text.Split(':')[0];
+            bool ok = IPAddress.TryParse(text, out var address);
             return new ExternalIpResult { IsSuccessful = ok, ResolvedAddress = ok ? address : null };
         }
 

@@ -203,6 +203,14 @@ namespace CALBEREL.Atlas.Telephony.PBX.FreeSwitch
             return reply == null ? null : EslConnection.ReplyText(reply);
         }
 
+        /// <summary>Sends a command of the socket itself (e.g. nixevent) and returns its reply text.</summary>
+        internal string SocketCommand(string a_command)
+        {
+            var reply = m_connection?.Send(a_command);
+            m_socketLog.Write(Log.Log.FileInfo(), Log.Log.Prio.Debug, "{0}: {1}", a_command, EslConnection.ReplyText(reply));
+            return reply == null ? null : EslConnection.ReplyText(reply);
+        }
+
         internal Task<string> ApiAsync(string a_command) => Task.Run(() => Api(a_command));
 
         /// <summary>Sends a bgapi command whose BACKGROUND_JOB completes the AsyncCmd (and calls its callback).</summary>

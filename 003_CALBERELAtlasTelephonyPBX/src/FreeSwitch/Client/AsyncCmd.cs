@@ -133,4 +133,16 @@ namespace CALBEREL.Atlas.Telephony.PBX.FreeSwitch
         /// <summary>Prefix put in front of numbers that come in through this gateway.</summary>
         public string InPrefix { get; private set; }
     }
+
+    /// <summary>The addresses a SIP gateway uses (for the satellite's firewall rules).</summary>
+    public class SipGwNwInfoDto
+    {
+        public string LocalIp { get; set; }
+        public string LocalPort { get; set; }
+        public string RemoteIp { get; set; }
+        public string RemotePort { get; set; }
+        /// <summary>"udp" or "tcp".</summary>
+        public string NwProtocolType { get; set; }
+        public override string ToString() => $"{NwProtocolType} {LocalIp}:{LocalPort} -> {RemoteIp}:{RemotePort}";
+    }
 }

@@ -31,6 +31,7 @@ namespace CALBEREL.Atlas.Telephony.PBX.FreeSwitch
         private readonly Dictionary<string, List<CallAction>> m_legs = new Dictionary<string, List<CallAction>>();
         private readonly ConcurrentDictionary<Guid, AsyncCmd> m_cmdJobs = new ConcurrentDictionary<Guid, AsyncCmd>();
         private readonly AsyncJob m_jobs = new AsyncJob(JobTimeout);
+        private readonly ConcurrentDictionary<string, List<SipGwNwInfoDto>> m_sipGwNetworkInfo = new ConcurrentDictionary<string, List<SipGwNwInfoDto>>(StringComparer.OrdinalIgnoreCase);
         private readonly ConcurrentDictionary<string, bool> m_heldLegs = new ConcurrentDictionary<string, bool>();
 
         private EslConnection m_connection;
@@ -268,6 +269,11 @@ namespace CALBEREL.Atlas.Telephony.PBX.FreeSwitch
         /// <summary>Takes the stop task of a gateway out (a completed task when there is none).</summary>
         public Task DeleteGatewayStopTask(string a_name)
             => m_gatewayStopTasks.TryRemove(a_name, out var task) ? task : Task.FromResult(true);
+
+        public void AddSipGwNetworkInfo(string a_profile, List<SipGwNwInfoDto> a_info) => m_sipGwNetworkInfo[a_profile] = a_info ?? new List<SipGwNwInfoDto>();
+        public void DeleteSipGwNetworkInfo(string a_profile) => m_sipGwNetworkInfo.TryRemove(a_profile, out _);
+        /// <summary>The network data of all SIP gateways.</summary>
+        public List<SipGwNwInfoDto> GetSipGwNetworkInfo() => m_sipGwNetworkInfo.Values.SelectMany(x => x).ToList();
 
         /// <summary>Registers a line ("profile;number") for its events; the module is told to report calls for it.</summary>
         public void AddLine(string a_key, Action<object, LineBaseEventArgs> a_handler)

@@ -1,0 +1,34 @@
+// Not built yet: needs the telephony framework's TelTrace (000_CALBERELAtlas). It joins the build with the rest of part 003;
+// until then log lines go to System.Diagnostics.Trace (LogBase.Emit).
+using System.Diagnostics;
+
+namespace CALBEREL.Atlas.Telephony.PBX.FreeSwitch.Log
+{
+    public abstract partial class LogBase
+    {
+        /// <summary>The telephony trace the lines go to.</summary>
+        public TelTrace Trace { get; protected set; }
+
+        partial void TraceLine(Log.Prio a_prio, string a_line, ref bool a_written)
+        {
+            if (Trace == null)
+                return;
+            var level = a_prio <= Log.Prio.Error ? TraceLevel.Error : a_prio == Log.Prio.Warning ? TraceLevel.Warning
+                : a_prio <= Log.Prio.Info ? TraceLevel.Info : TraceLevel.Verbose;
+            Trace.Write(level, Prefix, a_line);
+            a_written = true;
+        }
+    }
+
+    public partial class XccLog
+    {
+        public XccLog(TelTrace a_trace) : this(a_trace, "") { }
+
+        public XccLog(TelTrace a_trace, string a_prefix) : base(a_prefix ?? "") { Trace = a_trace; }
+    }
+
+    public partial class XccLineLog
+    {
+        public XccLineLog(TelTrace a_trace, string a_prefix) : base(a_prefix ?? "") { Trace = a_trace; }
+    }
+}

@@ -178,7 +178,7 @@ namespace FreeSwitchStandIn
 
             private void Disconnect()
             {
-                const string text = "Disconnected, goodbye.\nSee you at ClueCon! http://www.cluecon.com/\n";
+                const string text = "Disconnected, goodbye.\n";
                 Write($"Content-Type: text/disconnect-notice\nContent-Length: {Encoding.UTF8.GetByteCount(text)}\n\n{text}");
             }
 

@@ -73,6 +73,8 @@ namespace FreeSwitchStandIn
         public readonly HashSet<string> RunningProfiles = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         public readonly HashSet<string> Lines = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         public readonly List<string> DbMessages = new List<string>();
+        /// <summary>Settings pushed to the Linux satellite ("guid verb" to its argument).</summary>
+        public readonly Dictionary<string, string> SatelliteSettings = new Dictionary<string, string>();
         public readonly List<string> Commands = new List<string>();
 
         public Channel FindChannel(string a_uuid) { lock (m_lock) return a_uuid != null && Channels.TryGetValue(a_uuid, out var c) ? c : null; }
@@ -85,7 +87,7 @@ namespace FreeSwitchStandIn
             {
                 ["Event-Name"] = a_name,
                 ["Core-UUID"] = m_coreUuid,
-                ["Event-Date-Timestamp"] = (DateTime.UtcNow.Ticks / 10).ToString(CultureInfo.InvariantCulture),
+                ["Event-Date-Timestamp"] = ((DateTime.UtcNow.Ticks - 621355968000000000L) / 10).ToString(CultureInfo.InvariantCulture),
                 ["Event-Sequence"] = Interlocked.Increment(ref m_sequence).ToString(CultureInfo.InvariantCulture),
             };
             if (a_subclass != null)
@@ -752,6 +754,15 @@ namespace FreeSwitchStandIn
                         return "+OK";
                     }
                 case "config": return Config(rest);
+                case "satellite":
+                    {
+                        var q = rest.Split(new[] { ' ' }, 3);
+                        if (q.Length < 3 || !new[] { "firewall", "log-retention", "sip-trace" }.Contains(q[1])) return "-ERR Usage: satellite <guid> firewall|log-retention|sip-trace <data>";
+                        if (q[1] != "log-retention") XElement.Parse(q[2]);
+                        else if (!int.TryParse(q[2], out _)) return "-ERR days expected";
+                        lock (m_lock) SatelliteSettings[q[0] + " " + q[1]] = q[2];
+                        return "+OK";
+                    }
                 case "cleanup":
                     var c = rest.Split(' ');
                     return c.Length == 3 && long.TryParse(c[2], out _) ? "+OK 0 files deleted" : "-ERR Usage: cleanup <folder> <access|creation> <seconds>";

@@ -49,9 +49,11 @@ namespace CALBEREL.Atlas.Telephony.PBX.FreeSwitch
         private SessionControl()
         {
             LegControl = new LegControl(this);
+            SatelliteExchange = new SatelliteExchange(this);
         }
 
         public LegControl LegControl { get; }
+        public SatelliteExchange SatelliteExchange { get; }
 
         /// <summary>Connection up/down, session count and gateway removal.</summary>
         public event EventHandler<LegEventArgs> LegControlEvent;

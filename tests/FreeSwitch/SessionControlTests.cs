@@ -201,6 +201,48 @@ namespace Tests.FreeSwitch
         }
 
         [Fact]
+        public void A_call_for_a_registered_line_reaches_the_line_then_the_call_registered_on_its_legs()
+        {
+            var server = StartServer();
+            var gateway = AddGateway("trunk");
+            StartSession();
+            Assert.True(NextConnection()?.IsUp);
+            Assert.True(m_session.LegControl.SetSofiaGateway("trunk", "127.0.0.1", "user", "pw", "", null));
+            Assert.NotNull(Next<GatewayStatusEventArgs>(gateway, e => e.IsUp));
+            var lineEvents = new BlockingCollection<LineBaseEventArgs>();
+            m_session.AddLine("trunk;100", (s, e) => lineEvents.Add(e));
+            try
+            {
+                string legA = server.Switch.IncomingCall("trunk", "4711", "100");
+                Assert.True(lineEvents.TryTake(out var lineEvent, Wait));
+                var incoming = Assert.IsType<LineCreateNewCallEventArgs>(lineEvent);
+                Assert.Equal(LineControlMsg.Connected, incoming.Message);
+                Assert.Equal("trunk", incoming.GatewayName);
+                Assert.Equal(legA, incoming.Uuid);
+                Assert.Equal("4711", incoming.SipFromNumber);
+                Assert.False(string.IsNullOrEmpty(incoming.UuidLegB));
+
+                var events = new BlockingCollection<CallLegEventArgs>();
+                m_session.AddCall(new CallIds(incoming.Uuid, incoming.UuidLegB, Guid.NewGuid()), (s, e) => events.Add(e));
+                CallLegEventArgs join = null;
+                while (join == null && events.TryTake(out var e, Wait))
+                    if (e.CallLegMsg == CallLegMsg.Join)
+                        join = e;
+                Assert.NotNull(join);
+                Assert.Equal(legA, join.LegInfo.Uuid);
+                Assert.Equal(incoming.UuidLegB, join.LegInfoOther.Uuid);
+
+                string unrouted = server.Switch.IncomingCall("trunk", "4711", "999");
+                Assert.False(lineEvents.TryTake(out _, TimeSpan.FromMilliseconds(500)));
+                Assert.Null(server.Switch.FindChannel(unrouted));
+            }
+            finally
+            {
+                m_session.DeleteLine("trunk;100");
+            }
+        }
+
+        [Fact]
         public void After_the_switch_restarts_the_session_reconnects_and_registers_its_lines_again()
         {
             var server = StartServer();

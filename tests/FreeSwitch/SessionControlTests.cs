@@ -16,6 +16,7 @@ namespace Tests.FreeSwitch
         private static readonly TimeSpan Wait = TimeSpan.FromSeconds(10);
         private readonly SessionControl m_session = SessionControl.Instance;
         private readonly BlockingCollection<LegEventArgs> m_legControl = new BlockingCollection<LegEventArgs>();
+        private readonly ConcurrentQueue<string> m_order = new ConcurrentQueue<string>();
         private readonly List<EventSocketServer> m_servers = new List<EventSocketServer>();
         private readonly List<string> m_gateways = new List<string>();
         private readonly int m_port = FreePort();
@@ -33,7 +34,11 @@ namespace Tests.FreeSwitch
             m_servers.ForEach(s => s.Stop());
         }
 
-        private void OnLegControl(object a_sender, LegEventArgs a_args) => m_legControl.Add(a_args);
+        private void OnLegControl(object a_sender, LegEventArgs a_args)
+        {
+            m_order.Enqueue((a_args as FreeSwitchStatusConnectionEventArgs)?.IsUp == true ? "up" : a_args.ToString());
+            m_legControl.Add(a_args);
+        }
 
         private static int FreePort()
         {
@@ -55,7 +60,7 @@ namespace Tests.FreeSwitch
         private BlockingCollection<GatewayEventArgs> AddGateway(string a_name)
         {
             var events = new BlockingCollection<GatewayEventArgs>();
-            m_session.AddGateway(a_name, new GatewayData((s, e) => events.Add(e)));
+            m_session.AddGateway(a_name, new GatewayData((s, e) => { m_order.Enqueue(e.Message.ToString()); events.Add(e); }));
             m_gateways.Add(a_name);
             return events;
         }
@@ -90,7 +95,7 @@ namespace Tests.FreeSwitch
         }
 
         [Fact]
-        public void Connects_authenticates_and_reports_up_and_the_loaded_sofia_configuration()
+        public void Connects_authenticates_and_reports_up_before_the_loaded_sofia_configuration()
         {
             StartServer();
             var gateway = AddGateway("the_xcc");
@@ -104,6 +109,7 @@ namespace Tests.FreeSwitch
             var received = Next<GatewayConfigEventArgs>(gateway, e => e.Message == GatewayControlMsg.GatewayConfigurationReceived);
             Assert.NotNull(received);
             Assert.Equal(enumConfigurationType.sofia_configs, received.Type);
+            Assert.Equal("up", m_order.First());
         }
 
         [Fact]

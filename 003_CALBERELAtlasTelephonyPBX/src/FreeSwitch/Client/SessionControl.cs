@@ -36,7 +36,8 @@ namespace CALBEREL.Atlas.Telephony.PBX.FreeSwitch
 
         private EslConnection m_connection;
         private Thread m_connectThread;
-        private BlockingCollection<EslMessage> m_events;
+        /// <summary>Events of the switch and the connection's up/down, handled in order on one thread.</summary>
+        private BlockingCollection<Action> m_events;
         private Thread m_dispatchThread;
         private readonly ManualResetEventSlim m_stopSignal = new ManualResetEventSlim(false);
         private volatile bool m_running;
@@ -93,7 +94,7 @@ namespace CALBEREL.Atlas.Telephony.PBX.FreeSwitch
                 XccCALBERELCommand = string.IsNullOrEmpty(a_calberelCommand) ? "managedcore" : a_calberelCommand;
                 m_stopSignal.Reset();
                 m_running = true;
-                m_events = new BlockingCollection<EslMessage>();
+                m_events = new BlockingCollection<Action>();
                 m_dispatchThread = new Thread(DispatchLoop) { IsBackground = true, Name = "ESL events" };
                 m_dispatchThread.Start(m_events);
                 m_connectThread = new Thread(ConnectLoop) { IsBackground = true, Name = "ESL connect" };
@@ -113,7 +114,7 @@ namespace CALBEREL.Atlas.Telephony.PBX.FreeSwitch
                 m_stopSignal.Set();
                 connectThread = m_connectThread;
                 dispatchThread = m_dispatchThread;
-                try { m_connection?.Send("exit"); } catch { }
+                try { m_connection?.SendAsync("exit").Wait(500); } catch { }
                 m_connection?.Dispose();
             }
             connectThread?.Join(TimeSpan.FromSeconds(5));
@@ -126,7 +127,12 @@ namespace CALBEREL.Atlas.Telephony.PBX.FreeSwitch
         /// <summary>Reports the connection as down to all listeners (the PBX then reinitialises on the next up).</summary>
         public void ForceXccDownEvent()
         {
-            RaiseLegControl(new FreeSwitchStatusConnectionEventArgs(false, 0));
+            Enqueue(() => RaiseLegControl(new FreeSwitchStatusConnectionEventArgs(false, 0)));
+        }
+
+        private void Enqueue(Action a_action)
+        {
+            try { m_events?.Add(a_action); } catch (InvalidOperationException) { }
         }
 
         private void ConnectLoop()
@@ -140,7 +146,7 @@ namespace CALBEREL.Atlas.Telephony.PBX.FreeSwitch
                 connection.EventReceived += ev =>
                 {
                     m_socketLog.Write(Log.Log.FileInfo(), Log.Log.Prio.Debug, () => "event " + ev["Event-Name"] + " " + (ev["Event-Subclass"] ?? ev["Unique-ID"] ?? ""));
-                    try { m_events.Add(ev); } catch (InvalidOperationException) { }
+                    Enqueue(() => HandleEvent(ev));
                 };
                 try
                 {
@@ -154,8 +160,6 @@ namespace CALBEREL.Atlas.Telephony.PBX.FreeSwitch
                         }
                         m_connection = connection;
                     }
-                    if (!EslConnection.IsOk(connection.Send("event plain ALL")))
-                        throw new InvalidOperationException("event subscription refused");
                     string baseDir = EslConnection.ReplyText(connection.Send("api global_getvar base_dir"));
                     IsWindowsOs = baseDir.Length > 1 && baseDir[1] == ':' || baseDir.Contains("\\");
                     int.TryParse(EslConnection.ReplyText(connection.Send("api show calls count")).Split(' ')[0], out int sessions);
@@ -164,7 +168,9 @@ namespace CALBEREL.Atlas.Telephony.PBX.FreeSwitch
                     IsStartedComplete = false;
                     IsUp = true;
                     m_log.Write(Log.Log.FileInfo(), Log.Log.Prio.Notice, "Connected to {0}:{1}", m_host, m_port);
-                    RaiseLegControl(new FreeSwitchStatusConnectionEventArgs(true, sessions));
+                    Enqueue(() => RaiseLegControl(new FreeSwitchStatusConnectionEventArgs(true, sessions)));
+                    if (!EslConnection.IsOk(connection.Send("event plain ALL")))
+                        throw new InvalidOperationException("event subscription refused");
                     WaitHandle.WaitAny(new[] { down.WaitHandle, m_stopSignal.WaitHandle });
                 }
                 catch (Exception e)
@@ -181,7 +187,7 @@ namespace CALBEREL.Atlas.Telephony.PBX.FreeSwitch
                     IsStartedComplete = false;
                     FailPendingJobs("connection lost: " + reason);
                     m_log.Write(Log.Log.FileInfo(), Log.Log.Prio.Error, "Connection to {0}:{1} lost: {2}", m_host, m_port, reason);
-                    RaiseLegControl(new FreeSwitchStatusConnectionEventArgs(false, 0));
+                    Enqueue(() => RaiseLegControl(new FreeSwitchStatusConnectionEventArgs(false, 0)));
                 }
                 else if (m_running)
                     m_log.Write(Log.Log.FileInfo(), Log.Log.Prio.Error, "Connection to {0}:{1} failed: {2}", m_host, m_port, reason);
@@ -232,16 +238,6 @@ namespace CALBEREL.Atlas.Telephony.PBX.FreeSwitch
             }
             else
                 a_cmd.AddState(enumAsyncCmdState.Sent);
-        }
-
-        /// <summary>Sends a bgapi command and returns its result once the BACKGROUND_JOB comes (faults with the -ERR text).</summary>
-        internal Task BgApiAsync(string a_command)
-        {
-            var jobId = Guid.NewGuid();
-            var task = m_jobs.AddJob(jobId);
-            if (!SendBgApi(a_command, jobId))
-                m_jobs.FinishJob(new AsyncJobResultEventArgs(jobId, false, "not connected"));
-            return task;
         }
 
         private bool SendBgApi(string a_command, Guid a_jobId)
@@ -371,8 +367,8 @@ namespace CALBEREL.Atlas.Telephony.PBX.FreeSwitch
 
         private void DispatchLoop(object a_queue)
         {
-            foreach (var ev in ((BlockingCollection<EslMessage>)a_queue).GetConsumingEnumerable())
-                Guarded(() => HandleEvent(ev));
+            foreach (var action in ((BlockingCollection<Action>)a_queue).GetConsumingEnumerable())
+                Guarded(action);
         }
 
         private void HandleEvent(EslMessage a_ev)

@@ -493,7 +493,7 @@ namespace FreeSwitchStandIn
             var ch = FindChannel(mode == "on" ? p[0] : p.ElementAtOrDefault(1));
             if (ch == null) return "-ERR No such channel!";
             bool hold = mode == "on" || mode == "toggle" && !ch.Held;
-            if (hold == ch.Held) return "-ERR " + (hold ? "already held" : "not held");
+            if (hold == ch.Held) return hold ? "-ERR already held" : "+OK Success";
             ch.Held = hold;
             ChannelEvent(hold ? "CHANNEL_HOLD" : "CHANNEL_UNHOLD", ch);
             return "+OK Success";

@@ -118,7 +118,7 @@ namespace CALBEREL.Atlas.Telephony.PBX.FreeSwitch
 
         /// <summary>Drops the consultation partner (C); when asked, reconnects the first call's parties A and B.</summary>
         public void DropConsultationCall(AsyncCmd a_cmd)
-            => Steps(a_cmd, $"uuid_kill {a_cmd.LegC}", a_cmd.ReconnectAandB ? $"uuid_hold off {a_cmd.LegB}" : null,
+            => Steps(a_cmd, $"uuid_kill {a_cmd.LegC}", a_cmd.ReconnectAandB ? Unhold(a_cmd.LegB) : null,
                 a_cmd.ReconnectAandB ? $"uuid_bridge {a_cmd.LegA} {a_cmd.LegB}" : null);
 
         /// <summary>Puts the partner (B) on hold.</summary>
@@ -137,21 +137,24 @@ namespace CALBEREL.Atlas.Telephony.PBX.FreeSwitch
 
         /// <summary>Holds the active partner (B), takes the held partner (C) off hold and connects it with the own leg (A).</summary>
         public void SwapHoldCall(AsyncCmd a_cmd)
-            => Steps(a_cmd, $"uuid_hold {a_cmd.LegB}", $"uuid_hold off {a_cmd.LegC}", $"uuid_bridge {a_cmd.LegA} {a_cmd.LegC}");
+            => Steps(a_cmd, $"uuid_hold {a_cmd.LegB}", Unhold(a_cmd.LegC), $"uuid_bridge {a_cmd.LegA} {a_cmd.LegC}");
 
         /// <summary>Rings the consultation partner (LegC, LegAData) and connects it with the own leg (A); the held partner (B) stays.</summary>
         public void ConsultationCall(AsyncCmd a_cmd)
             => m_session.BgApi($"uuid_transfer {a_cmd.LegA} 'bridge:{LegVars(a_cmd.LegAData)}{Endpoint(a_cmd.LegAData.Destination, a_cmd.Profile)}' inline", a_cmd);
 
-        /// <summary>Connects the partners of both calls (B with C) and releases the own leg (A).</summary>
+        /// <summary>Connects the partners of both calls (B with C, off hold) and releases the own leg (A).</summary>
         public void TransferConsultationCall(AsyncCmd a_cmd)
             => Steps(a_cmd, PostTransferVar(a_cmd.LegB, a_cmd.LegCData), PostTransferVar(a_cmd.LegC, a_cmd.LegCData),
-                $"uuid_hold off {a_cmd.LegB}", $"uuid_bridge {a_cmd.LegB} {a_cmd.LegC}", $"uuid_kill {a_cmd.LegA}");
+                Unhold(a_cmd.LegB), Unhold(a_cmd.LegC), $"uuid_bridge {a_cmd.LegB} {a_cmd.LegC}", $"uuid_kill {a_cmd.LegA}");
 
         /// <summary>As TransferConsultationCall; the softphone's own legs are released by its SIP client.</summary>
         public void TransferConsultationSpCall(AsyncCmd a_cmd)
             => Steps(a_cmd, PostTransferVar(a_cmd.LegB, a_cmd.LegCData), PostTransferVar(a_cmd.LegC, a_cmd.LegCData),
-                $"uuid_hold off {a_cmd.LegB}", $"uuid_bridge {a_cmd.LegB} {a_cmd.LegC}");
+                Unhold(a_cmd.LegB), Unhold(a_cmd.LegC), $"uuid_bridge {a_cmd.LegB} {a_cmd.LegC}");
+
+        /// <summary>"uuid_hold off" for a leg the switch reported held, else no step.</summary>
+        private string Unhold(string a_leg) => m_session.IsHeld(a_leg) ? $"uuid_hold off {a_leg}" : null;
 
         private static string PostTransferVar(string a_leg, OriginateData a_data)
             => string.IsNullOrEmpty(a_leg) || a_data?.PostConsultationTransferNumbers == null ? null

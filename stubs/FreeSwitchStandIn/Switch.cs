@@ -109,7 +109,7 @@ namespace FreeSwitchStandIn
             Emit(ev);
         }
 
-        private static void AddChannelHeaders(Dictionary<string, string> a_ev, Channel a_ch, string a_prefix)
+        private void AddChannelHeaders(Dictionary<string, string> a_ev, Channel a_ch, string a_prefix)
         {
             if (a_prefix == "Caller-")
             {
@@ -119,8 +119,9 @@ namespace FreeSwitchStandIn
                 a_ev["Channel-Call-State"] = a_ch.Held ? "HELD" : a_ch.State;
                 a_ev["Answer-State"] = a_ch.State == "ACTIVE" ? "answered" : a_ch.State == "HANGUP" ? "hangup" : "ringing";
                 a_ev["Caller-Destination-Number"] = a_ch.Destination ?? "";
-                foreach (var v in a_ch.Vars)
-                    a_ev["variable_" + v.Key] = v.Value;
+                lock (m_lock)
+                    foreach (var v in a_ch.Vars)
+                        a_ev["variable_" + v.Key] = v.Value;
             }
             else
             {
@@ -241,9 +242,13 @@ namespace FreeSwitchStandIn
                             var p = rest.Split(' ');
                             var ch = FindChannel(p[0]);
                             if (ch == null || p.Length < 2) return "-ERR No such channel!";
-                            string target = p.Length > 2 ? p[2] : ch.Vars.TryGetValue("displace_target", out var t) ? t : "";
-                            if (p[1] == "start") ch.Vars["displace_target"] = target;
-                            else ch.Vars.Remove("displace_target");
+                            string target;
+                            lock (m_lock)
+                            {
+                                target = p.Length > 2 ? p[2] : ch.Vars.TryGetValue("displace_target", out var t) ? t : "";
+                                if (p[1] == "start") ch.Vars["displace_target"] = target;
+                                else ch.Vars.Remove("displace_target");
+                            }
                             ChannelEvent(p[1] == "start" ? "MEDIA_BUG_START" : "MEDIA_BUG_STOP", ch, ("Media-Bug-Function", "displace"), ("Media-Bug-Target", target));
                             return "+OK";
                         }

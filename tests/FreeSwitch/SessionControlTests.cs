@@ -249,7 +249,7 @@ namespace Tests.FreeSwitch
         }
 
         [Fact]
-        public void After_the_switch_restarts_the_session_reconnects_and_registers_its_lines_again()
+        public void When_the_switch_goes_pending_jobs_fail_and_after_its_restart_the_session_reconnects_and_registers_its_lines_again()
         {
             var server = StartServer();
             StartSession();
@@ -258,12 +258,22 @@ namespace Tests.FreeSwitch
             try
             {
                 Assert.Contains("trunk;100", server.Switch.Lines);
+                server.Switch.NoAnswerNumbers.Add("300");
+                var pending = new BlockingCollection<AsyncCmd>();
+                var ringing = new AsyncCmd(enumJobType.BridgeSeamless, "ring", (s, c) => pending.Add(c));
+                string leg = Guid.NewGuid().ToString();
+                ringing.SetLegA(leg);
+                ringing.LegAData = new OriginateData("sofia/internal/300@127.0.0.1", "100", "", leg, "");
+                m_session.LegControl.EstablishCallLeg(ringing);
 
                 server.Stop();
                 var down = NextConnection();
                 Assert.NotNull(down);
                 Assert.False(down.IsUp);
                 Assert.False(m_session.IsUp);
+                Assert.True(pending.TryTake(out var lost, Wait));
+                Assert.Equal(enumJobResult.Error, lost.JobResult);
+                Assert.StartsWith("connection lost", lost.JobMessage);
 
                 var restarted = StartServer();
                 Assert.True(NextConnection()?.IsUp);

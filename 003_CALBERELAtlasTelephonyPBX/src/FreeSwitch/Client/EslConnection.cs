@@ -46,6 +46,7 @@ namespace CALBEREL.Atlas.Telephony.PBX.FreeSwitch
     {
         private readonly TcpClient m_client = new TcpClient();
         private Stream m_stream;
+        private Stream m_input;
         private readonly object m_sendLock = new object();
         private readonly Queue<TaskCompletionSource<EslMessage>> m_pending = new Queue<TaskCompletionSource<EslMessage>>();
         private readonly TaskCompletionSource<bool> m_authRequest = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
@@ -63,6 +64,7 @@ namespace CALBEREL.Atlas.Telephony.PBX.FreeSwitch
                 throw new TimeoutException($"connect to {a_host}:{a_port} timed out");
             m_client.NoDelay = true;
             m_stream = m_client.GetStream();
+            m_input = new BufferedStream(m_stream);
             new Thread(ReadLoop) { IsBackground = true, Name = "ESL reader" }.Start();
             if (!m_authRequest.Task.Wait(ReplyTimeout))
                 throw new TimeoutException("no auth/request from the event socket");
@@ -182,7 +184,7 @@ namespace CALBEREL.Atlas.Telephony.PBX.FreeSwitch
                 var buf = new byte[len];
                 for (int got = 0; got < len;)
                 {
-                    int n = m_stream.Read(buf, got, len - got);
+                    int n = m_input.Read(buf, got, len - got);
                     if (n <= 0)
                         return null;
                     got += n;
@@ -197,7 +199,7 @@ namespace CALBEREL.Atlas.Telephony.PBX.FreeSwitch
             var bytes = new List<byte>();
             while (true)
             {
-                int b = m_stream.ReadByte();
+                int b = m_input.ReadByte();
                 if (b < 0)
                     return null;
                 if (b == '\n')

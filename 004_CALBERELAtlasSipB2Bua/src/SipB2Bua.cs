@@ -257,6 +257,7 @@ namespace CALBEREL.Atlas.SipB2Bua
 						switch (a_sipProtocol)
 						{
 							case EnumSipProtocol.UDP: sipProtocol = SIPProtocolsEnum.udp; break;
+							case EnumSipProtocol.TCPv6:
 							case EnumSipProtocol.TCP: sipProtocol = SIPProtocolsEnum.tcp; break;
 							case EnumSipProtocol.TLS: sipProtocol = SIPProtocolsEnum.tls; break;
 						}

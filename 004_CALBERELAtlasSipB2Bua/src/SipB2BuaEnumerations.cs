@@ -37,7 +37,13 @@ namespace CALBEREL.Atlas.SipB2Bua
 		CALL_SEND_DTMF,
 		CALL_SEND_RINGING,
 		CALL_MEDIA_UPDATED,
-		CALL_CANDIDATE_ADDED
+		CALL_CANDIDATE_ADDED,
+		// Spellings the PBX plug-ins use for the same events
+		Error = ERROR, Deleted = DELETE, Disposed = CALL_ORIGINATED, Calling = CALL_ORIGINATED, CallNew = CALL_NEW, CallTrying = CALL_TRYING, Progress = CALL_TRYING,
+		CallRinging = CALL_RINGING, EarlyMedia = CALL_RINGING, CallEstablished = CALL_ESTABLISHED, OfferResponseReceived = CALL_ESTABLISHED, FinalResponse = CALL_ANSWERED,
+		CallRejected = ERROR, OfferResponseFailed = CALL_FAILED, UpdateReceived = CALL_UPDATE, CallDropped = CALL_DROPPED, CallTerminated = CALL_DROPPED, Terminated = CALL_DROPPED,
+		Cxfr = CALL_CLEARED, Disjoining = CALL_CLEARED, CallRedirected = CALL_REDIRECTED, CallTransferred = CALL_TRANSFERRED, CallMediaUpdated = CALL_MEDIA_UPDATED,
+		UpdateResponseReceived = CALL_MEDIA_UPDATED, UpdateResponseFailed, LocalUpdate
 	}
 
 	public enum EnumFunction
@@ -63,7 +69,16 @@ namespace CALBEREL.Atlas.SipB2Bua
 	{
 		UNKNOWN,
 		REQUEST_TERMINATED,
-		REQUEST_TIMEOUT
+		REQUEST_TIMEOUT,
+		Busy
+	}
+
+	public enum EnumCallerIdType
+	{
+		RemotePartyId,
+		PreferdIdentity,
+		P_Asserted_Identity,
+		P_Preferred_Identity
 	}
 
 	/// <summary>
@@ -93,6 +108,7 @@ namespace CALBEREL.Atlas.SipB2Bua
 	{
 		UDP,
 		TCP,
-		TLS
+		TLS,
+		UDPv4 = UDP, TCPv4 = TCP, UDPv6, TCPv6
 	}
 }

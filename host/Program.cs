@@ -1,0 +1,19 @@
+using System;
+
+namespace AtlasHost
+{
+    /// <summary>Example host: `AtlasHost &lt;verb&gt; [settings]`, one verb per plug-in, each in its own file.</summary>
+    public static class Program
+    {
+        public static int Main(string[] args)
+        {
+            switch (args.Length > 0 ? args[0] : "")
+            {
+                case "sipb2bua": return SipB2BuaVerb.Run(args);
+                default:
+                    Console.Error.WriteLine("usage: AtlasHost <verb> [settings]; verbs: sipb2bua");
+                    return 2;
+            }
+        }
+    }
+}

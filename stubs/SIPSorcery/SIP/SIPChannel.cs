@@ -72,15 +72,16 @@ namespace SIPSorcery.SIP
             }
         }
 
-        public override async Task<SocketError> SendAsync(IPEndPoint a_destination, byte[] a_buffer)
+        /// <summary>Sends at once; the task is complete when it returns.</summary>
+        public override Task<SocketError> SendAsync(IPEndPoint a_destination, byte[] a_buffer)
         {
             try
             {
-                await m_client.SendAsync(a_buffer, a_buffer.Length, a_destination).ConfigureAwait(false);
-                return SocketError.Success;
+                m_client.Send(a_buffer, a_buffer.Length, a_destination);
+                return Task.FromResult(SocketError.Success);
             }
-            catch (SocketException x) { return x.SocketErrorCode; }
-            catch (ObjectDisposedException) { return SocketError.NotConnected; }
+            catch (SocketException x) { return Task.FromResult(x.SocketErrorCode); }
+            catch (ObjectDisposedException) { return Task.FromResult(SocketError.NotConnected); }
         }
 
         public override void Close()
@@ -177,14 +178,17 @@ namespace SIPSorcery.SIP
             return true;
         }
 
-        public override async Task<SocketError> SendAsync(IPEndPoint a_destination, byte[] a_buffer)
+        /// <summary>Sends at once (connecting first if needed); the task is complete when it returns.</summary>
+        public override Task<SocketError> SendAsync(IPEndPoint a_destination, byte[] a_buffer) => Task.FromResult(Send(a_destination, a_buffer));
+
+        private SocketError Send(IPEndPoint a_destination, byte[] a_buffer)
         {
             try
             {
                 if (!m_connections.TryGetValue(a_destination.ToString(), out var client))
                 {
                     client = new TcpClient(a_destination.AddressFamily);
-                    try { await client.ConnectAsync(a_destination.Address, a_destination.Port).ConfigureAwait(false); }
+                    try { client.Connect(a_destination); }
                     catch (SocketException)
                     {
                         // A peer that connected to us from another port than its Contact names is
@@ -196,7 +200,7 @@ namespace SIPSorcery.SIP
                     if (!m_connections.Values.Contains(client)) { Add(client); }
                 }
                 var stream = client.GetStream();
-                await stream.WriteAsync(a_buffer, 0, a_buffer.Length).ConfigureAwait(false);
+                lock (client) { stream.Write(a_buffer, 0, a_buffer.Length); }
                 return SocketError.Success;
             }
             catch (SocketException x) { return x.SocketErrorCode; }

@@ -52,6 +52,22 @@ namespace Tests.SipB2Bua
         }
 
         [Fact]
+        public void FailedRegistrationIsRetriedAfterTheFailInterval()
+        {
+            using (var sipp = new SippPeer("registrar_retry.xml", false))
+            using (var fixture = new ServerFixture(false, sipp.Port, "example.test"))
+            {
+                var client = fixture.Server.GenerateSipClientAsync("alice", "secret", null, "Alice", 20000, 1).Result;
+                var states = new Events();
+                client.OnConnectionState += states.Add;
+                client.Start(a => { }).Wait(5000);
+                Assert.Equal("REGISTER Service Unavailable: 503", states.WaitFor<ConnectionStateEventArgs>().Message);
+                Assert.True(states.WaitFor<ConnectionStateEventArgs>(null, 4000).IsUp);
+                sipp.AssertSucceeded();
+            }
+        }
+
+        [Fact]
         public void StartFailsWhileTheServerIsStopped()
         {
             using (var fixture = new ServerFixture(false, SippPeer.FreePort()))
@@ -106,6 +122,25 @@ namespace Tests.SipB2Bua
                         var dropped = events.WaitFor(EnumEventArgsType.CallTerminated);
                         Assert.IsType<CallDroppedEventArgs>(dropped);
                     }
+                    sipp.AssertSucceeded();
+                }
+            }
+        }
+
+        [Fact]
+        public void CallerCancelsWhileItRings()
+        {
+            using (var fixture = new ServerFixture(false, SippPeer.FreePort()))
+            {
+                var client = fixture.Server.GenerateSipClientAsync("alice", "secret", null, "Alice", 20000).Result;
+                var offered = new Events();
+                client.OnCall += offered.Add;
+                using (var sipp = new SippPeer("uac_cancel.xml", false, fixture.Port, "alice"))
+                {
+                    var call = offered.WaitFor<CallNewEventArgs>();
+                    var events = new Events();
+                    client.InitInboundCall(events.Add, call.ID).Wait();
+                    Assert.Equal("RequestTerminated", events.WaitFor(EnumEventArgsType.CallDropped).Message);
                     sipp.AssertSucceeded();
                 }
             }

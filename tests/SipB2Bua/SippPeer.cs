@@ -104,12 +104,12 @@ namespace Tests.SipB2Bua
         public int Port { get; }
         public string Name { get; } = "test-" + Guid.NewGuid().ToString("N");
 
-        public ServerFixture(bool a_tcp, int a_remotePort)
+        public ServerFixture(bool a_tcp, int a_remotePort, string a_domain = null)
         {
             if (SipB2BuaLogging.Once) { }
             Port = SippPeer.FreePort();
             Assert.True(CALBEREL.Atlas.SipB2Bua.SipB2Bua.Instance.TryGenerateSipServer(Name, new IPEndPoint(IPAddress.Loopback, Port),
-                new IPEndPoint(IPAddress.Loopback, a_remotePort), null, 20, 20000, a_tcp ? EnumSipProtocol.TCP : EnumSipProtocol.UDP, out var server, out var msg), msg);
+                new IPEndPoint(IPAddress.Loopback, a_remotePort), a_domain, 20, 20000, a_tcp ? EnumSipProtocol.TCP : EnumSipProtocol.UDP, out var server, out var msg), msg);
             Server = server;
             Assert.True(Server.TryStart(out msg), msg);
         }

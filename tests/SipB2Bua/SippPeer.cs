@@ -75,26 +75,40 @@ namespace Tests.SipB2Bua
         }
     }
 
-    /// <summary>Collects events and waits for one that matches.</summary>
+    /// <summary>Collects events; WaitFor takes the first one that matches, in whatever order they came.</summary>
     internal sealed class Events
     {
-        private readonly BlockingCollection<B2BuaEventArgs> m_events = new BlockingCollection<B2BuaEventArgs>();
+        private readonly System.Collections.Generic.List<B2BuaEventArgs> m_events = new System.Collections.Generic.List<B2BuaEventArgs>();
 
-        public void Add(B2BuaEventArgs a_args) => m_events.Add(a_args);
+        public void Add(B2BuaEventArgs a_args)
+        {
+            lock (m_events) { m_events.Add(a_args); System.Threading.Monitor.PulseAll(m_events); }
+        }
 
         public T WaitFor<T>(Func<T, bool> a_match = null, int a_timeoutMs = 8000) where T : B2BuaEventArgs
         {
             var end = DateTime.UtcNow.AddMilliseconds(a_timeoutMs);
-            while (m_events.TryTake(out var e, Math.Max(0, (int)(end - DateTime.UtcNow).TotalMilliseconds)))
+            lock (m_events)
             {
-                if (e is T t && (a_match == null || a_match(t))) { return t; }
+                while (true)
+                {
+                    var found = m_events.OfType<T>().FirstOrDefault(e => a_match == null || a_match(e));
+                    if (found != null) { m_events.Remove(found); return found; }
+                    var left = (int)(end - DateTime.UtcNow).TotalMilliseconds;
+                    if (left <= 0) { throw new TimeoutException($"no {typeof(T).Name} within {a_timeoutMs} ms"); }
+                    System.Threading.Monitor.Wait(m_events, left);
+                }
             }
-            throw new TimeoutException($"no {typeof(T).Name} within {a_timeoutMs} ms");
         }
 
         public B2BuaEventArgs WaitFor(EnumEventArgsType a_type, int a_timeoutMs = 8000) => WaitFor<B2BuaEventArgs>(e => e.Type == a_type, a_timeoutMs);
 
-        public bool Any(int a_timeoutMs) => m_events.TryTake(out _, a_timeoutMs);
+        /// <summary>True if any event comes (or came) within the time.</summary>
+        public bool Any(int a_timeoutMs)
+        {
+            try { WaitFor<B2BuaEventArgs>(null, a_timeoutMs); return true; }
+            catch (TimeoutException) { return false; }
+        }
     }
 
     /// <summary>A started SipServer on a free port of 127.0.0.1, stopped and deleted at the end.</summary>

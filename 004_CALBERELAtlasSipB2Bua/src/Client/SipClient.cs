@@ -223,8 +223,9 @@ namespace CALBEREL.Atlas.SipB2Bua.Client
 						FireCallEvent(call, new B2BuaCallEventArgs(this, EnumEventArgsType.ERROR, a_id, a_error));
 					};
 
-					uac.Call(invite, GetRemoteSipEndPoint());
+					// Told before the INVITE leaves, so it comes ahead of the call's responses.
 					FireCallEvent(call, new CallOriginatedEventArgs(this, a_id, a_sdp));
+					uac.Call(invite, GetRemoteSipEndPoint());
 				}
 				catch (Exception x)
 				{

@@ -22,7 +22,7 @@ namespace AtlasHost
             "commands: client <user> <password> [name] | delete <user> | clients | start <user> | stop <user>\n" +
             "  call <user> <destination> | init <user> [id] | preanswer <user> [id] | answer <user> [id]\n" +
             "  drop <user> [id] [busy|timeout|terminated] | redirect <user> <destination> [id] | transfer <user> <destination> [id]\n" +
-            "  update <user> [id] | candidate <user> <candidate> [id] | startserver | stopserver | quit   ([id] defaults to the user's last call)";
+            "  update <user> [id] | candidate <user> <candidate> [id] | startserver | stopserver | quit   ([id] or . is the user's last call)";
 
         private static SipServer s_server;
         private static readonly ConcurrentDictionary<string, SipClient> s_clients = new ConcurrentDictionary<string, SipClient>();
@@ -106,7 +106,7 @@ namespace AtlasHost
             s_clients.TryGetValue(a_user, out var c) ? c : throw new ArgumentException($"no client {a_user}");
 
         private static Guid CallId(string a_user, string[] a_words, int a_index) =>
-            a_words.Length > a_index ? Guid.Parse(a_words[a_index]) : s_lastCall.TryGetValue(a_user, out var id) ? id : throw new ArgumentException($"no call of {a_user}");
+            a_words.Length > a_index && a_words[a_index] != "." ? Guid.Parse(a_words[a_index]) : s_lastCall.TryGetValue(a_user, out var id) ? id : throw new ArgumentException($"no call of {a_user}");
 
         private static void Execute(string[] w)
         {

@@ -718,11 +718,18 @@ namespace CALBEREL.Atlas.SipB2Bua.Client
 			var handler = this.OnConnectionState;
 			if (handler == null) { return; }
 
-			var eventArgs = new ConnectionStateEventArgs(Name, Connected, Started, a_msg);
-			Task.Factory.StartNew(() => { handler(eventArgs); },
-								  CancellationToken.None,
-								  TaskCreationOptions.DenyChildAttach,
-								  this.m_signallingSchedular);
+			try
+			{
+				var eventArgs = new ConnectionStateEventArgs(Name, Connected, Started, a_msg);
+				Task.Factory.StartNew(() => { handler(eventArgs); },
+									  CancellationToken.None,
+									  TaskCreationOptions.DenyChildAttach,
+									  this.m_signallingSchedular);
+			}
+			catch (Exception x)
+			{
+				Logger.LogError(Constants.StrException, x);
+			}
 		}
 
 		#endregion _____________________________

@@ -128,6 +128,28 @@ namespace Tests.SipB2Bua
         }
 
         [Fact]
+        public void CallersReInviteUpdatesTheMedia()
+        {
+            using (var fixture = new ServerFixture(false, SippPeer.FreePort()))
+            {
+                var client = fixture.Server.GenerateSipClientAsync("alice", "secret", null, "Alice", 20000).Result;
+                var offered = new Events();
+                client.OnCall += offered.Add;
+                using (var sipp = new SippPeer("uac_reinvite.xml", false, fixture.Port, "alice"))
+                {
+                    var call = offered.WaitFor<CallNewEventArgs>();
+                    var events = new Events();
+                    client.InitInboundCall(events.Add, call.ID).Wait();
+                    client.AnswerCall(events.Add, call.ID, "v=0\r\nm=audio 7000 RTP/AVP 0\r\n").Wait();
+                    var update = events.WaitFor(EnumEventArgsType.UpdateReceived) as CallUpdateEventArgs;
+                    Assert.Contains("m=audio 6010", update.SDP);
+                    events.WaitFor(EnumEventArgsType.CallTerminated);
+                    sipp.AssertSucceeded();
+                }
+            }
+        }
+
+        [Fact]
         public void CallerCancelsWhileItRings()
         {
             using (var fixture = new ServerFixture(false, SippPeer.FreePort()))

@@ -1938,7 +1938,7 @@ namespace CALBEREL.Atlas.Telephony.PBX
                     // this call can be seen. The collector finishes at the first other event for
                     // this call and collects it only if it is a detach. Returning here leaves the
                     // event to be delivered again once collection finishes.
-                    if (Line.CallEventPackage == enumCallEventPackage.Advanced
+                    if (Line.CallEventPackage == BS.EventPackage.AdvancedCall
                         && a_event.EnableEventCollector("DetectFailedCalls",
                                                         Line.DetectFailedCallsTimeout,
                                                         e => e.IsEqualCallId(BSCallId)

@@ -355,7 +355,7 @@ namespace CALBEREL.Atlas.Telephony.PBX
                 }
             }
 
-            return list.Select(x => x.SubscribeAsync(BSUserId)).ToList();
+            return list.Select(x => x.SubscribeAsync(BSUserId)).ToList<Task>();
         }
         public  override    void    Open( bool a_async )
 		{
@@ -628,7 +628,7 @@ namespace CALBEREL.Atlas.Telephony.PBX
 							var     res = await Pbx.Connection.GetEnterprisUsersAsync( entName, address ).ConfigureAwait( false );
 							if( res.Item1 == null )
 							{
-								error   = BSExtensions.FormatError( res.Item2 );
+								error   = res.Item2.FormatError();
 								Trace.TRACE_Error( ()=> $"Find user by address '{address}' failed: {res.Item2}" );
 							}
 							else if( res.Item1.numberOfRecords != 1 )
@@ -660,8 +660,8 @@ namespace CALBEREL.Atlas.Telephony.PBX
 
 
 				var     authData        = Pbx.BSAuthenticationManager.GetOrAddAuthentication( this );
-				Authentication          = authData.auth;
-				authData.a_cb?.Invoke();
+				Authentication          = authData.userId;
+				authData.raiseFailed?.Invoke();
 
 
 
@@ -1420,13 +1420,13 @@ namespace CALBEREL.Atlas.Telephony.PBX
 
 
 
-		private     void    HandleMonitorStateChanged( object sender, EventArgs<(BSConnectionState Old, BSConnectionState New)> e )
+		private     void    HandleMonitorStateChanged( object sender, EventArgs<(BSConnectionState New, BSConnectionState Old)> e )
 		{
-			// Only the old state is tested: leaving a failed or a connected monitor state updates
-			// the line state, other transitions are ignored.
-			if( e.Value.Old.IsFailed() )
+			// Only the new state is tested: a failed or a connected monitor updates the line state,
+			// other transitions are ignored.
+			if( e.Value.New.IsFailed() )
 				Trace.TRACE_Error( ()=> string.Format("Monitor failed: {0}", sender) );
-			else if( e.Value.Old.IsConnected() )
+			else if( e.Value.New.IsConnected() )
 				Trace.TRACE_Information( ()=> "Monitor connected" );
 			else
 				return;

@@ -62,7 +62,7 @@ namespace CALBEREL.Atlas.Telephony.PBX.Broadsoft
 
         public override Task<bool> ExecuteAsync(BSOperation a_operation)
         {
-            if (!this.VerifyConnected(checkInvalidState: false))
+            if (!this.VerifyConnected(a_throw: false))
             {
                 return Task.FromResult(false);
             }
@@ -176,7 +176,7 @@ namespace CALBEREL.Atlas.Telephony.PBX.Broadsoft
                     // The channel is only deleted on the server while it is connected. The first
                     // wait below gives the server time to send its idle heartbeat before the
                     // request is cancelled.
-                    if (this.VerifyConnected(checkInvalidState: false))
+                    if (this.VerifyConnected(a_throw: false))
                     {
                         if (!await this.DeleteAsync().ConfigureAwait(false))
                         {

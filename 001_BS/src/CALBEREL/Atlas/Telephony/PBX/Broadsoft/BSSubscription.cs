@@ -97,7 +97,7 @@ namespace CALBEREL.Atlas.Telephony.PBX.Broadsoft
                 var xparams = (BSParams)null;
                 switch (TargetIdType)
                 {
-                    case BS.EntityType.USER:
+                    case BS.EntityType.User:
                         uri = Root.Connection.GetEventUri($"user/{BSParamName.userid.ToWildcard()}/subscription");
                         xparams = new BSParams(BSParamName.userid, a_targetId ?? TargetId);
                         break;

@@ -184,10 +184,8 @@ namespace CALBEREL.Atlas.Telephony.PBX.Broadsoft
             }
             switch (a_call.state)
             {
-                case BS.CallState.Initiated:
-                case BS.CallState.CollectingDigits:
-                case BS.CallState.Ringing:
-                case BS.CallState.Answered:
+                case BS.CallState.Alerting:
+                case BS.CallState.Active:
                     return true;
             }
             return false;
@@ -221,7 +219,7 @@ namespace CALBEREL.Atlas.Telephony.PBX.Broadsoft
             }
             switch (a_conference.state)
             {
-                case BS.ConferenceState.Established:
+                case BS.ConferenceState.Active:
                 case BS.ConferenceState.Held:
                     return true;
             }

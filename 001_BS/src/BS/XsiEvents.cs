@@ -105,6 +105,7 @@ namespace BS
     [XmlInclude(typeof(CallEvent)), XmlInclude(typeof(CallRedirectedEvent)), XmlInclude(typeof(CallSubscriptionEvent)), XmlInclude(typeof(HookStatusEvent))]
     [XmlInclude(typeof(ConferenceEvent))]
     [XmlInclude(typeof(CallForwardingAlwaysEvent)), XmlInclude(typeof(DoNotDisturbEvent)), XmlInclude(typeof(VoiceMessagingEvent))]
+    [XmlInclude(typeof(VoiceMailMessageSummaryEvent))]
     public class EventData
     {
     }
@@ -234,6 +235,9 @@ namespace BS
     {
         public VoiceMessaging info { get; set; }
     }
+
+    /// <remarks>The message counts it carries are not read.</remarks>
+    [Serializable, XmlType(Namespace = Xsi.Ns)] public class VoiceMailMessageSummaryEvent : EventData { }
     #endregion
 
     #region Call and conference
@@ -287,6 +291,7 @@ namespace BS
 
     [Serializable]
     [XmlType(Namespace = Xsi.Ns)]
+    [XmlRoot("Conference", Namespace = Xsi.Ns, IsNullable = false)]
     public class Conference
     {
         public ConferenceState state { get; set; }

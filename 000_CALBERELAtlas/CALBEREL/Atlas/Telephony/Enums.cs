@@ -84,24 +84,25 @@ namespace CALBEREL.Atlas.Telephony
         CapsMask = CapPickup | CapDrop,
     }
 
+    /// <summary>Transfer modes; the line lists what it offers, a call what it allows now (names of one bit are aliases).</summary>
     [Flags]
     public enum enumTransferModes
     {
         None = 0,
         Blind = 0x1,
         Consultative = 0x2,
+        Consult = Consultative,
         Conference = 0x4,
         QueryReconnect = 0x8,
+        Swap = QueryReconnect,
         AlwaysOnHold = 0x10,
         ReconnectTransfer = 0x20,
+        Consult_Transfer = ReconnectTransfer,
         Deflect = 0x40,
+        Divert = Deflect,
         VoiceMail = 0x80,
-        ToVoiceMail = 0x100,
-        Divert = 0x200,
-        Swap = 0x400,
+        ToVoiceMail = VoiceMail,
         Park = 0x800,
-        Consult = 0x1000,
-        Consult_Transfer = 0x2000,
         Split = 0x4000,
     }
 

@@ -16,7 +16,8 @@ namespace CALBEREL.Atlas.Telephony.PBX.Broadsoft
     /// <summary>
     /// Connection to a BroadWorks XSI server: the event channel, the handlers that send requests with the
     /// pbx's or a line user's credentials, the subscriptions the channel's events are routed to, and the
-    /// XSI actions the lines and calls use. URIs: /{prefix}.xsi-actions/v2.0/... and /{prefix}.xsi-events/v2.0/...
+    /// XSI actions the lines and calls use. URIs (relative to http(s)://host:port/): {prefix}.xsi-actions/v2.0/...
+    /// and {prefix}.xsi-events/v2.0/...
     /// </summary>
     internal sealed class BSConnection : IDisposable
     {
@@ -36,8 +37,8 @@ namespace CALBEREL.Atlas.Telephony.PBX.Broadsoft
         private HttpClient m_httpAck;
         private Uri m_baseAddress;
         private (string Host, int Port, string User, string Password)? m_proxy;
-        private string m_actionsPath = "/com.broadsoft.xsi-actions/v2.0/";
-        private string m_eventsPath = "/com.broadsoft.xsi-events/v2.0/";
+        private string m_actionsPath = "com.broadsoft.xsi-actions/v2.0/";
+        private string m_eventsPath = "com.broadsoft.xsi-events/v2.0/";
         private object m_state = BSConnectionState.Disconnected;
 
         public BSConnection(XMLCoding a_coding, ITelTrace a_trace)
@@ -88,8 +89,8 @@ namespace CALBEREL.Atlas.Telephony.PBX.Broadsoft
                     PagingMaxCount = a_pagingMaxCount;
                     m_proxy = a_proxy;
                     m_baseAddress = new Uri($"{schema}://{a_pbx.Host}:{port}/");
-                    m_actionsPath = $"/{prefix}.xsi-actions/v2.0/";
-                    m_eventsPath = $"/{prefix}.xsi-events/v2.0/";
+                    m_actionsPath = $"{prefix}.xsi-actions/v2.0/";
+                    m_eventsPath = $"{prefix}.xsi-events/v2.0/";
                 }
                 var sp = ServicePointManager.FindServicePoint(m_baseAddress);
                 if (a_connectionLimit > 0)

@@ -34,6 +34,7 @@ namespace CALBEREL.Atlas.Telephony.PBX.Broadsoft
             txtPort.Text = m_config.ConnectionPort.ToString();
             txtAuthName.Text = m_config.AuthName;
             txtAuthPwd.Text = m_config.AuthPwd;
+            txtUriPrefix.Text = m_config.UriPrefix;
             txtEnterpriseUserName.Text = m_config.EnterpriseUserName;
             ckCallControlUserAuthentication.Checked = m_config.CallControlUserAuthentication;
 
@@ -85,6 +86,7 @@ namespace CALBEREL.Atlas.Telephony.PBX.Broadsoft
                 m_config.ConnectionPort = System.Convert.ToInt32(txtPort.Text);
                 m_config.AuthName = txtAuthName.Text;
                 m_config.AuthPwd = txtAuthPwd.Text;
+                m_config.UriPrefix = txtUriPrefix.Text;
                 m_config.EnterpriseUserName = txtEnterpriseUserName.Text;
                 m_config.CallControlUserAuthentication = ckCallControlUserAuthentication.Checked;
 

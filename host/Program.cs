@@ -1,0 +1,19 @@
+using System;
+
+namespace AtlasHost
+{
+    /// <summary>Example host: `AtlasHost &lt;verb&gt; [settings]`, one verb per plug-in, each in its own file.</summary>
+    public static class Program
+    {
+        public static int Main(string[] args)
+        {
+            switch (args.Length > 0 ? args[0] : "")
+            {
+                case "broadsoft": return BroadsoftVerb.Run(args);
+                default:
+                    Console.Error.WriteLine("usage: AtlasHost <verb> [settings]; verbs: broadsoft");
+                    return 2;
+            }
+        }
+    }
+}

@@ -518,8 +518,12 @@ namespace BroadWorksStandIn
             return Error(400, "call is " + leg.State);
         }
 
-        private void Retrieve(Leg leg)
+        /// <summary>Takes a held call back; the user's other active calls are held (automatic hold) if a_holdOthers.</summary>
+        private void Retrieve(Leg leg, bool a_holdOthers = true)
         {
+            if (a_holdOthers)
+                foreach (var other in leg.Owner.Legs.Where(l => l != leg && l.State == "Active" && !(leg.Owner.Conference?.Participants.Contains(l) ?? false)).ToList())
+                    HoldLeg(other);
             leg.State = "Active";
             Push(leg.Owner, Data("CallRetrievedEvent", CallXml(leg)));
             if (leg.Peer != null && leg.Peer.State == "Remote Held")
@@ -707,7 +711,7 @@ namespace BroadWorksStandIn
             if (a_user.Conference != null)
                 return Error(409, "conference exists");
             foreach (var l in legs.Where(l => l.State == "Held"))
-                Retrieve(l);
+                Retrieve(l, false);
             a_user.Conference = new Conf { Participants = legs };
             Push(a_user, Data("ConferenceStartedEvent", ConferenceXml(a_user.Conference)));
             return HttpResponse.Status(200);
@@ -722,7 +726,7 @@ namespace BroadWorksStandIn
             if (legs.Count == 0 || legs.Any(l => l == null || conf.Participants.Contains(l)))
                 return Error(400, "call not found or already in the conference");
             foreach (var l in legs.Where(l => l.State == "Held"))
-                Retrieve(l);
+                Retrieve(l, false);
             conf.Participants.AddRange(legs);
             Push(a_user, Data("ConferenceUpdatedEvent", ConferenceXml(conf)));
             return HttpResponse.Status(200);
@@ -739,7 +743,7 @@ namespace BroadWorksStandIn
             foreach (var l in conf.Participants)
             {
                 if (a_hold && l.State == "Active") HoldLeg(l);
-                else if (!a_hold && l.State == "Held") Retrieve(l);
+                else if (!a_hold && l.State == "Held") Retrieve(l, false);
             }
             Push(a_user, Data(a_hold ? "ConferenceHeldEvent" : "ConferenceRetrievedEvent", ConferenceXml(conf)));
             return HttpResponse.Status(200);

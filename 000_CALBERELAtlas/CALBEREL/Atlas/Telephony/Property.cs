@@ -94,9 +94,11 @@ namespace CALBEREL.Atlas.Telephony
             switch (Type)
             {
                 case PropertyType.Integer:
-                    if (a_value == null) return 0L;
-                    if (a_value is string s) return long.TryParse(s, out var l) ? l : 0L;
-                    return System.Convert.ToInt64(a_value is Enum ? System.Convert.ChangeType(a_value, Enum.GetUnderlyingType(a_value.GetType())) : a_value);
+                    // Held as int (as the plug-ins unbox it), as long only beyond the int range.
+                    long n = a_value == null ? 0L
+                        : a_value is string s ? (long.TryParse(s, out var l) ? l : 0L)
+                        : System.Convert.ToInt64(a_value is Enum ? System.Convert.ChangeType(a_value, Enum.GetUnderlyingType(a_value.GetType())) : a_value);
+                    return n >= int.MinValue && n <= int.MaxValue ? (object)(int)n : n;
                 case PropertyType.Boolean:
                     if (a_value is string b) return bool.TryParse(b, out var bv) ? bv : b == "1";
                     return a_value != null && System.Convert.ToBoolean(a_value);

@@ -277,7 +277,7 @@ namespace CALBEREL.Atlas.Telephony
                 var kv = Split(part, '=').ToList();
                 if (kv.Count == 0 || kv[0].Length == 0)
                     continue;
-                m_items.Add(new KeyValuePair<string, string>(kv[0], kv.Count > 1 ? string.Join("=", kv.Skip(1)) : string.Empty));
+                m_items.Add(new KeyValuePair<string, string>(Unescape(kv[0]), kv.Count > 1 ? Unescape(string.Join("=", kv.Skip(1))) : string.Empty));
             }
         }
 
@@ -304,17 +304,26 @@ namespace CALBEREL.Atlas.Telephony
 
         private static string Escape(string s) => (s ?? string.Empty).Replace("\\", "\\\\").Replace(";", "\\;").Replace("=", "\\=");
 
+        /// <summary>Splits at separators not escaped by '\'; the parts keep their escapes.</summary>
         private static IEnumerable<string> Split(string a_text, char a_sep)
         {
             var sb = new StringBuilder();
             for (int i = 0; i < a_text.Length; i++)
             {
                 var c = a_text[i];
-                if (c == '\\' && i + 1 < a_text.Length) { sb.Append(a_text[++i]); continue; }
+                if (c == '\\' && i + 1 < a_text.Length) { sb.Append(c).Append(a_text[++i]); continue; }
                 if (c == a_sep) { yield return sb.ToString(); sb.Clear(); continue; }
                 sb.Append(c);
             }
             yield return sb.ToString();
+        }
+
+        private static string Unescape(string a_text)
+        {
+            var sb = new StringBuilder();
+            for (int i = 0; i < a_text.Length; i++)
+                sb.Append(a_text[i] == '\\' && i + 1 < a_text.Length ? a_text[++i] : a_text[i]);
+            return sb.ToString();
         }
     }
 

@@ -103,6 +103,7 @@ namespace CALBEREL.Atlas.Telephony.PBX
         protected virtual void OnInit() { }
         protected virtual void OnDeinit() { }
         protected virtual void OnInitDefaultProperties() { }
+        internal void InitDefaultProperties() => OnInitDefaultProperties();
         public abstract void Open(bool a_async);
         public abstract void Close();
         public virtual void UpdateCaps() { }

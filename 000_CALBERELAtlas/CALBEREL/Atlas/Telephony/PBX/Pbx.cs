@@ -95,7 +95,12 @@ namespace CALBEREL.Atlas.Telephony.PBX
         public abstract void Stop();
         protected abstract Line CreateLine();
         protected virtual TelTrace CreateTrace() => new TelTrace(GetType().Name);
-        protected virtual void OnInitDefaultProperties() { }
+        /// <summary>Sets the defaults of every line again (e.g. after a setting they depend on changed).</summary>
+        protected virtual void OnInitDefaultProperties()
+        {
+            foreach (var line in Lines.Snapshot)
+                line.InitDefaultProperties();
+        }
         public virtual string[] StateDescription => new[] { GetType().Name, "    State: " + State };
         public virtual void ShowConfigDialog(int a_hWndParent) => throw new NotSupportedException();
         protected virtual void RegCfgInstalledLines(InstalledLines a_installedLines, ref int a_lastRegCfgHashValue) { }

@@ -658,7 +658,7 @@ namespace CALBEREL.Atlas.Telephony.PBX
                         {
                             await Line.GetOrCreateCallAsync(response.callId,
                                                             a_guidConsultationCall,
-                                                            (BroadsoftCall c) => c.BSInit(response, a_destination)).ConfigureAwait(false);
+                                                            (BroadsoftCall c) => c.BSInit(response, a_destination), a_externalLock: true).ConfigureAwait(false);
 
                             FireOnSuccess(a_async, a_guidConsultationCall);
 
@@ -1118,7 +1118,7 @@ namespace CALBEREL.Atlas.Telephony.PBX
                         if (isOk)
                         {
                             await Line.GetOrCreateCallAsync(Line.Pbx.NextConferenceCallId,
-                                                            a_guidConferenceCall).ConfigureAwait(false);
+                                                            a_guidConferenceCall, a_externalLock: true).ConfigureAwait(false);
 
                             FireOnSuccess(a_async, a_guidConferenceCall);
 

@@ -31,6 +31,8 @@ namespace BroadWorksStandIn
         public string Body { get; set; }
         /// <summary>Set by the channel request: the connection then streams chunks until the channel closes.</summary>
         public XsiChannel Stream { get; set; }
+        /// <summary>Runs once the response is sent (the events a request causes follow its response).</summary>
+        public Action After { get; set; }
 
         public static HttpResponse Xml(string a_body, int a_code = 200) => new HttpResponse { Code = a_code, Body = a_body };
         public static HttpResponse Status(int a_code) => new HttpResponse { Code = a_code };
@@ -118,6 +120,7 @@ namespace BroadWorksStandIn
                         await WriteAsync(stream, head).ConfigureAwait(false);
                         await stream.WriteAsync(body, 0, body.Length).ConfigureAwait(false);
                         await stream.FlushAsync().ConfigureAwait(false);
+                        response.After?.Invoke();
                     }
                 }
             }

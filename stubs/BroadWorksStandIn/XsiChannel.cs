@@ -91,7 +91,8 @@ namespace BroadWorksStandIn
                     }
                     else
                     {
-                        await Task.Delay(20, a_stop).ConfigureAwait(false);
+                        // A document without response (heartbeat) gets a pause, so the next one comes as its own read.
+                        await Task.Delay(100, a_stop).ConfigureAwait(false);
                     }
                 }
                 var end = Encoding.ASCII.GetBytes("0\r\n\r\n");

@@ -81,6 +81,7 @@ namespace BroadWorksStandIn
         private readonly List<XsiChannel> m_channels = new List<XsiChannel>();
         private readonly Dictionary<string, XsiSubscription> m_subscriptions = new Dictionary<string, XsiSubscription>();
         private int m_nextId;
+        private List<Action> m_deferred;
 
         public XsiServer(int a_port, IEnumerable<XsiUser> a_users = null)
         {
@@ -134,7 +135,21 @@ namespace BroadWorksStandIn
                 return HttpResponse.Xml(HttpServer.ErrorInfo("unknown path"), 404);
             var seg = m.Groups[2].Value.TrimEnd('/').Split('/');
             lock (m_lock)
-                return m.Groups[1].Value == "events" ? HandleEvents(a_request, account, seg) : HandleActions(a_request, account, seg);
+            {
+                // Events caused by the request are sent after its response, as a server notifies once it answered.
+                var deferred = m_deferred = new List<Action>();
+                try
+                {
+                    var response = m.Groups[1].Value == "events" ? HandleEvents(a_request, account, seg) : HandleActions(a_request, account, seg);
+                    if (deferred.Count > 0)
+                        response.After = () => deferred.ForEach(x => x());
+                    return response;
+                }
+                finally
+                {
+                    m_deferred = null;
+                }
+            }
         }
 
         private static HttpResponse Error(int a_code, string a_text) => HttpResponse.Xml(HttpServer.ErrorInfo(a_text), a_code);
@@ -167,7 +182,8 @@ namespace BroadWorksStandIn
                     return Error(404, "channel not found");
                 if (s.Length == 3 && s[2] == "heartbeat" && r.Method == "PUT")
                 {
-                    channel.Enqueue(Document("ChannelHeartBeat", Ex("channelId", channel.Id)), null);
+                    var beat = Document("ChannelHeartBeat", Ex("channelId", channel.Id));
+                    m_deferred.Add(() => channel.Enqueue(beat, null));
                     return HttpResponse.Status(200);
                 }
                 if (s.Length == 2 && r.Method == "PUT")
@@ -790,7 +806,10 @@ namespace BroadWorksStandIn
                 a_eventData ?? new XElement(X + "eventData", new XAttribute(XI + "nil", "true")));
             var xml = "<?xml version=\"1.0\" encoding=\"UTF-8\"?>" + root.ToString(SaveOptions.DisableFormatting);
             xml = xml.Replace("<xsi:eventData xsi1:nil=\"true\" />", "<xsi:eventData xsi1:nil=\"true\"/>");
-            channel.Enqueue(xml, eventId);
+            if (m_deferred != null)
+                m_deferred.Add(() => channel.Enqueue(xml, eventId));
+            else
+                channel.Enqueue(xml, eventId);
         }
 
         private static XElement Ex(string a_name, params object[] a_content) => new XElement(X + a_name, a_content.Where(c => c != null).Select(c => c is bool b ? (object)(b ? "true" : "false") : c));

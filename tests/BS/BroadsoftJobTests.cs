@@ -334,9 +334,13 @@ namespace Tests.BS
             using (var rig = new BsRig())
             {
                 var line = rig.Alice;
+                int FwdEvents() => rig.Events.Count(e => e.Line == line && e.Kind == TelEventKind.LineFeature && e.Feature == enumFeatures.AlwaysForward);
+                var before = FwdEvents();
                 line.SetFeature(enumFeatures.DND, enumFeatureStates.Enabled, null, "dnd");
                 rig.WaitSuccess("dnd");
                 BsRig.WaitFor(() => line.GetFwd(enumFeatures.DND).Any(x => x.State == enumFeatureStates.Enabled), "DND on");
+                // AutoDndFwdSync: DND on turns forwarding off.
+                BsRig.WaitFor(() => FwdEvents() > before, "forwarding off by DND");
 
                 var data = new TelOptions();
                 data.SetInt("Count", 1);

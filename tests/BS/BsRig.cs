@@ -33,6 +33,12 @@ namespace Tests.BS
             Pbx.Properties["BSAuthenticationPwd"].Value = a_password;
             Pbx.Properties["BSEnterpriseUserName"].Value = "admin@example.com";
             Pbx.Properties["ConnectionTimeout"].Value = 10000;
+            if (Environment.GetEnvironmentVariable("BS_TEST_LOG") is string log)
+            {
+                Pbx.Properties["LogFile"].Value = log;
+                Pbx.Properties["LogLevel"].Value = 4;
+                Pbx.Properties["LogMode2"].Value = 1;
+            }
             if (!a_start)
                 return;
             Pbx.Start();

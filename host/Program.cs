@@ -10,8 +10,9 @@ namespace AtlasHost
             switch (args.Length > 0 ? args[0] : "")
             {
                 case "sipb2bua": return SipB2BuaVerb.Run(args);
+                case "broadsoft": return BroadsoftVerb.Run(args);
                 default:
-                    Console.Error.WriteLine("usage: AtlasHost <verb> [settings]; verbs: sipb2bua");
+                    Console.Error.WriteLine("usage: AtlasHost <verb> [settings]; verbs: sipb2bua, broadsoft");
                     return 2;
             }
         }

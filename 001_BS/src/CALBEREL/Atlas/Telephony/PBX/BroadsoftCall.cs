@@ -658,7 +658,7 @@ namespace CALBEREL.Atlas.Telephony.PBX
                         {
                             await Line.GetOrCreateCallAsync(response.callId,
                                                             a_guidConsultationCall,
-                                                            (BroadsoftCall c) => c.BSInit(response, a_destination)).ConfigureAwait(false);
+                                                            (BroadsoftCall c) => c.BSInit(response, a_destination), a_externalLock: true).ConfigureAwait(false);
 
                             FireOnSuccess(a_async, a_guidConsultationCall);
 
@@ -1118,7 +1118,7 @@ namespace CALBEREL.Atlas.Telephony.PBX
                         if (isOk)
                         {
                             await Line.GetOrCreateCallAsync(Line.Pbx.NextConferenceCallId,
-                                                            a_guidConferenceCall).ConfigureAwait(false);
+                                                            a_guidConferenceCall, a_externalLock: true).ConfigureAwait(false);
 
                             FireOnSuccess(a_async, a_guidConferenceCall);
 
@@ -1938,7 +1938,7 @@ namespace CALBEREL.Atlas.Telephony.PBX
                     // this call can be seen. The collector finishes at the first other event for
                     // this call and collects it only if it is a detach. Returning here leaves the
                     // event to be delivered again once collection finishes.
-                    if (Line.CallEventPackage == enumCallEventPackage.Advanced
+                    if (Line.CallEventPackage == BS.EventPackage.AdvancedCall
                         && a_event.EnableEventCollector("DetectFailedCalls",
                                                         Line.DetectFailedCallsTimeout,
                                                         e => e.IsEqualCallId(BSCallId)

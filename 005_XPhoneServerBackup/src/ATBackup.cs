@@ -146,10 +146,9 @@ namespace XPhoneServerBackup
                     OutLog(string.Format("{0} {1}", ResX.Err_NoXPhoneServerInstalled, ResX.Err_BackupCanceled), enLogMode.Error);
                     throw new Exception(ResX.Err_NoXPhoneServerInstalled);
                 }
-                // The first three characters are taken as the drive root, such as "C:\", so
-                // WorkingDirectory must be a local drive-letter path. A path shorter than three
-                // characters throws here, and a UNC path yields a wrong root.
-                if (Tools.GetAvailableDiskSpaceInGB(_configuration.WorkingDirectory.Substring(0, 3)) < 10.0)
+                // The drive root of WorkingDirectory, such as "C:\", names the drive checked; a
+                // UNC path has no such drive and counts as too small.
+                if (Tools.GetAvailableDiskSpaceInGB(Path.GetPathRoot(Path.GetFullPath(_configuration.WorkingDirectory))) < 10.0)
                 {
                     OutLog(string.Format("{0} {1} {2}", ResX.Err_InsufficientDiskSpace, _configuration.WorkingDirectory.Substring(0, 2), ResX.Err_BackupCanceled), enLogMode.Error);
                     throw new Exception(string.Format(ResX.Err_InsufficientDiskSpace, _configuration.WorkingDirectory.Substring(0, 2)));
@@ -446,7 +445,7 @@ namespace XPhoneServerBackup
                     SortedList<DateTime, string> sortedFileList = new SortedList<DateTime, string>();
                     if (Directory.Exists(_configuration.BackupDir))
                     {
-                        foreach (string f in Directory.GetFiles(_configuration.BackupDir, "XPhoneServerBackup_" + "*.ZIP"))
+                        foreach (string f in Directory.GetFiles(_configuration.BackupDir, "XPhoneServerBackup_" + "*.zip"))
                         {
                             FileInfo fileInfo = new FileInfo(f);
                             sortedFileList.Add(fileInfo.CreationTime, f);
@@ -538,7 +537,7 @@ namespace XPhoneServerBackup
                 StringCollection copiedFiles = new StringCollection();
                 long totalCopiedFilesSize = 0;
 
-                destDirectoryName = string.Format(@"{0}\", _configuration.WorkingDirectory_DataDir);
+                destDirectoryName = _configuration.WorkingDirectory_DataDir + Path.DirectorySeparatorChar;
                 foreach (string fileName in fileNames) 
                 {
                     string driveLetter = string.Format("{0}/{1}", Path.GetPathRoot(fileName), fileName);
@@ -689,7 +688,7 @@ namespace XPhoneServerBackup
                             {
                                 targetDir = "";
                             }
-                            if (targetDir.StartsWith(@"\"))
+                            if (targetDir.StartsWith(Path.DirectorySeparatorChar.ToString()))
                             {
                                 targetDir = targetDir.Substring(1);
                             }

@@ -118,7 +118,7 @@ namespace XPhoneServerBackup
 				//reset flag that will be set in StopXPhoneServices()
 				_xphoneServiceWasRunning = false;
 
-				var restorePath = Path.Combine(_configuration.WorkingDirectory_DataDir, "restore");
+				var restorePath = Path.GetFullPath(Path.Combine(_configuration.WorkingDirectory_DataDir, "restore"));
 
 				#region 0 Options
 				//Check if XPhone Server Directory exist
@@ -151,9 +151,9 @@ namespace XPhoneServerBackup
 				// The temp folder is emptied and removed before the disk-space check, so leftovers
 				// from an earlier restore do not count against free space.
 				ClearTempRestoreFolder(Path.Combine(_configuration.WorkingDirectory_DataDir, "restore"), false);
-				// Substring(0, 3) assumes WorkingDirectory starts with a drive root such as "C:\".
-				// A shorter path throws. The restore aborts below 10 GB free.
-				if (Tools.GetAvailableDiskSpaceInGB(_configuration.WorkingDirectory.Substring(0, 3)) < 10)
+				// The drive root of WorkingDirectory, such as "C:\", names the drive checked. The
+				// restore aborts below 10 GB free.
+				if (Tools.GetAvailableDiskSpaceInGB(Path.GetPathRoot(Path.GetFullPath(_configuration.WorkingDirectory))) < 10)
 				{
 					OutLog(string.Format("{0} {1} {2}", ResX.Err_InsufficientDiskSpace, _configuration.WorkingDirectory.Substring(0, 2), ResX.Err_RestoreFailed), enLogMode.Error);
 					throw new Exception(String.Format(ResX.Err_InsufficientDiskSpace, _configuration.WorkingDirectory.Substring(0, 2)));
@@ -538,7 +538,7 @@ namespace XPhoneServerBackup
 					// The path relative to the temp folder is kept, so subfolders are recreated
 					// under InstallDir. For example, "...\restore\Licenses\a.xml" becomes
 					// "Licenses\a.xml".
-					extractedFileName = extractedFile.Substring(restorePath.Length).TrimStart('\\');
+					extractedFileName = extractedFile.Substring(restorePath.Length).TrimStart(Path.DirectorySeparatorChar);
 					extractedFileDestination = Path.Combine(_configuration.InstallDir, extractedFileName);
 					if (a_keepAtlasXml && extractedFile.EndsWith("Atlas.xml", StringComparison.OrdinalIgnoreCase))
 					{

@@ -25,7 +25,7 @@ namespace XPhoneServerBackup
         /// Entries extracted individually; ExtractPortion skips these names.
         /// </summary>
         private List<string> m_extractedFilesSingle = new List<string>();
-        private int m_lastExtractedFileIndex;
+        private int m_lastExtractedFileIndex = -1;
         private bool m_isCanceled;
 
         /// <summary>
@@ -128,8 +128,8 @@ namespace XPhoneServerBackup
                 {
                     bool isSuccess = false;
 
-                    // Starts after the last index. Index 0 is never visited, because the field
-                    // starts at 0 and the loop begins at 1.
+                    // Starts after the last index; the field starts at -1, so the first portion
+                    // begins with entry 0.
                     for (int i = m_lastExtractedFileIndex + 1; i < m_fileCount; i++)
                     {
                         if (m_isCanceled)

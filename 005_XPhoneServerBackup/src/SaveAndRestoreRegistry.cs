@@ -3,6 +3,7 @@ using System;
 using System.IO;
 using System.Management;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using System.Xml;
 
 namespace XPhoneServerBackup
@@ -211,7 +212,7 @@ namespace XPhoneServerBackup
             {
                 // Reduces the path to its part below the NumberProfiles key. The root key itself
                 // leaves an empty string and is not created.
-                a_key = a_key.Replace("HKEY_LOCAL_MACHINE\\", "").Replace(@"SOFTWARE\Wow6432Node\CALBEREL\XPhoneUMS\Local\1.0\NumberProfiles", "");
+                a_key = Regex.Replace(a_key.Replace("HKEY_LOCAL_MACHINE\\", ""), Regex.Escape(@"SOFTWARE\Wow6432Node\CALBEREL\XPhoneUMS\Local\1.0\NumberProfiles"), "", RegexOptions.IgnoreCase);
                 if (string.IsNullOrEmpty(a_key))
                 {
                     return;

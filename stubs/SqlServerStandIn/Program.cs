@@ -5,8 +5,8 @@
 // sys.dm_exec_requests, KILL, ALTER DATABASE ... SET SINGLE_USER/MULTI_USER (BackupRestore.cs).
 //
 // Disk paths in statements may be Windows paths: C:\x\y is taken as <data>/C/x/y, \\host\share\x as
-// <data>/unc/host/share/x, a relative path as <data>/path; backslashes become '/'; Unix absolute paths
-// are used as given. SERVERPROPERTY('InstanceDefaultDataPath') is the data folder.
+// <data>/unc/host/share/x, a relative path as <data>/path, backslashes becoming '/'; Unix absolute paths
+// are used as given (with any backslash as part of a name). SERVERPROPERTY('InstanceDefaultDataPath') is the data folder.
 //
 // Usage: SqlServerStandIn.exe --port 14330 --data /tmp/sqldata --user atlas:secret [--user sa:pw]
 //        [--step-ms 20] [--sql "statements"]

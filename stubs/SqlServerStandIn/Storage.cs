@@ -294,6 +294,7 @@ namespace SqlServerStandIn
             if (p.StartsWith(@"\\", StringComparison.Ordinal)) return Path.Combine(DataDir, "unc", p.Substring(2).Replace('\\', '/'));
             if (p.Length >= 2 && char.IsLetter(p[0]) && p[1] == ':')
                 return Path.Combine(DataDir, p.Substring(0, 1).ToUpperInvariant(), p.Substring(2).Replace('\\', '/').TrimStart('/'));
+            if (p.StartsWith("/", StringComparison.Ordinal)) return p; // a Unix path names its file as given: '\\' is part of a name there
             p = p.Replace('\\', '/');
             return Path.IsPathRooted(p) ? p : Path.Combine(DataDir, p);
         }

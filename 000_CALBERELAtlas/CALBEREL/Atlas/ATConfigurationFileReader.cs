@@ -11,7 +11,9 @@ namespace CALBEREL.Atlas
 
         public ATConfigurationFileReader(string a_path)
         {
-            m_document.Load(a_path);
+            // opened as a file: Load(string) would take the name for a URI and read a backslash as '/'
+            using (var stream = System.IO.File.OpenRead(a_path))
+                m_document.Load(stream);
         }
 
         /// <summary>

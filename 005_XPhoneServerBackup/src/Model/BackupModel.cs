@@ -172,7 +172,7 @@ namespace XPhoneServerBackup.Model
                 }
 
                 // Search for all zip files in the backup directory
-                string[] zipFiles = Directory.GetFiles(backupDir, "*.zip");
+                string[] zipFiles = Directory.GetFiles(Path.GetFullPath(backupDir), "*.zip");
 
                 if (zipFiles.Length == 0)
                 {

@@ -144,7 +144,8 @@ namespace XPhoneServerBackup.Model
 
                 this.OutLog(String.Format(ResX.Cap_SavingDatabase, a_database), enLogMode.Log);
 
-                string localBackupFile = Path.Combine(a_backupConfig.WorkingDirectory_DataDir, a_database);
+                // The server is given a full path, as it does not share this process's current directory.
+                string localBackupFile = Path.GetFullPath(Path.Combine(a_backupConfig.WorkingDirectory_DataDir, a_database));
                 // For a remote server, SQL Server writes to the share path as the server sees it,
                 // while this process reads the same file through the local share path.
                 backupPath = IsRemote(a_instanceName, a_backupConfig) ? Path.Combine(a_backupConfig.SQLBackupShareRemote, a_database) : localBackupFile;

@@ -44,7 +44,7 @@ namespace FreeSwitchStandIn
         public int NextId = 1;
     }
 
-    public class Switch
+    public partial class Switch
     {
         private readonly object m_lock = new object();
         private readonly Action<Dictionary<string, string>, string> m_emit;
@@ -592,6 +592,7 @@ namespace FreeSwitchStandIn
             foreach (var (k, v) in a_more)
                 ev[k] = v;
             Emit(ev);
+            ModuleConferenceEvent(a_room, a_action, a_member);
         }
 
         private void JoinConference(Channel a_ch, string a_name)
@@ -745,9 +746,10 @@ namespace FreeSwitchStandIn
             switch (p[0])
             {
                 case "db":
-                    XDocument.Parse(rest);
+                    var cmd = XElement.Parse(rest);
                     lock (m_lock) DbMessages.Add(rest);
-                    return "+OK";
+                    return Database(cmd);
+                case "conference": return ModuleConference(rest);
                 case "line":
                     {
                         var line = XElement.Parse(rest);

@@ -11,7 +11,7 @@ using Xunit;
 namespace Tests.FreeSwitch
 {
     /// <summary>The FreeSWITCH session client against the event-socket stand-in (one class: the session is a singleton).</summary>
-    public class SessionControlTests : IDisposable
+    public partial class SessionControlTests : IDisposable
     {
         private static readonly TimeSpan Wait = TimeSpan.FromSeconds(10);
         private readonly SessionControl m_session = SessionControl.Instance;

@@ -1,5 +1,5 @@
-// Not built yet: needs the XML library CALBEREL.Atlas.Telephony.FreeSwitchXmlLib (Conference, Role, FmcGw, dbApiCmd,
-// ConferenceHelper.ConferenceAsyncData), which joins part 003 with the conference PBX. The module reports conferences as
+// The session's parts that use the XML library CALBEREL.Atlas.Telephony.FreeSwitchXmlLib (Conference, Role, FmcGw, dbApiCmd,
+// ConferenceHelper.ConferenceAsyncData). The module reports conferences as
 // CUSTOM xcc::conference events (header Conference-Event, body the Conference XML) and a line's FMC data as xcc::line events
 // (Line-Event Fmc_Number with the FmcGw XML, Fmc_Forwarding with the dbApiCmd XML).
 using System;
@@ -59,8 +59,8 @@ namespace CALBEREL.Atlas.Telephony.PBX.FreeSwitch
         public event EventHandler<SessionConferenceEventArgs> m_conferenceSessionEvent;
 
         /// <summary>Gives a member another role (moderator, participant...) in the conference's database.</summary>
-        public bool ConferenceChangeMemberRole(Guid? a_conferenceDbGuid, string a_channelUuid, List<string> a_memberIds, Role a_role)
-            => Api($"{XccCALBERELCommand} conference role <role conference=\"{a_conferenceDbGuid}\" uuid=\"{a_channelUuid}\" members=\"{string.Join(",", a_memberIds ?? new List<string>())}\" role=\"{a_role}\"/>")
+        public bool ConferenceChangeMemberRole(Guid? a_conferenceDbGuid, List<string> a_channelUuids, List<string> a_memberIds, Role a_role)
+            => Api($"{XccCALBERELCommand} conference role <role conference=\"{a_conferenceDbGuid}\" uuid=\"{string.Join(",", a_channelUuids ?? new List<string>())}\" members=\"{string.Join(",", a_memberIds ?? new List<string>())}\" role=\"{a_role}\"/>")
                 ?.StartsWith("+OK", StringComparison.Ordinal) == true;
 
         partial void OnOtherCustomEvent(string a_subclass, EslMessage a_ev)

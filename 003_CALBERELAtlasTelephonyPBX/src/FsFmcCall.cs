@@ -1717,7 +1717,7 @@ namespace CALBEREL.Atlas.Telephony.PBX
                 string moderator = "";
                 if (collection != null && collection.Count > 0)
                 {
-                    string lang = ConferenceHelper.FsXmlLibConference.LanguageToString(a_event.ConferenceData.language);
+                    string lang = FreeSwitchXmlLib.ConferenceHelper.FsXmlLibConference.LanguageToString(a_event.ConferenceData.language);
                     // The moderator number is the dial-in number whose language matches the room.
                     // Otherwise it is the first non-empty one.
                     moderator = collection.FirstOrDefault(x => lang == x.Item2).Item1;

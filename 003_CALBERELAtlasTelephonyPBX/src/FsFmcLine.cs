@@ -472,7 +472,7 @@ namespace CALBEREL.Atlas.Telephony.PBX
                 {
                     //remove line information from user directory
                     XccPbx.XccSession.LegControl.SendCalberelDbMessage(
-                        OneNumberHelper.FsXmlLibOneNumber.GetCommandObjectDeleteFmcNumber(LineAddressE164, GatewayPbx.SipProfileName));
+                        FreeSwitchXmlLib.OneNumberHelper.FsXmlLibOneNumber.GetCommandObjectDeleteFmcNumber(LineAddressE164, GatewayPbx.SipProfileName));
                 }
 
                 // A zero state is published as-is, without evaluation.

@@ -148,12 +148,12 @@ public sealed class FsSipPbxConferenceMember : ConferenceMemberCall
                 else if (a_member.type == Role.organizer)
                     OneWayMemberStateFlags |= enumConferenceMemberStateFlags.Organizer | enumConferenceMemberStateFlags.Moderator;
 
-                if ((a_member.extendedFlags & extendedFlags.idIsInsecure) != 0)
+                if ((a_member.extendedFlags & ConferenceMemberExtendedFlags.idIsInsecure) != 0)
                 {
                     OneWayMemberStateFlags |= enumConferenceMemberStateFlags.Insecure;
                 }
 
-                if ((a_member.extendedFlags & extendedFlags.idIsSecure) != 0)
+                if ((a_member.extendedFlags & ConferenceMemberExtendedFlags.idIsSecure) != 0)
                 {
                     OneWayMemberStateFlags |= enumConferenceMemberStateFlags.Secure;
                 }

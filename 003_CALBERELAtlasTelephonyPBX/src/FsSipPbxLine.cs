@@ -991,11 +991,11 @@ namespace CALBEREL.Atlas.Telephony.PBX
                     l_n_member.dnReference = l_member.DnReference;
                     if ((l_member.ExtendedFlags & FsConferenceData.FsConferenceMemberData.enumExtendedFlags.Activator) != 0)
                     {
-                        l_n_member.extendedFlags |= ConfMemberExtendedFlags.activator;
+                        l_n_member.extendedFlags |= ConferenceMemberExtendedFlags.activator;
                     }
                     if ((l_member.ExtendedFlags & FsConferenceData.FsConferenceMemberData.enumExtendedFlags.Creator) != 0)
                     {
-                        l_n_member.extendedFlags |= ConfMemberExtendedFlags.creator;
+                        l_n_member.extendedFlags |= ConferenceMemberExtendedFlags.creator;
                     }
                     if (l_member.EmailAddresses != null && l_member.EmailAddresses.Count > 0)
                     {

@@ -46,7 +46,7 @@ namespace CALBEREL.Atlas.Telephony.FreeSwitchXmlLib
     public enum Result { Ok, Error }
 
     [Flags]
-    public enum ConfMemberExtendedFlags { none = 0, activator = 1, creator = 2, idIsSecure = 4, idIsInsecure = 8, HasModerator = 16 }
+    public enum ConferenceMemberExtendedFlags { none = 0, activator = 1, creator = 2, idIsSecure = 4, idIsInsecure = 8, HasModerator = 16 }
 
     /// <summary>A member's flags in the switch's conference (as FreeSWITCH's speak/hear/talking/moderator).</summary>
     [Flags]
@@ -103,7 +103,7 @@ namespace CALBEREL.Atlas.Telephony.FreeSwitchXmlLib
         [XmlAttribute] public string xmppAddress;
         [XmlAttribute] public string displayName;
         [XmlAttribute] public string dnReference;
-        [XmlAttribute] public ConfMemberExtendedFlags extendedFlags;
+        [XmlAttribute] public ConferenceMemberExtendedFlags extendedFlags;
         [XmlElement("emailAddress")] public string[] emailAddresses;
         [XmlElement("fromHeader")] public string[] fromHeaders;
         [XmlElement("dependCallGuid")] public string[] dependCallGuids;

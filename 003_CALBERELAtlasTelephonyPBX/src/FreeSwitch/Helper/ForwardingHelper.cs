@@ -235,7 +235,7 @@ namespace CALBEREL.Atlas.Telephony.PBX.FreeSwitch.Helper
             fwds.Add(ForwardingType.ComplexTimeframe, GetEmptyForwarding(ForwardingType.ComplexTimeframe, a_gwName, a_lineAddress));
          }
 
-         return OneNumberHelper.FsXmlLibForwarding.GetCommandObjectSetForwarding(fwds.Values.ToArray());
+         return FreeSwitchXmlLib.OneNumberHelper.FsXmlLibForwarding.GetCommandObjectSetForwarding(fwds.Values.ToArray());
       }
 
       /// <summary>

@@ -787,6 +787,7 @@ namespace CALBEREL.Atlas.Telephony.PBX
                                 SessionControl.Instance.LegControl.ConferenceAsyncSequenceAction(new ConferenceAsyncData(Name, asyncAction));
                             }
                             break;
+                        case ConfSessionEventType.Change:
                         case ConfSessionEventType.VideoFloorChange:
                             xccMember.OnChange(cm);
                             break;

@@ -1,6 +1,7 @@
 // The session's parts that use the XML library CALBEREL.Atlas.Telephony.FreeSwitchXmlLib (Conference, Role, FmcGw, dbApiCmd,
 // ConferenceHelper.ConferenceAsyncData). The module reports conferences as
-// CUSTOM xcc::conference events (header Conference-Event, body the Conference XML) and a line's FMC data as xcc::line events
+// CUSTOM xcc::conference events (header Conference-Event; Member-Event: true for a member's event, else a room's, which
+// Floor-Change: true (Old-Floor, New-Floor) or Hidden-Change: true mark; body the Conference XML) and a line's FMC data as xcc::line events
 // (Line-Event Fmc_Number with the FmcGw XML, Fmc_Forwarding with the dbApiCmd XML).
 using System;
 using System.Collections.Generic;
@@ -24,17 +25,17 @@ namespace CALBEREL.Atlas.Telephony.PBX.FreeSwitch
         public SessionConfMemberEvent(ConfSessionEventType a_type, Conference a_data) : base(a_type, a_data) { }
     }
 
-    /// <summary>The video floor moved from one member id to another.</summary>
-    public class SessionConfChangeFloor : SessionConfMemberEvent
+    /// <summary>A change of the room: the video floor moved from one member id to another.</summary>
+    public class SessionConfChangeFloor : SessionConferenceEventArgs
     {
         public SessionConfChangeFloor(Conference a_data, string a_oldId, string a_newId)
-            : base(ConfSessionEventType.VideoFloorChange, a_data) { OldId = a_oldId; NewId = a_newId; }
+            : base(ConfSessionEventType.Change, a_data) { OldId = a_oldId; NewId = a_newId; }
         public string OldId { get; }
         public string NewId { get; }
     }
 
-    /// <summary>Members were hidden or shown.</summary>
-    public class SessionConfChangeHiddenState : SessionConfMemberEvent
+    /// <summary>A change of the room: members were hidden or shown.</summary>
+    public class SessionConfChangeHiddenState : SessionConferenceEventArgs
     {
         public SessionConfChangeHiddenState(Conference a_data) : base(ConfSessionEventType.Change, a_data) { }
     }
@@ -77,9 +78,9 @@ namespace CALBEREL.Atlas.Telephony.PBX.FreeSwitch
                     return;
                 }
                 SessionConferenceEventArgs args =
-                    type == ConfSessionEventType.VideoFloorChange ? new SessionConfChangeFloor(data, a_ev["Old-Floor"], a_ev["New-Floor"])
+                    a_ev["Member-Event"] == "true" ? new SessionConfMemberEvent(type, data)
+                    : a_ev["Floor-Change"] == "true" ? new SessionConfChangeFloor(data, a_ev["Old-Floor"], a_ev["New-Floor"])
                     : a_ev["Hidden-Change"] == "true" ? new SessionConfChangeHiddenState(data)
-                    : a_ev["Member-Event"] == "true" ? new SessionConfMemberEvent(type, data)
                     : new SessionConferenceEventArgs(type, data);
                 foreach (var handler in new[] { m_conferenceSessionEvent, ConferenceSessionEvent })
                     foreach (EventHandler<SessionConferenceEventArgs> h in handler?.GetInvocationList() ?? new Delegate[0])

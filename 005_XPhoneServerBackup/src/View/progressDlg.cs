@@ -29,6 +29,9 @@ namespace XPhoneServerBackup.View
 			_mode = a_mode;
 			_isRunning = true;
 			SetProgressCaptions(_mode);
+			// The hidden step icons get their windows here, on the window's thread. Progress arrives from worker threads,
+			// and Mono makes a missing window on the calling thread, where later Invoke calls would wait for good.
+			foreach (Control control in new Control[] { pb_step1, pb_step2, pb_step3, pb_step4, pb_step5, pb_step6 }) { IntPtr handle = control.Handle; }
 		}
 
 		public void UpdateProgress(string a_status, int a_step)

@@ -78,7 +78,7 @@ namespace Tests.Backup
                 Assert.Equal("successful", Field<Label>(form, "lbl_ArchiveInfo_Status_value").Text);
             }
 
-            using (var details = new RestoreDetailsDialog("newer.zip", new BackupConfig { BackupDir = m_backupDir, InstallDir = m_installDir }))
+            using (var details = new RestoreDetailsDialog("newer.zip", new BackupConfig { BackupDir = m_backupDir, InstallDir = m_installDir, DatabaseAnalyticsRaw = "XPSTATSRaw" }))
             {
                 TreeNode root = Field<TreeView>(details, "m_tvFiles2Restore").Nodes[0];
                 TreeNode webFolder = root.Nodes.Cast<TreeNode>().Single(n => n.Text == "Webconfiguration");

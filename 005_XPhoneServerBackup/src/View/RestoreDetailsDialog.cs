@@ -110,7 +110,7 @@ namespace XPhoneServerBackup.View
                         if (!item.EndsWith("Atlas.dll")
                             && !item.EndsWith("ArchiveInfo.xml")
                             && !item.EndsWith("Registrykeys.xml")
-                            && (_configuration.DatabaseAnalyticsRaw.Length == 0 || !item.EndsWith(_configuration.DatabaseAnalyticsRaw))
+                            && !item.EndsWith(_configuration.DatabaseAnalyticsRaw)
                             && !item.StartsWith("XPhoneServerBackup_")
                             && !item.EndsWith(".log"))
                             InsertNode(item, startNode);

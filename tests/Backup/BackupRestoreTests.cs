@@ -4,11 +4,14 @@ using System.Data.SqlClient;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading.Tasks;
 using Microsoft.Win32;
 using XPhoneServerBackup;
 using XPhoneServerBackup.Controller;
 using XPhoneServerBackup.Model;
+using XPhoneServerBackup.View;
+using XPhoneServerBackup.contracts;
 using Xunit;
 
 namespace Tests.Backup
@@ -253,6 +256,31 @@ namespace Tests.Backup
             Assert.Contains(ResX.Err_BackupCanceledByUser, log);
             Assert.Empty(Archives());
             Assert.Equal(new[] { "0" }, Sql("master", "SELECT COUNT(*) FROM sys.dm_exec_requests WHERE command = 'BACKUP DATABASE'"));
+        }
+
+        [Fact]
+        public void TheRemoteSqlServerShareTestBacksTheDatabaseUpThroughTheShare()
+        {
+            File.WriteAllText(Path.Combine(m_installDir, "Atlas.xml"),
+                $"<configuration><Databases><Main connection=\"Data Source=127.0.0.1,{m_sqlPort};Initial Catalog=Atlas;User id=atlas;Password=x\" /></Databases></configuration>");
+            BackupConfig config = NewModel().ReadConfig().Config;
+            Assert.True(config.IsXPCONNECTRemoteDatabase);
+            string share = Path.Combine(m_workDir, "share");
+            Directory.CreateDirectory(share);
+
+            using (var form = new FormRemoteSQLServer(config))
+            using (var answerer = new MessageBoxAnswerer(System.Windows.Forms.DialogResult.OK))
+            {
+                form.OutLog += (x, y) => { };
+                form.OutErrorLog += x => { };
+                ((System.Windows.Forms.TextBox)typeof(FormRemoteSQLServer).GetField("tb_RemotePath", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form)).Text = share;
+                typeof(FormRemoteSQLServer).GetMethod("btn_Test_Click", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(form, new object[] { null, EventArgs.Empty });
+
+                Assert.Single(answerer.Texts);
+                Assert.True(((System.Windows.Forms.Button)typeof(FormRemoteSQLServer).GetField("btn_SaveAndClose", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form)).Enabled);
+            }
+            Assert.Equal(share, config.SQLBackupShareRemote);
+            Assert.Equal(share, config.SQLBackupShareLocal);
         }
 
         [Theory]

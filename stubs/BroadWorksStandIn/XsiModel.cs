@@ -33,8 +33,10 @@ namespace BroadWorksStandIn
         public bool VmAlways { get; set; }
         public List<Leg> Legs { get; } = new List<Leg>();
         public Conf Conference { get; set; }
-        /// <summary>Digits sent by DTMF, per call id, in order.</summary>
+        /// <summary>Digits sent by DTMF, in order.</summary>
         public List<string> Digits { get; } = new List<string>();
+        /// <summary>Count of changes of the user's services (DND, forwarding, voice messaging).</summary>
+        public int ServiceUpdates { get; set; }
     }
 
     public sealed class Party
@@ -311,6 +313,7 @@ namespace BroadWorksStandIn
                         var active = Value(Parse(r.Body), "active");
                         if (active == null) return Error(400, "active missing");
                         user.Dnd = active == "true";
+                        user.ServiceUpdates++;
                         Push(user, "Do Not Disturb", DndEvent(user));
                         return HttpResponse.Status(200);
                     }
@@ -324,6 +327,7 @@ namespace BroadWorksStandIn
                         if (active && string.IsNullOrWhiteSpace(to ?? user.CfaNumber))
                             return Error(400, "forwardToPhoneNumber missing");
                         user.CfaActive = active;
+                        user.ServiceUpdates++;
                         if (!string.IsNullOrWhiteSpace(to)) user.CfaNumber = to;
                         Push(user, "Call Forwarding Always", CfaEvent(user));
                         return HttpResponse.Status(200);
@@ -335,6 +339,7 @@ namespace BroadWorksStandIn
                         var doc = Parse(r.Body);
                         if (Value(doc, "active") is string a) user.VmActive = a == "true";
                         if (Value(doc, "alwaysRedirectToVoiceMail") is string al) user.VmAlways = al == "true";
+                        user.ServiceUpdates++;
                         Push(user, "Voice Messaging", VmEvent(user));
                         return HttpResponse.Status(200);
                     }

@@ -334,13 +334,18 @@ namespace Tests.BS
             using (var rig = new BsRig())
             {
                 var line = rig.Alice;
-                int FwdEvents() => rig.Events.Count(e => e.Line == line && e.Kind == TelEventKind.LineFeature && e.Feature == enumFeatures.AlwaysForward);
-                var before = FwdEvents();
+                var user = rig.Server.User("alice@example.com");
+                // AutoDndFwdSync turns one feature off when the other goes on, by requests of its own: wait till they are done.
+                void WaitQuiet()
+                {
+                    int last = -1;
+                    BsRig.WaitFor(() => { var n = user.ServiceUpdates; var quiet = n == last; last = n; if (!quiet) Thread.Sleep(700); return quiet; }, "no more service changes");
+                }
                 line.SetFeature(enumFeatures.DND, enumFeatureStates.Enabled, null, "dnd");
                 rig.WaitSuccess("dnd");
                 BsRig.WaitFor(() => line.GetFwd(enumFeatures.DND).Any(x => x.State == enumFeatureStates.Enabled), "DND on");
-                // AutoDndFwdSync: DND on turns forwarding off.
-                BsRig.WaitFor(() => FwdEvents() > before, "forwarding off by DND");
+                WaitQuiet();
+                Assert.True(user.Dnd && !user.CfaActive && !user.VmAlways);
 
                 var data = new TelOptions();
                 data.SetInt("Count", 1);
@@ -348,8 +353,9 @@ namespace Tests.BS
                 line.SetFeature(enumFeatures.AlwaysForward, enumFeatureStates.Enabled, data.Options, "fwd");
                 rig.WaitSuccess("fwd");
                 BsRig.WaitFor(() => line.GetFwd(enumFeatures.AlwaysForward).Any(x => x.State == enumFeatureStates.Enabled && x.FwdNumber == "1003"), "forwarding to 1003");
-                // AutoDndFwdSync: forwarding on turns DND off.
                 BsRig.WaitFor(() => line.GetFwd(enumFeatures.DND).Any(x => x.State == enumFeatureStates.Disabled), "DND off by forwarding");
+                WaitQuiet();
+                Assert.True(!user.Dnd && user.CfaActive);
                 rig.Bob.MakeCall("1001", Guid.NewGuid(), "call");
                 rig.WaitCallCreated(rig.Carol);
 

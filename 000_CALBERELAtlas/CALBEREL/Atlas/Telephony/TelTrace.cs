@@ -99,7 +99,7 @@ namespace CALBEREL.Atlas.Telephony
         private readonly ITelTrace m_inner;
         private readonly bool m_chainPrefix;
 
-        /// <param name="a_chainPrefix">true: the inner trace's prefix comes before this one.</param>
+        /// <param name="a_chainPrefix">true: the inner trace's prefix comes before this one; false: it is left out.</param>
         public TelTraceClient(ITelTrace a_inner, bool a_chainPrefix = false)
         {
             m_inner = a_inner;
@@ -111,9 +111,21 @@ namespace CALBEREL.Atlas.Telephony
         public bool IsDebugLevel => m_inner?.IsDebugLevel ?? false;
         public bool IsEnabled(TraceLevel a_level) => m_inner?.IsEnabled(a_level) ?? false;
 
+        /// <summary>Chained: the inner trace adds its prefix before this one's; else this prefix stands alone.</summary>
         public void Write(TraceLevel a_level, string a_member, string a_message)
         {
-            m_inner?.Write(a_level, (m_chainPrefix ? m_inner.MessagePrefix : null) + MessagePrefix + a_member, a_message);
+            if (m_chainPrefix || !(m_inner is TelTraceClient client))
+                m_inner?.Write(a_level, MessagePrefix + a_member, a_message);
+            else
+                client.WriteRoot(a_level, MessagePrefix + a_member, a_message);
+        }
+
+        private void WriteRoot(TraceLevel a_level, string a_member, string a_message)
+        {
+            if (m_inner is TelTraceClient client)
+                client.WriteRoot(a_level, a_member, a_message);
+            else
+                m_inner?.Write(a_level, a_member, a_message);
         }
 
         public void Flush() => m_inner?.Flush();

@@ -158,16 +158,19 @@ namespace CALBEREL.Atlas.Telephony.PBX
         #endregion
 
         #region state
-        public void BeginStateChange() => Interlocked.Increment(ref m_stateChangeDepth);
+        public void BeginStateChange()
+        {
+            lock (m_pending) m_stateChangeDepth++;
+        }
 
-        /// <summary>Ends a bracket; the outermost one reports the held events (a_changed=false drops none).</summary>
+        /// <summary>Ends a bracket; the outermost one reports the held events.</summary>
         public void EndStateChange(bool a_changed = true)
         {
-            if (Interlocked.Decrement(ref m_stateChangeDepth) > 0)
-                return;
             List<TelEventArgs> pending;
             lock (m_pending)
             {
+                if (m_stateChangeDepth > 0 && --m_stateChangeDepth > 0)
+                    return;
                 pending = m_pending.ToList();
                 m_pending.Clear();
             }
@@ -177,10 +180,13 @@ namespace CALBEREL.Atlas.Telephony.PBX
 
         internal void RaiseOrQueue(TelEventArgs a_event)
         {
-            if (Volatile.Read(ref m_stateChangeDepth) > 0)
+            lock (m_pending)
             {
-                lock (m_pending) m_pending.Add(a_event);
-                return;
+                if (m_stateChangeDepth > 0)
+                {
+                    m_pending.Add(a_event);
+                    return;
+                }
             }
             Pbx?.Raise(a_event);
         }

@@ -39,7 +39,7 @@ namespace AtlasHost
                 while ((command = Console.ReadLine()) != null && command.Trim() != "quit")
                 {
                     try { Console.WriteLine(Execute(pbx, command)); }
-                    catch (Exception ex) { Console.WriteLine("ERROR " + ex.Message); }
+                    catch (Exception ex) { Console.WriteLine("ERROR " + ex.GetBaseException().Message); }
                 }
             }
             catch (Exception ex)

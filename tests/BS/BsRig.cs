@@ -20,6 +20,13 @@ namespace Tests.BS
         public readonly BroadsoftPbx Pbx;
         private readonly List<TelEventArgs> m_events = new List<TelEventArgs>();
 
+        static BsRig()
+        {
+            // The plug-in blocks pool threads while it waits (as on a server); let the pool grow at once.
+            ThreadPool.GetMinThreads(out var workers, out var io);
+            ThreadPool.SetMinThreads(Math.Max(workers, 32), Math.Max(io, 32));
+        }
+
         public BsRig(bool a_start = true, string a_password = "secret", Action<XsiServer> a_setup = null, params string[] a_lines)
         {
             Server = new XsiServer(0);

@@ -1,6 +1,7 @@
 using CALBEREL.Atlas.Loader;
 using CALBEREL.Atlas.Log;
-using Microsoft.Practices.Unity;
+using Unity;
+using Unity.Injection;
 using System;
 using System.Threading.Tasks;
 

@@ -1,6 +1,7 @@
 using CALBEREL.Atlas.ExtensionMethods;
 using CALBEREL.Atlas.Federation.Chat;
 using CALBEREL.Atlas.Federation.Extensions;
+using CALBEREL.Atlas.Federation.FederationEvent;
 using CALBEREL.Atlas.Federation.Presence;
 using CALBEREL.Atlas.Federation.StateMachine;
 using CALBEREL.Atlas.License;
@@ -378,11 +379,11 @@ namespace CALBEREL.Atlas.Federation
 		/// The checks run in order and stop at the first failure: first the certificate, then the
 		/// local endpoint. Only one error is returned.
 		/// </summary>
-		public (bool Success, ATResourceString Error) ValidateConfig()
+		public (bool IsValid, ATResourceString Error) ValidateConfig()
 		{
 			try
 			{
-				var validationResult = FederationSettingsManager.Instance.ValidateCertificate(Configuration.CertificateThumbprint);
+				(bool Success, ATResourceString Error) validationResult = FederationSettingsManager.Instance.ValidateCertificate(Configuration.CertificateThumbprint);
 				
 				if (!validationResult.Success)
 				{

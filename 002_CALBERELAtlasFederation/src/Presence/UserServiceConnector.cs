@@ -1,4 +1,5 @@
 using System;
+using CALBEREL.Atlas.Federation.FederationEvent;
 
 namespace CALBEREL.Atlas.Federation.Presence
 {

@@ -2,6 +2,7 @@ using System;
 using CALBEREL.Atlas.ATData.AtlasJson;
 using CALBEREL.Atlas.Federation.Extensions;
 using CALBEREL.Atlas.License;
+using CALBEREL.Atlas.Resource;
 using CALBEREL.Atlas.Log;
 using CALBEREL.Atlas.User;
 using SIPSorcery.SIP;

@@ -59,7 +59,7 @@ namespace CALBEREL.Atlas.Federation
             }
             catch (Exception exc)
             {
-                Common.ERROR(exc);
+                Log.Common.ERROR(exc);
             }
         }
 
@@ -114,7 +114,7 @@ namespace CALBEREL.Atlas.Federation
             }
             catch (Exception exc)
             {
-                Common.ERROR(exc);
+                Log.Common.ERROR(exc);
             }
         }
 
@@ -167,7 +167,7 @@ namespace CALBEREL.Atlas.Federation
             }
             catch (Exception exc)
             {
-                Common.ERROR(exc);
+                Log.Common.ERROR(exc);
             }
         }
 
@@ -182,7 +182,7 @@ namespace CALBEREL.Atlas.Federation
             }
             catch (Exception exc)
             {
-                Common.ERROR(exc);
+                Log.Common.ERROR(exc);
             }
         }
     }

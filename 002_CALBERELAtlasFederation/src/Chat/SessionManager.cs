@@ -126,7 +126,7 @@ namespace CALBEREL.Atlas.Federation.Chat
                 }
 
                 // ExtUser
-                var receiverUserGuid = FederationExtUserManagerServices.FedExtUserGetOrCreate(receiver);
+                var receiverUserGuid = FederationExtUserManagerServices.FedExtUserGetOrCreate(receiver, null, null);
                 // The external partner could not be resolved to a user, so both the detach and the
                 // close for the receiver are issued before the error is returned.
                 if (receiverUserGuid.IsEmptyGuid)
@@ -341,7 +341,7 @@ namespace CALBEREL.Atlas.Federation.Chat
             CloseDialogues(a_sessionIds, () => m_sessionManagerSip.CloseDialoguesByUserId(a_userId));
         }
 
-        private void CloseDialogues(List<DateTime> a_sessionIds,Action a_closeDialogue)
+        private void CloseDialogues(List<DateTime> a_sessionIds,System.Action a_closeDialogue)
         {
             // The order matters: first wait until the dialogs being opened are open, then close
             // the SIP dialogs, then close the IM sessions and wait for them.

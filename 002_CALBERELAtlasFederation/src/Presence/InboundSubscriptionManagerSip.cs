@@ -531,7 +531,7 @@ namespace CALBEREL.Atlas.Federation.Presence
                         if (subscribeResult.isDupplicate)
                         {
                             PresenceManager.Trace(subscription, () => "This seems to be a dupplicate subscribe request. OK response will be sent.");
-                            subscription.SendSubscribeOkResponse(a_subscribeRequest, isDupplicate: true);
+                            subscription.SendSubscribeOkResponse(a_subscribeRequest, a_isDuplicateRequest: true);
                         }
                         else
                         {

@@ -34,7 +34,9 @@ namespace CALBEREL.Atlas.Federation.Presence
             ConfigurationChange,
             Deleted,
             Deactivated,
-            NoLicense
+            NoLicense,
+            DueToReconnect,
+            ShuttingServerDown
         }
 
         private readonly EnhancedPresence.EnhancedPresence m_enhancedPresence;
@@ -616,6 +618,7 @@ namespace CALBEREL.Atlas.Federation.Presence
                 case TerminationReason.DontTerminate:
                     break;
                 case TerminationReason.ConfigurationChange:
+                case TerminationReason.DueToReconnect:
                     // A retry-after chosen at random in [15, 150] seconds spreads out
                     // re-subscriptions from many subscribers after a configuration change.
                     a_header.SubscriptionState = $"terminated;reason=probation;retry-after={TerminateProbationRetryAfter}";
@@ -627,6 +630,7 @@ namespace CALBEREL.Atlas.Federation.Presence
                 case TerminationReason.Deleted:
                 case TerminationReason.Deactivated:
                 case TerminationReason.NoLicense:
+                case TerminationReason.ShuttingServerDown:
                     a_header.SubscriptionState = "terminated;reason=noresource";
                     break;
             }

@@ -114,8 +114,9 @@ namespace SIPSorcery.SIP
     public partial class SIPNonInviteTransaction : SIPTransaction
     {
         public event SIPTransactionResponseAsyncDelegate NonInviteTransactionInfoResponseReceived;
-        public event SIPTransactionResponseAsyncDelegate NonInviteTransactionFinalResponseReceived;
-        public event SIPTransactionTimeoutDelegate NonInviteTransactionTimedOut;
+        // Event holders taking the newer and the older handler kinds (Legacy/LegacyTransport.cs).
+        public SIPTransactionResponseEvent NonInviteTransactionFinalResponseReceived { get; set; } = new SIPTransactionResponseEvent();
+        public SIPTransactionTimeoutEvent NonInviteTransactionTimedOut { get; set; } = new SIPTransactionTimeoutEvent();
 
         public SIPNonInviteTransaction(SIPTransport a_transport, SIPRequest a_request, SIPEndPoint a_outboundProxy)
             : base(a_transport, a_request, a_outboundProxy)

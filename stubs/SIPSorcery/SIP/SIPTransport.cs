@@ -129,6 +129,7 @@ namespace SIPSorcery.SIP
 
         public async Task<SocketError> SendRequestAsync(SIPEndPoint a_destination, SIPRequest a_request)
         {
+            LegacyResolve(a_request, ref a_destination);
             if (a_destination == null) { Log.Logger.LogWarning("No destination for {0} {1}", a_request.Method, a_request.URI); return SocketError.HostNotFound; }
             var channel = GetChannel(a_destination.Protocol);
             if (channel == null || m_shutdown) { return SocketError.NotConnected; }
@@ -158,6 +159,7 @@ namespace SIPSorcery.SIP
 
         private async Task<SocketError> Send(SIPChannel a_channel, SIPEndPoint a_destination, SIPMessage a_message)
         {
+            LegacyBeforeSend(a_channel, a_destination, ref a_message);
             var text = a_message.ToString();
             Log.Logger.LogDebug("SIP send to {0}:\n{1}", a_destination, text);
             var result = await a_channel.SendAsync(a_destination.GetIPEndPoint(), Encoding.UTF8.GetBytes(text)).ConfigureAwait(false);
@@ -184,8 +186,23 @@ namespace SIPSorcery.SIP
             var text = Encoding.UTF8.GetString(a_buffer);
             SIPMessage message;
             try { message = SIPMessage.ParseSIPMessage(text, a_channel.ListeningSIPEndPoint, a_remote); }
-            catch (Exception x) { Log.Logger.LogWarning("Unparsable SIP message from {0}: {1}", a_remote, x.Message); return; }
+            catch (Exception x) { Log.Logger.LogWarning("Unparsable SIP message from {0}: {1}", a_remote, x.Message); LegacyBadMessage(a_channel.ListeningSIPEndPoint, a_remote, text, x.Message); return; }
             if (message == null) { return; }
+            bool dispatched = false;
+            LegacyDispatch(() => Handle(a_channel, a_remote, text, message), ref dispatched);
+            if (!dispatched) { Handle(a_channel, a_remote, text, message); }
+        }
+
+        // Hooks for the older API (Legacy/LegacyTransport.cs); no-ops where it is not built.
+        partial void LegacyResolve(SIPRequest a_request, ref SIPEndPoint a_destination);
+        partial void LegacyBeforeSend(SIPChannel a_channel, SIPEndPoint a_destination, ref SIPMessage a_message);
+        partial void LegacyReceived(SIPEndPoint a_local, SIPEndPoint a_remote, ref SIPMessage a_message);
+        partial void LegacyBadMessage(SIPEndPoint a_local, SIPEndPoint a_remote, string a_text, string a_error);
+        partial void LegacyDispatch(Action a_handle, ref bool a_dispatched);
+
+        private void Handle(SIPChannel a_channel, SIPEndPoint a_remote, string text, SIPMessage message)
+        {
+            LegacyReceived(a_channel.ListeningSIPEndPoint, a_remote, ref message);
             Log.Logger.LogDebug("SIP received from {0}:\n{1}", a_remote, text);
             var local = a_channel.ListeningSIPEndPoint;
 

@@ -55,13 +55,13 @@ namespace CALBEREL.Atlas.IM
     /// <summary>The outcome of sending one message.</summary>
     public class IMSendMessageInfo
     {
-        public IMSendMessageInfo(string a_messageId, IMMessageState a_state, IMSendMessageProtocol a_protocol, int a_errorCode, string a_errorMessage)
+        public IMSendMessageInfo(string messageId, IMMessageState state, IMSendMessageProtocol protocol, int errorCode, string errorMessage)
         {
-            MessageId = a_messageId;
-            State = a_state;
-            Protocol = a_protocol;
-            ErrorCode = a_errorCode;
-            ErrorMessage = a_errorMessage;
+            MessageId = messageId;
+            State = state;
+            Protocol = protocol;
+            ErrorCode = errorCode;
+            ErrorMessage = errorMessage;
         }
 
         public string MessageId { get; }

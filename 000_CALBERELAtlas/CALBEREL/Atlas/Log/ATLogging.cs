@@ -52,7 +52,8 @@ namespace CALBEREL.Atlas.Log
 
         void TRACE(object a_msg, IEnumerable<object> a_params = null, ATLogEventType a_type = ATLogEventType.SYSTEM, ATLogLevel a_level = ATLogLevel.TRACE,
             [CallerMemberName] string a_memberName = "", [CallerFilePath] string a_filePath = "", [CallerLineNumber] int a_lineNumber = 0);
-        void TRACE(Func<object> a_msgFunc, ATLogEventType a_type = ATLogEventType.SYSTEM, ATLogLevel a_level = ATLogLevel.TRACE,
+        void TRACE(object a_msg, ATLogEventType a_type);
+        void TRACE(Func<object> a_msgFunc, ATLogEventType a_type = ATLogEventType.SYSTEM, ATLogLevel level = ATLogLevel.TRACE,
             [CallerMemberName] string a_memberName = "", [CallerFilePath] string a_filePath = "", [CallerLineNumber] int a_lineNumber = 0);
 
         void ERROR(object a_msg, IEnumerable<object> a_params = null, ATLogLevel a_level = ATLogLevel.Error,
@@ -108,10 +109,15 @@ namespace CALBEREL.Atlas.Log
             Write(a_level, a_type, a_memberName, a_filePath, a_lineNumber, text);
         }
 
-        public void TRACE(Func<object> a_msgFunc, ATLogEventType a_type = ATLogEventType.SYSTEM, ATLogLevel a_level = ATLogLevel.TRACE,
+        public void TRACE(object a_msg, ATLogEventType a_type)
+        {
+            TRACE(a_msg, null, a_type, ATLogLevel.TRACE, string.Empty, string.Empty, 0);
+        }
+
+        public void TRACE(Func<object> a_msgFunc, ATLogEventType a_type = ATLogEventType.SYSTEM, ATLogLevel level = ATLogLevel.TRACE,
             string a_memberName = "", string a_filePath = "", int a_lineNumber = 0)
         {
-            if (IsActive(a_level)) { Write(a_level, a_type, a_memberName, a_filePath, a_lineNumber, Evaluate(a_msgFunc)); }
+            if (IsActive(level)) { Write(level, a_type, a_memberName, a_filePath, a_lineNumber, Evaluate(a_msgFunc)); }
         }
 
         public void ERROR(object a_msg, IEnumerable<object> a_params = null, ATLogLevel a_level = ATLogLevel.Error,

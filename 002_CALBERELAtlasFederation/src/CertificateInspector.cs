@@ -1,0 +1,107 @@
+using System;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+
+using CALBEREL.Atlas.Log;
+using CALBEREL.Atlas.Resource;
+using CALBEREL.Atlas.Visualization.Config;
+
+namespace CALBEREL.Atlas.Federation
+{
+    /// <summary>
+    /// Checks the module's own certificate: found in the machine's personal store by thumbprint, inside its validity
+    /// period, with a readable private key, and usable for TLS server and client authentication.
+    /// </summary>
+    internal class CertificateInspector
+    {
+        private const string OidServerAuthentication = "1.3.6.1.5.5.7.3.1";
+        private const string OidClientAuthentication = "1.3.6.1.5.5.7.3.2";
+
+        public (bool, ATResourceString) ValidateCertificate(CFGFederationSettings a_settings)
+        {
+            return ValidateCertificate(a_settings?.CertificateThumbprint);
+        }
+
+        public (bool, ATResourceString) ValidateCertificate(string a_thumbprint)
+        {
+            try
+            {
+                X509Certificate2 certificate = GetOriginalCertificate(a_thumbprint);
+                if (certificate == null)
+                {
+                    return (false, ResX.Ids_CertificateValidation_NotFoundObj(a_thumbprint));
+                }
+                return IsValid(certificate);
+            }
+            catch (Exception exc)
+            {
+                Log.Common.ERROR(exc);
+                return (false, ResX.Ids_CertificateValidation_ExceptionObj(exc.Message));
+            }
+        }
+
+        /// <summary>The certificate of a_thumbprint in the LocalMachine\My store; null when there is none.</summary>
+        public X509Certificate2 GetOriginalCertificate(string a_thumbprint)
+        {
+            if (string.IsNullOrWhiteSpace(a_thumbprint))
+            {
+                return null;
+            }
+
+            using (X509Store store = new X509Store(StoreName.My, StoreLocation.LocalMachine))
+            {
+                store.Open(OpenFlags.ReadOnly);
+                X509Certificate2Collection found = store.Certificates.Find(X509FindType.FindByThumbprint, a_thumbprint.Replace(" ", string.Empty), false);
+                return found.Count == 0 ? null : found[0];
+            }
+        }
+
+        public (bool, ATResourceString) IsValid(X509Certificate2 a_certificate)
+        {
+            DateTime now = DateTime.Now;
+            if (a_certificate.NotBefore > now)
+            {
+                return (false, ResX.Ids_CertificateValidation_NotBeforeObj(a_certificate.NotBefore));
+            }
+            if (a_certificate.NotAfter < now)
+            {
+                return (false, ResX.Ids_CertificateValidation_NotAfterObj(a_certificate.NotAfter));
+            }
+            if (!a_certificate.HasPrivateKey)
+            {
+                return (false, ResX.Ids_CertificateValidation_DoesNotContainPrivateKeyObj);
+            }
+            try
+            {
+                using (AsymmetricAlgorithm key = (AsymmetricAlgorithm)a_certificate.GetRSAPrivateKey() ?? a_certificate.GetECDsaPrivateKey())
+                {
+                    if (key == null)
+                    {
+                        return (false, ResX.Ids_CertificateValidation_CantAccessPrivateKeyObj);
+                    }
+                }
+            }
+            catch (CryptographicException)
+            {
+                return (false, ResX.Ids_CertificateValidation_CantAccessPrivateKeyObj);
+            }
+
+            // Without an Extended Key Usage extension a certificate may be used for any purpose.
+            X509EnhancedKeyUsageExtension usage = a_certificate.Extensions.OfType<X509EnhancedKeyUsageExtension>().FirstOrDefault();
+            if (usage != null)
+            {
+                var oids = usage.EnhancedKeyUsages.Cast<Oid>().Select(oid => oid.Value).ToList();
+                if (!oids.Contains(OidServerAuthentication))
+                {
+                    return (false, ResX.Ids_CertificateValidation_ServerAuthenticationObj);
+                }
+                if (!oids.Contains(OidClientAuthentication))
+                {
+                    return (false, ResX.Ids_CertificateValidation_ClientAuthenticationObj);
+                }
+            }
+            return (true, null);
+        }
+    }
+}

@@ -16,17 +16,29 @@ using Xunit;
 
 namespace Tests.Federation
 {
+    /// <summary>Run alone: with a key pair made per certificate the test host crashed now and then under Mono beside the SIP tests.</summary>
+    [CollectionDefinition("Certificates", DisableParallelization = true)]
+    public class CertificatesCollection
+    {
+    }
+
+    [Collection("Certificates")]
     public class CertificateInspectorTests
     {
+        private static readonly Lazy<AsymmetricCipherKeyPair> s_pair = new Lazy<AsymmetricCipherKeyPair>(() =>
+        {
+            var keys = new RsaKeyPairGenerator();
+            keys.Init(new KeyGenerationParameters(new SecureRandom(), 1024));
+            return keys.GenerateKeyPair();
+        });
+
         private const string ServerAuth = "1.3.6.1.5.5.7.3.1", ClientAuth = "1.3.6.1.5.5.7.3.2";
 
         /// <summary>A self-signed certificate with its private key (made with BouncyCastle: Mono lacks CertificateRequest).</summary>
         private static X509Certificate2 Create(DateTimeOffset a_from, DateTimeOffset a_to, params string[] a_usages)
         {
             var random = new SecureRandom();
-            var keys = new RsaKeyPairGenerator();
-            keys.Init(new KeyGenerationParameters(random, 1024));
-            AsymmetricCipherKeyPair pair = keys.GenerateKeyPair();
+            AsymmetricCipherKeyPair pair = s_pair.Value;
             var generator = new X509V3CertificateGenerator();
             var name = new X509Name("CN=fed.local.example");
             generator.SetSerialNumber(BigInteger.ValueOf(DateTime.Now.Ticks));

@@ -1,4 +1,6 @@
+using System;
 using System.Collections.Generic;
+using CALBEREL.Atlas.User;
 using CALBEREL.Atlas;
 using CALBEREL.Atlas.Data;
 using CALBEREL.Atlas.Loader;
@@ -28,6 +30,28 @@ namespace Tests.Federation
             }
         }
 
+        /// <summary>The local user of the tests: alice@local.example.</summary>
+        public static readonly ATGuid Alice = new ATGuid("{0B7E3C1D-5A6F-4E2B-9C8D-1A2B3C4D5E6F}");
+
+        /// <summary>The user manager with one local user; what the presence jobs do not ask for is not supported.</summary>
+        private sealed class UserManager : IATUserManager
+        {
+            public event EventHandler<ATOnUserTemplateChangedEventArgs> OnUserTemplateChanged { add { } remove { } }
+            public string UserGetAccountName(ATGuid a_user) => a_user == Alice ? "alice@" + LocalDomain : null;
+            public ATGuid UserGetGuid(string a_address, ATUserIncludeFlag a_flags) => a_address == "alice@" + LocalDomain ? Alice : ATGuid.Empty;
+            public string UserGetDisplayName(ATGuid a_user, ATUserIncludeFlag a_flags, bool a_throw) => a_user == Alice ? "Alice" : null;
+            public void AddUserManagerEvents(string a_moduleId) { }
+            public List<ATAdministrator> AdminQueryAll() => throw new NotSupportedException();
+            public bool HasAccess(ATGuid a_user, ATGuid a_otherUser, string a_right) => throw new NotSupportedException();
+            public bool IsNormalUserCreated(ATGuid a_user) => throw new NotSupportedException();
+            public (ATUserRelationshipType, List<ATUserRelationshipType>, object) RelationshipUserGetContactV6(ATGuid a_user, ATUri a_contact) => throw new NotSupportedException();
+            public bool? UserConvertToXmppAddress(ATUri a_uri, out ATUri a_xmppAddress, ATUserIncludeFlag a_flags, bool a_throw) => throw new NotSupportedException();
+            public ATUser UserGet(ATGuid a_user, ATUserIncludeFlag a_flags, bool a_throw) => throw new NotSupportedException();
+            public List<ATGuid> UserGetByConfigGroup(List<ATGuid> a_configGroups) => throw new NotSupportedException();
+            public string UserGetCompanyName(ATGuid a_user, bool a_throw) => throw new NotSupportedException();
+            public string UserGetEmailAddress(ATGuid a_user, bool a_throw) => throw new NotSupportedException();
+        }
+
         private static readonly object s_lock = new object();
         private static bool s_done;
 
@@ -38,6 +62,7 @@ namespace Tests.Federation
                 if (s_done) { return; }
                 ATGeneralSettingsManager.Instance.XmppDomain = LocalDomain;
                 ATObjectFactory.Instance.ServerObjectConfiguration.RegisterInstance<IUSMUserSearchService>(new UserSearch());
+                ATLoaderServices.RegisterObject(ATLoaderServices.ModuleIdAtlas, ATLoaderServices.ObjectNameUserManager, new UserManager());
                 s_done = true;
             }
         }

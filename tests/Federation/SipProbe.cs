@@ -17,7 +17,13 @@ namespace Tests.Federation
 
         public SipProbe()
         {
-            Transport = new SIPTransport();
+            // Every host resolves to the partner socket, as a static route in DnsManager would.
+            Transport = new SIPTransport((a_uri, a_async) =>
+            {
+                var result = new SIPDNSLookupResult(a_uri);
+                result.AddLookupResult(new SIPDNSLookupEndPoint(Partner));
+                return result;
+            }, new SIPTransactionEngine(), null);
             Transport.AddSIPChannel(new SIPUDPChannel(new IPEndPoint(IPAddress.Loopback, 0)));
         }
 
@@ -47,12 +53,44 @@ namespace Tests.Federation
             return SIPRequest.ParseSIPRequest(text);
         }
 
-        /// <summary>The next message the partner receives (null after 5 s).</summary>
+        private string m_lastBranch;
+
+        /// <summary>The next response the partner receives (null after 5 s); requests (retransmissions over UDP) are skipped.</summary>
         public SIPResponse Receive()
+        {
+            for (string text = ReceiveText(); text != null; text = ReceiveText())
+            {
+                if (text.StartsWith("SIP/2.0", StringComparison.Ordinal)) { return SIPResponse.ParseSIPResponse(text); }
+            }
+            return null;
+        }
+
+        /// <summary>The next new request the partner receives (null after 5 s); responses and retransmissions are skipped.</summary>
+        public SIPRequest ReceiveRequest()
+        {
+            for (string text = ReceiveText(); text != null; text = ReceiveText())
+            {
+                if (text.StartsWith("SIP/2.0", StringComparison.Ordinal)) { continue; }
+                var request = SIPRequest.ParseSIPRequest(text);
+                if (request.Header.Vias.TopViaHeader?.Branch == m_lastBranch) { continue; }
+                m_lastBranch = request.Header.Vias.TopViaHeader?.Branch;
+                return request;
+            }
+            return null;
+        }
+
+        private string ReceiveText()
         {
             Task<UdpReceiveResult> receive = m_partner.ReceiveAsync();
             if (!receive.Wait(TimeSpan.FromSeconds(5))) { return null; }
-            return SIPResponse.ParseSIPResponse(Encoding.UTF8.GetString(receive.Result.Buffer));
+            return Encoding.UTF8.GetString(receive.Result.Buffer);
+        }
+
+        /// <summary>Sends a message from the partner to the module's transport.</summary>
+        public void Send(SIPMessage a_message)
+        {
+            byte[] bytes = Encoding.UTF8.GetBytes(a_message.ToString());
+            m_partner.Send(bytes, bytes.Length, Local.GetIPEndPoint());
         }
 
         public void Dispose()

@@ -239,7 +239,7 @@ namespace CALBEREL.Atlas.SipB2Bua.Client
 		/// <summary>Takes an offered inbound call: its events go to a_action from now on; the caller hears ringing.</summary>
 		public Task InitInboundCall(Action<B2BuaEventArgs> a_action, Guid a_id)
 		{
-			return RunOnInboundCall(a_action, a_id, false, (call, uas) =>
+			return RunOnInboundCall(a_action, a_id, (call, uas) =>
 			{
 				uas.B2BuaAction = a_action;
 				Forget(uas.Progress(SIPResponseStatusCodesEnum.Ringing, null, null, null, null, new SIPContactHeader(null, GetContactUri())));
@@ -250,7 +250,7 @@ namespace CALBEREL.Atlas.SipB2Bua.Client
 		/// <summary>Early answer: 183 Session Progress with the SDP and the given headers.</summary>
 		public Task PreAnswerCall(Action<B2BuaEventArgs> a_action, Guid a_id, String a_sdp, List<String> a_customHeaders = null)
 		{
-			return RunOnInboundCall(a_action, a_id, false, (call, uas) =>
+			return RunOnInboundCall(a_action, a_id, (call, uas) =>
 			{
 				Forget(uas.Progress(SIPResponseStatusCodesEnum.SessionProgress, null, a_customHeaders, m_sdpContentType, a_sdp, new SIPContactHeader(null, GetContactUri())));
 				FireCommonEvent(new B2BuaCallEventArgs(this, EnumEventArgsType.FinalResponse, a_id, EnumCallDirection.INBOUND, a_sdp, null, SIPResponseStatusCodesEnum.SessionProgress.ToString()), a_action);
@@ -260,7 +260,7 @@ namespace CALBEREL.Atlas.SipB2Bua.Client
 		/// <summary>Answers with 200 OK; the call is established when the caller's ACK comes.</summary>
 		public Task AnswerCall(Action<B2BuaEventArgs> a_action, Guid a_id, String a_sdp)
 		{
-			return RunOnInboundCall(a_action, a_id, false, (call, uas) =>
+			return RunOnInboundCall(a_action, a_id, (call, uas) =>
 			{
 				uas.ClientTransaction.OnAckReceived += (a_local, a_remote, a_tx, a_ack) =>
 				{
@@ -295,16 +295,17 @@ namespace CALBEREL.Atlas.SipB2Bua.Client
 					}
 
 					var msg = "";
-					if (call.Dialogue != null)
-					{
-						call.Dialogue.Hangup(GetTransport(), null);
-						msg = SIPMethodsEnum.BYE.ToString();
-					}
-					else if (call.Uas != null)
+					// An offered call may have an early dialogue (AddCandidate after 183): it is rejected.
+					if (call.Uas != null && !call.Uas.IsUASAnswered)
 					{
 						var status = GetRejectStatus(a_cause);
 						Forget(call.Uas.Reject(status, null));
 						msg = status.ToString();
+					}
+					else if (call.Dialogue != null)
+					{
+						call.Dialogue.Hangup(GetTransport(), null);
+						msg = SIPMethodsEnum.BYE.ToString();
 					}
 					else if (call.Uac != null)
 					{
@@ -325,7 +326,7 @@ namespace CALBEREL.Atlas.SipB2Bua.Client
 		/// <summary>Redirects an offered inbound call with 302 to a_destination.</summary>
 		public Task RedirectCall(Action<B2BuaEventArgs> a_action, Guid a_id, String a_destination)
 		{
-			return RunOnInboundCall(a_action, a_id, false, (call, uas) =>
+			return RunOnInboundCall(a_action, a_id, (call, uas) =>
 			{
 				m_calls.TryRemove(a_id, out _);
 				Forget(uas.Redirect(SIPResponseStatusCodesEnum.MovedTemporarily, GetTargetUri(a_destination)));
@@ -639,13 +640,13 @@ namespace CALBEREL.Atlas.SipB2Bua.Client
 			return m_calls.Values.FirstOrDefault(c => c.CallId == a_request.Header.CallId);
 		}
 
-		private Task RunOnInboundCall(Action<B2BuaEventArgs> a_action, Guid a_id, bool a_answered, Action<CallInfo, ExtSIPServerUserAgent> a_job)
+		private Task RunOnInboundCall(Action<B2BuaEventArgs> a_action, Guid a_id, Action<CallInfo, ExtSIPServerUserAgent> a_job)
 		{
 			return Task.Run(() =>
 			{
 				try
 				{
-					if (!m_calls.TryGetValue(a_id, out var call) || call.Uas == null || call.Uas.IsUASAnswered != a_answered)
+					if (!m_calls.TryGetValue(a_id, out var call) || call.Uas == null || call.Uas.IsUASAnswered)
 					{
 						throw new ArgumentException(String.Format("No offered inbound call [{0}]!", a_id));
 					}

@@ -405,7 +405,7 @@ namespace SIPSorcery.SIP
         public SIPHeader Copy() => ParseSIPHeaders(SIPMessage.SplitLines(ToString(ContentLength)).Where(l => l.Length > 0));
     }
 
-    public static class SIPMethods
+    public static partial class SIPMethods
     {
         public static SIPMethodsEnum Parse(string a_method) =>
             Enum.TryParse(a_method.Trim(), false, out SIPMethodsEnum m) && m != SIPMethodsEnum.NONE ? m : SIPMethodsEnum.UNKNOWN;

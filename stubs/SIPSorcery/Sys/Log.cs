@@ -4,7 +4,7 @@ using Microsoft.Extensions.Logging.Abstractions;
 
 namespace SIPSorcery.Sys
 {
-    public static class Log
+    public static partial class Log
     {
         private static ILogger s_logger;
 

@@ -167,12 +167,12 @@ namespace CALBEREL.Atlas
         }
 
         /// <summary>
-        /// The address as a local user's XMPP account (kind XMPP). Addresses without that form give this address
-        /// itself when a_keepIfNotConvertible is set, else null.
+        /// The address as a local user's XMPP account (kind XmppPrivate). Addresses without that form give this
+        /// address itself when a_keepIfNotConvertible is set, else null.
         /// </summary>
         public ATUri ToLocalUserXmppAccount(bool a_keepIfNotConvertible)
         {
-            var converted = TryConvert(UriKind.XMPP, null);
+            var converted = TryConvert(UriKind.XmppPrivate, null);
             return converted.Item1 ? converted.Item2 : (a_keepIfNotConvertible ? this : null);
         }
 

@@ -43,6 +43,7 @@ namespace CALBEREL.Atlas.Federation.Extensions
                 }
                 // Reference and private XMPP addresses map one to one onto a plain sip: URI.
                 case ATUri.UriKind.Reference:
+                case ATUri.UriKind.XMPP:
                 case ATUri.UriKind.XmppPrivate:
                     return new SIPURI(a_uri.UserInfo, a_uri.Host, null, SIPSchemesEnum.sip);
                 // Users of an originating federation partner get the sips scheme instead of sip.

@@ -15,6 +15,9 @@ namespace CALBEREL.Atlas.Federation.Presence
     /// </summary>
     internal class OutboundSubscriptionSip
     {
+        /// <summary>Where the subscription stands; each state has its performance counter.</summary>
+        private enum SubscriptionState { Idle, Establishing, Running, Failed, Invariant, Stopping }
+
         /// <summary>Expiry asked for in each SUBSCRIBE (seconds).</summary>
         internal const int RequestedExpiry = 3600;
         /// <summary>Delay before a failed or terminated subscription is tried again (seconds).</summary>
@@ -31,6 +34,7 @@ namespace CALBEREL.Atlas.Federation.Presence
         private Timer m_timer;
         private bool m_closed;
         private TaskCompletionSource<bool> m_unsubscribed;
+        private SubscriptionState m_state = SubscriptionState.Idle;
 
         public OutboundSubscriptionSip(OutboundSubscription a_subscription, SIPURI a_observingUser, PresenceManager a_presenceManager)
         {
@@ -68,7 +72,37 @@ namespace CALBEREL.Atlas.Federation.Presence
                     return;
                 }
             }
+            SetState(IsActive ? SubscriptionState.Running : SubscriptionState.Establishing);
             Send(m_expiry);
+        }
+
+        /// <summary>Moves the subscription to a_state, keeping the performance counters of the states in step.</summary>
+        private void SetState(SubscriptionState a_state)
+        {
+            SubscriptionState old;
+            lock (m_lock)
+            {
+                old = m_state;
+                m_state = a_state;
+            }
+            if (old != a_state)
+            {
+                Count(old, -1);
+                Count(a_state, 1);
+            }
+        }
+
+        private static void Count(SubscriptionState a_state, long a_count)
+        {
+            var counters = PerformanceCounterServices.Instance;
+            switch (a_state)
+            {
+                case SubscriptionState.Establishing: counters.IncOutboundPresenceSipSubscriptionsEstablishing(a_count); break;
+                case SubscriptionState.Running: counters.IncOutboundPresenceSipSubscriptionsRunning(a_count); break;
+                case SubscriptionState.Failed: counters.IncOutboundPresenceSipSubscriptionsFailed(a_count); break;
+                case SubscriptionState.Invariant: counters.IncOutboundPresenceSipSubscriptionsInvariant(a_count); break;
+                case SubscriptionState.Stopping: counters.IncOutboundPresenceSipSubscriptionsStopping(a_count); break;
+            }
         }
 
         /// <summary>Ends the subscription (SUBSCRIBE with Expires: 0); the task ends with the partner's answer or a time-out.</summary>
@@ -86,9 +120,14 @@ namespace CALBEREL.Atlas.Federation.Presence
                 if (!IsActive)
                 {
                     m_unsubscribed.TrySetResult(true);
-                    return m_unsubscribed.Task;
                 }
             }
+            if (m_unsubscribed.Task.IsCompleted)
+            {
+                SetState(SubscriptionState.Idle);
+                return m_unsubscribed.Task;
+            }
+            SetState(SubscriptionState.Stopping);
             Send(0);
             return m_unsubscribed.Task;
         }
@@ -100,6 +139,7 @@ namespace CALBEREL.Atlas.Federation.Presence
                 m_closed = true;
                 StopTimer();
             }
+            SetState(SubscriptionState.Idle);
         }
 
         private void Send(int a_expiry)
@@ -154,6 +194,7 @@ namespace CALBEREL.Atlas.Federation.Presence
             if (a_expiry == 0)
             {
                 IsActive = false;
+                SetState(SubscriptionState.Idle);
                 m_unsubscribed?.TrySetResult(a_response != null && a_response.StatusCode < 300);
                 return;
             }
@@ -182,6 +223,7 @@ namespace CALBEREL.Atlas.Federation.Presence
                     m_expiry = GetGrantedExpiry(a_response, a_expiry);
                     IsActive = true;
                 }
+                SetState(SubscriptionState.Running);
                 PresenceManager.Trace(this, () => $"Subscription accepted, expires {m_expiry}.", ATLogLevel.DEBUG);
                 Schedule(GetRefreshDelaySeconds(m_expiry), Subscribe);
             }
@@ -273,6 +315,7 @@ namespace CALBEREL.Atlas.Federation.Presence
         private void Deactivate(int a_retryAfterSeconds)
         {
             IsActive = false;
+            SetState(a_retryAfterSeconds >= 0 ? SubscriptionState.Failed : SubscriptionState.Invariant);
             Subscription.RaiseEventDeactivated();
             if (a_retryAfterSeconds >= 0)
             {
@@ -299,7 +342,17 @@ namespace CALBEREL.Atlas.Federation.Presence
                     return;
                 }
                 StopTimer();
-                m_timer = new Timer(_ => a_action(), null, TimeSpan.FromSeconds(a_seconds), Timeout.InfiniteTimeSpan);
+                m_timer = new Timer(_ =>
+                {
+                    try
+                    {
+                        a_action();
+                    }
+                    catch (Exception exc)
+                    {
+                        Log.Presence.ERROR(() => $"Outbound subscription {CallId} failed\r\nException: {exc}");
+                    }
+                }, null, TimeSpan.FromSeconds(a_seconds), Timeout.InfiniteTimeSpan);
             }
         }
 

@@ -49,6 +49,7 @@ namespace CALBEREL.Atlas.Federation.Presence
             {
                 subscription.Subscription.TransportId = null;
             }
+            PerformanceCounterServices.Instance.IncOutboundPresenceSipSubscriptionsTotal(-subscriptions.Count);
             var all = Task.WhenAll(subscriptions.Select(s => s.Unsubscribe()));
             Log.Presence.TRACE(() => $"OutboundSubscriptionsManagerSip stopping {subscriptions.Count} subscriptions.");
             return Task.WhenAny(all, Task.Delay(StopTimeout)).ContinueWith(a_t => subscriptions.ForEach(s => s.Close()));
@@ -89,6 +90,7 @@ namespace CALBEREL.Atlas.Federation.Presence
                 m_idToSubscription.Add(a_subscription.SubscriptionId, subscriptionSip);
                 a_subscription.TransportId = subscriptionSip.CallId;
             }
+            PerformanceCounterServices.Instance.IncOutboundPresenceSipSubscriptionsTotal(1);
 
             PresenceManager.Trace(subscriptionSip, () => $"Attached, subscribing in {a_delayMs} ms.", ATLogLevel.DEBUG);
             Task.Delay(Math.Max(0, a_delayMs)).ContinueWith(a_t => subscriptionSip.Subscribe(), FederationTaskScheduler.Instance.LowPrio);
@@ -108,6 +110,7 @@ namespace CALBEREL.Atlas.Federation.Presence
                 m_callIdToSubscription.Remove(subscriptionSip.CallId);
                 a_subscription.TransportId = null;
             }
+            PerformanceCounterServices.Instance.IncOutboundPresenceSipSubscriptionsTotal(-1);
             subscriptionSip.Unsubscribe();
             return true;
         }
@@ -125,7 +128,15 @@ namespace CALBEREL.Atlas.Federation.Presence
                 m_presenceManager.SipTransport.SendResponse(SIPTransport.GetResponse(a_request, SIPResponseStatusCodesEnum.CallLegTransactionDoesNotExist, null));
                 return;
             }
-            subscriptionSip.HandleNotify(a_request);
+            PerformanceCounterServices.Instance.IncOutboundSubscriptionNotifications(1);
+            try
+            {
+                subscriptionSip.HandleNotify(a_request);
+            }
+            finally
+            {
+                PerformanceCounterServices.Instance.IncOutboundSubscriptionNotifications(-1);
+            }
         }
     }
 }

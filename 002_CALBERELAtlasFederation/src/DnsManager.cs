@@ -70,8 +70,9 @@ namespace CALBEREL.Atlas.Federation
          Log.Sip.TRACEHIGH(() => msg.ToString());
 
          // initialize hosts-data-file connections
-         string dir        = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System),
-                                          Environment.OSVersion.Platform == PlatformID.Win32NT ? @"drivers\etc" : "");
+         // Elsewhere than on Windows the system folder is empty (Mono) and the hosts file is /etc/hosts.
+         string dir        = Environment.OSVersion.Platform == PlatformID.Win32NT
+                           ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), @"drivers\etc") : "/etc";
          string hostsPath  = Path.Combine(dir, "hosts");
          UpdateLocalEndpointsFromHostDataFile(hostsPath);
 

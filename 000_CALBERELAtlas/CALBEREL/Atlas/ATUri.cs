@@ -35,8 +35,7 @@ namespace CALBEREL.Atlas
         {
             string address = (a_address ?? string.Empty).Trim();
             int colon = address.IndexOf(':');
-            if (colon > 0 && SchemeToKind(address.Substring(0, colon)) is UriKind schemeKind
-                && (schemeKind == a_kind || (a_kind == UriKind.SIP_ONLY && schemeKind == UriKind.SIP_ONLY)))
+            if (colon > 0 && SchemeToKind(address.Substring(0, colon)) == a_kind)
             {
                 address = address.Substring(colon + 1);
             }

@@ -6,6 +6,7 @@ using Xunit;
 
 namespace Tests.SipB2Bua
 {
+    [Collection("SipB2Bua")]
     public class SipClientRegistrationTests
     {
         [Fact]
@@ -83,6 +84,7 @@ namespace Tests.SipB2Bua
         }
     }
 
+    [Collection("SipB2Bua")]
     public class SipClientInboundCallTests
     {
         /// <summary>INVITE -> CallNew -> InitInboundCall -> PreAnswerCall -> AnswerCall, ACK -> established, then BYE.</summary>
@@ -192,6 +194,7 @@ namespace Tests.SipB2Bua
         }
     }
 
+    [Collection("SipB2Bua")]
     public class SipClientOutboundCallTests
     {
         /// <summary>MakeCall with trying, ringing, established; then re-INVITE, INFO candidate, REFER, and the callee's BYE.</summary>

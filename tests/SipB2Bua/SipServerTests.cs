@@ -9,6 +9,7 @@ using Xunit;
 
 namespace Tests.SipB2Bua
 {
+    [Collection("SipB2Bua")]
     public class SipServerTests
     {
         [Theory]
@@ -112,40 +113,32 @@ namespace Tests.SipB2Bua
         }
     }
 
-    public class SipServerKeepAliveUpTests
+    [Collection("SipB2Bua")]
+    public class SipServerKeepAliveTests
     {
+        /// <summary>Keep-alive OPTIONS (10 s after the start): answered brings the connection up, unanswered takes it down.</summary>
         [Fact]
-        public void KeepAliveOptionsAnsweredBringsTheConnectionUp()
+        public void KeepAliveBringsTheConnectionUpWhenAnswered_DownWhenNot()
         {
             using (var sipp = new SippPeer("options_uas.xml", false))
+            using (var answered = new ServerFixture(false, sipp.Port))
+            using (var unanswered = new ServerFixture(false, SippPeer.FreePort()))
             {
-                var states = new Events();
-                using (var fixture = new ServerFixture(false, sipp.Port))
-                {
-                    fixture.Server.OnConnectionState += states.Add;
-                    var state = states.WaitFor<ConnectionStateEventArgs>(null, 16000);
-                    Assert.True(state.IsUp);
-                    Assert.True(state.IsStarted);
-                    Assert.True(fixture.Server.Connected);
-                    sipp.AssertSucceeded();
-                }
-            }
-        }
-    }
+                var upStates = new Events();
+                var downStates = new Events();
+                answered.Server.OnConnectionState += upStates.Add;
+                unanswered.Server.OnConnectionState += downStates.Add;
 
-    public class SipServerKeepAliveDownTests
-    {
-        [Fact]
-        public void KeepAliveWithoutAnswerTakesTheConnectionDown()
-        {
-            var states = new Events();
-            using (var fixture = new ServerFixture(false, SippPeer.FreePort()))
-            {
-                fixture.Server.OnConnectionState += states.Add;
-                var state = states.WaitFor<ConnectionStateEventArgs>(null, 25000);
-                Assert.False(state.IsUp);
-                Assert.True(state.IsStarted);
-                Assert.Equal("SIP OPTION - Time Out", state.Message);
+                var up = upStates.WaitFor<ConnectionStateEventArgs>(null, 16000);
+                Assert.True(up.IsUp);
+                Assert.True(up.IsStarted);
+                Assert.True(answered.Server.Connected);
+                sipp.AssertSucceeded();
+
+                var down = downStates.WaitFor<ConnectionStateEventArgs>(null, 16000);
+                Assert.False(down.IsUp);
+                Assert.True(down.IsStarted);
+                Assert.Equal("SIP OPTION - Time Out", down.Message);
             }
         }
     }

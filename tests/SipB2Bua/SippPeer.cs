@@ -146,3 +146,13 @@ namespace Tests.SipB2Bua
         }
     }
 }
+
+namespace Tests.SipB2Bua
+{
+    /// <summary>
+    /// The SIP tests run one after the other: Mono (6.8) has crashed (SIGSEGV while loading
+    /// assemblies) when several of them started at once.
+    /// </summary>
+    [Xunit.CollectionDefinition("SipB2Bua")]
+    public class SipB2BuaCollection { }
+}

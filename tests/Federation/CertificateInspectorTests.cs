@@ -16,13 +16,7 @@ using Xunit;
 
 namespace Tests.Federation
 {
-    /// <summary>Run alone: with a key pair made per certificate the test host crashed now and then under Mono beside the SIP tests.</summary>
-    [CollectionDefinition("Certificates", DisableParallelization = true)]
-    public class CertificatesCollection
-    {
-    }
-
-    [Collection("Certificates")]
+    [Collection("Federation")]
     public class CertificateInspectorTests
     {
         private static readonly Lazy<AsymmetricCipherKeyPair> s_pair = new Lazy<AsymmetricCipherKeyPair>(() =>

@@ -6,6 +6,7 @@ using Xunit;
 
 namespace Tests.Federation
 {
+    [Collection("Federation")]
     public class DnsManagerTests
     {
         [Theory]

@@ -11,6 +11,13 @@ using Unity;
 
 namespace Tests.Federation
 {
+    /// <summary>
+    /// The federation tests run one after the other and apart from the other collections: Mono (6.8) crashed the test host
+    /// now and then when they started beside the SIP tests (while loading assemblies).
+    /// </summary>
+    [Xunit.CollectionDefinition("Federation", DisableParallelization = true)]
+    public class FederationCollection { }
+
     /// <summary>The server's part the presence checks ask for: the XMPP domain and the user search that tells partners from local users.</summary>
     internal static class FederationHost
     {

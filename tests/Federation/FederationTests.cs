@@ -8,6 +8,7 @@ using Xunit;
 
 namespace Tests.Federation
 {
+    [Collection("Federation")]
     public class ATUriTests
     {
         [Fact]
@@ -55,6 +56,7 @@ namespace Tests.Federation
         }
     }
 
+    [Collection("Federation")]
     public class PresenceDocumentTests
     {
         public static TheoryData<string, string> Statuses => new TheoryData<string, string>
@@ -102,6 +104,7 @@ namespace Tests.Federation
         }
     }
 
+    [Collection("Federation")]
     public class SubscriptionExpiryTests
     {
         [Theory]
@@ -140,6 +143,7 @@ namespace Tests.Federation
         }
     }
 
+    [Collection("Federation")]
     public class InboundSubscriptionChecksTests
     {
         public static TheoryData<string, string, string, string, int> Refused => new TheoryData<string, string, string, string, int>

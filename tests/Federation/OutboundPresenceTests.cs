@@ -8,6 +8,7 @@ using Xunit;
 
 namespace Tests.Federation
 {
+    [Collection("Federation")]
     public class OutboundPresenceTests
     {
         [Fact]

@@ -69,12 +69,7 @@ namespace CALBEREL.Atlas.Connection
                 ? a_objects.Resolve<T>(new DependencyOverride<TCallback>(a_callback),
                     new DependencyOverride<ATCallbackContractWrapper<TCallback>>(new ATCallbackContractWrapper<TCallback>(a_callback)))
                 : null;
-            var wrapper = new ATContractWrapper<T, TCallback>(service);
-            if (service == null && wrapper.AutoThrowInterfaceError)
-            {
-                throw new InvalidOperationException(typeof(T).Name + " is not registered");
-            }
-            return wrapper;
+            return new ATContractWrapper<T, TCallback>(service);
         }
     }
 }

@@ -92,6 +92,12 @@ namespace SIPSorcery.SIP
 
         public SIPTransport() { }
 
+        // Hooks for other parts of this partial class (e.g. before-send/after-receive events).
+        partial void OnRequestOut(ref SIPRequest a_request, SIPEndPoint a_destination);
+        partial void OnResponseOut(ref SIPResponse a_response, SIPEndPoint a_destination);
+        partial void OnRequestIn(ref SIPRequest a_request, SIPEndPoint a_local, SIPEndPoint a_remote);
+        partial void OnResponseIn(ref SIPResponse a_response, SIPEndPoint a_local, SIPEndPoint a_remote);
+
         public IReadOnlyList<SIPChannel> GetSIPChannels() { lock (m_channels) { return m_channels.ToList(); } }
 
         public void AddSIPChannel(SIPChannel a_channel)
@@ -138,6 +144,7 @@ namespace SIPSorcery.SIP
             }
             a_request.LocalSIPEndPoint = channel.ListeningSIPEndPoint;
             a_request.RemoteSIPEndPoint = a_destination;
+            OnRequestOut(ref a_request, a_destination);
             return await Send(channel, a_destination, a_request).ConfigureAwait(false);
         }
 
@@ -153,6 +160,7 @@ namespace SIPSorcery.SIP
             if (destination == null) { return SocketError.HostNotFound; }
             var channel = GetChannel(destination.Protocol);
             if (channel == null || m_shutdown) { return SocketError.NotConnected; }
+            OnResponseOut(ref a_response, destination);
             return await Send(channel, destination, a_response).ConfigureAwait(false);
         }
 
@@ -191,6 +199,7 @@ namespace SIPSorcery.SIP
 
             if (message is SIPResponse response)
             {
+                OnResponseIn(ref response, local, a_remote);
                 var branch = response.Header.Vias.TopViaHeader?.Branch;
                 var tx = GetTransaction(SIPTransaction.GetRequestTransactionId(branch, response.Header.CSeqMethod));
                 if (tx != null) { tx.GotResponse(local, a_remote, response); }
@@ -199,6 +208,7 @@ namespace SIPSorcery.SIP
             }
 
             var request = (SIPRequest)message;
+            OnRequestIn(ref request, local, a_remote);
             var requestBranch = request.Header.Vias.TopViaHeader?.Branch;
             if (request.Method == SIPMethodsEnum.ACK)
             {

@@ -38,12 +38,14 @@ namespace CALBEREL.Atlas.SipB2Bua
 		CALL_SEND_RINGING,
 		CALL_MEDIA_UPDATED,
 		CALL_CANDIDATE_ADDED,
+		UpdateResponseFailed,
+		LocalUpdate,
 		// Spellings the PBX plug-ins use for the same events
 		Error = ERROR, Deleted = DELETE, Disposed = CALL_ORIGINATED, Calling = CALL_ORIGINATED, CallNew = CALL_NEW, CallTrying = CALL_TRYING, Progress = CALL_TRYING,
 		CallRinging = CALL_RINGING, EarlyMedia = CALL_RINGING, CallEstablished = CALL_ESTABLISHED, OfferResponseReceived = CALL_ESTABLISHED, FinalResponse = CALL_ANSWERED,
 		CallRejected = ERROR, OfferResponseFailed = CALL_FAILED, UpdateReceived = CALL_UPDATE, CallDropped = CALL_DROPPED, CallTerminated = CALL_DROPPED, Terminated = CALL_DROPPED,
 		Cxfr = CALL_CLEARED, Disjoining = CALL_CLEARED, CallRedirected = CALL_REDIRECTED, CallTransferred = CALL_TRANSFERRED, CallMediaUpdated = CALL_MEDIA_UPDATED,
-		UpdateResponseReceived = CALL_MEDIA_UPDATED, UpdateResponseFailed, LocalUpdate
+		UpdateResponseReceived = CALL_MEDIA_UPDATED
 	}
 
 	public enum EnumFunction
@@ -109,6 +111,8 @@ namespace CALBEREL.Atlas.SipB2Bua
 		UDP,
 		TCP,
 		TLS,
-		UDPv4 = UDP, TCPv4 = TCP, UDPv6, TCPv6
+		UDPv6,
+		TCPv6,
+		UDPv4 = UDP, TCPv4 = TCP
 	}
 }

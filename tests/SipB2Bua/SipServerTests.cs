@@ -58,6 +58,28 @@ namespace Tests.SipB2Bua
             CALBEREL.Atlas.SipB2Bua.SipB2Bua.Instance.DeleteSipServer(a => { }, name).Wait(5000);
         }
 
+        /// <summary>The plug-ins' protocol spellings (UDPv4/6, TCPv4/6) give a server on that transport.</summary>
+        [Theory]
+        [InlineData(EnumSipProtocol.UDPv6, false)]
+        [InlineData(EnumSipProtocol.TCPv6, true)]
+        public void PlugInProtocolSpellingsStartTheirTransport(EnumSipProtocol a_protocol, bool a_tcp)
+        {
+            if (SipB2BuaLogging.Once) { }
+            var name = "proto-" + Guid.NewGuid().ToString("N");
+            var port = SippPeer.FreePort();
+            Assert.True(CALBEREL.Atlas.SipB2Bua.SipB2Bua.Instance.TryGenerateSipServer(name, new IPEndPoint(IPAddress.Loopback, port),
+                new IPEndPoint(IPAddress.Loopback, SippPeer.FreePort()), null, 20, 20000, a_protocol, out var server, out var msg), msg);
+            try
+            {
+                Assert.True(server.TryStart(out msg), msg);
+                using (var sipp = new SippPeer("uac_options_subscribe.xml", a_tcp, port))
+                {
+                    sipp.AssertSucceeded();
+                }
+            }
+            finally { CALBEREL.Atlas.SipB2Bua.SipB2Bua.Instance.DeleteSipServer(a => { }, name).Wait(5000); }
+        }
+
         [Fact]
         public void InviteGoesToTheClientItNames_OthersAreDropped()
         {

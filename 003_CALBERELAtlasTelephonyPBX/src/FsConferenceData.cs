@@ -1,4 +1,3 @@
-using CALBEREL.Atlas.Telephony.SipLib;
 using System;
 using System.Collections.Generic;
 
@@ -40,6 +39,12 @@ namespace CALBEREL.Atlas.Telephony.PBX
         public enumConferenceRoomStates States { get; set; }
         public enumConferenceRoomStateFlags StateFlags { get; set; }
         public FsConferenceUpdateMode UpdateMode { get; set; }
+
+        public class FsConferenceRoomData
+        {
+            /// <summary>Where a room's dial-in address is shown.</summary>
+            [Flags] public enum AddressDisplayFlags { None = 0, Day = 0x1, XCal = 0x2 }
+        }
 
         /*****************************************************************************************************/
 

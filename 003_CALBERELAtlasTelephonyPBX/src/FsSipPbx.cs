@@ -23,6 +23,9 @@ using CALBEREL.Atlas.Telephony.FreeSwitchXmlLib.Common;
 using CALBEREL.Atlas.Telephony.FreeSwitchXmlLib;
 using System.Linq;
 using CALBEREL.Atlas.Telephony.FreeSwitchXmlLib.LogConfiguration;
+using enumPBXStates = CALBEREL.Atlas.Telephony.PBX.Pbx.PbxState;
+using enumLogCommand = CALBEREL.Atlas.Telephony.enumLogCommands;
+using enumSimpleLineStates = CALBEREL.Atlas.Telephony.PBX.Line.LineState;
 
 namespace CALBEREL.Atlas.Telephony.PBX
 {
@@ -2269,8 +2272,8 @@ namespace CALBEREL.Atlas.Telephony.PBX
             var l_lines = base.Lines.Snapshot;
             l_stateDesc.Add(String.Format("    Lines (Count/Open/Inservice): {0} / {1} / {2}",
                                           l_lines.Count,
-                                          l_lines.Count(x => (x.SimpleState & Telephony.enumSimpleLineStates.LSS_OPENED) != 0),
-                                          l_lines.Count(x => (x.SimpleState & Telephony.enumSimpleLineStates.LSS_INSERVICE) != 0)
+                                          l_lines.Count(x => (x.SimpleState & enumSimpleLineStates.LSS_OPENED) != 0),
+                                          l_lines.Count(x => (x.SimpleState & enumSimpleLineStates.LSS_INSERVICE) != 0)
                                           ));
           }
           return l_stateDesc.ToArray();

@@ -8,10 +8,8 @@ using System.Xml.Serialization;
 using System.Threading.Tasks;
 
 using CALBEREL.Atlas.Telephony;
-using CALBEREL.Atlas.Telephony.PBX.CB;
 using CALBEREL.Atlas.Telephony.PBX.FreeSwitch;
 using CALBEREL.Atlas.Telephony.FreeSwitchXmlLib;
-using CALBEREL.Atlas.Telephony.PBX.FreeSwitch.Event.ChannelEvent;
 using CALBEREL.Atlas.Telephony.PBX.FreeSwitch.Helper;
 using CALBEREL.Atlas.Telephony.PBX.FreeSwitch.Log;
 

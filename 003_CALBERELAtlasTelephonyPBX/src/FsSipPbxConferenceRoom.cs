@@ -4,13 +4,15 @@ using System.ComponentModel;
 using Timers = System.Timers;
 using System.Threading;
 using CALBEREL.Atlas.Telephony.PBX.FreeSwitch.Log;
-using CALBEREL.Atlas.Telephony.PBX.CB;
 using System.Linq;
+using static CALBEREL.Atlas.Telephony.PBX.FreeSwitch.Log.Log;
 using CALBEREL.Atlas.Telephony.FreeSwitchXmlLib.ConferenceHelper;
+using CALBEREL.Atlas.Telephony.FreeSwitchXmlLib;
 
 namespace CALBEREL.Atlas.Telephony.PBX 
 {
     using CALBEREL.Atlas.Telephony.PBX.FreeSwitch;
+    using LogPrio = CALBEREL.Atlas.Telephony.PBX.FreeSwitch.Log.Log.Prio;
 
     /// <summary>
     /// XCC side representations of a sip conference room session

@@ -3,16 +3,16 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Timers;
-using CALBEREL.Atlas.Telephony.PBX.CB;
 using CALBEREL.Atlas.Telephony.PBX.FreeSwitch;
 using CALBEREL.Atlas.Telephony.PBX.FreeSwitch.Log;
-using CALBEREL.Atlas.Telephony.PBX.SipB2Bua;
 using log = CALBEREL.Atlas.Telephony.PBX.FreeSwitch.Log;
 using CALBEREL.Atlas.Telephony.PBX.FreeSwitch.Helper;
 using CALBEREL.Atlas.Telephony.FreeSwitchXmlLib;
 using CALBEREL.Atlas.Telephony.FreeSwitchXmlLib.ConferenceHelper;
 using static CALBEREL.Atlas.Telephony.PBX.FreeSwitch.SessionConferenceEventArgs;
 using System.Diagnostics.CodeAnalysis;
+using enumPbxStates = CALBEREL.Atlas.Telephony.PBX.Pbx.PbxState;
+using enumSimpleLineStates = CALBEREL.Atlas.Telephony.PBX.Line.LineState;
 namespace CALBEREL.Atlas.Telephony.PBX
 {
     // -----------------------------------------------------------------------------
@@ -761,7 +761,7 @@ namespace CALBEREL.Atlas.Telephony.PBX
             // becomes one extra profile parameter, named by the rest of the property name. For
             // example, "Conference_max-members" with value "10" adds max-members=10. A failure on
             // one index is logged and the loop moves on to the next.
-            for (int i = 0; i <= Properties.Count; i++)
+            for (int i = 0; i < Properties.Count; i++)
             {
                 try
                 {

@@ -64,6 +64,15 @@ namespace System.ServiceProcess
             get { ReadState(); return m_name; }
         }
 
+        /// <summary>The installed services have no display name of their own here: the service name.</summary>
+        public string DisplayName => ServiceName;
+
+        /// <summary>false for a service marked refuses-stop, or one not running.</summary>
+        public bool CanStop
+        {
+            get { string[] state = ReadState(); return Status == ServiceControllerStatus.Running && !(state.Length > 1 && state[1] == "refuses-stop"); }
+        }
+
         public ServiceControllerStatus Status
         {
             get

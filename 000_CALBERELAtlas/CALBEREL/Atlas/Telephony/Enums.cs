@@ -40,6 +40,8 @@ namespace CALBEREL.Atlas.Telephony
         Held = 0x800,
         CriticalError = CallControlOutOfService,
         InAllCases = LineAvailable | Capability_Pickup | Active | Ringing | Held,
+        LS_UNKNOWN = None, LS_IDLE = Idle, LS_ONHOOK = Idle, SON = AccessEnabled, SO_FORWARDINGALL = LineAvailable, LSA_ALLOWSINCOMINGCALLS = LineAvailable,
+        LSA_ALLOWSOUTGOINGCALLS = LineAvailable, LSA_OUTOFSERVICE = LineOutOfService, LS_DISABLED = LineOutOfService, LS_ERROR_HW = CallControlOutOfService,
     }
 
     [Flags]
@@ -48,6 +50,7 @@ namespace CALBEREL.Atlas.Telephony
         Undefined = 0,
         Initializing = 0x1,
         Idle = 0x2,
+        Disconnected = Idle,
         OnAlerting = 0x4,
         Dialing = 0x8,
         Collecting = 0x10,
@@ -104,6 +107,7 @@ namespace CALBEREL.Atlas.Telephony
         ToVoiceMail = VoiceMail,
         Park = 0x800,
         Split = 0x4000,
+        none = None, TM_BLIND = Blind, TM_ATTENDED = Consultative,
     }
 
     [Flags]
@@ -118,6 +122,8 @@ namespace CALBEREL.Atlas.Telephony
         AlwaysForward = 0x20,
         DND = 0x40,
         CallControl = 0x80,
+        TransferEnlargedShow = 0x100,
+        FT_CFNOANSWER = TransferEnlargedShow,
     }
 
     public enum enumFeatureStates
@@ -126,6 +132,7 @@ namespace CALBEREL.Atlas.Telephony
         Disabled = 1,
         Enabled = 2,
         Toogle = 3,
+        SON = Enabled, SOFF = Disabled,
     }
 
     [Flags]
@@ -150,6 +157,7 @@ namespace CALBEREL.Atlas.Telephony
         Service = 0x20,
         TransferList = 0x40,
         ConfList = 0x80,
+        SupportsPrivateChat = 0x100, SupportsIModerate = 0x200, SupportsBackgroundMusic = 0x400, Readonly = 0x800,
         All_BroadSoft = TrackingID | PartnerName | InitialAddr | DisplayedName | Priority | Service | TransferList | ConfList,
     }
 
@@ -166,14 +174,16 @@ namespace CALBEREL.Atlas.Telephony
 
     [Flags] public enum enumCallChange { None = 0, State = 0x1, Flags = 0x2, Number = 0x4, Info = 0x8 }
     [Flags] public enum enumLineChange { None = 0, State = 0x1, Feature = 0x2 }
-    [Flags] public enum enumPhoneChange { Empty = 0 }
+    [Flags] public enum enumPhoneChange { Empty = 0, None = Empty }
     [Flags] public enum enumAgentChange { Empty = 0 }
     [Flags] public enum enumEventFilter { None = 0, Line = 0x1, Call = 0x2, Feature = 0x4, All = Line | Call | Feature }
     [Flags] public enum enumPickup { Empty = 0 }
     [Flags] public enum enumLinePickupFlags { None = 0, Directed = 0x1 }
 
-    public enum enumLogModes2 { Off = 0, Normal = 1, Append = 2 }
-    public enum enumLogCommands { None = 0, Flush = 1, Reopen = 2 }
+    public enum enumLogModes2 { Off = 0, Normal = 1, Append = 2, LOG_MODE2_NORMAL = Normal, LOG_MODE2_ADD_UNIQUE_HASH = 0x4, LOG_MODE2_ADD_ALWAYS_UNIQUE_HASH = 0x8 }
+    public enum enumLogCommands { None = 0, Flush = 1, Reopen = 2, Unknown = None }
+    /// <summary>Log levels as the trace levels they are passed as.</summary>
+    public enum enumLogLevel { Off = 0, Error = 1, Warning = 2, Progress = 3, Debug = 4 }
 
     public enum enumTelErrors
     {
@@ -200,6 +210,10 @@ namespace CALBEREL.Atlas.Telephony
         Hold_Failed_Pbx,
         Transfer_Failed_Pbx,
         Conference_Failed_Pbx,
+        FSTC_NOT_REGISTERED, FSTC_OUT_OF_SERVICE, FSTC_INVALID_DIALING_STANDARD, FSTC_INVALID_CAPABILITY_CONFIG, FSTC_INVALID_LINE_CONFIG,
+        FSTC_INVALID_CAPABILITY_LIST, FSTC_MISSING_CAPABILITY_LIST, FSTC_CAPABILITY_LIST_FULL, FSTC_DUPLICATE_CAPABILITY, FSTC_CAPABILITY_NOT_FOUND,
+        FSTC_TRANSFER_FAILED, FSTC_DUPLICATE_CONNECTION,
+        CTEC_NOERROR = Success, CTEC_GENERAL = Error, NOT_ONLINE = Line_OutOfService, NO_DEVICE_CAPS = Line_Not_Supported,
     }
 
     public static class CSTA

@@ -14,10 +14,10 @@ namespace CALBEREL.Atlas.Telephony
     /// <summary>A named, typed setting of a pbx or line.</summary>
     public class Property
     {
-        public enum PropertyType { Integer, String, Boolean, TelGuid }
+        public enum PropertyType { Integer, String, Boolean, TelGuid, Int = Integer, Bool = Boolean, GUID = TelGuid, TYPE_INT = Integer, TYPE_STRING = String, TYPE_BOOLEAN = Boolean, TypeLong = Integer, TypeString = String, TypeBool = Boolean, TypeGuid = TelGuid }
 
         [Flags]
-        public enum PropertyFlag { Empty = 0, ReadOnly = 0x1, AlwaysReadOnly = 0x2, AlwaysWriteOnly = 0x4 }
+        public enum PropertyFlag { Empty = 0, ReadOnly = 0x1, AlwaysReadOnly = 0x2, AlwaysWriteOnly = 0x4, CfgDlgOnly = 0x8, IgnoreForConfig = 0x10, NoConfig = 0x20, Invisible = 0x40, System = 0x80, None = Empty }
 
         private object m_value;
 
@@ -168,6 +168,9 @@ namespace CALBEREL.Atlas.Telephony
                 throw new TelException(enumTelErrors.InvalidParameter, null, "Unknown property " + a_name);
             }
         }
+
+        public int Count => m_props.Count;
+        public Property this[int a_index] => m_props.Values.ElementAt(a_index);
 
         public bool Contains(string a_name) => a_name != null && m_props.ContainsKey(a_name);
 

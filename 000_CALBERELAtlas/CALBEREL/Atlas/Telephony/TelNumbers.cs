@@ -188,6 +188,8 @@ namespace CALBEREL.Atlas.Telephony
         public string AreaCode { get; set; } = string.Empty;
         public string HomeNumber { get; set; } = string.Empty;
         public int InternalCnoLength { get; set; }
+        /// <summary>Settings are kept in memory only, not stored.</summary>
+        public bool DisableRegistryStorage { get; set; }
         public string InternationalDialPrefix { get; set; } = "00";
         public string LongDistanceDialPrefix { get; set; } = "0";
 

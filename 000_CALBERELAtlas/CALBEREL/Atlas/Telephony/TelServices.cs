@@ -149,6 +149,14 @@ namespace CALBEREL.Atlas.Telephony
 
     public static class TelServices
     {
+        /// <summary>Runs a_func on a multi-threaded apartment thread (the calling one if it is such) and returns its result.</summary>
+        public static T InvokeOnMTA<T>(Func<T> a_func)
+        {
+            if (System.Threading.Thread.CurrentThread.GetApartmentState() == System.Threading.ApartmentState.MTA)
+                return a_func();
+            return System.Threading.Tasks.Task.Run(a_func).GetAwaiter().GetResult();
+        }
+
         public static class AssemblyInfo
         {
             public static string FileVersion =>

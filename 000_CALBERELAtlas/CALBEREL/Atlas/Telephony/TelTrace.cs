@@ -62,6 +62,34 @@ namespace CALBEREL.Atlas.Telephony
             }
         }
 
+        /// <summary>Opens the log file at the level of a_levels; a_uniqueName adds the process id to the file name.</summary>
+        public void EnableFileTrace(string a_file, SourceLevels a_levels, bool a_append, bool a_uniqueName)
+        {
+            var level = a_levels == SourceLevels.Off ? TraceLevel.Off : (a_levels & SourceLevels.Verbose) == SourceLevels.Verbose ? TraceLevel.Verbose
+                : (a_levels & SourceLevels.Information) == SourceLevels.Information ? TraceLevel.Info
+                : (a_levels & SourceLevels.Warning) == SourceLevels.Warning ? TraceLevel.Warning : TraceLevel.Error;
+            if (a_uniqueName && !string.IsNullOrEmpty(a_file))
+                a_file = Path.Combine(Path.GetDirectoryName(a_file) ?? "", Path.GetFileNameWithoutExtension(a_file) + "_" + Process.GetCurrentProcess().Id + Path.GetExtension(a_file));
+            EnableFileTrace(a_file, level, a_append);
+        }
+
+        /// <summary>Runs a log command (enumLogCommands): flush, or reopen the file.</summary>
+        public void ExecuteLogCommand(int a_command)
+        {
+            switch ((enumLogCommands)a_command)
+            {
+                case enumLogCommands.Flush:
+                    Flush();
+                    break;
+                case enumLogCommands.Reopen:
+                    var file = FileName;
+                    var level = Level;
+                    DisableFileTrace();
+                    EnableFileTrace(file, level);
+                    break;
+            }
+        }
+
         public void DisableFileTrace()
         {
             lock (m_lock)

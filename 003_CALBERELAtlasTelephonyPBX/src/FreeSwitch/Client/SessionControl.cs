@@ -70,8 +70,8 @@ namespace CALBEREL.Atlas.Telephony.PBX.FreeSwitch
         public string XccSatelliteGuid { get; private set; }
         public string ConferenceAccessNumber { get; private set; }
         /// <summary>FreeSWITCH's automatic ACL lists for the local IPv4 networks and the IPv4 WAN.</summary>
-        public string LocalIPv4ACL => "localnet.auto";
-        public string WanIPv4ACL => "wan_v4.auto";
+        public string LocalIPv4ACL { get; set; } = "localnet.auto";
+        public string WanIPv4ACL { get; set; } = "wan_v4.auto";
 
         /// <summary>Whether the switch reported the leg on hold (CHANNEL_HOLD without CHANNEL_UNHOLD since).</summary>
         internal bool IsHeld(string a_legUuid) => !string.IsNullOrEmpty(a_legUuid) && m_heldLegs.ContainsKey(a_legUuid);

@@ -19,6 +19,7 @@ namespace CALBEREL.Atlas.Telephony.PBX.FreeSwitch.Log
             Notice = 5, LOG_NOTICE = Notice, High = Notice, HIGH_PRIO = Notice, IMPORTANT = Notice, NORMAL = Notice, Normal = Notice,
             Info = 6, INFO = Info, Information = Info, LOG_INFORMATIONAL = Info, MIDDLE_PRIO = Info, Progress = Info, Default = Info,
             Debug = 7, DEBUG = Debug, VERBOSE = Debug, LOG_DEBUG = Debug,
+            Trace = 8,
         }
 
         /// <summary>"file(line):member(...)" of the caller; callers may also name the member and line themselves.</summary>

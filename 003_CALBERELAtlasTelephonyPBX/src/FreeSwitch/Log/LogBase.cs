@@ -40,6 +40,8 @@ namespace CALBEREL.Atlas.Telephony.PBX.FreeSwitch.Log
                 Emit(a_prio, a_fileInfo, a_message?.Invoke());
         }
 
+        public void Write(string a_fileInfo, Log.Prio a_prio, Func<Exception> a_exception) => Write(a_fileInfo, a_prio, () => a_exception?.Invoke()?.ToString());
+
         public void Write(string a_fileInfo, Exception a_exception)
             => Write(a_fileInfo, Log.Prio.Error, () => a_exception?.ToString());
 

@@ -8,14 +8,17 @@ namespace CALBEREL.Atlas.Telephony.PBX.FreeSwitch.Log
     {
         /// <summary>The telephony trace the lines go to.</summary>
         public TelTrace Trace { get; protected set; }
+        /// <summary>Where the lines go when not to Trace itself (a line's trace client).</summary>
+        protected ITelTrace Sink { get; set; }
 
         partial void TraceLine(Log.Prio a_prio, string a_line, ref bool a_written)
         {
-            if (Trace == null)
+            var sink = Sink ?? Trace;
+            if (sink == null)
                 return;
             var level = a_prio <= Log.Prio.Error ? TraceLevel.Error : a_prio == Log.Prio.Warning ? TraceLevel.Warning
                 : a_prio <= Log.Prio.Info ? TraceLevel.Info : TraceLevel.Verbose;
-            Trace.Write(level, Prefix, a_line);
+            sink.Write(level, Prefix, a_line);
             a_written = true;
         }
     }
@@ -29,6 +32,6 @@ namespace CALBEREL.Atlas.Telephony.PBX.FreeSwitch.Log
 
     public partial class XccLineLog
     {
-        public XccLineLog(TelTrace a_trace, string a_prefix) : base(a_prefix ?? "") { Trace = a_trace; }
+        public XccLineLog(ITelTrace a_trace, string a_prefix) : base(a_prefix ?? "") { Trace = a_trace as TelTrace; Sink = a_trace; }
     }
 }

@@ -141,6 +141,7 @@ namespace CALBEREL.Atlas.Telephony.PBX
         }
 
         protected void FireOnSuccess(string a_async, Guid? a_guid = null) => Line?.FireOnSuccess(a_async, a_guid);
+        protected void FireOnSuccess(object a_data, string a_async) => Line?.FireOnSuccess(a_data, a_async);
         protected void FireOnLineError(enumTelErrors a_error, string a_message = null, string a_async = null) => Line?.FireOnLineError(a_error, a_message, a_async);
         protected void FireOnCallNewFailed(Guid a_guidCall, enumTelErrors a_error, string a_message = null, string a_async = null) => Line?.FireOnCallNewFailed(a_guidCall, a_error, a_message, a_async);
 

@@ -19,6 +19,7 @@ namespace CALBEREL.Atlas.Telephony.PBX
             Inservice = Open | 0x2,
             MonitorActive = 0x10,
             MonitorFailed = 0x20,
+            LSS_OPENED = Open, LSS_INSERVICE = Inservice, Active = Open,
         }
 
         public class LineStateObject
@@ -44,6 +45,9 @@ namespace CALBEREL.Atlas.Telephony.PBX
         public object SyncRoot { get; } = new object();
         public LineStateObject StateObject { get; } = new LineStateObject();
         public CnoServiceClass CnoService { get; set; }
+        /// <summary>The line hosts conference rooms (set by the plug-in when it opens such a line).</summary>
+        public bool IsConferenceLine { get; private set; }
+        protected void EnableConferenceLine() => IsConferenceLine = true;
         public string LineName => Properties?[Prop.LineName].GetValue<string>();
 
         /// <summary>Open once access is enabled; in service while available and not out of service.</summary>
@@ -111,6 +115,7 @@ namespace CALBEREL.Atlas.Telephony.PBX
         public virtual void MakeCall(string a_destination, Guid a_guidCall, string a_async) => throw new TelException(enumTelErrors.Line_Not_Supported, Pbx);
         public virtual void MakeVoiceMailCall(Guid a_guidCall, string a_async) => throw new TelException(enumTelErrors.Line_Not_Supported, Pbx);
         public virtual void LinePickupCall(string a_targetAddressOrGroupID, bool a_isAddress, Guid a_guidCall, string a_async) => throw new TelException(enumTelErrors.Line_Not_Supported, Pbx);
+        public virtual void GetFeature(enumFeatures a_type, out enumFeatureStates a_state, out object a_data) => throw new TelException(enumTelErrors.Line_Not_Supported, Pbx);
         public virtual void SetFeature(enumFeatures a_type, enumFeatureStates a_state, object a_data, string a_async) => throw new TelException(enumTelErrors.Line_Not_Supported, Pbx);
         /// <summary>Called after a call fired its state.</summary>
         protected internal virtual void HandleOnCallState(BaseCall a_call, bool a_changed) { }
@@ -137,6 +142,13 @@ namespace CALBEREL.Atlas.Telephony.PBX
                 return (call, true);
             }
         }
+
+        /// <summary>A new call made by CreateCall(a_state) under a_guid (a new guid when empty).</summary>
+        protected internal ICall CreateNewCall(Guid a_guid, object a_state) => FindOrCreateNewCall<BaseCall>(c => false, a_guid, a_state).call as ICall;
+
+        /// <summary>The conference members of a user in the rooms of this line.</summary>
+        public List<ConferenceMemberCall> FindConferenceMembers(Guid a_userId)
+            => SnapshotCalls.OfType<ConferenceMemberCall>().Where(m => m.ConferenceMemberData.UserId == a_userId).ToList();
 
         internal void RemoveCall(BaseCall a_call) { lock (m_calls) m_calls.Remove(a_call); }
 
@@ -203,7 +215,7 @@ namespace CALBEREL.Atlas.Telephony.PBX
             return s;
         }
 
-        public bool FireOnLineState(enumLineStates a_state)
+        public bool FireOnLineState(enumLineStates a_state, object a_reason = null)
         {
             if (StateObject.State == a_state)
                 return false;
@@ -221,18 +233,22 @@ namespace CALBEREL.Atlas.Telephony.PBX
         public void FireOnSuccess(string a_async, Guid? a_guid = null)
             => RaiseOrQueue(new TelEventArgs { Kind = TelEventKind.Success, Line = this, Async = a_async, Guid = a_guid ?? Guid.Empty });
 
+        /// <summary>Success of a_async with its result data (e.g. the guids of the calls it made).</summary>
+        public void FireOnSuccess(object a_data, string a_async)
+            => RaiseOrQueue(new TelEventArgs { Kind = TelEventKind.Success, Line = this, Async = a_async, Data = a_data });
+
         public void FireOnCallNewFailed(Guid a_guidCall, enumTelErrors a_error, string a_message = null, string a_async = null)
             => RaiseOrQueue(new TelEventArgs { Kind = TelEventKind.CallNewFailed, Line = this, Guid = a_guidCall, Error = a_error, Text = a_message, Async = a_async });
 
         /// <summary>Stores and reports a feature state; a_data holds the forwardings (FwdItems options).</summary>
-        public void FireOnLineFeature(enumFeatures a_type, enumFeatureStates a_state, string a_data = null)
+        public void FireOnLineFeature(enumFeatures a_type, enumFeatureStates a_state, string a_data = null, string a_async = null)
         {
             var items = new FwdItems();
             items.Parse(a_type, a_state, new TelOptions(a_data));
             if (items.Count == 0)
                 items.Add(new FwdItem { Type = a_type, State = a_state });
             lock (m_features) m_features[a_type] = items;
-            RaiseOrQueue(new TelEventArgs { Kind = TelEventKind.LineFeature, Line = this, Feature = a_type, FeatureState = a_state, Text = a_data });
+            RaiseOrQueue(new TelEventArgs { Kind = TelEventKind.LineFeature, Line = this, Feature = a_type, FeatureState = a_state, Text = a_data, Async = a_async });
         }
 
         /// <summary>The last reported forwardings of a feature (a copy of the list); empty if none.</summary>

@@ -17,6 +17,7 @@ namespace CALBEREL.Atlas.Telephony.PBX
             Connected = 0x1,
             Inservice = Connected | 0x2,
             ConnectionLost = Connected | 0x4,
+            InService = Inservice, Open = Connected, Opened = Connected, Initial = Disconnected, Closed = Disconnected, IS_UNAVAIL = 0x4,
         }
 
         public PbxState State { get; private set; } = PbxState.Disconnected;
@@ -133,16 +134,24 @@ namespace CALBEREL.Atlas.Telephony.PBX
             a_line.Deinit();
         }
 
-        /// <summary>Applies the log settings to the trace: a file and a level (TraceLevel), or off.</summary>
-        public virtual void SetLogging(string a_file, enumLogModes2 a_mode, int a_level)
+        /// <summary>Applies the log settings to the trace: a file and a level (TraceLevel), or off; returns the level as source levels.</summary>
+        protected virtual SourceLevels SetLogging(string a_file, enumLogModes2 a_mode, int a_level)
         {
             if (a_mode == enumLogModes2.Off || string.IsNullOrWhiteSpace(a_file))
                 Trace.DisableFileTrace();
             else if (Trace.FileName == null || !string.Equals(Trace.FileName, a_file, StringComparison.OrdinalIgnoreCase) || Trace.Level != (TraceLevel)a_level)
                 Trace.EnableFileTrace(a_file, (TraceLevel)a_level);
+            switch ((TraceLevel)a_level)
+            {
+                case TraceLevel.Error: return SourceLevels.Error;
+                case TraceLevel.Warning: return SourceLevels.Warning;
+                case TraceLevel.Info: return SourceLevels.Information;
+                case TraceLevel.Verbose: return SourceLevels.Verbose;
+                default: return SourceLevels.Off;
+            }
         }
 
-        public virtual void ExecuteLogCommand(int a_command)
+        protected virtual void ExecuteLogCommand(int a_command)
         {
             switch ((enumLogCommands)a_command)
             {
@@ -158,19 +167,24 @@ namespace CALBEREL.Atlas.Telephony.PBX
             }
         }
 
-        /// <summary>Sets the pbx state and reports it; returns false if unchanged.</summary>
-        protected bool FireOnPbxState(PbxState a_state)
+        /// <summary>With this set, a state other than in service is reported only with a description (why it is out of service).</summary>
+        protected bool m_enableOutOfServiceEventWithValidDescriptionOnly;
+
+        /// <summary>Sets the pbx state and reports it (with a description, e.g. why it is out of service); returns false if unchanged.</summary>
+        protected bool FireOnPbxState(PbxState a_state, string a_description = null)
         {
             if (State == a_state)
                 return false;
             SetState(a_state);
-            Trace?.TRACE_Information(() => "PbxState=" + a_state);
-            Raise(new TelEventArgs { Kind = TelEventKind.PbxState, PbxState = a_state });
+            Trace?.TRACE_Information(() => "PbxState=" + a_state + " " + a_description);
+            if (m_enableOutOfServiceEventWithValidDescriptionOnly && a_state != PbxState.Inservice && a_state != PbxState.Connected && string.IsNullOrEmpty(a_description))
+                return true;
+            Raise(new TelEventArgs { Kind = TelEventKind.PbxState, PbxState = a_state, Text = a_description });
             return true;
         }
 
         /// <summary>Sets the state of every line.</summary>
-        protected void FireOnLineState(enumLineStates a_state)
+        protected void FireOnLineState(enumLineStates a_state, object a_reason = null)
         {
             foreach (var line in Lines.Snapshot)
                 line.FireOnLineStateFromPbx(a_state);

@@ -15,6 +15,14 @@ namespace CALBEREL.Atlas.Telephony.PBX
         CallNumber,
         CallInfo,
         CallIdle,
+        ConferenceRoomState,
+        ConferenceRoomData,
+        ConferenceRoomClose,
+        ConferenceMemberState,
+        ConferenceMemberData,
+        ConferenceMemberKicked,
+        ConferenceMemberClose,
+        ConferenceSecurityChanged,
     }
 
     /// <summary>One event a pbx, line or call reports to its owner (the server's pbx manager).</summary>
@@ -56,7 +64,7 @@ namespace CALBEREL.Atlas.Telephony.PBX
                 case TelEventKind.CallNumber: return $"{who}: Number {NumberType} '{Number}' '{Name}' flags={CallFlags}";
                 case TelEventKind.CallInfo: return $"{who}: Info {Info} {Data}";
                 case TelEventKind.CallIdle: return $"{who}: Idle";
-                default: return $"{who}: {Kind}";
+                default: return $"{who}: {Kind} {Text}".TrimEnd();
             }
         }
     }

@@ -86,7 +86,7 @@ namespace CALBEREL.Atlas.Telephony.PBX
       l_props.Add(new TelProperty("FreeSwitchHost", Property.PropertyType.String, Property.PropertyFlag.IgnoreForConfig, ""));
       l_props.Add(new TelProperty("FreeSwitchHostSshUser", Property.PropertyType.String, Property.PropertyFlag.IgnoreForConfig, ""));
       l_props.Add(new TelProperty("FreeSwitchHostSshPasswd", Property.PropertyType.String, Property.PropertyFlag.IgnoreForConfig, ""));
-      l_props.Add(new TelProperty("FreeSwitchHostSshPort", Property.PropertyType.String, Property.PropertyFlag.IgnoreForConfig, 0));
+      l_props.Add(new TelProperty("FreeSwitchHostSshPort", Property.PropertyType.Int, Property.PropertyFlag.IgnoreForConfig, 0));
       l_props.Add(new TelProperty("FreeSwitchInstallDir", Property.PropertyType.String, Property.PropertyFlag.IgnoreForConfig, ""));
       l_props.Add(new TelProperty("FreeSwitchGateway", Property.PropertyType.String, Property.PropertyFlag.IgnoreForConfig, ""));
       l_props.Add(new TelProperty("FreeSwitchPort", Property.PropertyType.Int, Property.PropertyFlag.IgnoreForConfig, 8021));
@@ -1102,17 +1102,56 @@ namespace CALBEREL.Atlas.Telephony.PBX
     // -------------------------------------------------------------------------
     #region private data
     // -------------------------------------------------------------------------
+    // The registry configuration (EnableRegCfg): the switch's host and port and the one conference line, under
+    // HKEY_CURRENT_USER\Software\CALBEREL\Telephony\FsSipPbx. Without that key there is no configuration.
+    const string RegCfgKey = @"Software\CALBEREL\Telephony\FsSipPbx";
+
     bool ReadRegConfig(out string a_host, out int a_port, out string a_lineName, out string a_lineAddress)
     {
       a_host = null;
       a_port = 0;
       a_lineName = null;
       a_lineAddress = null;
+      try
+      {
+        using (var l_key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(RegCfgKey))
+        {
+          if (l_key == null)
+            return false;
+          a_host = (string)l_key.GetValue("Host", string.Empty);
+          a_port = (int)l_key.GetValue("Port", (int)Properties["FreeSwitchPort"].DefaultValue);
+          a_lineName = (string)l_key.GetValue("LineName", string.Empty);
+          a_lineAddress = (string)l_key.GetValue("LineAddress", string.Empty);
+          return true;
+        }
+      }
+      catch (Exception e)
+      {
+        Log.Write(Log.FileInfo(), e);
+      }
       return false;
     }
 
     bool WriteRegConfig(string a_host, string a_port, string a_lineName, string a_lineAddress)
     {
+      // The port must be a number; nothing is written otherwise.
+      if (!int.TryParse(a_port, out int l_port))
+        return false;
+      try
+      {
+        using (var l_key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(RegCfgKey))
+        {
+          l_key.SetValue("Host", a_host ?? string.Empty);
+          l_key.SetValue("Port", l_port);
+          l_key.SetValue("LineName", a_lineName ?? string.Empty);
+          l_key.SetValue("LineAddress", a_lineAddress ?? string.Empty);
+          return true;
+        }
+      }
+      catch (Exception e)
+      {
+        Log.Write(Log.FileInfo(), e);
+      }
       return false;
     }
     #endregion

@@ -394,23 +394,23 @@ public sealed class FsSipPbxConferenceMember : ConferenceMemberCall
 
                 Log.Write(Log.FileInfo(), Log.Prio.High, "Start update ConferenceMemberStateFlags");
                 Log.Write(Log.FileInfo(), Log.Prio.High, memberStateFlags.ToString());
-                if (memberStateFlags.HasFlag(enumConferenceMemberStateFlags.Mute) && a_member.property.flags.HasFlag(ConfMemberFlags.hear))
+                if (memberStateFlags.HasFlag(enumConferenceMemberStateFlags.Mute) && a_member.property.flags.HasFlag(ConfMemberFlags.speak))
                 {
                     memberStateFlags &= ~enumConferenceMemberStateFlags.Mute;
                     memberCaps |= enumConferenceMemberCaps.Unmute;
                 }
-                else if (!memberStateFlags.HasFlag(enumConferenceMemberStateFlags.Mute) && !a_member.property.flags.HasFlag(ConfMemberFlags.hear))
+                else if (!memberStateFlags.HasFlag(enumConferenceMemberStateFlags.Mute) && !a_member.property.flags.HasFlag(ConfMemberFlags.speak))
                 {
                     memberStateFlags |= enumConferenceMemberStateFlags.Mute;
                     memberCaps |= enumConferenceMemberCaps.Unmute;
                 }
 
-                if (memberStateFlags.HasFlag(enumConferenceMemberStateFlags.Deaf) && a_member.property.flags.HasFlag(ConfMemberFlags.speak))
+                if (memberStateFlags.HasFlag(enumConferenceMemberStateFlags.Deaf) && a_member.property.flags.HasFlag(ConfMemberFlags.hear))
                 {
                     memberStateFlags &= ~enumConferenceMemberStateFlags.Deaf;
                     memberCaps |= enumConferenceMemberCaps.Undeaf;
                 }
-                else if (!memberStateFlags.HasFlag(enumConferenceMemberStateFlags.Deaf) && !a_member.property.flags.HasFlag(ConfMemberFlags.speak))
+                else if (!memberStateFlags.HasFlag(enumConferenceMemberStateFlags.Deaf) && !a_member.property.flags.HasFlag(ConfMemberFlags.hear))
                 {
                     memberStateFlags |= enumConferenceMemberStateFlags.Deaf;
                     memberCaps |= enumConferenceMemberCaps.Undeaf;

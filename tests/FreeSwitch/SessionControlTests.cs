@@ -11,6 +11,7 @@ using Xunit;
 namespace Tests.FreeSwitch
 {
     /// <summary>The FreeSWITCH session client against the event-socket stand-in (one class: the session is a singleton).</summary>
+    [Collection("FreeSWITCH session")]
     public partial class SessionControlTests : IDisposable
     {
         private static readonly TimeSpan Wait = TimeSpan.FromSeconds(10);

@@ -1,4 +1,4 @@
-// Not built yet: needs the telephony framework's RegExpArray (000_CALBERELAtlas). It joins the build with the rest of part 003.
+// The gateway data that needs the telephony framework's RegExpArray (000_CALBERELAtlas).
 using System;
 
 namespace CALBEREL.Atlas.Telephony.PBX.FreeSwitch

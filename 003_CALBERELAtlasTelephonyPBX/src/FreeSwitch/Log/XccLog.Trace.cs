@@ -1,5 +1,4 @@
-// Not built yet: needs the telephony framework's TelTrace (000_CALBERELAtlas). It joins the build with the rest of part 003;
-// until then log lines go to System.Diagnostics.Trace (LogBase.Emit).
+// The logs on the telephony framework's traces (000_CALBERELAtlas): a log with a trace writes its lines there.
 using System.Diagnostics;
 
 namespace CALBEREL.Atlas.Telephony.PBX.FreeSwitch.Log

@@ -17,7 +17,9 @@ namespace CALBEREL.Atlas.Telephony.PBX
             Connected = 0x1,
             Inservice = Connected | 0x2,
             ConnectionLost = Connected | 0x4,
-            InService = Inservice, Open = Connected, Opened = Connected, Initial = Disconnected, Closed = Disconnected, IS_UNAVAIL = 0x4,
+            // Started, not yet in service (a bit of its own: in service replaces it).
+            Opened = 0x8, Open = Opened,
+            InService = Inservice, Initial = Disconnected, Closed = Disconnected, IS_UNAVAIL = 0x4,
         }
 
         public PbxState State { get; private set; } = PbxState.Disconnected;
@@ -167,7 +169,7 @@ namespace CALBEREL.Atlas.Telephony.PBX
             }
         }
 
-        /// <summary>With this set, a state other than in service is reported only with a description (why it is out of service).</summary>
+        /// <summary>With this set, an out of service state (IS_UNAVAIL) is reported only with a description (why).</summary>
         protected bool m_enableOutOfServiceEventWithValidDescriptionOnly;
 
         /// <summary>Sets the pbx state and reports it (with a description, e.g. why it is out of service); returns false if unchanged.</summary>
@@ -177,7 +179,7 @@ namespace CALBEREL.Atlas.Telephony.PBX
                 return false;
             SetState(a_state);
             Trace?.TRACE_Information(() => "PbxState=" + a_state + " " + a_description);
-            if (m_enableOutOfServiceEventWithValidDescriptionOnly && a_state != PbxState.Inservice && a_state != PbxState.Connected && string.IsNullOrEmpty(a_description))
+            if (m_enableOutOfServiceEventWithValidDescriptionOnly && (a_state & PbxState.IS_UNAVAIL) != 0 && string.IsNullOrEmpty(a_description))
                 return true;
             Raise(new TelEventArgs { Kind = TelEventKind.PbxState, PbxState = a_state, Text = a_description });
             return true;

@@ -170,23 +170,39 @@ namespace Tests.FreeSwitch
         }
 
         [Fact]
-        public void The_registry_configuration_names_the_switch_and_the_installed_conference_line()
+        public void The_configuration_dialog_writes_the_registry_configuration_that_start_and_the_installed_lines_read()
         {
             const string key = @"Software\CALBEREL\Telephony\FsSipPbx";
+            int port = (int)m_pbx.Properties["FreeSwitchPort"].Value;
+            m_pbx.Properties["FreeSwitchPort"].Value = 1;
+            m_pbx.Properties["EnableRegCfg"].Value = true;
+            Registry.CurrentUser.DeleteSubKeyTree(key, false);
             try
             {
                 using (var k = Registry.CurrentUser.CreateSubKey(key))
+                    k.SetValue("Host", "192.0.2.1");
+                string shownHost = null;
+                using (var timer = new System.Windows.Forms.Timer { Interval = 100 })
                 {
-                    k.SetValue("Host", "127.0.0.1");
-                    k.SetValue("Port", (int)m_pbx.Properties["FreeSwitchPort"].Value);
-                    k.SetValue("LineName", "RegConf");
-                    k.SetValue("LineAddress", "222");
+                    // As a user would: the dialog shows the stored host; type the stand-in's address and a line, press OK.
+                    timer.Tick += (s, e) =>
+                    {
+                        var dlg = System.Windows.Forms.Application.OpenForms.OfType<global::CALBEREL.Atlas.Telephony.PBX.FreeSwitch.ConfigDlg>().FirstOrDefault();
+                        if (dlg == null)
+                            return;
+                        shownHost = dlg.txtHost.Text;
+                        dlg.txtHost.Text = "127.0.0.1";
+                        dlg.txtPort.Text = port.ToString();
+                        dlg.txtLineName.Text = "RegConf";
+                        dlg.txtLineAddress.Text = "222";
+                        dlg.DialogResult = System.Windows.Forms.DialogResult.OK;
+                    };
+                    timer.Start();
+                    m_pbx.ShowConfigDialog(0);
                 }
-                m_pbx.Properties["FreeSwitchPort"].Value = 1;
-                m_pbx.Properties["EnableRegCfg"].Value = true;
+                Assert.Equal("192.0.2.1", shownHost);
+                Assert.Equal("RegConf", Assert.Single(m_pbx.UpdateInstalledLines()).Name);
                 StartInService();
-                var entry = Assert.Single(m_pbx.UpdateInstalledLines());
-                Assert.Equal("RegConf", entry.Name);
 
                 Registry.CurrentUser.DeleteSubKeyTree(key);
                 Assert.Empty(m_pbx.UpdateInstalledLines());
@@ -194,6 +210,29 @@ namespace Tests.FreeSwitch
             finally
             {
                 Registry.CurrentUser.DeleteSubKeyTree(key, false);
+            }
+        }
+
+        [Fact]
+        public void Logging_goes_to_the_pbx_and_event_socket_logs_and_a_reopen_also_rotates_the_switch_log()
+        {
+            string dir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "fssippbx-" + Guid.NewGuid().ToString("N"));
+            m_pbx.Properties["LogFile"].Value = System.IO.Path.Combine(dir, "Srv_PBX_1.log");
+            m_pbx.Properties["LogLevel"].Value = (int)enumLogLevel.Debug;
+            try
+            {
+                StartInService();
+                m_pbx.Properties["LogCommand"].Value = (int)enumLogCommands.Reopen;
+                Assert.Contains(m_server.Switch.Commands, c => c.Contains("send_sighup"));
+                Assert.Equal((int)enumLogCommands.Unknown, m_pbx.Properties["LogCommand"].Value);
+                m_pbx.Stop();
+                Assert.Contains("in service", System.IO.File.ReadAllText(System.IO.Path.Combine(dir, "Srv_FsSipPbx_1.log")));
+                Assert.True(System.IO.File.Exists(System.IO.Path.Combine(dir, "Srv_XCC_1.log")));
+            }
+            finally
+            {
+                m_pbx.Properties["LogFile"].Value = "";
+                System.IO.Directory.Delete(dir, true);
             }
         }
     }

@@ -8,10 +8,8 @@ using System.Xml.Serialization;
 using System.Threading.Tasks;
 
 using CALBEREL.Atlas.Telephony;
-using CALBEREL.Atlas.Telephony.PBX.CB;
 using CALBEREL.Atlas.Telephony.PBX.FreeSwitch;
 using CALBEREL.Atlas.Telephony.FreeSwitchXmlLib;
-using CALBEREL.Atlas.Telephony.PBX.FreeSwitch.Event.ChannelEvent;
 using CALBEREL.Atlas.Telephony.PBX.FreeSwitch.Helper;
 using CALBEREL.Atlas.Telephony.PBX.FreeSwitch.Log;
 
@@ -396,23 +394,23 @@ public sealed class FsSipPbxConferenceMember : ConferenceMemberCall
 
                 Log.Write(Log.FileInfo(), Log.Prio.High, "Start update ConferenceMemberStateFlags");
                 Log.Write(Log.FileInfo(), Log.Prio.High, memberStateFlags.ToString());
-                if (memberStateFlags.HasFlag(enumConferenceMemberStateFlags.Mute) && a_member.property.flags.HasFlag(ConfMemberFlags.hear))
+                if (memberStateFlags.HasFlag(enumConferenceMemberStateFlags.Mute) && a_member.property.flags.HasFlag(ConfMemberFlags.speak))
                 {
                     memberStateFlags &= ~enumConferenceMemberStateFlags.Mute;
                     memberCaps |= enumConferenceMemberCaps.Unmute;
                 }
-                else if (!memberStateFlags.HasFlag(enumConferenceMemberStateFlags.Mute) && !a_member.property.flags.HasFlag(ConfMemberFlags.hear))
+                else if (!memberStateFlags.HasFlag(enumConferenceMemberStateFlags.Mute) && !a_member.property.flags.HasFlag(ConfMemberFlags.speak))
                 {
                     memberStateFlags |= enumConferenceMemberStateFlags.Mute;
                     memberCaps |= enumConferenceMemberCaps.Unmute;
                 }
 
-                if (memberStateFlags.HasFlag(enumConferenceMemberStateFlags.Deaf) && a_member.property.flags.HasFlag(ConfMemberFlags.speak))
+                if (memberStateFlags.HasFlag(enumConferenceMemberStateFlags.Deaf) && a_member.property.flags.HasFlag(ConfMemberFlags.hear))
                 {
                     memberStateFlags &= ~enumConferenceMemberStateFlags.Deaf;
                     memberCaps |= enumConferenceMemberCaps.Undeaf;
                 }
-                else if (!memberStateFlags.HasFlag(enumConferenceMemberStateFlags.Deaf) && !a_member.property.flags.HasFlag(ConfMemberFlags.speak))
+                else if (!memberStateFlags.HasFlag(enumConferenceMemberStateFlags.Deaf) && !a_member.property.flags.HasFlag(ConfMemberFlags.hear))
                 {
                     memberStateFlags |= enumConferenceMemberStateFlags.Deaf;
                     memberCaps |= enumConferenceMemberCaps.Undeaf;

@@ -203,7 +203,7 @@ namespace CALBEREL.Atlas.Telephony.PBX
             /// </summary>
             /// <param name="a_numbers"></param>
             /// <returns></returns>
-            internal static List<(string, string)> ParseDialInNumbers(string a_numbers)
+            internal static List<(string DialInNumber, string DialInLanguage)> ParseDialInNumbers(string a_numbers)
             {
                 // Stays null both for empty input and when no item has two fields, so callers must
                 // check for null rather than an empty list.

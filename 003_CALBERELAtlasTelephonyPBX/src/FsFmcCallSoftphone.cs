@@ -16,6 +16,10 @@ namespace CALBEREL.Atlas.Telephony.PBX
 
     public class FsFmcCallSoftphone : FsFmcCallBase, IDisposable
     {
+        /// <summary>Bridged without signalling, with the call details last reported (nothing in the part sets them yet).</summary>
+        internal bool NoteNonSignalBridged { get; set; }
+        internal string LastCallDetails { get; set; }
+
         #region members
 
         static readonly Regex m_regexDigits = new Regex("\\d|[*#ABCD]", RegexOptions.Compiled);

@@ -19,7 +19,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Threading;
-using FmcDevice = CALBEREL.Atlas.Telephony.PBX.FreeSwitch.Helper.FmcDevice;
 
 namespace CALBEREL.Atlas.Telephony.PBX
 {
@@ -237,7 +236,7 @@ namespace CALBEREL.Atlas.Telephony.PBX
 
             // Features can only be set on an enabled line, and only those included in the line's
             // Features property bitmask.
-            if ((base.SimpleState & (int)enumLineStates.Enabled) == 0)
+            if ((base.SimpleState & Line.LineState.Open) == 0)
             {
                 throw new TelException(enumTelErrors.LinePbxInconsistent, Pbx);
             }
@@ -611,7 +610,7 @@ namespace CALBEREL.Atlas.Telephony.PBX
 
             base.VerifyInitialized();
 
-            if ((base.SimpleState & (int)enumLineStates.Enabled) == 0)
+            if ((base.SimpleState & Line.LineState.Open) == 0)
             {
                 throw new TelException(enumTelErrors.LinePbxInconsistent, Pbx);
             }

@@ -7,7 +7,6 @@ using CALBEREL.Atlas.Telephony.PBX.FreeSwitch.CSTA_Monitor;
 using CALBEREL.Atlas.Telephony.PBX.FreeSwitch.GenServices;
 using CALBEREL.Atlas.Telephony.PBX.FreeSwitch.Helper;
 using CALBEREL.Atlas.Telephony.PBX.FreeSwitch.Log;
-using CALBEREL.Atlas.Telephony.PBX.FreeSwitch.Services;
 using CALBEREL.Atlas.Telephony.PBX.FreeSwitch.SIP_B2BUA;
 using CALBEREL.Atlas.SipB2Bua;
 using CALBEREL.Atlas.SipB2Bua.ToBe.Media_Statistics;
@@ -77,8 +76,8 @@ namespace CALBEREL.Atlas.Telephony.PBX
                     {
                       if (x.NoteNonSignalBridged && x.LastCallDetails != null && x.LastCallDetails.Contains(evt.UuidLegA))
                         return true;
-                      if (x.LegBUuid != evt.Uuid)
-                        return x.LegAUuid == evt.Uuid;
+                      if (x.LegB != evt.Uuid)
+                        return x.LegA == evt.Uuid;
                       return true;
                     }) != null)
                     {

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Linq;
+using CALBEREL.Atlas.Telephony.FreeSwitchXmlLib;
 using CALBEREL.Atlas.Telephony.FreeSwitchXmlLib.OneNumberHelper;
 using CALBEREL.Atlas.Telephony.PBX.FreeSwitch.Helper;
 using CALBEREL.Atlas.Telephony.PBX.FreeSwitch.Log;
@@ -208,7 +209,7 @@ namespace CALBEREL.Atlas.Telephony.PBX
 
                 // The mobile flag is sent only for a mobile-only softphone selection. Mobile
                 // combined with desktop does not set it.
-                if (SoftphoneSelectedTypes.HasFlag(SoftphoneTypes.Mobile) && !SoftphoneSelectedTypes.HasFlag(SoftphoneTypes.Desktop))
+                if (SoftphoneSelectedTypes.HasFlag(SoftphoneType.Mobile) && !SoftphoneSelectedTypes.HasFlag(SoftphoneType.Desktop))
                 {
                     paramList.Append("SoftphoneMobile=true;");
                 }

@@ -265,9 +265,9 @@ namespace CALBEREL.Atlas.Telephony.PBX
                 Log.Write(1, $"AssistedDialCLIP - configuration - AssistedDialCLIPMode:{this.Properties["AssistedDialCLIPMode"].Value} AssistedDialCLIP:{this.Properties["AssistedDialCLIP"].Value} AssistedDialCLIPIntern:{this.Properties["AssistedDialCLIPIntern"].Value}");
             }
 
-            string tmpCallerId;
-            string ruleName;
-            string errReason;
+            string tmpCallerId = null;
+            string ruleName = null;
+            string errReason = null;
             // If the adaptor rejects the number, m_callerId stays empty. Because initialisation is
             // marked done at the end regardless, that empty value is kept.
             if (string.IsNullOrEmpty(this.m_callerId) == true)
@@ -275,7 +275,7 @@ namespace CALBEREL.Atlas.Telephony.PBX
                 tmpCallerId = this.GetFormattedCallerId(((Pbx)this.FmcPbx).Properties["XccFromHeaderFormat"].IntValue);
                 if (this.FmcPbx.CallerIdAdaptor != null)
                 {// try to replace                    
-                    if (this.FmcPbx.CallerIdAdaptor.TryReplace(tmpCallerId, out tmpCallerId, out ruleName, true) == true)
+                    if (this.FmcPbx.CallerIdAdaptor.TryReplace(tmpCallerId, ref tmpCallerId, ref ruleName, true) == true)
                     {                        
                         this.m_callerId = tmpCallerId;
                         Log.Write(1, ruleName);
@@ -307,7 +307,7 @@ namespace CALBEREL.Atlas.Telephony.PBX
                 }
                 if (FmcPbx.CallerIdAdaptorIntern != null)
                 {// try to replace                    
-                    if (FmcPbx.CallerIdAdaptorIntern.TryReplace(number, out tmpCallerId, out errReason, true) == true)
+                    if (FmcPbx.CallerIdAdaptorIntern.TryReplace(number, ref tmpCallerId, ref errReason, true) == true)
                     {                        
                         number = tmpCallerId;
                         Log.Write(1, errReason);
@@ -687,7 +687,7 @@ namespace CALBEREL.Atlas.Telephony.PBX
         /// (1) setting SoftphoneActive
         /// (2) muting/unmuting the line to disable media (RTP) relay over this line/SIP connection
         /// </summary>
-        internal void SetSoftphoneActive(Guid a_clientGuid, bool a_active, FsFmcCallBase a_call = null)
+        internal void SetSoftphoneActive(Guid a_clientGuid, bool a_active = true, FsFmcCallBase a_call = null)
         {
             if (a_active && a_clientGuid != Guid.Empty)
             {//a softphone takes[has taken] over (a) media(+dtmf+events)+(b) call control

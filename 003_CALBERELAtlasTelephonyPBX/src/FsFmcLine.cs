@@ -69,7 +69,7 @@ namespace CALBEREL.Atlas.Telephony.PBX
                         // "0123456", the result is "123456"; with FmcNumber "0123" the remainder
                         // has length 3, so the number stays unchanged.
                         if (!string.IsNullOrEmpty(externalDialPrefix) &&
-                            ((cnoServiceClass.Flags & CnoServiceClass.CnoServiceFlags.PlainNoPrefixEnabled) == 0) &&
+                            ((cnoServiceClass.Flags & XdDispMisc.XdDispMiscFlags.PlainNoPrefixEnabled) == 0) &&
                             FmcNumber.StartsWith(externalDialPrefix) &&
                             (FmcNumber.Length - externalDialPrefix.Length) > cnoServiceClass.InternalCnoLength)
                         {
@@ -522,7 +522,7 @@ namespace CALBEREL.Atlas.Telephony.PBX
             SetProperty("TransferModes", supportedXferModes, false);
 
             //line address
-            Properties searchLiProps = XccPbx.InstalledLines[(string)Properties["LineName"].Value];
+            PropertyCollection searchLiProps = XccPbx.InstalledLines[(string)Properties["LineName"].Value];
             // The address from the installed line is used only when this line's own LineAddress is
             // empty; a leading "!" is stripped from the own address first.
             string lineAddress = null;

@@ -53,7 +53,7 @@ namespace CALBEREL.Atlas.Telephony.PBX
                         }
                         catch (Exception exception)
                         {
-                            ((FsLog)Log).Write(FsLog.FileInfo(), exception);
+                            Log.Write(FsLog.FileInfo(), exception);
                         }
                     }
                 }
@@ -77,7 +77,7 @@ namespace CALBEREL.Atlas.Telephony.PBX
                             }
                             catch (Exception exception)
                             {
-                                ((FsLog)Log).Write(FsLog.FileInfo(), exception);
+                                Log.Write(FsLog.FileInfo(), exception);
                             }
                         }
                     });
@@ -95,14 +95,14 @@ namespace CALBEREL.Atlas.Telephony.PBX
                         }
                         catch (Exception exception)
                         {
-                            ((FsLog)Log).Write(FsLog.FileInfo(), exception);
+                            Log.Write(FsLog.FileInfo(), exception);
                         }
                     }
                 }
             }
             catch (Exception exception)
             {
-                ((FsLog)Log).Write(FsLog.FileInfo(), exception);
+                Log.Write(FsLog.FileInfo(), exception);
             }
         }
 
@@ -113,7 +113,7 @@ namespace CALBEREL.Atlas.Telephony.PBX
                 throw new ArgumentOutOfRangeException(nameof(a_clientGuid));
             }
 
-            ((FsLog)Log).Write(FsLog.FileInfo(), FsLog.Prio.LOG_INFORMATIONAL, "a_clientGuid:{0} a_clientComputerName:{1}", a_clientGuid, a_clientComputerName);
+            Log.Write(FsLog.FileInfo(), FsLog.Prio.LOG_INFORMATIONAL, "a_clientGuid:{0} a_clientComputerName:{1}", a_clientGuid, a_clientComputerName);
 
             var data = ConfigurationData.Deserialize(a_softphoneConfig);
             // -1 marks a failed deserialisation; it is checked before the version test so that it
@@ -175,7 +175,7 @@ namespace CALBEREL.Atlas.Telephony.PBX
 
             HandleSoftphoneClientsChanged();
 
-            ((FsLog)Log).Write(FsLog.FileInfo(), FsLog.Prio.LOG_INFORMATIONAL, "Add the client [Guid:{0} Name:{1}] to the softphone list.", a_clientGuid, a_clientComputerName);
+            Log.Write(FsLog.FileInfo(), FsLog.Prio.LOG_INFORMATIONAL, "Add the client [Guid:{0} Name:{1}] to the softphone list.", a_clientGuid, a_clientComputerName);
 
             // The FMC number is only reset when adding this client changed the line's overall
             // video capability.
@@ -196,7 +196,7 @@ namespace CALBEREL.Atlas.Telephony.PBX
                 throw new ArgumentOutOfRangeException(nameof(a_clientGuid));
             }
 
-            ((FsLog)Log).Write(FsLog.FileInfo(), FsLog.Prio.LOG_INFORMATIONAL, "a_clientGuid:{0}", a_clientGuid);
+            Log.Write(FsLog.FileInfo(), FsLog.Prio.LOG_INFORMATIONAL, "a_clientGuid:{0}", a_clientGuid);
 
             // Captured before removal so that losing a video-capable client can trigger the FMC
             // number reset.
@@ -214,11 +214,11 @@ namespace CALBEREL.Atlas.Telephony.PBX
 
                 FireOnLineFeature(enumFeatures.FEATURE_FLASHING, enumFeatureStates.FSTATE_ON, GetFmcTelOptions().Options);
 
-                ((FsLog)Log).Write(FsLog.FileInfo(), FsLog.Prio.LOG_INFORMATIONAL, "Remove the client [Guid:{0} Name:{1}] from the softphone list.", a_clientGuid, data.HostName);
+                Log.Write(FsLog.FileInfo(), FsLog.Prio.LOG_INFORMATIONAL, "Remove the client [Guid:{0} Name:{1}] from the softphone list.", a_clientGuid, data.HostName);
             }
             else
             {
-                ((FsLog)Log).Write(FsLog.FileInfo(), FsLog.Prio.LOG_WARNING, "Could not remove the client [Guid:{0}] from softphone list!", a_clientGuid);
+                Log.Write(FsLog.FileInfo(), FsLog.Prio.LOG_WARNING, "Could not remove the client [Guid:{0}] from softphone list!", a_clientGuid);
             }
         }
 
@@ -229,7 +229,7 @@ namespace CALBEREL.Atlas.Telephony.PBX
                 throw new ArgumentOutOfRangeException(nameof(a_clientGuid));
             }
 
-            ((FsLog)Log).Write(FsLog.FileInfo(), FsLog.Prio.LOG_INFORMATIONAL, "a_clientGuid:{0} a_clientComputerName:{1}", a_clientGuid, a_clientComputerName);
+            Log.Write(FsLog.FileInfo(), FsLog.Prio.LOG_INFORMATIONAL, "a_clientGuid:{0} a_clientComputerName:{1}", a_clientGuid, a_clientComputerName);
 
             if (string.IsNullOrEmpty(a_softphoneConfig))
             {
@@ -329,7 +329,7 @@ namespace CALBEREL.Atlas.Telephony.PBX
                 throw new ArgumentOutOfRangeException(nameof(a_dataClass));
             }
 
-            ((FsLog)Log).Write(FsLog.FileInfo(), FsLog.Prio.LOG_INFORMATIONAL, "a_clientGuid:{0} HostName:{1}", a_clientGuid, clienthostName);
+            Log.Write(FsLog.FileInfo(), FsLog.Prio.LOG_INFORMATIONAL, "a_clientGuid:{0} HostName:{1}", a_clientGuid, clienthostName);
 
             if (a_dataClass == "event")
             {

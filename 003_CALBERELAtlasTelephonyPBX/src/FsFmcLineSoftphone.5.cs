@@ -25,7 +25,6 @@ using Action = CALBEREL.Atlas.Telephony.SoftphoneXmlLib.Action;
 namespace CALBEREL.Atlas.Telephony.PBX
 {
     #region using 
-    using Core.XpLine.Hotplug;
     #endregion using 
 
     public partial class FsFmcLine
@@ -372,7 +371,7 @@ namespace CALBEREL.Atlas.Telephony.PBX
             if (!SoftphoneEnabled) return;
 
             // The configuration is published only while the line state includes Connected.
-            if ((StateObject.SimpleState & enumLineState.Connected) != 0)
+            if ((StateObject.SimpleState & enumLineStates.Connected) != 0)
             {
                 FireOnLineFeature(enumFeatures.SoftphoneClientConfig, enumFeatureStates.Supported, EvaluateSoftphoneClientConfig());
             }
@@ -399,7 +398,7 @@ namespace CALBEREL.Atlas.Telephony.PBX
                         turnUris = turnTask.Result;
                     }
                 }
-                var softphoneClientConfig = new TelOptions(TelOptions.OptionsFromFlatString((string)Properties["SoftphoneClientConfig"].Value));
+                var softphoneClientConfig = new TelOptions((string)Properties["SoftphoneClientConfig"].Value);
                 // Relay addresses are filled in only when the stored configuration has no
                 // IceServerList of its own, so a configured list takes precedence.
                 if (turnUris != null && turnUris.Length > 0 && string.IsNullOrEmpty(softphoneClientConfig.GetString("PRIVATE", "IceServerList", null)))

@@ -95,8 +95,9 @@ namespace CALBEREL.Atlas.Telephony.PBX
             }
             finally
             {
+                var handleTimeout = a_handleTimeout;
                 Log.Write(Log.FileInfo(), Log.Prio.Debug,
-                    () => $"Available={ret}: enableTimeout={a_enableTimeout}, registeredTypes={registeredTypes}, ringingTypes={ringingTypes}, selectedTypes={selectedTypes}, anyRingingAvailable={anyRingingAvailable}, handleTimeout={a_handleTimeout}");
+                    () => $"Available={ret}: enableTimeout={a_enableTimeout}, registeredTypes={registeredTypes}, ringingTypes={ringingTypes}, selectedTypes={selectedTypes}, anyRingingAvailable={anyRingingAvailable}, handleTimeout={handleTimeout}");
             }
             // Reached only after an exception was logged, so any failure reports the device as
             // unreachable.

@@ -222,7 +222,7 @@ namespace CALBEREL.Atlas.Telephony.PBX
                     var lines = Lines.Snapshot;
                     // Each line is counted as open or in service by its flags. One line can count
                     // toward both figures.
-                    states.Add($@"    Lines (Count/Open/Inservice): {lines.Count} / {lines.Count(x => x.SimpleState.HasFlag(SipLineState.OPEN))} / {lines.Count(x => x.SimpleState.HasFlag(SipLineState.INSERVICE))}");
+                    states.Add($@"    Lines (Count/Open/Inservice): {lines.Count} / {lines.Count(x => x.SimpleState.HasFlag(Line.LineState.Open))} / {lines.Count(x => x.SimpleState.HasFlag(Line.LineState.Inservice))}");
                     return states.ToArray();
                 }
                 catch { };
@@ -343,51 +343,51 @@ namespace CALBEREL.Atlas.Telephony.PBX
             // Maps the configured integer type to the SIP type. An unknown value gives Default.
             switch ((int)Properties["XccGatewayType"].Value)
             {
-                case (int)FsGatewayPbx.GatewayType.UnifyHiPath3000:
+                case (int)SipGatewayType.UnifyHiPath3000:
                     {
                         return SipGatewayType.UnifyHiPath3000;
                     }
-                case (int)FsGatewayPbx.GatewayType.UnifyOpenScapeBusiness:
+                case (int)SipGatewayType.UnifyOpenScapeBusiness:
                     {
                         return SipGatewayType.UnifyOpenScapeBusiness;
                     }
-                case (int)FsGatewayPbx.GatewayType.UnifyOpenScapeVoice:
+                case (int)SipGatewayType.UnifyOpenScapeVoice:
                     {
                         return SipGatewayType.UnifyOpenScapeVoice;
                     }
-                case (int)FsGatewayPbx.GatewayType.UnifyOpenScape4000:
+                case (int)SipGatewayType.UnifyOpenScape4000:
                     {
                         return SipGatewayType.UnifyOpenScape4000;
                     }
-                case (int)FsGatewayPbx.GatewayType.AvayaACM:
+                case (int)SipGatewayType.AvayaACM:
                     {
                         return SipGatewayType.AvayaACM;
                     }
-                case (int)FsGatewayPbx.GatewayType.AvayaIpOffice:
+                case (int)SipGatewayType.AvayaIpOffice:
                     {
                         return SipGatewayType.AvayaIpOffice;
                     }
-                case (int)FsGatewayPbx.GatewayType.AlcatelOXE:
+                case (int)SipGatewayType.AlcatelOXE:
                     {
                         return SipGatewayType.AlcatelOXE;
                     }
-                case (int)FsGatewayPbx.GatewayType.AlcatelOXO:
+                case (int)SipGatewayType.AlcatelOXO:
                     {
                         return SipGatewayType.AlcatelOXO;
                     }
-                case (int)FsGatewayPbx.GatewayType.CiscoCallManager:
+                case (int)SipGatewayType.CiscoCallManager:
                     {
                         return SipGatewayType.CiscoCallManager;
                     }
-                case (int)FsGatewayPbx.GatewayType.Aastra400:
+                case (int)SipGatewayType.Aastra400:
                     {
                         return SipGatewayType.Aastra400;
                     }
-                case (int)FsGatewayPbx.GatewayType.AastraMxOne:
+                case (int)SipGatewayType.AastraMxOne:
                     {
                         return SipGatewayType.AastraMxOne;
                     }
-                case (int)FsGatewayPbx.GatewayType.InnovaPhoneV11:
+                case (int)SipGatewayType.InnovaPhoneV11:
                     {
                         return SipGatewayType.InnovaPhoneV11;
                     }

@@ -10,7 +10,6 @@ using System.Runtime.InteropServices;
 using System.ServiceProcess;
 using System.Windows.Forms;
 using Property = CALBEREL.Atlas.Telephony.Property;
-using RegistrationType = CALBEREL.Atlas.Telephony.RegistrationType;
 using TelProperty = CALBEREL.Atlas.Telephony.TelProperty;
 
 namespace CALBEREL.Atlas.Telephony.PBX

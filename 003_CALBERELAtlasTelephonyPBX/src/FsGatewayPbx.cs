@@ -98,11 +98,11 @@ namespace CALBEREL.Atlas.Telephony.PBX
         private object m_perfMonLock = new object();
         private DateTime m_timestampCallQualityInfo = DateTime.Now;
 
-        private readonly List<(string Direction, string Number)> m_conferenceDialInDataParsed =
-            new List<(string Direction, string Number)>();
+        private readonly List<(string lang, string number)> m_conferenceDialInDataParsed =
+            new List<(string lang, string number)>();
 
-        private readonly List<(string Groups, string Direction, string Number)> m_callCenterDialInDataParsed =
-            new List<(string Groups, string Direction, string Number)>();
+        private readonly List<(string queueName, string domain, string number)> m_callCenterDialInDataParsed =
+            new List<(string queueName, string domain, string number)>();
 
         private bool m_stopped = true;
         private readonly object m_syncRoot = new object();

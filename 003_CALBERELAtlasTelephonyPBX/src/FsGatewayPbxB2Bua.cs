@@ -15,7 +15,6 @@ using CALBEREL.Atlas.SipB2Bua.Server;
 using System.Threading.Tasks;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
-using CALBEREL.Atlas.SipB2Bua.SipCommons;
 
 namespace CALBEREL.Atlas.Telephony.PBX
 {
@@ -129,8 +128,8 @@ namespace CALBEREL.Atlas.Telephony.PBX
                         // connection-state change is not lost.
                         m_server.OnConnectionState += new SipCommons.B2BuaConnectionStateDelegate(EvtOnB2BuaServerConnection);
                         m_server.OnCommon += new B2BuaCommons.DelegateB2BuaEvent(EvtOnB2BuaServerCommonEvent);
-                        base.IsB2BuaInitialized = true;
-                        base.B2BuaStarted = true;
+                        this.IsB2BuaInitialized = true;
+                        this.B2BuaStarted = true;
                         StartSipServer();
                     }
                     else
@@ -183,8 +182,8 @@ namespace CALBEREL.Atlas.Telephony.PBX
                                         Log.Write(Log.FileInfo(), Log.Prio.INFO, "m_server is stopped and deleted successfully!");
                                         // This runs in the delete callback; the same flags are
                                         // also reset below once the wait ends.
-                                        base.B2BuaStarted = false;
-                                        base.B2BuaOnline = false;
+                                        this.B2BuaStarted = false;
+                                        this.B2BuaOnline = false;
                                         if (!string.IsNullOrEmpty(args.Message))
                                         {
                                             Log.Write(Log.FileInfo(), Log.Prio.INFO, "Warning {0}", args.Message);
@@ -210,8 +209,8 @@ namespace CALBEREL.Atlas.Telephony.PBX
                     if (localServer == m_server)
                     {
                         m_server = null;
-                        base.B2BuaStarted = false;
-                        base.B2BuaOnline = false;
+                        this.B2BuaStarted = false;
+                        this.B2BuaOnline = false;
                     }
 
                     localServer.Dispose();
@@ -249,21 +248,21 @@ namespace CALBEREL.Atlas.Telephony.PBX
             {
                 // The cleanup timer is started only on a change from offline to online, not on
                 // every repeated "up" event.
-                if (!base.B2BuaOnline)
+                if (!this.B2BuaOnline)
                 {
                     Log.Write(Log.FileInfo(), Log.Prio.INFO, "B2Bua is online");
                     InitSoftphoneCleanupTimer();
                 }
-                base.B2BuaStatusMessage = "";
-                base.B2BuaOnline = true;
+                this.B2BuaStatusMessage = "";
+                this.B2BuaOnline = true;
             }
             else
             {
-                base.B2BuaOnline = false;
+                this.B2BuaOnline = false;
                 // m_server is read here without a lock, so this depends on the server still being
                 // set when a "down" event arrives.
                 string msg = string.Format("XCC is on [{0}] not available!", m_server.RemoteEndPoint.ToString());
-                base.B2BuaStatusMessage = msg;
+                this.B2BuaStatusMessage = msg;
                 Log.Write(Log.FileInfo(), Log.Prio.INFO, "{0} => B2Bua is offline: {1}", msg, a_eventArgs.Message);
             }
         }
@@ -292,13 +291,13 @@ namespace CALBEREL.Atlas.Telephony.PBX
                 string buffer;
                 if (!m_server.TryStart(out buffer))
                 {
-                    base.B2BuaStarted = false;
-                    base.B2BuaStatusMessage = buffer;
+                    this.B2BuaStarted = false;
+                    this.B2BuaStatusMessage = buffer;
                     Log.Write(Log.FileInfo(), Log.Prio.HIGH_PRIO, "Could not start SIP Server message:" + buffer);
                 }
                 else
                 {
-                    base.B2BuaStarted = true;
+                    this.B2BuaStarted = true;
                 }
             }
             catch (Exception e)
@@ -330,7 +329,7 @@ namespace CALBEREL.Atlas.Telephony.PBX
                     }
                     else
                     {
-                        base.B2BuaStarted = false;
+                        this.B2BuaStarted = false;
                         if (stopArgs.Stopped)
                         {
                             Log.Write(Log.FileInfo(), Log.Prio.INFO, "m_server is stopped successfully!");
@@ -341,7 +340,7 @@ namespace CALBEREL.Atlas.Telephony.PBX
                         }
                         else
                         {
-                            base.B2BuaStatusMessage = stopArgs.Message;
+                            this.B2BuaStatusMessage = stopArgs.Message;
                             Log.Write(Log.FileInfo(), Log.Prio.INFO, "Error: {0}!", stopArgs.Message);
                         }
                     }

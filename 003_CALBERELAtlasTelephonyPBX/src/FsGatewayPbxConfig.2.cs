@@ -336,7 +336,7 @@ namespace CALBEREL.Atlas.Telephony.PBX
                             }
                             catch (Exception ex)
                             {
-                                ((CALBEREL.Atlas.Telephony.PBX.FreeSwitch.Log.Log)Log).Write(CALBEREL.Atlas.Telephony.PBX.FreeSwitch.Log.Log.FileInfo(nameof(GetDialplan), "E:\\vc4btfs3\\Publish\\XPhone 9\\V9.0.x-1\\Applications\\Telephone\\XCC\\FsSipPbx\\FMC\\FsGatewayPbxConfig.cs", 1428), ex);
+                                Log.Write(CALBEREL.Atlas.Telephony.PBX.FreeSwitch.Log.Log.FileInfo(nameof(GetDialplan), "E:\\vc4btfs3\\Publish\\XPhone 9\\V9.0.x-1\\Applications\\Telephone\\XCC\\FsSipPbx\\FMC\\FsGatewayPbxConfig.cs", 1428), ex);
                             }
                         }
                         l_eHG1.condition = l_dialplancondition.ToArray();
@@ -344,7 +344,7 @@ namespace CALBEREL.Atlas.Telephony.PBX
                     }
                     catch (Exception ex)
                     {
-                        ((CALBEREL.Atlas.Telephony.PBX.FreeSwitch.Log.Log)Log).Write(CALBEREL.Atlas.Telephony.PBX.FreeSwitch.Log.Log.FileInfo(nameof(GetDialplan), "E:\\vc4btfs3\\Publish\\XPhone 9\\V9.0.x-1\\Applications\\Telephone\\XCC\\FsSipPbx\\FMC\\FsGatewayPbxConfig.cs", 1437), ex);
+                        Log.Write(CALBEREL.Atlas.Telephony.PBX.FreeSwitch.Log.Log.FileInfo(nameof(GetDialplan), "E:\\vc4btfs3\\Publish\\XPhone 9\\V9.0.x-1\\Applications\\Telephone\\XCC\\FsSipPbx\\FMC\\FsGatewayPbxConfig.cs", 1437), ex);
                     }
                 }
             }
@@ -358,7 +358,7 @@ namespace CALBEREL.Atlas.Telephony.PBX
                 {
                     if (!m_conferenceDialInDataParsed.Any())
                     {
-                        ((CALBEREL.Atlas.Telephony.PBX.FreeSwitch.Log.Log)Log).Write(CALBEREL.Atlas.Telephony.PBX.FreeSwitch.Log.Log.FileInfo("GetDialplan", "E:\\vc4btfs3\\Publish\\XPhone 9\\V9.0.x-1\\Applications\\Telephone\\XCC\\FsSipPbx\\FMC\\FsGatewayPbxConfig.cs", 1452), CALBEREL.Atlas.Telephony.PBX.FreeSwitch.Log.Log.Prio.Error, "\"ConferenceDialInData\" have a wrong format!");
+                        Log.Write(CALBEREL.Atlas.Telephony.PBX.FreeSwitch.Log.Log.FileInfo("GetDialplan", "E:\\vc4btfs3\\Publish\\XPhone 9\\V9.0.x-1\\Applications\\Telephone\\XCC\\FsSipPbx\\FMC\\FsGatewayPbxConfig.cs", 1452), CALBEREL.Atlas.Telephony.PBX.FreeSwitch.Log.Log.Prio.Error, "\"ConferenceDialInData\" have a wrong format!");
                     }
 
                     List<dialplanContextExtensionCondition> conferenceDialpllanCondition = new();
@@ -420,7 +420,7 @@ namespace CALBEREL.Atlas.Telephony.PBX
                 }
                 catch (Exception ex)
                 {
-                    ((CALBEREL.Atlas.Telephony.PBX.FreeSwitch.Log.Log)Log).Write(CALBEREL.Atlas.Telephony.PBX.FreeSwitch.Log.Log.FileInfo(nameof(GetDialplan), "E:\\vc4btfs3\\Publish\\XPhone 9\\V9.0.x-1\\Applications\\Telephone\\XCC\\FsSipPbx\\FMC\\FsGatewayPbxConfig.cs", 1513), ex);
+                    Log.Write(CALBEREL.Atlas.Telephony.PBX.FreeSwitch.Log.Log.FileInfo(nameof(GetDialplan), "E:\\vc4btfs3\\Publish\\XPhone 9\\V9.0.x-1\\Applications\\Telephone\\XCC\\FsSipPbx\\FMC\\FsGatewayPbxConfig.cs", 1513), ex);
                 }
             }
 

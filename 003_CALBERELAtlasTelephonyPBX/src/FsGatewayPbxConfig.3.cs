@@ -26,6 +26,7 @@ namespace CALBEREL.Atlas.Telephony.PBX
         /// </summary>
         private struct RestartNeeded
         {
+            public static readonly RestartNeeded None = default(RestartNeeded);
             public bool m_forDialplan;
             public bool m_forGateway;
             public bool m_forAcl;

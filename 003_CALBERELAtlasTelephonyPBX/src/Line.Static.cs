@@ -7,7 +7,6 @@ using System.Threading;
 using CALBEREL.Atlas.SipB2Bua.Client;
 using CALBEREL.Atlas.SipB2Bua.Client.DialPlanEntry;
 using CALBEREL.Atlas.SipB2Bua.Events;
-using CALBEREL.Atlas.SipB2Bua.SipCommons;
 using CALBEREL.Atlas.Telephony;
 using CALBEREL.Atlas.Telephony.FreeSwitchXmlLib;
 using CALBEREL.Atlas.Telephony.PBX.FreeSwitch;
@@ -15,7 +14,6 @@ using CALBEREL.Atlas.Telephony.PBX.FreeSwitch.ESLCmd;
 using CALBEREL.Atlas.Telephony.PBX.FreeSwitch.Log;
 using CALBEREL.Atlas.Telephony.PBX.FreeSwitch.PBXDialog;
 using CALBEREL.Atlas.Telephony.PBX.FreeSwitch.Variables;
-using EslCmd = CALBEREL.Atlas.Telephony.PBX.FreeSwitch.ESLCmd.EslCmd;
 
 namespace CALBEREL.Atlas.Telephony.PBX
 {

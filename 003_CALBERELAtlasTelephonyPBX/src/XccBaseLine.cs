@@ -35,7 +35,7 @@ namespace CALBEREL.Atlas.Telephony.PBX
             BeginStateChange();
         }
 
-        internal void EndLineStateChange(bool a_changed)
+        internal void EndLineStateChange(bool a_changed = true)
         {
             EndStateChange(a_changed);
         }

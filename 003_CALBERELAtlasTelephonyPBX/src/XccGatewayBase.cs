@@ -24,7 +24,7 @@ namespace CALBEREL.Atlas.Telephony.PBX
 	/// turns them into a switch SIP profile plus gateway, and runs SIP packet capture either as a
 	/// local WinDump process or through the satellite on Linux.
 	/// </summary>
-	public class XccGatewayBase : XccBasePbx
+	public abstract class XccGatewayBase : XccBasePbx
 	{
 		#region class members
 		/// <summary>

@@ -12,7 +12,7 @@ namespace CALBEREL.Atlas.Telephony
     public delegate void PropertyChangeHandler(Property a_prop, object a_oldValue, ref bool a_allowed);
 
     /// <summary>A named, typed setting of a pbx or line.</summary>
-    public class Property
+    public partial class Property
     {
         public enum PropertyType { Integer, String, Boolean, TelGuid, Int = Integer, Bool = Boolean, GUID = TelGuid, TYPE_INT = Integer, TYPE_STRING = String, TYPE_BOOLEAN = Boolean, TypeLong = Integer, TypeString = String, TypeBool = Boolean, TypeGuid = TelGuid }
 
@@ -139,7 +139,7 @@ namespace CALBEREL.Atlas.Telephony
     }
 
     /// <summary>The properties of one pbx or line, by name.</summary>
-    public class PropertyCollection : IEnumerable<Property>
+    public partial class PropertyCollection : IEnumerable<Property>
     {
         private readonly Dictionary<string, Property> m_props = new Dictionary<string, Property>(StringComparer.OrdinalIgnoreCase);
 
@@ -170,7 +170,8 @@ namespace CALBEREL.Atlas.Telephony
         }
 
         public int Count => m_props.Count;
-        public Property this[int a_index] => m_props.Values.ElementAt(a_index);
+        /// <summary>The property at a_index in definition order; null outside the range.</summary>
+        public Property this[int a_index] => a_index >= 0 && a_index < m_props.Count ? m_props.Values.ElementAt(a_index) : null;
 
         public bool Contains(string a_name) => a_name != null && m_props.ContainsKey(a_name);
 

@@ -107,9 +107,9 @@ namespace CALBEREL.Atlas.Telephony
     /// rule whose pattern matches the whole input. Mode Valid keeps a rule only if its pattern compiles;
     /// Strict rejects the whole set on one bad rule.
     /// </summary>
-    public class RegExpArray
+    public partial class RegExpArray
     {
-        public enum enumMode { Valid, Strict }
+        public enum enumMode { Valid, Strict, PARSE = Valid, eExtern = Valid }
 
         private List<(Regex regex, string replacement, string text)> m_rules = new List<(Regex, string, string)>();
 
@@ -124,7 +124,7 @@ namespace CALBEREL.Atlas.Telephony
         public int Count => m_rules.Count;
         public string ParseReport { get; private set; } = string.Empty;
 
-        public bool Initialize(string a_rules)
+        public InitResult Initialize(string a_rules)
         {
             var rules = new List<(Regex, string, string)>();
             var report = new StringBuilder();
@@ -154,7 +154,8 @@ namespace CALBEREL.Atlas.Telephony
             }
             ParseReport = report.ToString();
             m_rules = ok || Mode == enumMode.Valid ? rules : new List<(Regex, string, string)>();
-            return ok;
+            InternalState = ok ? enumInternalState.OK : enumInternalState.eError;
+            return new InitResult { Ok = ok };
         }
 
         /// <summary>On a match: a_output = replaced input, a_rule = the rule; returns true.</summary>
@@ -182,7 +183,7 @@ namespace CALBEREL.Atlas.Telephony
     /// Number service of a location: country code, area code, own number (trunk) and length of internal numbers.
     /// Converts canonical numbers (+CC AC HN EXT) to the shortest form a user there dials.
     /// </summary>
-    public class CnoServiceClass
+    public partial class CnoServiceClass
     {
         public string CountryCode { get; set; } = string.Empty;
         public string AreaCode { get; set; } = string.Empty;
@@ -231,7 +232,7 @@ namespace CALBEREL.Atlas.Telephony
         private const string Prefix = "##";
         private readonly Func<DialCommand, string, bool?> m_handler;
 
-        public TelDialCommands(Func<DialCommand, string, bool?> a_handler, bool a_enabled = true)
+        public TelDialCommands(Func<DialCommand, string, bool?> a_handler = null, bool a_enabled = true)
         {
             m_handler = a_handler;
             Enabled = a_enabled;
@@ -252,10 +253,23 @@ namespace CALBEREL.Atlas.Telephony
                 return null;
             return m_handler?.Invoke(cmd, arg) ?? false;
         }
+
+        /// <summary>The dial command in a_destination (command, argument, handler result); null if none. a_local: only parse.</summary>
+        public Tuple<DialCommand, string, bool?> Parse(string a_destination, bool a_local)
+        {
+            if (!Enabled || a_destination == null || !a_destination.StartsWith(Prefix))
+                return null;
+            var body = a_destination.Substring(Prefix.Length);
+            int eq = body.IndexOf('=');
+            if (!Enum.TryParse((eq >= 0 ? body.Substring(0, eq) : body).Trim(), true, out DialCommand cmd) || cmd == DialCommand.Unknown)
+                return null;
+            var arg = eq >= 0 ? body.Substring(eq + 1) : null;
+            return Tuple.Create(cmd, arg, a_local ? (bool?)null : m_handler?.Invoke(cmd, arg));
+        }
     }
 
     /// <summary>Options as a flat string "key=value;key=value"; ';' and '=' in values are escaped by '\'.</summary>
-    public class TelOptions
+    public partial class TelOptions
     {
         private readonly List<KeyValuePair<string, string>> m_items = new List<KeyValuePair<string, string>>();
 
@@ -337,7 +351,7 @@ namespace CALBEREL.Atlas.Telephony
         public enumFeatureStates State { get; set; }
         public string FwdNumber { get; set; }
         public int FwdDelay { get; set; }
-        public int Mode { get; set; }
+        public enumFeatureForwardFlags Mode { get; set; }
 
         public override string ToString() => $"FwdItem({Type},{State},{Flags},{FwdNumber})";
     }
@@ -346,7 +360,7 @@ namespace CALBEREL.Atlas.Telephony
     /// The forwardings of a feature, read from and written to the feature data: options "Count", then per
     /// item i "Number{i}", "Flags{i}", "State{i}", "Delay{i}" (item 0 also without index).
     /// </summary>
-    public class FwdItems : List<FwdItem>
+    public partial class FwdItems : List<FwdItem>
     {
         public FwdItems() { }
         public FwdItems(IEnumerable<FwdItem> a_items) : base(a_items ?? Enumerable.Empty<FwdItem>()) { }

@@ -60,7 +60,7 @@ namespace CALBEREL.Atlas.Telephony
     }
 
     /// <summary>Runs queued actions one after another on the thread pool, in order.</summary>
-    public class TelTaskQueue
+    public partial class TelTaskQueue
     {
         private readonly object m_lock = new object();
         private Task m_last = Task.CompletedTask;
@@ -147,7 +147,7 @@ namespace CALBEREL.Atlas.Telephony
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
-    public static class TelServices
+    public static partial class TelServices
     {
         /// <summary>Runs a_func on a multi-threaded apartment thread (the calling one if it is such) and returns its result.</summary>
         public static T InvokeOnMTA<T>(Func<T> a_func)

@@ -212,7 +212,7 @@ namespace CALBEREL.Atlas.Telephony.PBX.FreeSwitch
 
     public class CallLegNoMediaEventArgs : CallLegEventArgs
     {
-        public int NoMediaMs { get; set; }
+        public uint NoMediaMs { get; set; }
     }
 
     public class CallLegRtcpMessageEventArgs : CallLegEventArgs

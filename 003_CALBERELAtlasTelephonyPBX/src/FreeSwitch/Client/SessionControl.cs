@@ -316,6 +316,18 @@ namespace CALBEREL.Atlas.Telephony.PBX.FreeSwitch
                     }
         }
 
+        /// <summary>Removes the call with this guid from every leg.</summary>
+        public void DeleteCall(Guid a_callGuid)
+        {
+            lock (m_legs)
+                foreach (var leg in m_legs.Keys.ToList())
+                {
+                    m_legs[leg].RemoveAll(x => x.CallGuid == a_callGuid);
+                    if (m_legs[leg].Count == 0)
+                        m_legs.Remove(leg);
+                }
+        }
+
         public void DeleteLeg(string a_legUuid)
         {
             if (string.IsNullOrEmpty(a_legUuid))

@@ -57,6 +57,15 @@ namespace CALBEREL.Atlas.Telephony.PBX.FreeSwitch.Log
         public void Write(string a_function, int a_traceLevel, int a_level, string a_format, params object[] a_args)
             => Write(a_function, LevelToPrio(a_level), a_format, a_args);
 
+        public void Write(string a_function, int a_traceLevel, int a_level, Func<object> a_message)
+            => Write(a_function, LevelToPrio(a_level), () => a_message?.Invoke()?.ToString());
+
+        public void Write(int a_level, Func<string> a_message) => Write("", LevelToPrio(a_level), a_message);
+
+        public void Write(Exception a_exception) => Write("", a_exception);
+
+        public void Write(Log.Prio a_prio, Exception a_exception) => Write("", a_prio, () => a_exception?.ToString());
+
         private static Log.Prio LevelToPrio(int a_level)
             => a_level >= 4 ? Log.Prio.Error : a_level == 3 ? Log.Prio.Warning : a_level == 2 ? Log.Prio.Info : Log.Prio.Debug;
 
@@ -110,6 +119,7 @@ namespace CALBEREL.Atlas.Telephony.PBX.FreeSwitch.Log
         public void Info(string a_fileInfo, string a_format, params object[] a_args) => Write(a_fileInfo, Log.Prio.Info, a_format, a_args);
         public void Info(Func<string> a_message) => Write("", Log.Prio.Info, a_message);
         public void Info(string a_text) => Write("", Log.Prio.Info, a_text);
+        public void Info(string a_format, params object[] a_args) => Write("", Log.Prio.Info, a_format, a_args);
         public void Warn(string a_fileInfo, string a_format, params object[] a_args) => Write(a_fileInfo, Log.Prio.Warning, a_format, a_args);
         public void Error(string a_fileInfo, string a_format, params object[] a_args) => Write(a_fileInfo, Log.Prio.Error, a_format, a_args);
         public void Error(string a_text) => Write("", Log.Prio.Error, a_text);

@@ -11,6 +11,7 @@ namespace CALBEREL.Atlas.Telephony.PBX
         enumCallStates State { get; }
         enumCallStateFlags Flags { get; }
         enumTransferModes TransferModes { get; }
+        BaseCall CallState { get; }
         string GetNumber(enumCallNumbers a_type);
         void Drop(string a_async);
         void ClearCall(string a_async);
@@ -35,7 +36,7 @@ namespace CALBEREL.Atlas.Telephony.PBX
     /// State of a call: state, flags, transfer modes, numbers and infos. Each Fire* stores the new value and
     /// reports it through the line; an idle call leaves the line's call list.
     /// </summary>
-    public abstract class BaseCall
+    public abstract partial class BaseCall
     {
         private readonly Dictionary<enumCallNumbers, (string number, string name)> m_numbers = new Dictionary<enumCallNumbers, (string, string)>();
         private readonly Dictionary<enumCallInfo, object> m_infos = new Dictionary<enumCallInfo, object>();

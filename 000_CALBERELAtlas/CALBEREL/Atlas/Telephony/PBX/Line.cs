@@ -9,7 +9,7 @@ namespace CALBEREL.Atlas.Telephony.PBX
     /// A line of a pbx: its properties, calls, state and features. State and call events fired between
     /// BeginStateChange and the matching EndStateChange are held back and reported together at the end.
     /// </summary>
-    public abstract class Line
+    public abstract partial class Line
     {
         [Flags]
         public enum LineState
@@ -25,6 +25,8 @@ namespace CALBEREL.Atlas.Telephony.PBX
         public class LineStateObject
         {
             public enumLineStates State { get; internal set; } = enumLineStates.Idle;
+            public enumLineStates SimpleState => State;
+            public enumPhoneStates PhoneState { get; internal set; }
         }
 
         private static int s_lineIds;
@@ -117,6 +119,7 @@ namespace CALBEREL.Atlas.Telephony.PBX
         public virtual void LinePickupCall(string a_targetAddressOrGroupID, bool a_isAddress, Guid a_guidCall, string a_async) => throw new TelException(enumTelErrors.Line_Not_Supported, Pbx);
         public virtual void GetFeature(enumFeatures a_type, out enumFeatureStates a_state, out object a_data) => throw new TelException(enumTelErrors.Line_Not_Supported, Pbx);
         public virtual void SetFeature(enumFeatures a_type, enumFeatureStates a_state, object a_data, string a_async) => throw new TelException(enumTelErrors.Line_Not_Supported, Pbx);
+        public virtual void MakeAssistedCall(string a_callingDestination, string a_calledDestination, Guid a_guidCall, TimeSpan a_timeout, string a_async) => throw new TelException(enumTelErrors.Line_Not_Supported, Pbx);
         /// <summary>Called after a call fired its state.</summary>
         protected internal virtual void HandleOnCallState(BaseCall a_call, bool a_changed) { }
         #endregion

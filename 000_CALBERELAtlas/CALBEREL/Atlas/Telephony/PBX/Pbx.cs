@@ -8,7 +8,7 @@ using Microsoft.Win32;
 namespace CALBEREL.Atlas.Telephony.PBX
 {
     /// <summary>Base of a pbx interface: state, properties and the events reported to the owner.</summary>
-    public abstract class Pbx
+    public abstract partial class Pbx
     {
         [Flags]
         public enum PbxState
@@ -18,6 +18,12 @@ namespace CALBEREL.Atlas.Telephony.PBX
             Inservice = Connected | 0x2,
             ConnectionLost = Connected | 0x4,
             InService = Inservice, Open = Connected, Opened = Connected, Initial = Disconnected, Closed = Disconnected, IS_UNAVAIL = 0x4,
+            // Spellings of the FreeSWITCH gateway (003): started is the connected bit, available the in-service bit
+            Off = Disconnected,
+            Started = Connected,
+            UP = Inservice,
+            Available = 0x2,
+            Err = 0x8,
         }
 
         public PbxState State { get; private set; } = PbxState.Disconnected;
@@ -42,7 +48,7 @@ namespace CALBEREL.Atlas.Telephony.PBX
     /// A pbx plug-in: holds its properties (pbx, line and static line defaults), its lines and its trace,
     /// and fires pbx and line state to the owner. Plug-ins implement Start/Stop and CreateLine.
     /// </summary>
-    public abstract class TelPbx : Pbx
+    public abstract partial class TelPbx : Pbx
     {
         public static readonly Guid PhoneCmdComCategoryGuid = new Guid("5A3E0A55-3E51-4F4A-9B7B-6A0F21C0D2A1");
 

@@ -1376,7 +1376,7 @@ namespace CALBEREL.Atlas.Telephony.PBX
                     // Repeats of the same up or down state are dropped, so the PBX state is fired
                     // only on a change. The session manager must be non-null here. If Stop has
                     // already nulled it, the exception is caught and logged.
-                    if ((m_pbxState & PbxState.InService) != 0 && a_eventArgs.IsUp
+                    if ((m_pbxState & PbxState.InService) == PbxState.InService && a_eventArgs.IsUp
                         || (m_pbxState & PbxState.OutOfService) != 0 && !a_eventArgs.IsUp)
                         return;
 

@@ -52,3 +52,5 @@ namespace CALBEREL.Atlas.Telephony.PBX.FreeSwitch.Event { }
 namespace CALBEREL.Atlas.Telephony.PBX.FreeSwitch.Pbx { }
 namespace CALBEREL.Atlas.Telephony.PBX.FreeSwitchPbxLib { }
 namespace CALBEREL.Atlas.Telephony.PBX.Utils { }
+namespace CALBEREL.Atlas.Native { }
+namespace CALBEREL.Atlas.Telephony.PBX.FreeSwitch.Configuration.Profile { }

@@ -5,6 +5,9 @@ using CALBEREL.Atlas.Telephony.PBX.FreeSwitch;
 
 namespace CALBEREL.Atlas.Telephony.PBX.Internal
 {
+// The session enums are built from SoftPhoneXmlLibEnums.cs (the session manager needs its Unknown and end causes);
+// this older copy of them stays out of the build.
+#if INTERNAL_API_OLD_ENUMS
     /// <summary>
     /// Defines the state of a InternalSessionManager service.
     /// </summary>
@@ -79,6 +82,7 @@ namespace CALBEREL.Atlas.Telephony.PBX.Internal
         /// </summary>
         Unknown,
     };
+#endif
 }
 
 

@@ -16,7 +16,9 @@ namespace CALBEREL.Atlas.Telephony.PBX.Internal
         Unknown = 0,
         SessionFailed,
         SessionDisconnected,
-        Canceld
+        Canceld,
+        CallError,
+        SdpProcessingError
     }
 
     public enum SessionEventType

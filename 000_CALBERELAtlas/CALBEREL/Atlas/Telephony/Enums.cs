@@ -27,6 +27,9 @@ namespace CALBEREL.Atlas.Telephony
         Line_SupportsMessageWaiting = 0x800,
         PREV_SIP_ADR = 0x1000,
         PREV_SOFTPHONE = 0x2000,
+        // The pbx types the internal-session PBX (003) names
+        PBXTYPE_SIP = 0x100000,
+        PBXTYPE_XCC = 0x200000,
     }
 
     /// <summary>Line state flags as reported to the server.</summary>

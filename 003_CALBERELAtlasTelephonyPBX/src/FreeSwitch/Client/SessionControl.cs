@@ -26,7 +26,7 @@ namespace CALBEREL.Atlas.Telephony.PBX.FreeSwitch
 
         private readonly object m_sync = new object();
         private readonly ConcurrentDictionary<string, GatewayData> m_gateways = new ConcurrentDictionary<string, GatewayData>(StringComparer.OrdinalIgnoreCase);
-        private readonly ConcurrentDictionary<string, Task> m_gatewayStopTasks = new ConcurrentDictionary<string, Task>(StringComparer.OrdinalIgnoreCase);
+        private readonly ConcurrentDictionary<string, Task<bool>> m_gatewayStopTasks = new ConcurrentDictionary<string, Task<bool>>(StringComparer.OrdinalIgnoreCase);
         private readonly ConcurrentDictionary<string, Action<object, LineBaseEventArgs>> m_lines = new ConcurrentDictionary<string, Action<object, LineBaseEventArgs>>(StringComparer.OrdinalIgnoreCase);
         private readonly Dictionary<string, List<CallAction>> m_legs = new Dictionary<string, List<CallAction>>();
         private readonly ConcurrentDictionary<Guid, AsyncCmd> m_cmdJobs = new ConcurrentDictionary<Guid, AsyncCmd>();
@@ -262,11 +262,11 @@ namespace CALBEREL.Atlas.Telephony.PBX.FreeSwitch
         public void DeleteGateway(string a_name) => m_gateways.TryRemove(a_name, out _);
 
         /// <summary>Keeps the stop task of a gateway, so a restart can wait for it.</summary>
-        public void AddGatewayStopTask(string a_name, Task a_stopTask) => m_gatewayStopTasks[a_name] = a_stopTask;
+        public void AddGatewayStopTask(string a_name, Task<bool> a_stopTask) => m_gatewayStopTasks[a_name] = a_stopTask;
 
-        /// <summary>Takes the stop task of a gateway out (a completed task when there is none).</summary>
-        public Task DeleteGatewayStopTask(string a_name)
-            => m_gatewayStopTasks.TryRemove(a_name, out var task) ? task : Task.FromResult(true);
+        /// <summary>Takes the stop task of a gateway out (its result: stopped without errors); null when there is none.</summary>
+        public Task<bool> DeleteGatewayStopTask(string a_name)
+            => m_gatewayStopTasks.TryRemove(a_name, out var task) ? task : null;
 
         public void AddSipGwNetworkInfo(string a_profile, List<SipGwNwInfoDto> a_info) => m_sipGwNetworkInfo[a_profile] = a_info ?? new List<SipGwNwInfoDto>();
         public void DeleteSipGwNetworkInfo(string a_profile) => m_sipGwNetworkInfo.TryRemove(a_profile, out _);

@@ -26,6 +26,8 @@ namespace CALBEREL.Atlas.Telephony.PBX
             UP = Inservice,
             Available = 0x2,
             Err = 0x10,
+            // Spellings of the internal-session PBX (003)
+            OutOfService = IS_UNAVAIL, Stopped = Disconnected,
         }
 
         public PbxState State { get; private set; } = PbxState.Disconnected;
@@ -102,7 +104,8 @@ namespace CALBEREL.Atlas.Telephony.PBX
 
         public abstract void Start();
         public abstract void Stop();
-        protected abstract Line CreateLine();
+        /// <summary>A pbx with lines creates its line class here (one without lines, e.g. the internal-session gateway, has none).</summary>
+        protected virtual Line CreateLine() => throw new NotSupportedException();
         protected virtual TelTrace CreateTrace() => new TelTrace(GetType().Name);
         /// <summary>Sets the defaults of every line again (e.g. after a setting they depend on changed).</summary>
         protected virtual void OnInitDefaultProperties()

@@ -12,8 +12,9 @@ namespace AtlasHost
                 case "sipb2bua": return SipB2BuaVerb.Run(args);
                 case "broadsoft": return BroadsoftVerb.Run(args);
                 case "fssippbx": return FsSipPbxVerb.Run(args);
+                case "fsinternalpbx": return FsInternalPbxVerb.Run(args);
                 default:
-                    Console.Error.WriteLine("usage: AtlasHost <verb> [settings]; verbs: sipb2bua, broadsoft, fssippbx");
+                    Console.Error.WriteLine("usage: AtlasHost <verb> [settings]; verbs: sipb2bua, broadsoft, fssippbx, fsinternalpbx");
                     return 2;
             }
         }

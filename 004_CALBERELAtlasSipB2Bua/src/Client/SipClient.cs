@@ -306,6 +306,8 @@ namespace CALBEREL.Atlas.SipB2Bua.Client
 					{
 						call.Dialogue.Hangup(GetTransport(), null);
 						msg = SIPMethodsEnum.BYE.ToString();
+						// The call's owner learns that it ended, as after a cancel (487) or the other side's BYE.
+						FireCallEvent(call, new CallDroppedEventArgs(this, a_id, msg));
 					}
 					else if (call.Uac != null)
 					{

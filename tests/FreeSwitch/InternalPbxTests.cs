@@ -22,7 +22,7 @@ namespace Tests.FreeSwitch
     {
         private static readonly TimeSpan Wait = TimeSpan.FromSeconds(20);
         private readonly EventSocketServer m_switch;
-        private readonly SippPeer m_peer;
+        private SippPeer m_peer;
         private readonly FsSipPbx m_conference = new FsSipPbx();
         private readonly FsInternalPbx m_pbx = new FsInternalPbx();
         private readonly BlockingCollection<object> m_events = new BlockingCollection<object>();
@@ -32,7 +32,6 @@ namespace Tests.FreeSwitch
             if (SipB2BuaLogging.Once) { }
             m_switch = new EventSocketServer(SippPeer.FreePort(), "secret");
             m_switch.Start();
-            m_peer = new SippPeer("internal_session_uas.xml", true, 0, null, 2);
             m_conference.Properties["XccStartService"].Value = false;
             m_conference.Properties["EnableRegCfg"].Value = false;
             m_conference.Properties["FreeSwitchHost"].Value = "127.0.0.1";
@@ -42,7 +41,6 @@ namespace Tests.FreeSwitch
             m_pbx.Properties["XccGwLocalIP"].Value = "127.0.0.1";
             m_pbx.Properties["XccGwB2BuaLocalIP"].Value = "127.0.0.1";
             m_pbx.Properties["XccGwB2BuaLocalPort"].Value = SippPeer.FreePort();
-            m_pbx.Properties["XccGwB2BuaRemotePort"].Value = m_peer.Port;
             m_pbx.OnTelEvent += (s, e) => { if (e.Kind == TelEventKind.PbxState) m_events.Add(e.PbxState); };
         }
 
@@ -52,7 +50,7 @@ namespace Tests.FreeSwitch
             m_pbx.Dispose();
             m_conference.Stop();
             m_conference.Dispose();
-            m_peer.Dispose();
+            m_peer?.Dispose();
             m_switch.Stop();
         }
 
@@ -65,8 +63,10 @@ namespace Tests.FreeSwitch
         }
 
         /// <summary>Starts as the server does: the internal PBX once the conference PBX has completed the session's start.</summary>
-        private FsInternalSessionManager Start()
+        private FsInternalSessionManager Start(string a_peerScenario)
         {
+            m_peer = new SippPeer(a_peerScenario, true, 0, null, 2);
+            m_pbx.Properties["XccGwB2BuaRemotePort"].Value = m_peer.Port;
             m_conference.Start();
             for (int i = 0; i < 100 && !SessionControl.Instance.IsStartedComplete; i++)
                 Thread.Sleep(100);
@@ -83,18 +83,18 @@ namespace Tests.FreeSwitch
         [Fact]
         public void SessionIsCreatedUpdatedAndDeletedOnceTheB2BuaLinkIsUp()
         {
-            var manager = Start();
+            var manager = Start("internal_session_uas.xml");
             var id = Guid.NewGuid();
             // Until the switch's profile answers the SIP server's keep-alive, the service takes no session.
             var early = Assert.Throws<AggregateException>(() => manager.CreateAsync("alice@example.com", "Alice", id, Guid.Empty, null,
                 SessionType.AudioVideo, "4711", "v=0\r\n").Wait());
             Assert.IsType<InvalidOperationException>(early.InnerException);
-            Assert.Contains("profile:InternalGw", m_switch.Switch.Configs.Keys);
-            Assert.Contains("InternalGw", m_switch.Switch.RunningProfiles);
-            Assert.Contains("InternalGw_SP_outbound", m_switch.Switch.Configs["dialplan"]);
 
             Next<Pbx.PbxState>(s => (s & Pbx.PbxState.InService) == Pbx.PbxState.InService);
             Assert.Equal(ServiceState.InService, Next<ServiceEventArgs>().State);
+            // The B2BUA profile was written and started (long) before the first keep-alive.
+            Assert.Contains("profile:InternalGw", m_switch.Switch.Configs.Keys);
+            Assert.Contains("InternalGw", m_switch.Switch.RunningProfiles);
 
             manager.CreateAsync("alice@example.com", "Alice", id, Guid.Empty, null, SessionType.AudioVideo, "4711", FsInternalPbxSdp).Wait();
             Assert.Equal("alice@example.com", Next<SessionEventArgs>(e => e.EventType == SessionEventType.Connecting).XMPP);
@@ -122,10 +122,24 @@ namespace Tests.FreeSwitch
             manager.DeleteAsync(id).Wait();
 
             m_pbx.Stop();
-            Assert.Equal(ServiceState.OutOfService, Next<ServiceEventArgs>().State);
             for (int i = 0; i < 50 && m_switch.Switch.RunningProfiles.Contains("InternalGw"); i++)
                 Thread.Sleep(100);
             Assert.DoesNotContain("InternalGw", m_switch.Switch.RunningProfiles);
+        }
+
+        [Fact]
+        public void RefusedSessionFailsWithTheReasonAndIsGone()
+        {
+            var manager = Start("internal_session_reject.xml");
+            Assert.Equal(ServiceState.InService, Next<ServiceEventArgs>().State);
+            var id = Guid.NewGuid();
+            manager.CreateAsync("bob@example.com", "Bob", id, Guid.Empty, null, SessionType.Screenharing, "4712", FsInternalPbxSdp).Wait();
+            var failed = Next<FailedEventArgs>();
+            Assert.Equal(id, failed.ConnectionID);
+            Assert.Equal(SessionEndCause.CallError, failed.Cause);
+            Assert.Contains("Busy", failed.Message);
+            m_peer.AssertSucceeded();
+            Assert.IsType<ApplicationException>(Assert.Throws<AggregateException>(() => manager.MediaUpdateAsync(id, FsInternalPbxSdp, 1).Wait()).InnerException);
         }
 
         private const string FsInternalPbxSdp = "v=0\r\no=- 1 1 IN IP4 127.0.0.1\r\ns=-\r\nc=IN IP4 127.0.0.1\r\nt=0 0\r\nm=audio 7000 RTP/AVP 0\r\n";

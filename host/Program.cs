@@ -11,8 +11,9 @@ namespace AtlasHost
             {
                 case "sipb2bua": return SipB2BuaVerb.Run(args);
                 case "broadsoft": return BroadsoftVerb.Run(args);
+                case "fsgateway": return FsGatewayPbxVerb.Run(args);
                 default:
-                    Console.Error.WriteLine("usage: AtlasHost <verb> [settings]; verbs: sipb2bua, broadsoft");
+                    Console.Error.WriteLine("usage: AtlasHost <verb> [settings]; verbs: sipb2bua, broadsoft, fsgateway");
                     return 2;
             }
         }

@@ -418,9 +418,9 @@ namespace CALBEREL.Atlas.Telephony.PBX
 
                 GetFeature(enumFeatures.CUSTOMER, out enumFeatureStates featureState, out object a_data);
                 // GetFeature for CUSTOMER is expected to return TelOptions in its data; any other
-                // type makes this cast throw inside Open.
+                // type makes this cast throw inside Open; without data (no case for it) none is reported.
                 FireOnLineFeature(enumFeatures.CUSTOMER, featureState,
-                                  ((TelOptions)a_data).Options);
+                                  ((TelOptions)a_data)?.Options);
             }
             finally
             {

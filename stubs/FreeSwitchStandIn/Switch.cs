@@ -62,6 +62,7 @@ namespace FreeSwitchStandIn
 
         public int AnswerDelayMs = 100;
         public int RouteDelayMs = 150;
+        public int RegisterDelayMs = 1000;
         public readonly HashSet<string> NoAnswerNumbers = new HashSet<string>();
         public readonly HashSet<string> BusyNumbers = new HashSet<string>();
 
@@ -717,8 +718,12 @@ namespace FreeSwitchStandIn
                         if (RunningProfiles.Contains(name) && p[2] == "start") return $"-ERR profile {name} is already running";
                         RunningProfiles.Add(name);
                     }
-                    ModuleEvent("sofia::gateway_add", ("Gateway", "GW_" + name), ("Profile-Name", name));
-                    ModuleEvent("sofia::gateway_state", ("Gateway", "GW_" + name), ("Profile-Name", name), ("State", "REGED"), ("Ping-Status", "UP"));
+                    // The gateway registers a moment after the profile started (as the switch does).
+                    Task.Delay(RegisterDelayMs).ContinueWith(_ =>
+                    {
+                        ModuleEvent("sofia::gateway_add", ("Gateway", "GW_" + name), ("Profile-Name", name));
+                        ModuleEvent("sofia::gateway_state", ("Gateway", "GW_" + name), ("Profile-Name", name), ("State", "REGED"), ("Ping-Status", "UP"));
+                    });
                     return "+OK";
                 case "stop":
                     lock (m_lock)

@@ -11,6 +11,7 @@ using Xunit;
 namespace Tests.FreeSwitch
 {
     /// <summary>The FreeSWITCH session client against the event-socket stand-in (one class: the session is a singleton).</summary>
+    [Collection("FreeSwitchSession")]
     public partial class SessionControlTests : IDisposable
     {
         private static readonly TimeSpan Wait = TimeSpan.FromSeconds(10);
@@ -160,7 +161,7 @@ namespace Tests.FreeSwitch
             var gateway = AddGateway("trunk");
             StartSession();
             Assert.True(NextConnection()?.IsUp);
-            Assert.True(m_session.LegControl.SetSofiaGateway("trunk", "127.0.0.1", "user", "pw", "", new Dictionary<string, string> { { "cnoID", "1" } }));
+            Assert.True(m_session.LegControl.SetSofiaGateway("trunk", "<profile name=\"trunk\"><gateways/></profile>", "<gateway name=\"GW_trunk\"><param name=\"realm\" value=\"127.0.0.1\"/></gateway>", null, null, new Dictionary<string, string> { { "cnoID", "1" } }));
             Assert.NotNull(Next<GatewayConfigEventArgs>(gateway, e => e.Message == GatewayControlMsg.ConfigurationWritten && e.Type == enumConfigurationType.Gateway && e.Success));
             Assert.NotNull(Next<GatewayStatusEventArgs>(gateway, e => e.IsUp));
 
@@ -213,7 +214,7 @@ namespace Tests.FreeSwitch
             var gateway = AddGateway("trunk");
             StartSession();
             Assert.True(NextConnection()?.IsUp);
-            Assert.True(m_session.LegControl.SetSofiaGateway("trunk", "127.0.0.1", "user", "pw", "", null));
+            Assert.True(m_session.LegControl.SetSofiaGateway("trunk", "<profile name=\"trunk\"><gateways/></profile>", "<gateway name=\"GW_trunk\"/>", null, null, null));
             Assert.NotNull(Next<GatewayStatusEventArgs>(gateway, e => e.IsUp));
             var lineEvents = new BlockingCollection<LineBaseEventArgs>();
             m_session.AddLine("trunk;100", (s, e) => lineEvents.Add(e));

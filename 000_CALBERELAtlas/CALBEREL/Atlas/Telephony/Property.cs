@@ -98,6 +98,9 @@ namespace CALBEREL.Atlas.Telephony
                     long n = a_value == null ? 0L
                         : a_value is string s ? (long.TryParse(s, out var l) ? l : 0L)
                         : System.Convert.ToInt64(a_value is Enum ? System.Convert.ChangeType(a_value, Enum.GetUnderlyingType(a_value.GetType())) : a_value);
+                    // An enum on long (e.g. enumFeatures) stays long, as its readers unbox it (so does a long, its copy).
+                    if (a_value is long || a_value is Enum && Enum.GetUnderlyingType(a_value.GetType()) == typeof(long))
+                        return n;
                     return n >= int.MinValue && n <= int.MaxValue ? (object)(int)n : n;
                 case PropertyType.Boolean:
                     if (a_value is string b) return bool.TryParse(b, out var bv) ? bv : b == "1";

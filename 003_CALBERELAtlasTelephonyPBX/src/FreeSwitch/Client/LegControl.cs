@@ -252,19 +252,27 @@ namespace CALBEREL.Atlas.Telephony.PBX.FreeSwitch
         public bool DeleteConferenceIVRExpression(string a_expression)
             => IsOk(m_session.Api($"{Module} config delete dialplan-expression {a_expression}"));
 
-        /// <summary>Writes the sofia profile and gateway of a SIP trunk (then the switch starts it).</summary>
-        public bool SetSofiaGateway(string a_profile, string a_server, string a_user, string a_password, string a_params, Dictionary<string, string> a_additional)
+        /// <summary>
+        /// Writes the sofia profile of a SIP trunk and its gateway (both as XML; the gateway gets the additional parameters, e.g.
+        /// "cnoID"), the B2BUA's profile and gateway when given, then starts the profile(s).
+        /// </summary>
+        public bool SetSofiaGateway(string a_profile, string a_profileXml, string a_gatewayXml, string a_b2buaProfileXml, string a_b2buaGatewayXml,
+            Dictionary<string, string> a_additional)
         {
-            var sb = new StringBuilder($"<gateway name=\"GW_{a_profile}\">");
-            void Param(string n, string v) { if (v != null) sb.Append($"<param name=\"{n}\" value=\"{SecurityElementEscape(v)}\"/>"); }
-            Param("realm", a_server);
-            Param("username", a_user);
-            Param("password", a_password);
-            Param("params", a_params);
+            if (string.IsNullOrEmpty(a_profileXml) || string.IsNullOrEmpty(a_gatewayXml))
+                return false;
+            var extra = new StringBuilder();
             foreach (var p in a_additional ?? new Dictionary<string, string>())
-                Param(p.Key, p.Value);
-            sb.Append("</gateway>");
-            return TrySetSofiaGatewayAsync(a_profile, sb.ToString(), null, null).Result;
+                extra.Append($"<param name=\"{SecurityElementEscape(p.Key)}\" value=\"{SecurityElementEscape(p.Value)}\"/>");
+            int end = a_gatewayXml.LastIndexOf("</", StringComparison.Ordinal);
+            var gateway = end > 0 ? a_gatewayXml.Insert(end, extra.ToString()) : a_gatewayXml;
+            if (!IsOk(m_session.Api($"{Module} config set Gateway {Escape(gateway)}")))
+                return false;
+            if (!string.IsNullOrEmpty(a_b2buaProfileXml) && !string.IsNullOrEmpty(a_b2buaGatewayXml)
+                && (!IsOk(m_session.Api($"{Module} config set Gateway {Escape(a_b2buaGatewayXml)}"))
+                    || !TrySetSofiaGatewayAsync(a_profile + "_B2Bua", a_b2buaProfileXml, null, null).Result))
+                return false;
+            return TrySetSofiaGatewayAsync(a_profile, a_profileXml, null, null).Result;
         }
 
         /// <summary>Writes a sofia profile (XML) and starts it.</summary>

@@ -363,6 +363,13 @@ namespace CALBEREL.Atlas.Telephony.PBX.FreeSwitch
         {
             foreach (EventHandler<LegEventArgs> handler in LegControlEvent?.GetInvocationList() ?? new Delegate[0])
                 Guarded(() => handler(this, a_args));
+            // The connection's state (and each heartbeat) is also the node's status, as the gateway pbxs read it.
+            if (a_args.GetType() == typeof(FreeSwitchStatusConnectionEventArgs) && a_args.LegControlMsg == LegControlMsg.ConnectionStateChanged)
+            {
+                var c = (FreeSwitchStatusConnectionEventArgs)a_args;
+                RaiseLegControl(new FreeSwitchStatusConnectionEventArgs(c.IsUp, c.SipSessionCount, LegControlMsg.FreeSwitchNodeStatus));
+                RaiseLegControl(new FreeSwitchStatusConnectionEventArgs(c.IsUp, c.SipSessionCount, LegControlMsg.GatewayStatus));
+            }
         }
 
         private void Guarded(Action a_action)

@@ -1,0 +1,193 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using CALBEREL.Atlas.Telephony;
+using CALBEREL.Atlas.Telephony.PBX;
+using CALBEREL.Atlas.Telephony.PBX.FreeSwitch;
+using CALBEREL.Atlas.Telephony.PBX.FreeSwitch.Log;
+
+namespace AtlasHost
+{
+    /// <summary>
+    /// `AtlasHost fsgateway --host H --port P [--password W] [--module managedcore] [--profile NAME] [--pbx IP[:PORT]]
+    /// [--country CC --area AC] --line ADDRESS[=FMCNUMBER]... [--set NAME=VALUE]... [--log FILE] [--loglevel 0-4]`: does the
+    /// server's part for the SIP gateway plug-in (creates FsGatewayPbx, sets its properties, starts it, connects the
+    /// FreeSWITCH session as the conference pbx would, opens the FMC lines), then reads one command a line (see Help) and
+    /// prints every event the plug-in raises.
+    /// </summary>
+    public static class FsGatewayPbxVerb
+    {
+        private const string Help = @"commands (L = line number, C = call handle):
+  state | lines | calls | open L | close L | stop | start | log FILE LEVEL | quit
+  call L DEST | assisted L CALLING CALLED | fmc L on NUMBER | fmc L off | fwd L on NUMBER | fwd L off
+  feature L NAME [STATE [DATA]] (get, or set: STATE Enabled|Disabled, DATA options text)
+  drop C | hold C | retrieve C | swap C C2 | consult C DEST | transfer C C2 | blind C DEST | redirect C DEST
+  conference C C2 | dtmf C DIGITS | handover C DEST";
+
+        public static int Run(string[] args)
+        {
+            var opt = BroadsoftVerb.Options(args.Skip(1).ToArray(), out var lines);
+            var pbx = new FsGatewayPbx();
+            pbx.OnTelEvent += (s, e) => Console.WriteLine("EVENT " + e);
+            try
+            {
+                Configure(pbx, opt);
+                Start(pbx, opt);
+                Console.WriteLine("pbx: " + pbx.State);
+                foreach (var l in lines)
+                    OpenLine(pbx, l.Key, l.Value, Cno(opt));
+                Console.WriteLine(Help);
+                string command;
+                while ((command = Console.ReadLine()) != null && command.Trim() != "quit")
+                {
+                    try { Console.WriteLine(Execute(pbx, opt, command)); }
+                    catch (Exception ex) { Console.WriteLine("ERROR " + ex.Message); }
+                }
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine("ERROR " + ex.Message);
+                return 1;
+            }
+            finally
+            {
+                pbx.Stop();
+                SessionControl.Instance.Stop();
+                pbx.Dispose();
+            }
+            return 0;
+        }
+
+        /// <summary>Sets the pbx properties from the settings, as the server's pbx manager does.</summary>
+        public static void Configure(FsGatewayPbx a_pbx, IDictionary<string, string> a_opt)
+        {
+            string Get(string n, string d = null) => a_opt.TryGetValue(n, out var v) ? v : d;
+            a_pbx.Properties["XccProfileName"].Value = Get("profile", "gw1");
+            var pbxAddress = Get("pbx", "127.0.0.1:5080").Split(':');
+            a_pbx.Properties["XccGwPbxIP"].Value = pbxAddress[0];
+            if (pbxAddress.Length > 1)
+                a_pbx.Properties["XccGwPbxPort"].Value = int.Parse(pbxAddress[1]);
+            a_pbx.Properties["XccGwLocalIP"].Value = "127.0.0.1";
+            // The server's number service of the gateway's location (country, area, own number).
+            a_pbx.Properties["XccGwCnoGuid"].Value = Guid.NewGuid().ToString();
+            var cno = Cno(a_opt);
+            a_pbx.CnoServiceCallback = g => System.Threading.Tasks.Task.FromResult(cno);
+            if (Get("log") != null)
+            {
+                a_pbx.Properties["LogFile"].Value = Get("log");
+                a_pbx.Properties["LogLevel"].Value = int.Parse(Get("loglevel", "4"));
+                a_pbx.Properties["LogMode2"].Value = (int)enumLogModes2.Normal;
+            }
+        }
+
+        public static CnoServiceClass Cno(IDictionary<string, string> a_opt)
+        {
+            string Get(string n, string d = null) => a_opt.TryGetValue(n, out var v) ? v : d;
+            return new CnoServiceClass { CountryCode = Get("country", "49"), AreaCode = Get("area", "30"), HomeNumber = Get("home", "1234"), InternalCnoLength = 3 };
+        }
+
+        /// <summary>
+        /// Connects the FreeSWITCH session as the conference pbx does (its start is complete once the switch loaded its sofia
+        /// configuration), then starts the gateway pbx: it writes its configuration on the next report that the session is up
+        /// (the switch's heartbeat) and goes in service when the switch wrote it.
+        /// </summary>
+        public static void Start(FsGatewayPbx a_pbx, IDictionary<string, string> a_opt)
+        {
+            string Get(string n, string d = null) => a_opt.TryGetValue(n, out var v) ? v : d;
+            var session = SessionControl.Instance;
+            session.AddGateway("the_xcc", new GatewayData((s, e) =>
+            {
+                if (e is GatewayConfigEventArgs c && c.Success && c.Type == enumConfigurationType.sofia_configs)
+                    session.IsStartedComplete = true;
+            }));
+            session.Start("", XccLog.Null, Get("host", "127.0.0.1"), int.Parse(Get("port", "8021")), Get("password", "ClueCon"), "", Get("module", "managedcore"));
+            for (int i = 0; i < 100 && !session.IsStartedComplete; i++)
+                System.Threading.Thread.Sleep(100);
+            a_pbx.Start();
+        }
+
+        /// <summary>Adds an FMC line for an address (optional FMC number: the mobile phone) and opens it.</summary>
+        public static Line OpenLine(FsGatewayPbx a_pbx, string a_address, string a_fmcNumber, CnoServiceClass a_cno)
+        {
+            var line = a_pbx.AddLine(a_address);
+            line.Properties[Prop.LineAddress].Value = a_address;
+            line.CnoService = a_cno;
+            line.Open(false);
+            Console.WriteLine($"line {a_pbx.Lines.Count - 1}: {a_address} {line.SimpleState}");
+            // The mobile phone the line's calls go to (one-number / FMC control feature).
+            if (!string.IsNullOrEmpty(a_fmcNumber))
+                Console.WriteLine(Execute(a_pbx, null, $"fmc {a_pbx.Lines.Count - 1} on {a_fmcNumber}"));
+            return line;
+        }
+
+        private static ICall Call(FsGatewayPbx a_pbx, string a_handle)
+            => a_pbx.Lines.Snapshot.SelectMany(l => l.SnapshotCalls).FirstOrDefault(c => c.Handle.ToString() == a_handle)
+               ?? throw new ArgumentException("no call " + a_handle);
+
+        /// <summary>Runs one typed command; returns what to print.</summary>
+        public static string Execute(FsGatewayPbx a_pbx, IDictionary<string, string> a_opt, string a_command)
+        {
+            var a = a_command.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+            if (a.Length == 0)
+                return string.Empty;
+            string Arg(int i) => i < a.Length ? a[i] : throw new ArgumentException("missing argument " + i + ": " + Help);
+            Line L() => a_pbx.Lines[int.Parse(Arg(1))];
+            ICall C() => Call(a_pbx, Arg(1));
+            var id = Guid.NewGuid();
+            var async = "cmd-" + id.ToString("N").Substring(0, 6);
+            switch (a[0])
+            {
+                case "state": return string.Join(Environment.NewLine, a_pbx.StateDescription);
+                case "lines": return string.Join(Environment.NewLine, a_pbx.Lines.Snapshot.Select((l, i) => $"{i}: {l.LineName} {l.SimpleState} {l.StateObject.State}"));
+                case "calls": return string.Join(Environment.NewLine, a_pbx.Lines.Snapshot.SelectMany(l => l.SnapshotCalls.Select(c => $"{c.Handle}: {l.LineName} {c.State} {c.Flags} partner={c.GetNumber(enumCallNumbers.Partner)}")));
+                case "open": L().Open(false); return "open: " + L().SimpleState;
+                case "close": L().Close(); return "closed";
+                case "stop": a_pbx.Stop(); return "pbx: " + a_pbx.State;
+                case "start": a_pbx.Start(); return "pbx: " + a_pbx.State;
+                case "log":
+                    a_pbx.Properties["LogFile"].Value = Arg(1);
+                    a_pbx.Properties["LogLevel"].Value = int.Parse(a.Length > 2 ? a[2] : "4");
+                    a_pbx.Properties["LogMode2"].Value = (int)enumLogModes2.Normal;
+                    return "log: " + Arg(1);
+                case "call": L().MakeCall(string.Join(" ", a.Skip(2)), id, async); break;
+                case "assisted": L().MakeAssistedCall(Arg(2), Arg(3), id, TimeSpan.FromSeconds(30), async); break;
+                case "fmc":
+                case "fwd":
+                {
+                    var data = new TelOptions();
+                    if (Arg(2) == "on")
+                        data.SetString(a[0] == "fmc" ? "OneNumber" : "Number0", Arg(3));
+                    if (a[0] == "fwd" && Arg(2) == "on")
+                        data.SetInt("Count", 1);
+                    L().SetFeature(a[0] == "fmc" ? enumFeatures.FMC_CONTROLL : enumFeatures.FORWARDING,
+                        Arg(2) == "on" ? enumFeatureStates.Enabled : enumFeatureStates.Disabled, data.Options, async);
+                    break;
+                }
+                case "feature":
+                {
+                    var feature = (enumFeatures)Enum.Parse(typeof(enumFeatures), Arg(2), true);
+                    if (a.Length == 3)
+                    {
+                        L().GetFeature(feature, out var state, out var value);
+                        return $"feature {feature}: {state} {value}";
+                    }
+                    L().SetFeature(feature, (enumFeatureStates)Enum.Parse(typeof(enumFeatureStates), Arg(3), true), string.Join(" ", a.Skip(4)), async);
+                    break;
+                }
+                case "drop": C().Drop(async); break;
+                case "hold": C().Hold(async); break;
+                case "retrieve": C().UnHold(async); break;
+                case "swap": C().SwapHold(Call(a_pbx, Arg(2)), async); break;
+                case "consult": C().Consultation(Arg(2), id, async); break;
+                case "transfer": C().ConsultationTransfer(Call(a_pbx, Arg(2)), async); break;
+                case "blind": C().BlindTransfer(Arg(2), async); break;
+                case "redirect": C().Redirect(Arg(2), async); break;
+                case "conference": C().Conference(Call(a_pbx, Arg(2)), id, async); break;
+                case "dtmf": C().DialDigits(Arg(2), async); break;
+                case "handover": ((FsFmcCall)C()).SeamlessHandover(Arg(2), id, async); break;
+                default: return "unknown command; " + Help;
+            }
+            return $"sent {a[0]} (async={async})";
+        }
+    }
+}

@@ -133,6 +133,8 @@ namespace CALBEREL.Atlas.Telephony.PBX
 
             UpdateCaps();
 
+            // A line opened again (after the switch came back) keeps one timer and one event handler.
+            CheckConferenceTimer?.Dispose();
             if ((bool)Properties[CONFERENCE_RESOURCES.ConferenceEnableCheckCalls].Value)
             {
                 CheckConferenceTimer = new System.Timers.Timer();
@@ -156,6 +158,7 @@ namespace CALBEREL.Atlas.Telephony.PBX
 
             // The event handler is attached before the line state is reported, so events that
             // arrive right after the line goes on are not missed. Close detaches it again.
+            SessionControl.Instance.ConferenceSessionEvent -= OnConferenceEvent;
             SessionControl.Instance.ConferenceSessionEvent += OnConferenceEvent;
 
             // The feature and state notifications are grouped between Begin and

@@ -18,7 +18,7 @@ namespace Tests.FreeSwitch
     public class FsSipPbxTests : IDisposable
     {
         private static readonly TimeSpan Wait = TimeSpan.FromSeconds(10);
-        private readonly EventSocketServer m_server;
+        private EventSocketServer m_server;
         private readonly FsSipPbx m_pbx = new FsSipPbx();
         private readonly BlockingCollection<TelEventArgs> m_events = new BlockingCollection<TelEventArgs>();
         private readonly FsSipPbxLine m_line;
@@ -234,6 +234,25 @@ namespace Tests.FreeSwitch
                 m_pbx.Properties["LogFile"].Value = "";
                 System.IO.Directory.Delete(dir, true);
             }
+        }
+
+        [Fact]
+        public void When_the_switch_comes_back_the_pbx_is_in_service_again_and_its_open_line_books_rooms_once()
+        {
+            StartInService();
+            int port = m_server.Port;
+            m_server.Stop();
+            var down = Next(TelEventKind.PbxState, null, e => e.PbxState == Pbx.PbxState.Initial);
+            Assert.False(string.IsNullOrEmpty(down?.Text));
+            m_server = new EventSocketServer(port, "secret");
+            m_server.Start();
+            Assert.NotNull(Next(TelEventKind.PbxState, null, e => e.PbxState == Pbx.PbxState.InService));
+            WaitFor(() => m_line.SimpleState == Line.LineState.Inservice, "the conference line open again");
+
+            BookRoom(out var data);
+            Thread.Sleep(300);
+            Assert.Single(m_line.SnapshotCalls.OfType<FsSipPbxConferenceRoom>());
+            Assert.Equal(2, m_line.SnapshotCalls.OfType<FsSipPbxConferenceMember>().Count());
         }
     }
 }

@@ -5,6 +5,7 @@ using CALBEREL.Atlas.Telephony.PBX.FreeSwitch;
 
 namespace CALBEREL.Atlas.Telephony.PBX
 {
+    using Log = CALBEREL.Atlas.Telephony.PBX.FreeSwitch.Log.Log;
     /// <summary>
     /// Registration of one offered incoming call leg, keyed by UuidLegA in the line's PreSpCalls;
     /// it turns the leg into a failed incoming call when it ends without being answered here.

@@ -9,6 +9,7 @@ using Xunit;
 
 namespace Tests.SipB2Bua
 {
+    [Collection("SipB2Bua")]
     public class SipServerTests
     {
         [Theory]
@@ -55,6 +56,28 @@ namespace Tests.SipB2Bua
             Assert.False(server.TryStart(out msg));
             Assert.False(server.Started);
             CALBEREL.Atlas.SipB2Bua.SipB2Bua.Instance.DeleteSipServer(a => { }, name).Wait(5000);
+        }
+
+        /// <summary>The plug-ins' protocol spellings (UDPv4/6, TCPv4/6) give a server on that transport.</summary>
+        [Theory]
+        [InlineData(EnumSipProtocol.UDPv6, false)]
+        [InlineData(EnumSipProtocol.TCPv6, true)]
+        public void PlugInProtocolSpellingsStartTheirTransport(EnumSipProtocol a_protocol, bool a_tcp)
+        {
+            if (SipB2BuaLogging.Once) { }
+            var name = "proto-" + Guid.NewGuid().ToString("N");
+            var port = SippPeer.FreePort();
+            Assert.True(CALBEREL.Atlas.SipB2Bua.SipB2Bua.Instance.TryGenerateSipServer(name, new IPEndPoint(IPAddress.Loopback, port),
+                new IPEndPoint(IPAddress.Loopback, SippPeer.FreePort()), null, 20, 20000, a_protocol, out var server, out var msg), msg);
+            try
+            {
+                Assert.True(server.TryStart(out msg), msg);
+                using (var sipp = new SippPeer("uac_options_subscribe.xml", a_tcp, port))
+                {
+                    sipp.AssertSucceeded();
+                }
+            }
+            finally { CALBEREL.Atlas.SipB2Bua.SipB2Bua.Instance.DeleteSipServer(a => { }, name).Wait(5000); }
         }
 
         [Fact]
@@ -112,40 +135,32 @@ namespace Tests.SipB2Bua
         }
     }
 
-    public class SipServerKeepAliveUpTests
+    [Collection("SipB2Bua")]
+    public class SipServerKeepAliveTests
     {
+        /// <summary>Keep-alive OPTIONS (10 s after the start): answered brings the connection up, unanswered takes it down.</summary>
         [Fact]
-        public void KeepAliveOptionsAnsweredBringsTheConnectionUp()
+        public void KeepAliveBringsTheConnectionUpWhenAnswered_DownWhenNot()
         {
             using (var sipp = new SippPeer("options_uas.xml", false))
+            using (var answered = new ServerFixture(false, sipp.Port))
+            using (var unanswered = new ServerFixture(false, SippPeer.FreePort()))
             {
-                var states = new Events();
-                using (var fixture = new ServerFixture(false, sipp.Port))
-                {
-                    fixture.Server.OnConnectionState += states.Add;
-                    var state = states.WaitFor<ConnectionStateEventArgs>(null, 16000);
-                    Assert.True(state.IsUp);
-                    Assert.True(state.IsStarted);
-                    Assert.True(fixture.Server.Connected);
-                    sipp.AssertSucceeded();
-                }
-            }
-        }
-    }
+                var upStates = new Events();
+                var downStates = new Events();
+                answered.Server.OnConnectionState += upStates.Add;
+                unanswered.Server.OnConnectionState += downStates.Add;
 
-    public class SipServerKeepAliveDownTests
-    {
-        [Fact]
-        public void KeepAliveWithoutAnswerTakesTheConnectionDown()
-        {
-            var states = new Events();
-            using (var fixture = new ServerFixture(false, SippPeer.FreePort()))
-            {
-                fixture.Server.OnConnectionState += states.Add;
-                var state = states.WaitFor<ConnectionStateEventArgs>(null, 25000);
-                Assert.False(state.IsUp);
-                Assert.True(state.IsStarted);
-                Assert.Equal("SIP OPTION - Time Out", state.Message);
+                var up = upStates.WaitFor<ConnectionStateEventArgs>(null, 16000);
+                Assert.True(up.IsUp);
+                Assert.True(up.IsStarted);
+                Assert.True(answered.Server.Connected);
+                sipp.AssertSucceeded();
+
+                var down = downStates.WaitFor<ConnectionStateEventArgs>(null, 16000);
+                Assert.False(down.IsUp);
+                Assert.True(down.IsStarted);
+                Assert.Equal("SIP OPTION - Time Out", down.Message);
             }
         }
     }

@@ -9,7 +9,7 @@ namespace CALBEREL.Atlas.Telephony.PBX
     /// A line of a pbx: its properties, calls, state and features. State and call events fired between
     /// BeginStateChange and the matching EndStateChange are held back and reported together at the end.
     /// </summary>
-    public abstract class Line
+    public abstract partial class Line
     {
         [Flags]
         public enum LineState
@@ -25,6 +25,8 @@ namespace CALBEREL.Atlas.Telephony.PBX
         public class LineStateObject
         {
             public enumLineStates State { get; internal set; } = enumLineStates.Idle;
+            public enumLineStates SimpleState => State;
+            public enumPhoneStates PhoneState { get; internal set; }
         }
 
         private static int s_lineIds;
@@ -117,6 +119,7 @@ namespace CALBEREL.Atlas.Telephony.PBX
         public virtual void LinePickupCall(string a_targetAddressOrGroupID, bool a_isAddress, Guid a_guidCall, string a_async) => throw new TelException(enumTelErrors.Line_Not_Supported, Pbx);
         public virtual void GetFeature(enumFeatures a_type, out enumFeatureStates a_state, out object a_data) => throw new TelException(enumTelErrors.Line_Not_Supported, Pbx);
         public virtual void SetFeature(enumFeatures a_type, enumFeatureStates a_state, object a_data, string a_async) => throw new TelException(enumTelErrors.Line_Not_Supported, Pbx);
+        public virtual void MakeAssistedCall(string a_callingDestination, string a_calledDestination, Guid a_guidCall, TimeSpan a_timeout, string a_async) => throw new TelException(enumTelErrors.Line_Not_Supported, Pbx);
         /// <summary>Called after a call fired its state.</summary>
         protected internal virtual void HandleOnCallState(BaseCall a_call, bool a_changed) { }
         #endregion
@@ -170,16 +173,19 @@ namespace CALBEREL.Atlas.Telephony.PBX
         #endregion
 
         #region state
-        public void BeginStateChange() => Interlocked.Increment(ref m_stateChangeDepth);
+        public void BeginStateChange()
+        {
+            lock (m_pending) m_stateChangeDepth++;
+        }
 
-        /// <summary>Ends a bracket; the outermost one reports the held events (a_changed=false drops none).</summary>
+        /// <summary>Ends a bracket; the outermost one reports the held events.</summary>
         public void EndStateChange(bool a_changed = true)
         {
-            if (Interlocked.Decrement(ref m_stateChangeDepth) > 0)
-                return;
             List<TelEventArgs> pending;
             lock (m_pending)
             {
+                if (m_stateChangeDepth > 0 && --m_stateChangeDepth > 0)
+                    return;
                 pending = m_pending.ToList();
                 m_pending.Clear();
             }
@@ -189,10 +195,13 @@ namespace CALBEREL.Atlas.Telephony.PBX
 
         internal void RaiseOrQueue(TelEventArgs a_event)
         {
-            if (Volatile.Read(ref m_stateChangeDepth) > 0)
+            lock (m_pending)
             {
-                lock (m_pending) m_pending.Add(a_event);
-                return;
+                if (m_stateChangeDepth > 0)
+                {
+                    m_pending.Add(a_event);
+                    return;
+                }
             }
             Pbx?.Raise(a_event);
         }

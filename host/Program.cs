@@ -11,9 +11,10 @@ namespace AtlasHost
             {
                 case "sipb2bua": return SipB2BuaVerb.Run(args);
                 case "broadsoft": return BroadsoftVerb.Run(args);
+                case "fssippbx": return FsSipPbxVerb.Run(args);
                 case "fsgateway": return FsGatewayPbxVerb.Run(args);
                 default:
-                    Console.Error.WriteLine("usage: AtlasHost <verb> [settings]; verbs: sipb2bua, broadsoft, fsgateway");
+                    Console.Error.WriteLine("usage: AtlasHost <verb> [settings]; verbs: sipb2bua, broadsoft, fssippbx, fsgateway");
                     return 2;
             }
         }

@@ -7,7 +7,7 @@ using Xunit;
 namespace Tests.FreeSwitch
 {
     /// <summary>The SIP gateway pbx: start, in service once the switch wrote its configuration, the configuration it writes, stop.</summary>
-    [Collection("FreeSwitchSession")]
+    [Collection("FreeSWITCH session")]
     public class GatewayStartTests
     {
         [Fact]

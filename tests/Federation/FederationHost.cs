@@ -1,0 +1,84 @@
+using System;
+using System.Collections.Generic;
+using CALBEREL.Atlas.User;
+using CALBEREL.Atlas;
+using CALBEREL.Atlas.Data;
+using CALBEREL.Atlas.Loader;
+using CALBEREL.Atlas.UserService;
+using CALBEREL.Atlas.UserService.Search;
+using CALBEREL.Atlas.Visualization.Config;
+using Unity;
+
+namespace Tests.Federation
+{
+    /// <summary>
+    /// The federation tests run one after the other and apart from the other collections: Mono (6.8) crashed the test host
+    /// now and then when they started beside the SIP tests (while loading assemblies).
+    /// </summary>
+    [Xunit.CollectionDefinition("Federation", DisableParallelization = true)]
+    public class FederationCollection { }
+
+    /// <summary>The server's part the presence checks ask for: the XMPP domain and the user search that tells partners from local users.</summary>
+    internal static class FederationHost
+    {
+        public const string LocalDomain = "local.example";
+        public const string PartnerDomain = "partner.example";
+
+        private sealed class UserSearch : IUSMUserSearchService
+        {
+            public USMUserInfo FindOneUserInfo(ATUri[] a_uris, USMOneUserSearchType a_type)
+            {
+                ATUri uri = a_uris[0];
+                return new USMUserInfo
+                {
+                    XmppAccount = uri,
+                    UserStatus = uri.Host == PartnerDomain ? USMUserStatusFlags.FederationPartner : USMUserStatusFlags.None
+                };
+            }
+        }
+
+        /// <summary>The local user of the tests: alice@local.example.</summary>
+        public static readonly ATGuid Alice = new ATGuid("{0B7E3C1D-5A6F-4E2B-9C8D-1A2B3C4D5E6F}");
+
+        /// <summary>The user manager with one local user; what the presence jobs do not ask for is not supported.</summary>
+        private sealed class UserManager : IATUserManager
+        {
+            public event EventHandler<ATOnUserTemplateChangedEventArgs> OnUserTemplateChanged { add { } remove { } }
+            public string UserGetAccountName(ATGuid a_user) => a_user == Alice ? "alice@" + LocalDomain : null;
+            public ATGuid UserGetGuid(string a_address, ATUserIncludeFlag a_flags) => a_address == "alice@" + LocalDomain ? Alice : ATGuid.Empty;
+            public string UserGetDisplayName(ATGuid a_user, ATUserIncludeFlag a_flags, bool a_throw) => a_user == Alice ? "Alice" : null;
+            public void AddUserManagerEvents(string a_moduleId) { }
+            public List<ATAdministrator> AdminQueryAll() => throw new NotSupportedException();
+            public bool HasAccess(ATGuid a_user, ATGuid a_otherUser, string a_right) => throw new NotSupportedException();
+            public bool IsNormalUserCreated(ATGuid a_user) => throw new NotSupportedException();
+            public (ATUserRelationshipType, List<ATUserRelationshipType>, object) RelationshipUserGetContactV6(ATGuid a_user, ATUri a_contact) => throw new NotSupportedException();
+            public bool? UserConvertToXmppAddress(ATUri a_uri, out ATUri a_xmppAddress, ATUserIncludeFlag a_flags, bool a_throw) => throw new NotSupportedException();
+            public ATUser UserGet(ATGuid a_user, ATUserIncludeFlag a_flags, bool a_throw) => throw new NotSupportedException();
+            public List<ATGuid> UserGetByConfigGroup(List<ATGuid> a_configGroups) => throw new NotSupportedException();
+            public string UserGetCompanyName(ATGuid a_user, bool a_throw) => throw new NotSupportedException();
+            public string UserGetEmailAddress(ATGuid a_user, bool a_throw) => throw new NotSupportedException();
+        }
+
+        private static readonly object s_lock = new object();
+        private static bool s_done;
+
+        public static void Set()
+        {
+            lock (s_lock)
+            {
+                if (s_done) { return; }
+                ATGeneralSettingsManager.Instance.XmppDomain = LocalDomain;
+                ATObjectFactory.Instance.ServerObjectConfiguration.RegisterInstance<IUSMUserSearchService>(new UserSearch());
+                ATLoaderServices.RegisterObject(ATLoaderServices.ModuleIdAtlas, ATLoaderServices.ObjectNameUserManager, new UserManager());
+                s_done = true;
+            }
+        }
+
+        /// <summary>Settings with one active static route to the partner domain (open federation off).</summary>
+        public static CFGFederationSettings Settings() => new CFGFederationSettings
+        {
+            OpenFederationActivation = false,
+            RemoteAddressList = new List<CFGEndPoint> { new CFGEndPoint { RemoteHostName = PartnerDomain, RemoteHostAddress = "127.0.0.1", RemoteHostPort = 5061, IsActive = true } }
+        };
+    }
+}

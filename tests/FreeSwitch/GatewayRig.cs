@@ -64,6 +64,27 @@ namespace Tests.FreeSwitch
             return Next(e => e.Kind == TelEventKind.PbxState && e.PbxState == CALBEREL.Atlas.Telephony.PBX.Pbx.PbxState.InService);
         }
 
+        /// <summary>Adds an FMC line for the address, opens it and sets its mobile number (the FMC feature).</summary>
+        public Line OpenLine(string a_address, string a_mobile)
+        {
+            var line = Pbx.AddLine(a_address);
+            line.Properties[Prop.LineAddress].Value = a_address;
+            line.CnoService = Cno;
+            line.Open(false);
+            var data = new TelOptions();
+            data.SetString("FmcNumber", a_mobile);
+            line.SetFeature(enumFeatures.FMC_CONTROLL, enumFeatureStates.Enabled, data.Options, "fmc");
+            Next(e => e.Kind == TelEventKind.LineFeature && e.Feature == enumFeatures.FMC && e.FeatureState == enumFeatureStates.On);
+            return line;
+        }
+
+        public Channel[] Channels()
+        {
+            for (int i = 0; ; i++)
+                try { return Server.Switch.Channels.Values.ToArray(); }
+                catch (InvalidOperationException) when (i < 10) { Thread.Sleep(10); }
+        }
+
         public TelEventArgs Next(Func<TelEventArgs, bool> a_match, TimeSpan? a_wait = null)
         {
             var until = DateTime.UtcNow + (a_wait ?? Wait);

@@ -125,14 +125,15 @@ namespace CALBEREL.Atlas.Telephony.PBX.FreeSwitch
         public void HoldCall(AsyncCmd a_cmd)
             => Steps(a_cmd, a_cmd.BypassMediaChanged && a_cmd.UndoBypassMedia ? $"uuid_media {a_cmd.LegB}" : null, $"uuid_hold {a_cmd.LegB}");
 
-        /// <summary>Takes the held one of the call's legs off hold.</summary>
+        /// <summary>Takes the held one of the call's legs off hold and bridges the two again (the job is UnholdBridge).</summary>
         public void UnholdCall(AsyncCmd a_cmd)
         {
             var held = new[] { a_cmd.LegA, a_cmd.LegB }.Where(m_session.IsHeld).ToList();
+            var bridge = !string.IsNullOrEmpty(a_cmd.LegA) && !string.IsNullOrEmpty(a_cmd.LegB) ? $"uuid_bridge {a_cmd.LegA} {a_cmd.LegB}" : null;
             if (held.Count == 0)
-                Steps(a_cmd, $"uuid_hold off {a_cmd.LegB}");
+                Steps(a_cmd, $"uuid_hold off {a_cmd.LegB}", bridge);
             else
-                Steps(a_cmd, held.Select(l => $"uuid_hold off {l}").ToArray());
+                Steps(a_cmd, held.Select(l => $"uuid_hold off {l}").Concat(new[] { bridge }).ToArray());
         }
 
         /// <summary>Holds the active partner (B), takes the held partner (C) off hold and connects it with the own leg (A).</summary>

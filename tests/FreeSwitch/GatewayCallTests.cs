@@ -1,0 +1,56 @@
+using System;
+using System.Linq;
+using System.Threading;
+using CALBEREL.Atlas.Telephony;
+using CALBEREL.Atlas.Telephony.PBX;
+using Xunit;
+
+namespace Tests.FreeSwitch
+{
+    /// <summary>The FMC line's calls through the gateway: the mobile phone first, then the destination, bridged by the switch.</summary>
+    [Collection("FreeSWITCH session")]
+    public class GatewayCallTests
+    {
+        private static bool Until(Func<bool> a_check)
+        {
+            var until = DateTime.UtcNow + GatewayRig.Wait;
+            while (!a_check() && DateTime.UtcNow < until)
+                Thread.Sleep(50);
+            return a_check();
+        }
+
+        [Fact]
+        public void Make_call_rings_the_mobile_then_the_destination_and_hold_dtmf_drop_act_on_its_legs()
+        {
+            using (var rig = new GatewayRig())
+            {
+                Assert.NotNull(rig.Start());
+                var line = rig.OpenLine("+49301234100", "+491701111");
+                Assert.Contains("gw1;+49301234100", rig.Server.Switch.Lines);
+
+                var guid = Guid.NewGuid();
+                line.MakeCall("+4930555", guid, "make");
+                Assert.True(Until(() => line.FindCall(guid) != null), "no call");
+                var call = line.FindCall(guid);
+                Assert.True(Until(() => call.State == enumCallStates.Connected), "connected " + call.State);
+                var legs = rig.Channels();
+                Assert.Contains(legs, c => c.Name == "sofia/gateway/GW_gw1/+491701111" && c.State == "ACTIVE");
+                var far = Assert.Single(legs, c => c.Name == "sofia/gateway/GW_gw1/+4930555");
+                Assert.Equal("ACTIVE", far.State);
+                Assert.Equal("+4930555", call.GetNumber(enumCallNumbers.Partner));
+
+                call.Hold("hold");
+                Assert.True(Until(() => call.State == enumCallStates.OnHold), "held " + call.State);
+                call.UnHold("unhold");
+                Assert.True(Until(() => call.State == enumCallStates.Connected), "retrieved " + call.State);
+
+                call.DialDigits("12", "dtmf");
+                Assert.True(Until(() => rig.Channels().Any(c => c.DtmfSent.Contains("12"))), "dtmf");
+
+                call.Drop("drop");
+                Assert.True(Until(() => rig.Channels().Length == 0), "dropped " + rig.Channels().Length);
+                Assert.True(Until(() => line.FindCall(guid) == null || call.State == enumCallStates.Idle));
+            }
+        }
+    }
+}

@@ -157,6 +157,8 @@ namespace AtlasHost
                     var data = new TelOptions();
                     if (Arg(2) == "on")
                         data.SetString(a[0] == "fmc" ? "FmcNumber" : "Number0", Arg(3));
+                    if (a[0] == "fmc" && Arg(2) == "on")
+                        data.SetInt("FollowMeState", (int)enumNumberFollowMe.ManualOn);
                     if (a[0] == "fwd" && Arg(2) == "on")
                         data.SetInt("Count", 1);
                     L().SetFeature(a[0] == "fmc" ? enumFeatures.FMC_CONTROLL : enumFeatures.FORWARDING,

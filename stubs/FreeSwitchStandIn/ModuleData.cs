@@ -308,6 +308,8 @@ namespace FreeSwitchStandIn
             var stored = new XElement(a_gw);
             stored.SetAttributeValue("changed", "true");
             stored.Element("FmcUser").SetAttributeValue("changed", "true");
+            // The module follows the user's calls to the mobile when follow-me is on.
+            stored.Element("FmcUser").SetAttributeValue("isFollowMeEnabled", (string)user.Attribute("followMe") == "eOn" ? "true" : "false");
             lock (m_lock) DbFmc[key] = stored;
             LineEvent(key, "Fmc_Number", stored);
         }

@@ -52,5 +52,24 @@ namespace Tests.FreeSwitch
                 Assert.True(Until(() => line.FindCall(guid) == null || call.State == enumCallStates.Idle));
             }
         }
+    
+        [Fact]
+        public void Incoming_call_for_the_line_is_offered_with_the_callers_number_and_connects_when_the_mobile_answers()
+        {
+            using (var rig = new GatewayRig())
+            {
+                Assert.NotNull(rig.Start());
+                var line = rig.OpenLine("+49301234100", "+491701111");
+
+                rig.Server.Switch.IncomingCall("gw1", "+4930777", "+49301234100");
+                var offered = rig.Next(e => e.Kind == TelEventKind.CallState && e.CallState == enumCallStates.Offering);
+                Assert.NotNull(offered);
+                var call = offered.Call;
+                Assert.True(Until(() => call.GetNumber(enumCallNumbers.Partner) == "+4930777"), "partner " + call.GetNumber(enumCallNumbers.Partner));
+                Assert.True(Until(() => call.State == enumCallStates.Connected), "connected " + call.State);
+                // The caller's leg is bridged to the leg the switch rang for the line.
+                Assert.True(Until(() => rig.Channels().Count(c => c.State == "ACTIVE" && c.Partner != null) == 2), "bridged");
+            }
+        }
     }
 }

@@ -73,6 +73,7 @@ namespace Tests.FreeSwitch
             line.Open(false);
             var data = new TelOptions();
             data.SetString("FmcNumber", a_mobile);
+            data.SetInt("FollowMeState", (int)enumNumberFollowMe.ManualOn);
             line.SetFeature(enumFeatures.FMC_CONTROLL, enumFeatureStates.Enabled, data.Options, "fmc");
             Next(e => e.Kind == TelEventKind.LineFeature && e.Feature == enumFeatures.FMC && e.FeatureState == enumFeatureStates.On);
             return line;

@@ -71,5 +71,38 @@ namespace Tests.FreeSwitch
                 Assert.True(Until(() => rig.Channels().Count(c => c.State == "ACTIVE" && c.Partner != null) == 2), "bridged");
             }
         }
-    }
+    
+        [Fact]
+        public void Consultation_transfer_and_blind_transfer_leave_the_partners_bridged_and_the_line_idle()
+        {
+            using (var rig = new GatewayRig())
+            {
+                Assert.NotNull(rig.Start());
+                var line = rig.OpenLine("+49301234100", "+491701111");
+                ICall Call(string a_destination)
+                {
+                    var guid = Guid.NewGuid();
+                    line.MakeCall(a_destination, guid, "make");
+                    Assert.True(Until(() => line.FindCall(guid)?.State == enumCallStates.Connected), "connected " + a_destination);
+                    return line.FindCall(guid);
+                }
+                bool Bridged(string a, string b) => rig.Channels().Any(c => c.Name.EndsWith("/" + a) && c.State == "ACTIVE"
+                    && rig.Channels().Any(o => o.Uuid == c.Partner && o.Name.EndsWith("/" + b)));
+
+                var first = Call("+4930555");
+                var consultGuid = Guid.NewGuid();
+                first.Consultation("+4930666", consultGuid, "consult");
+                Assert.True(Until(() => first.State == enumCallStates.OnHold), "held " + first.State);
+                Assert.True(Until(() => line.FindCall(consultGuid)?.State == enumCallStates.Connected), "consultation");
+                line.FindCall(consultGuid).ConsultationTransfer(first, "transfer");
+                Assert.True(Until(() => Bridged("+4930555", "+4930666")), "transferred");
+                Assert.True(Until(() => line.CountCalls == 0 || line.SnapshotCalls.All(c => c.State == enumCallStates.Idle)), "line idle");
+
+                var second = Call("+4930444");
+                second.BlindTransfer("+4930333", "blind");
+                Assert.True(Until(() => Bridged("+4930444", "+4930333")), "blind transferred");
+                Assert.DoesNotContain(rig.Channels(), c => c.Name.EndsWith("/+491701111"));
+            }
+        }
+}
 }

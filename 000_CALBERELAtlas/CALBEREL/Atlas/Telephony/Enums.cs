@@ -68,7 +68,7 @@ namespace CALBEREL.Atlas.Telephony
         LS_OFFHOOK = 0x10000,
         LS_ONLYHELDTIME = 0x20000,
         LS_EMERGENCYCALL = 0x40000,
-        LS_STATIC = 0x80000,
+        LS_STATIC = AccessEnabled | 0x80000,
         LS_LICENSED = 0x100000,
         PBX_REG_SIP = AccessEnabled | 0x200000,
         PBX_REG_PBXUSER = AccessEnabled | 0x400000,

@@ -106,6 +106,30 @@ namespace Tests.Backup
         }
 
         [Fact]
+        public void TheLogFolderLinkHandsTheFolderToTheDesktopsOpener()
+        {
+            string bin = Path.Combine(m_workDir, "bin");
+            Directory.CreateDirectory(bin);
+            string opened = Path.Combine(m_workDir, "opened");
+            File.WriteAllText(Path.Combine(bin, "xdg-open"), $"#!/bin/sh\necho \"$1\" > '{opened}'\n");
+            System.Diagnostics.Process.Start("chmod", "+x " + Path.Combine(bin, "xdg-open")).WaitForExit();
+            string path = Environment.GetEnvironmentVariable("PATH");
+            Environment.SetEnvironmentVariable("PATH", bin + Path.PathSeparator + path);
+            try
+            {
+                using (MainForm form = OpenWindow(new BackupConfig { BackupDir = m_backupDir, LogDir = "logs" }))
+                    typeof(MainForm).GetMethod("llbl_OpenLogDir_LinkClicked", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(form, new object[] { null, null });
+                for (int i = 0; i < 50 && !File.Exists(opened); i++)
+                    Thread.Sleep(100);
+                Assert.Equal(Path.Combine(m_workDir, "logs"), File.ReadAllText(opened).Trim());
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("PATH", path);
+            }
+        }
+
+        [Fact]
         public void AFolderTypedIntoTheBackupFolderBoxIsSavedToTheConfiguration()
         {
             IBackupModel model = BackupModelFactory.Create();

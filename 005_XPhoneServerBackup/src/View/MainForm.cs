@@ -1110,13 +1110,17 @@ namespace XPhoneServerBackup.View
 
         /// <summary>
         /// Process.Start with a path opens it through the shell: folders in Explorer, files with
-        /// their associated program. Any failure is ignored on purpose.
+        /// their associated program; outside Windows the desktop's opener (xdg-open) does that.
+        /// Any failure is ignored on purpose.
         /// </summary>
         private void OpenExplorer(string a_path)
         {
             try
             {
-                Process.Start(a_path);
+                if (Environment.OSVersion.Platform == PlatformID.Unix)
+                    Process.Start("xdg-open", $"\"{Path.GetFullPath(a_path)}\"");
+                else
+                    Process.Start(a_path);
             }
             catch
             {

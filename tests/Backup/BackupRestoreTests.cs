@@ -183,7 +183,14 @@ namespace Tests.Backup
             string old = Path.Combine(BackupDir, "XPhoneServerBackup_20200101_000000.zip");
             File.WriteAllText(old, "");
 
-            string archive = BackupNow();
+            string archive;
+            string mail;
+            using (var smtp = new SmtpSink(25))
+            {
+                archive = BackupNow();
+                Assert.True(smtp.Received.Wait(TimeSpan.FromSeconds(20)));
+                mail = smtp.Received.Result;
+            }
 
             string unzipped = Path.Combine(m_workDir, "unzipped");
             var unzip = new RestoreZipFile(archive, unzipped) { OutLog = (x, y) => { }, OutErrorLog = x => { }, OutUpdateProgress = (x, y) => { } };
@@ -196,7 +203,8 @@ namespace Tests.Backup
             Assert.Contains("0049", File.ReadAllText(Path.Combine(unzipped, "Registrykeys.xml")));
             Assert.Contains("<Status>" + ResX.Cap_Successfull + "</Status>", File.ReadAllText(Path.Combine(unzipped, "ArchiveInfo.xml")));
             Assert.False(File.Exists(old));
-            Assert.Contains("Mailserver: 127.0.0.1 Port: 25", ReadLogs("XPhoneServerBackup_????????.log"));
+            Assert.Contains("To: admin@example.org", mail);
+            Assert.Contains("XPhoneServerBackup_BackupJob_", mail);
         }
 
         [Fact]

@@ -11,6 +11,7 @@ namespace AtlasHost
             {
                 case "sipb2bua": return SipB2BuaVerb.Run(args);
                 case "broadsoft": return BroadsoftVerb.Run(args);
+                case "federation": return FederationVerb.Run(args);
                 default:
                     Console.Error.WriteLine("usage: AtlasHost <verb> [settings]; verbs: sipb2bua, broadsoft");
                     return 2;

@@ -53,7 +53,41 @@ namespace CALBEREL.Atlas.Federation
             {
                 store.Open(OpenFlags.ReadOnly);
                 X509Certificate2Collection found = store.Certificates.Find(X509FindType.FindByThumbprint, a_thumbprint.Replace(" ", string.Empty), false);
-                return found.Count == 0 ? null : found[0];
+                return found.Count == 0 ? null : WithMachineKey(found[0]);
+            }
+        }
+
+        /// <summary>
+        /// The store's certificate joined with its private key. Windows' store links a certificate to its key container;
+        /// Mono's X509Store hands certificates out without their keys, which it keeps in the machine key store
+        /// (/usr/share/.mono/keypairs) under the certificate's thumbprint. A key joins only where that container exists
+        /// and holds the certificate's key pair; otherwise the certificate comes back as it was.
+        /// </summary>
+        internal static X509Certificate2 WithMachineKey(X509Certificate2 a_certificate)
+        {
+            if (a_certificate == null || a_certificate.HasPrivateKey)
+            {
+                return a_certificate;
+            }
+            try
+            {
+                var key = new RSACryptoServiceProvider(new CspParameters
+                {
+                    KeyContainerName = a_certificate.Thumbprint,
+                    Flags = CspProviderFlags.UseMachineKeyStore | CspProviderFlags.UseExistingKey
+                });
+                using (RSA publicKey = a_certificate.GetRSAPublicKey())
+                {
+                    if (publicKey == null || !key.ExportParameters(false).Modulus.SequenceEqual(publicKey.ExportParameters(false).Modulus))
+                    {
+                        return a_certificate;
+                    }
+                }
+                return a_certificate.CopyWithPrivateKey(key);
+            }
+            catch (CryptographicException)
+            {
+                return a_certificate;
             }
         }
 

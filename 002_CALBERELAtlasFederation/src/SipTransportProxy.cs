@@ -143,7 +143,7 @@ namespace CALBEREL.Atlas.Federation {
                 return null;
             }
 
-            return collection[0];
+            return CertificateInspector.WithMachineKey(collection[0]);
         }
 
 

@@ -26,7 +26,8 @@ using Unity.Resolution;
 namespace AtlasHost
 {
     /// <summary>
-    /// `AtlasHost federation --sql CONNECTIONSTRING --domain DOMAIN --user NAME... [--activated false]`: does the
+    /// `AtlasHost federation --sql CONNECTIONSTRING --domain DOMAIN --user NAME... [--activated false]
+    /// [--bypass-certificates]`: does the
     /// server's part for the federation module (its settings, the server objects it asks the loader for, each a plain
     /// implementation here), creates FederationModuleInfo, runs Init and Start, then reads one command a line (see Help)
     /// and prints what the module hands back to the server.
@@ -107,6 +108,8 @@ namespace AtlasHost
                 }
                 ATGeneralSettingsManager.Instance.XmppDomain = m_domain;
                 AtlasConfig.IsFederationActivated = !a_opt.TryGetValue("activated", out var on) || bool.Parse(on);
+                // The server's settings for partners whose certificates don't chain to a trusted root (e.g. test certificates).
+                AtlasConfig.BypassInboundCertificate = AtlasConfig.BypassOutboundCertificate = a_opt.ContainsKey("bypass-certificates");
                 foreach (var name in new[] { ATLoaderServices.ObjectNameUserManager, ATLoaderServices.ObjectNameWorkstationManager,
                     ATLoaderServices.ObjectNameTemplateManager, ATLoaderServices.ObjectNameUserLanguageManager })
                 {

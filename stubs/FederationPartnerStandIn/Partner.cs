@@ -114,7 +114,7 @@ namespace FederationPartnerStandIn
                 .Append($"To: <{a_d.RemoteUri}>{(a_d.RemoteTag == null ? "" : ";tag=" + a_d.RemoteTag)}\r\n")
                 .Append($"Call-ID: {a_d.CallId}\r\n")
                 .Append($"CSeq: {cseq} {a_method}\r\n")
-                .Append($"Contact: <{a_d.LocalUri.Replace("@", "%40")}@{Local.GetIPEndPoint()};transport=tls>\r\n")
+                .Append($"Contact: <sip:{a_d.LocalUri.Substring(4).Split('@')[0]}@{Local.GetIPEndPoint()};transport=tls>\r\n")
                 .Append("User-Agent: federation partner stand-in\r\n")
                 .Append(a_headers ?? "");
             if (a_body != null) { text.Append($"Content-Type: {a_contentType}\r\n"); }

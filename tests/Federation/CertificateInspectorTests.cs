@@ -26,10 +26,10 @@ namespace Tests.Federation
             return keys.GenerateKeyPair();
         });
 
-        private const string ServerAuth = "1.3.6.1.5.5.7.3.1", ClientAuth = "1.3.6.1.5.5.7.3.2";
+        internal const string ServerAuth = "1.3.6.1.5.5.7.3.1", ClientAuth = "1.3.6.1.5.5.7.3.2";
 
         /// <summary>A self-signed certificate with its private key (made with BouncyCastle: Mono lacks CertificateRequest).</summary>
-        private static X509Certificate2 Create(DateTimeOffset a_from, DateTimeOffset a_to, params string[] a_usages)
+        internal static X509Certificate2 Create(DateTimeOffset a_from, DateTimeOffset a_to, params string[] a_usages)
         {
             var random = new SecureRandom();
             AsymmetricCipherKeyPair pair = s_pair.Value;

@@ -68,6 +68,91 @@ namespace Tests.Federation
             // J1: the certificate check and the TLS transport the activation opens (SipTransportProxy.Open, as
             // StateWaitingForActive does after ValidateConfig); J2 and J3 behind the licence check (the licence client
             // refuses): the subscriptions as InboundSubscriptionManagerSip.Subscribe and PresenceManager create them after it.
+            Activated((a_settings, a_proxy, a_requests, a_partner) =>
+            {
+                var manager = new PresenceManager { SipTransport = a_proxy.Transport, Configuration = a_settings };
+
+                // J2: a partner user subscribes to alice, over TLS, and gets the 200 OK back on its connection.
+                string callId = a_partner.Subscribe("carol@" + FederationHost.PartnerDomain, "alice@" + FederationHost.LocalDomain);
+                Assert.True(a_requests.TryTake(out SIPRequest subscribe, TimeSpan.FromSeconds(10)));
+                Assert.Equal(SIPMethodsEnum.SUBSCRIBE, subscribe.Method);
+                Assert.Equal(callId, subscribe.Header.CallId);
+                var inbound = new InboundSubscriptionSip(ATGuid.NewGuid(), FederationHost.Alice, subscribe, new InboundSubscriptionManagerSip(manager, null), manager);
+                inbound.SendSubscribeOkResponse(subscribe, false);
+                var ok = Next<SIPResponse>(a_partner);
+                Assert.Equal(200, ok.StatusCode);
+                Assert.Equal(callId, ok.Header.CallId);
+
+                // J3: alice subscribes to a partner user; the module connects out to the partner by its static route.
+                var subscriptions = new OutboundSubscriptionsManager(manager);
+                var subscriptionsSip = new OutboundSubscriptionsManagerSip(manager);
+                a_proxy.RequestReceived += (a_local, a_remote, a_request) => { if (a_request.Method == SIPMethodsEnum.NOTIFY) { subscriptionsSip.HandleNotification(a_request); } };
+                var eventProxy = (UserServiceConnector.Proxy)new UserServiceConnector(subscriptions).CreateProxy();
+                var changes = new BlockingCollection<OnDataChangedEventArgs>();
+                eventProxy.OnDataChanged += (a_sender, a_args) => changes.Add(a_args);
+                var dave = new ATUri("dave@" + FederationHost.PartnerDomain, ATUri.UriKind.OriginatingFederationUser);
+                var outbound = OutboundSubscription.Create(dave, FederationHost.Alice, subscriptions,
+                    new FederationSubscription(dave, new[] { FederationSubscriptionDataType.Presence }, FederationHost.Alice));
+                outbound.AddFederationEventProxy(eventProxy);
+                subscriptionsSip.Start();
+                subscriptionsSip.AttachTransport(outbound, 0);
+
+                Assert.Equal(SIPMethodsEnum.SUBSCRIBE, Next<SIPRequest>(a_partner).Method);
+                Assert.Equal(UserPresenceServices.StdSignedOnStatusGuid, NextStatus(changes));
+                a_partner.SetPresence("dave@" + FederationHost.PartnerDomain, "open", "away");
+                Assert.Equal(UserPresenceServices.StdAwayStatusGuid, NextStatus(changes));
+
+                Assert.True(subscriptionsSip.DetachTransport(outbound));
+                var unsubscribe = Next<SIPRequest>(a_partner);
+                Assert.Equal(SIPMethodsEnum.SUBSCRIBE, unsubscribe.Method);
+                Assert.Equal(0, unsubscribe.Header.Expires);
+            });
+        }
+
+        [Fact]
+        public void LocalUsersImReachesThePartnerAsInviteMessageTypingAndBye()
+        {
+            // J4 behind the gates of SessionManager.NewSession (licence client refuses): the SIP side as it is driven after them.
+            Activated((a_settings, a_proxy, a_requests, a_partner) =>
+            {
+                var context = new CALBEREL.Atlas.Federation.Chat.ChatManager { SipTransport = a_proxy.Transport, Configuration = a_settings, OwnRoute = a_settings.GetSIPRoute() };
+                var sessions = new CALBEREL.Atlas.Federation.Chat.SessionManagerSip(context);
+                a_proxy.RequestReceived += (a_local, a_remote, a_request) => sessions.SipTransportRequestReceived(a_local, a_remote, a_request);
+                var session = DateTime.UtcNow;
+                var alice = new ATUri("alice@" + FederationHost.LocalDomain, ATUri.UriKind.XMPP);
+                sessions.AddSession(session, alice, new ATUri("carol@" + FederationHost.PartnerDomain, ATUri.UriKind.XMPP), Tuple.Create(alice, "Alice"), FederationHost.Alice);
+
+                var first = sessions.HandleNewMessage(session, new CALBEREL.Atlas.IM.IMMessage { MessageId = "m1", Sender = alice, RawMessage = "hello carol" });
+                var invite = Next<SIPRequest>(a_partner);
+                Assert.Equal(SIPMethodsEnum.INVITE, invite.Method);
+                Assert.Equal("carol@partner.example", invite.URI.ToAOR());
+                Assert.Contains("m=message", invite.Body);
+                string embedded = invite.Header.UnknownHeaders.Single(h => h.StartsWith("ms-text-format", StringComparison.OrdinalIgnoreCase));
+                string base64 = embedded.Substring(embedded.IndexOf("ms-body=", StringComparison.Ordinal) + 8).Split(';')[0];
+                Assert.Equal("hello carol", System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(base64)));
+                Assert.True(first.Wait(TimeSpan.FromSeconds(10)));
+
+                // The partner's answer did not confirm "ms-embedded-first-message": the first message comes again as a MESSAGE.
+                Assert.Equal("hello carol", Next<SIPRequest>(a_partner, SIPMethodsEnum.MESSAGE).Body);
+                sessions.HandleNewMessage(session, new CALBEREL.Atlas.IM.IMMessage { MessageId = "m2", Sender = alice, RawMessage = "still there?" });
+                var message = Next<SIPRequest>(a_partner, SIPMethodsEnum.MESSAGE);
+                Assert.Equal("still there?", message.Body);
+                Assert.Equal(invite.Header.CallId, message.Header.CallId);
+
+                sessions.SendInfoRequest(session, CALBEREL.Atlas.IM.IMChatState.Composing);
+                Assert.Contains("KeyboardActivity", Next<SIPRequest>(a_partner, SIPMethodsEnum.INFO).Body);
+
+                Assert.True(sessions.CloseSession(session));
+                Assert.Equal(invite.Header.CallId, Next<SIPRequest>(a_partner, SIPMethodsEnum.BYE).Header.CallId);
+            });
+        }
+
+        /// <summary>
+        /// J1 as StateWaitingForActive does it after ValidateConfig: the certificate check on the module's stored certificate,
+        /// then the TLS transport (SipTransportProxy.Open) on a free port, with a partner stand-in behind the static route.
+        /// </summary>
+        private static void Activated(Action<CFGFederationSettings, SipTransportProxy, BlockingCollection<SIPRequest>, Partner> a_job)
+        {
             FederationHost.Set();
             // The partner's test certificate chains to no trusted root: the server's settings for such partners.
             AtlasConfig.BypassInboundCertificate = AtlasConfig.BypassOutboundCertificate = true;
@@ -91,42 +176,7 @@ namespace Tests.Federation
                     Assert.True(proxy.Open());
                     try
                     {
-                        var manager = new PresenceManager { SipTransport = proxy.Transport, Configuration = settings };
-
-                        // J2: a partner user subscribes to alice, over TLS, and gets the 200 OK back on its connection.
-                        string callId = partner.Subscribe("carol@" + FederationHost.PartnerDomain, "alice@" + FederationHost.LocalDomain);
-                        Assert.True(requests.TryTake(out SIPRequest subscribe, TimeSpan.FromSeconds(10)));
-                        Assert.Equal(SIPMethodsEnum.SUBSCRIBE, subscribe.Method);
-                        Assert.Equal(callId, subscribe.Header.CallId);
-                        var inbound = new InboundSubscriptionSip(ATGuid.NewGuid(), FederationHost.Alice, subscribe, new InboundSubscriptionManagerSip(manager, null), manager);
-                        inbound.SendSubscribeOkResponse(subscribe, false);
-                        var ok = Next<SIPResponse>(partner);
-                        Assert.Equal(200, ok.StatusCode);
-                        Assert.Equal(callId, ok.Header.CallId);
-
-                        // J3: alice subscribes to a partner user; the module connects out to the partner by its static route.
-                        var subscriptions = new OutboundSubscriptionsManager(manager);
-                        var subscriptionsSip = new OutboundSubscriptionsManagerSip(manager);
-                        proxy.RequestReceived += (a_local, a_remote, a_request) => { if (a_request.Method == SIPMethodsEnum.NOTIFY) { subscriptionsSip.HandleNotification(a_request); } };
-                        var eventProxy = (UserServiceConnector.Proxy)new UserServiceConnector(subscriptions).CreateProxy();
-                        var changes = new BlockingCollection<OnDataChangedEventArgs>();
-                        eventProxy.OnDataChanged += (a_sender, a_args) => changes.Add(a_args);
-                        var dave = new ATUri("dave@" + FederationHost.PartnerDomain, ATUri.UriKind.OriginatingFederationUser);
-                        var outbound = OutboundSubscription.Create(dave, FederationHost.Alice, subscriptions,
-                            new FederationSubscription(dave, new[] { FederationSubscriptionDataType.Presence }, FederationHost.Alice));
-                        outbound.AddFederationEventProxy(eventProxy);
-                        subscriptionsSip.Start();
-                        subscriptionsSip.AttachTransport(outbound, 0);
-
-                        Assert.Equal(SIPMethodsEnum.SUBSCRIBE, Next<SIPRequest>(partner).Method);
-                        Assert.Equal(UserPresenceServices.StdSignedOnStatusGuid, NextStatus(changes));
-                        partner.SetPresence("dave@" + FederationHost.PartnerDomain, "open", "away");
-                        Assert.Equal(UserPresenceServices.StdAwayStatusGuid, NextStatus(changes));
-
-                        Assert.True(subscriptionsSip.DetachTransport(outbound));
-                        var unsubscribe = Next<SIPRequest>(partner);
-                        Assert.Equal(SIPMethodsEnum.SUBSCRIBE, unsubscribe.Method);
-                        Assert.Equal(0, unsubscribe.Header.Expires);
+                        a_job(settings, proxy, requests, partner);
                     }
                     finally
                     {
@@ -143,12 +193,12 @@ namespace Tests.Federation
         }
 
         /// <summary>The next message of type T the partner receives (others skipped); fails after 10 s.</summary>
-        internal static T Next<T>(Partner a_partner) where T : SIPMessage
+        internal static T Next<T>(Partner a_partner, SIPMethodsEnum? a_method = null) where T : SIPMessage
         {
             DateTime end = DateTime.UtcNow.AddSeconds(10);
             while (a_partner.Received.TryTake(out SIPMessage message, end - DateTime.UtcNow > TimeSpan.Zero ? end - DateTime.UtcNow : TimeSpan.Zero))
             {
-                if (message is T found) { return found; }
+                if (message is T found && (a_method == null || (found as SIPRequest)?.Method == a_method)) { return found; }
             }
             throw new TimeoutException("nothing of " + typeof(T).Name + " reached the partner");
         }

@@ -37,7 +37,8 @@ namespace SIPSorcery.SIP
             RemoteUserField = answer.Header.To.ToUserField.CopyOf();
             RemoteTag = answer.Header.To.ToTag;
             RemoteTarget = answer.Header.Contact.Count > 0 ? answer.Header.Contact[0].ContactURI.CopyOf() : invite.URI.CopyOf();
-            RouteSet = answer.Header.RecordRoutes.Reversed();
+            // No Record-Route: no route set (null), requests go straight to the remote target.
+            RouteSet = answer.Header.RecordRoutes?.Length > 0 ? answer.Header.RecordRoutes.Reversed() : null;
             CSeq = invite.Header.CSeq;
             ProxySendFrom = invite.Header.ProxySendFrom;
             SDP = invite.Body;
@@ -58,7 +59,7 @@ namespace SIPSorcery.SIP
             RemoteUserField = invite.Header.From.FromUserField.CopyOf();
             RemoteTag = invite.Header.From.FromTag;
             RemoteTarget = invite.Header.Contact.Count > 0 ? invite.Header.Contact[0].ContactURI.CopyOf() : invite.URI.CopyOf();
-            RouteSet = invite.Header.RecordRoutes;
+            RouteSet = invite.Header.RecordRoutes?.Length > 0 ? invite.Header.RecordRoutes : null;
             CSeq = CallProperties.CreateNewCSeq();
             RemoteCSeq = invite.Header.CSeq;
             SDP = answer.Body;

@@ -128,7 +128,8 @@ namespace CALBEREL.Atlas.Log
 
         public void ERROR(object a_msg, ATLogLevel a_level, string a_memberName = "", string a_filePath = "", int a_lineNumber = 0)
         {
-            ERROR(a_msg, null, a_level, a_memberName, a_filePath, a_lineNumber);
+            // Callers pass a message lambda here too (`ERROR(() => text, level)`): its text is logged, not the delegate.
+            ERROR(a_msg is Func<string> text ? Evaluate(text) : a_msg, null, a_level, a_memberName, a_filePath, a_lineNumber);
         }
 
         public void ERROR(Func<object> a_msgFunc, string a_memberName = "", string a_filePath = "", int a_lineNumber = 0)

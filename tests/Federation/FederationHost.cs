@@ -40,9 +40,13 @@ namespace Tests.Federation
         /// <summary>The local user of the tests: alice@local.example.</summary>
         public static readonly ATGuid Alice = new ATGuid("{0B7E3C1D-5A6F-4E2B-9C8D-1A2B3C4D5E6F}");
 
-        /// <summary>The user manager with one local user; what the presence jobs do not ask for is not supported.</summary>
-        private sealed class UserManager : IATUserManager
+        /// <summary>The user manager with one local user and the partner users it creates; what the jobs do not ask for is not supported.</summary>
+        private sealed class UserManager : IATUserManager, IATFederationExtUserManager
         {
+            private readonly System.Collections.Concurrent.ConcurrentDictionary<string, ATGuid> m_partners = new System.Collections.Concurrent.ConcurrentDictionary<string, ATGuid>();
+            public bool IsFedExtUserCreated(string a_address, ref ATGuid a_user) => m_partners.TryGetValue(a_address, out a_user);
+            public ATGuid FedExtUserCreate(string a_firstName, string a_lastName, string a_address) => m_partners.GetOrAdd(a_address, a => ATGuid.NewGuid());
+            public void FedExtUserSetActivity(ATGuid a_user) { }
             public event EventHandler<ATOnUserTemplateChangedEventArgs> OnUserTemplateChanged { add { } remove { } }
             public string UserGetAccountName(ATGuid a_user) => a_user == Alice ? "alice@" + LocalDomain : null;
             public ATGuid UserGetGuid(string a_address, ATUserIncludeFlag a_flags) => a_address == "alice@" + LocalDomain ? Alice : ATGuid.Empty;

@@ -147,6 +147,78 @@ namespace Tests.Federation
             });
         }
 
+        /// <summary>The server's IM service as the module reaches it: records what it hands to local users.</summary>
+        public sealed class ImService : CALBEREL.Atlas.IM.IIMClientSrvContract
+        {
+            public static readonly BlockingCollection<string> Calls = new BlockingCollection<string>();
+
+            public ImService(CALBEREL.Atlas.IM.IIMClientSrvCallbackContract a_callback) { }
+
+            public void SrvRegister(CALBEREL.Atlas.IM.IMChannels a_channel) { }
+            public void SrvUnregister() { }
+            public System.Threading.Tasks.Task<Tuple<DateTime, CALBEREL.Atlas.IM.IMSendMessageInfo>> CreateSessionAsync(ATUri a_sender, System.Collections.Generic.List<ATUri> a_members,
+                CALBEREL.Atlas.IM.IMChannels a_channel, string a_subject, string a_message, CALBEREL.Atlas.IM.IMMessageFlags a_messageFlags, CALBEREL.Atlas.IM.IMSessionFlags a_sessionFlags,
+                string a_tag, object a_data1, object a_data2, object a_data3, object a_data4)
+            {
+                Calls.Add($"session {a_sender.UserInfo}@{a_sender.Host} -> {string.Join(",", a_members.Select(m => m.UserInfo + "@" + m.Host))}: {a_message}");
+                return System.Threading.Tasks.Task.FromResult(Tuple.Create(DateTime.UtcNow, (CALBEREL.Atlas.IM.IMSendMessageInfo)null));
+            }
+            public System.Threading.Tasks.Task AcceptSessionAsync(ATUri a_user, DateTime a_sessionId) => System.Threading.Tasks.Task.CompletedTask;
+            public System.Threading.Tasks.Task<CALBEREL.Atlas.IM.IMSendMessageInfo> SendMessageAsync(ATUri a_sender, DateTime a_sessionId, string a_message)
+            {
+                Calls.Add($"message {a_sender.UserInfo}@{a_sender.Host}: {a_message}");
+                return System.Threading.Tasks.Task.FromResult((CALBEREL.Atlas.IM.IMSendMessageInfo)null);
+            }
+            public System.Threading.Tasks.Task SetSessionStateAsync(ATUri a_user, DateTime a_sessionId, CALBEREL.Atlas.IM.IMChatState a_state) => System.Threading.Tasks.Task.CompletedTask;
+            public System.Threading.Tasks.Task CloseSessionAsync(ATUri a_user, DateTime a_sessionId)
+            {
+                Calls.Add($"close {a_user.UserInfo}@{a_user.Host}");
+                return System.Threading.Tasks.Task.CompletedTask;
+            }
+            public System.Threading.Tasks.Task SrvDetachSessionAsync(DateTime a_sessionId, bool a_close, string a_reason = null) => System.Threading.Tasks.Task.CompletedTask;
+        }
+
+        [Fact]
+        public void PartnersImReachesTheLocalUserThroughTheImService()
+        {
+            // J5 behind the licence checks of SessionManagerSip.Invite and of its in-dialogue MESSAGE (the licence client
+            // refuses): the private steps that run after them, CreateSessionsForInboundInvite and
+            // SendMessageAndCreateXPhoneChatSessionIfNeeded; the BYE is not gated and takes the module's own path.
+            Activated((a_settings, a_proxy, a_requests, a_partner) =>
+            {
+                Unity.UnityContainerExtensions.RegisterType<CALBEREL.Atlas.IM.IIMClientSrvContract, ImService>(CALBEREL.Atlas.Loader.ATObjectFactory.Instance.ServerObjectConfiguration);
+                var context = new CALBEREL.Atlas.Federation.Chat.ChatManager { SipTransport = a_proxy.Transport, Configuration = a_settings, OwnRoute = a_settings.GetSIPRoute() };
+                IMServices.Instance.Initialize(context);
+                var sessions = new CALBEREL.Atlas.Federation.Chat.SessionManagerSip(context);
+                sessions.Init(new CALBEREL.Atlas.Federation.Chat.SessionManager(context, sessions));
+                var afterCheck = typeof(CALBEREL.Atlas.Federation.Chat.SessionManagerSip);
+                SIPEndPoint local = a_proxy.Transport.GetSIPChannels()[0].ListeningSIPEndPoint;
+
+                string callId = a_partner.Invite("carol@" + FederationHost.PartnerDomain, "alice@" + FederationHost.LocalDomain);
+                Assert.True(a_requests.TryTake(out SIPRequest invite, TimeSpan.FromSeconds(10)));
+                afterCheck.GetMethod("CreateSessionsForInboundInvite", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                    .Invoke(sessions, new object[] { invite, invite.RemoteSIPEndPoint, local });
+                var ok = Next<SIPResponse>(a_partner);
+                Assert.Equal(200, ok.StatusCode);
+                Assert.Contains("m=message", ok.Body);
+
+                a_partner.Message(callId, "hi alice");
+                SIPRequest message;
+                do { Assert.True(a_requests.TryTake(out message, TimeSpan.FromSeconds(10))); } while (message.Method != SIPMethodsEnum.MESSAGE);
+                afterCheck.GetMethod("SendMessageAndCreateXPhoneChatSessionIfNeeded", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                    .Invoke(sessions, new object[] { local, message.RemoteSIPEndPoint, message });
+                Assert.Equal(200, Next<SIPResponse>(a_partner).StatusCode);
+                Assert.True(ImService.Calls.TryTake(out string created, TimeSpan.FromSeconds(10)));
+                Assert.Equal("session carol@partner.example -> alice@local.example: hi alice", created);
+
+                a_proxy.RequestReceived += (a_local, a_remote, a_request) => sessions.SipTransportRequestReceived(a_local, a_remote, a_request);
+                a_partner.Bye(callId);
+                Assert.Equal(200, Next<SIPResponse>(a_partner).StatusCode);
+                Assert.True(ImService.Calls.TryTake(out string closed, TimeSpan.FromSeconds(10)));
+                Assert.Equal("close carol@partner.example", closed);
+            });
+        }
+
         /// <summary>
         /// J1 as StateWaitingForActive does it after ValidateConfig: the certificate check on the module's stored certificate,
         /// then the TLS transport (SipTransportProxy.Open) on a free port, with a partner stand-in behind the static route.
@@ -192,13 +264,13 @@ namespace Tests.Federation
             return (ATGuid)Assert.IsType<FederationDataPresenceState>(change.Data).Appointment.Fields["STATUS_GUID"];
         }
 
-        /// <summary>The next message of type T the partner receives (others skipped); fails after 10 s.</summary>
+        /// <summary>The next message of type T the partner receives (others and provisional responses skipped); fails after 10 s.</summary>
         internal static T Next<T>(Partner a_partner, SIPMethodsEnum? a_method = null) where T : SIPMessage
         {
             DateTime end = DateTime.UtcNow.AddSeconds(10);
             while (a_partner.Received.TryTake(out SIPMessage message, end - DateTime.UtcNow > TimeSpan.Zero ? end - DateTime.UtcNow : TimeSpan.Zero))
             {
-                if (message is T found && (a_method == null || (found as SIPRequest)?.Method == a_method)) { return found; }
+                if (message is T found && (a_method == null || (found as SIPRequest)?.Method == a_method) && !((found as SIPResponse)?.StatusCode < 200)) { return found; }
             }
             throw new TimeoutException("nothing of " + typeof(T).Name + " reached the partner");
         }

@@ -63,6 +63,43 @@ namespace Tests.Federation
             public string UserGetEmailAddress(ATGuid a_user, bool a_throw) => throw new NotSupportedException();
         }
 
+        /// <summary>The server's user service: the local users' presence the module subscribes to, changed by the tests.</summary>
+        public sealed class UserService : IUSMEventProxy
+        {
+            private readonly System.Collections.Concurrent.ConcurrentDictionary<ulong, USMSubscription> m_subscriptions = new System.Collections.Concurrent.ConcurrentDictionary<ulong, USMSubscription>();
+            private readonly System.Collections.Concurrent.ConcurrentDictionary<ATGuid, ATGuid> m_states = new System.Collections.Concurrent.ConcurrentDictionary<ATGuid, ATGuid>();
+            private long m_nextId;
+
+            public event EventHandler<DataChangedEventArgs> DataChanged;
+
+            public ulong Register(USMSubscription a_subscription)
+            {
+                ulong id = (ulong)System.Threading.Interlocked.Increment(ref m_nextId);
+                m_subscriptions[id] = a_subscription;
+                return id;
+            }
+
+            public void Unregister(ulong a_subscriptionId) => m_subscriptions.TryRemove(a_subscriptionId, out _);
+
+            public object GetData(ulong a_subscriptionId) =>
+                m_subscriptions.TryGetValue(a_subscriptionId, out USMSubscription s)
+                    ? new System.Collections.ArrayList { new USMDataPresenceState { StateGuid = m_states.GetOrAdd(s.ObservedUser[0], CALBEREL.Atlas.Federation.UserPresenceServices.StdSignedOnStatusGuid), StateFlag = USMPresenceState.ClientFlag } }
+                    : new System.Collections.ArrayList();
+
+            public int Subscriptions => m_subscriptions.Count;
+
+            /// <summary>A local user's presence changes: the subscriptions to the user hear of it.</summary>
+            public void Change(ATGuid a_user, ATGuid a_state)
+            {
+                m_states[a_user] = a_state;
+                var ids = new List<ulong>();
+                foreach (var s in m_subscriptions) { if (s.Value.ObservedUser.Contains(a_user)) { ids.Add(s.Key); } }
+                DataChanged?.Invoke(this, new DataChangedEventArgs(a_user, ids));
+            }
+        }
+
+        public static readonly UserService Presence = new UserService();
+
         private static readonly object s_lock = new object();
         private static bool s_done;
 
@@ -74,6 +111,7 @@ namespace Tests.Federation
                 ATGeneralSettingsManager.Instance.XmppDomain = LocalDomain;
                 ATObjectFactory.Instance.ServerObjectConfiguration.RegisterInstance<IUSMUserSearchService>(new UserSearch());
                 ATLoaderServices.RegisterObject(ATLoaderServices.ModuleIdAtlas, ATLoaderServices.ObjectNameUserManager, new UserManager());
+                ATLoaderServices.RegisterObject("UserService", "CreateUSMEventProxy", Presence);
                 s_done = true;
             }
         }

@@ -110,6 +110,55 @@ namespace Tests.Federation
         }
 
         [Fact]
+        public void PartnerGetsNotifiesOfALocalUsersPresenceRefreshesAndEnds()
+        {
+            // J2 behind the licence check of InboundSubscriptionManagerSip.Subscribe (the licence client refuses): the steps after
+            // it (the subscription, its registration with the user service, AddSubscriptionToContainersSync, Accept); the refresh
+            // and the end take the module's own way (a SUBSCRIBE in the dialogue is not gated).
+            Activated((a_settings, a_proxy, a_requests, a_partner) =>
+            {
+                UserServiceRegistrar.Instance.AttachUserServiceProxy();
+                var manager = new PresenceManager { SipTransport = a_proxy.Transport, Configuration = a_settings };
+                var registrations = new InboundSubscriptionsManager(manager);
+                var subscriptions = new InboundSubscriptionManagerSip(manager, registrations);
+                subscriptions.Start();
+                SIPEndPoint local = a_proxy.Transport.GetSIPChannels()[0].ListeningSIPEndPoint;
+                int before = FederationHost.Presence.Subscriptions;
+
+                string callId = a_partner.Subscribe("carol@" + FederationHost.PartnerDomain, "alice@" + FederationHost.LocalDomain);
+                Assert.True(a_requests.TryTake(out SIPRequest subscribe, TimeSpan.FromSeconds(10)));
+                a_proxy.RequestReceived += (a_local, a_remote, a_request) => subscriptions.AddSubscribeRequest(a_local, a_remote, a_request);
+                var inbound = new InboundSubscriptionSip(ATGuid.NewGuid(), FederationHost.Alice, subscribe, subscriptions, manager);
+                Assert.True(registrations.Register(inbound));
+                typeof(InboundSubscriptionManagerSip).GetMethod("AddSubscriptionToContainersSync", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                    .Invoke(subscriptions, new object[] { inbound });
+                inbound.Accept(subscribe, subscribe.RemoteSIPEndPoint, local);
+
+                Assert.Equal(200, Next<SIPResponse>(a_partner).StatusCode);
+                Assert.Equal(before + 1, FederationHost.Presence.Subscriptions);
+                var notify = Next<SIPRequest>(a_partner, SIPMethodsEnum.NOTIFY);
+                Assert.StartsWith("active", notify.Header.SubscriptionState);
+                Assert.Contains("<basic>open</basic>", notify.Body);
+
+                FederationHost.Presence.Change(FederationHost.Alice, UserPresenceServices.StdAwayStatusGuid);
+                Assert.Contains(">away<", Next<SIPRequest>(a_partner, SIPMethodsEnum.NOTIFY).Body);
+
+                a_partner.Refresh(callId, 600);
+                var refreshed = Next<SIPResponse>(a_partner);
+                Assert.Equal(200, refreshed.StatusCode);
+                Assert.Equal(SIPMethodsEnum.SUBSCRIBE, refreshed.Header.CSeqMethod);
+
+                // Expires 0 ends the dialogue with a 200 OK and takes the subscription off the user service.
+                a_partner.Refresh(callId, 0);
+                SIPResponse ended;
+                do { ended = Next<SIPResponse>(a_partner); } while (ended.Header.CSeqMethod != SIPMethodsEnum.SUBSCRIBE);
+                Assert.Equal(200, ended.StatusCode);
+                for (int i = 0; i < 50 && FederationHost.Presence.Subscriptions != before; i++) { System.Threading.Thread.Sleep(100); }
+                Assert.Equal(before, FederationHost.Presence.Subscriptions);
+            });
+        }
+
+        [Fact]
         public void LocalUsersImReachesThePartnerAsInviteMessageTypingAndBye()
         {
             // J4 behind the gates of SessionManager.NewSession (licence client refuses): the SIP side as it is driven after them.

@@ -282,7 +282,8 @@ namespace SIPSorcery.SIP
         public SIPMethodsEnum CSeqMethod { get; set; }
         public int MaxForwards { get; set; } = 70;
         public SIPRouteSet Routes { get; set; } = new SIPRouteSet();
-        public SIPRouteSet RecordRoutes { get; set; } = new SIPRouteSet();
+        /// <summary>The Record-Route set; null when the message has no Record-Route header (its readers test for null).</summary>
+        public SIPRouteSet RecordRoutes { get; set; }
         public int Expires { get; set; } = -1;
         public string ContentType { get; set; }
         public int ContentLength { get; set; }
@@ -357,7 +358,7 @@ namespace SIPSorcery.SIP
                         break;
                     case "max-forwards": header.MaxForwards = int.Parse(value); break;
                     case "route": foreach (var p in SIPParse.SplitOutsideQuotes(value, ',')) { header.Routes.AddBottomRoute(new SIPRoute(p, false)); } break;
-                    case "record-route": foreach (var p in SIPParse.SplitOutsideQuotes(value, ',')) { header.RecordRoutes.AddBottomRoute(new SIPRoute(p, false)); } break;
+                    case "record-route": foreach (var p in SIPParse.SplitOutsideQuotes(value, ',')) { (header.RecordRoutes = header.RecordRoutes ?? new SIPRouteSet()).AddBottomRoute(new SIPRoute(p, false)); } break;
                     case "expires": header.Expires = int.Parse(value); break;
                     case "content-type": header.ContentType = value; break;
                     case "content-length": header.ContentLength = int.Parse(value); break;

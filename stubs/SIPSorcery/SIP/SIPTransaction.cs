@@ -220,7 +220,7 @@ namespace SIPSorcery.SIP
             var uri = ok && a_response.Header.Contact.Count > 0 ? a_response.Header.Contact[0].ContactURI.CopyOf() : invite.URI.CopyOf();
             var ack = new SIPRequest(SIPMethodsEnum.ACK, uri);
             ack.Header = new SIPHeader(invite.Header.From, a_response.Header.To, invite.Header.CSeq, invite.Header.CallId) { CSeqMethod = SIPMethodsEnum.ACK };
-            ack.Header.Routes = ok ? a_response.Header.RecordRoutes.Reversed() : invite.Header.Routes;
+            ack.Header.Routes = ok ? a_response.Header.RecordRoutes?.Reversed() : invite.Header.Routes;
             ack.Header.ProxySendFrom = invite.Header.ProxySendFrom;
             if (ok)
             {

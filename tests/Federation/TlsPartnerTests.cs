@@ -79,7 +79,7 @@ namespace Tests.Federation
                 Assert.Equal(callId, subscribe.Header.CallId);
                 var inbound = new InboundSubscriptionSip(ATGuid.NewGuid(), FederationHost.Alice, subscribe, new InboundSubscriptionManagerSip(manager, null), manager);
                 inbound.SendSubscribeOkResponse(subscribe, false);
-                var ok = Next<SIPResponse>(a_partner);
+                var ok = Next<SIPResponse>(a_partner, SIPMethodsEnum.SUBSCRIBE);
                 Assert.Equal(200, ok.StatusCode);
                 Assert.Equal(callId, ok.Header.CallId);
 
@@ -134,7 +134,7 @@ namespace Tests.Federation
                     .Invoke(subscriptions, new object[] { inbound });
                 inbound.Accept(subscribe, subscribe.RemoteSIPEndPoint, local);
 
-                Assert.Equal(200, Next<SIPResponse>(a_partner).StatusCode);
+                Assert.Equal(200, Next<SIPResponse>(a_partner, SIPMethodsEnum.SUBSCRIBE).StatusCode);
                 Assert.Equal(before + 1, FederationHost.Presence.Subscriptions);
                 var notify = Next<SIPRequest>(a_partner, SIPMethodsEnum.NOTIFY);
                 Assert.StartsWith("active", notify.Header.SubscriptionState);
@@ -144,15 +144,11 @@ namespace Tests.Federation
                 Assert.Contains(">away<", Next<SIPRequest>(a_partner, SIPMethodsEnum.NOTIFY).Body);
 
                 a_partner.Refresh(callId, 600);
-                var refreshed = Next<SIPResponse>(a_partner);
-                Assert.Equal(200, refreshed.StatusCode);
-                Assert.Equal(SIPMethodsEnum.SUBSCRIBE, refreshed.Header.CSeqMethod);
+                Assert.Equal(200, Next<SIPResponse>(a_partner, SIPMethodsEnum.SUBSCRIBE).StatusCode);
 
                 // Expires 0 ends the dialogue with a 200 OK and takes the subscription off the user service.
                 a_partner.Refresh(callId, 0);
-                SIPResponse ended;
-                do { ended = Next<SIPResponse>(a_partner); } while (ended.Header.CSeqMethod != SIPMethodsEnum.SUBSCRIBE);
-                Assert.Equal(200, ended.StatusCode);
+                Assert.Equal(200, Next<SIPResponse>(a_partner, SIPMethodsEnum.SUBSCRIBE).StatusCode);
                 for (int i = 0; i < 50 && FederationHost.Presence.Subscriptions != before; i++) { System.Threading.Thread.Sleep(100); }
                 Assert.Equal(before, FederationHost.Presence.Subscriptions);
             });
@@ -237,6 +233,7 @@ namespace Tests.Federation
             {
                 Unity.UnityContainerExtensions.RegisterType<CALBEREL.Atlas.IM.IIMClientSrvContract, ImService>(CALBEREL.Atlas.Loader.ATObjectFactory.Instance.ServerObjectConfiguration);
                 var context = new CALBEREL.Atlas.Federation.Chat.ChatManager { SipTransport = a_proxy.Transport, Configuration = a_settings, OwnRoute = a_settings.GetSIPRoute() };
+                while (ImService.Calls.TryTake(out _)) { }
                 IMServices.Instance.Initialize(context);
                 var sessions = new CALBEREL.Atlas.Federation.Chat.SessionManagerSip(context);
                 sessions.Init(new CALBEREL.Atlas.Federation.Chat.SessionManager(context, sessions));
@@ -247,7 +244,7 @@ namespace Tests.Federation
                 Assert.True(a_requests.TryTake(out SIPRequest invite, TimeSpan.FromSeconds(10)));
                 afterCheck.GetMethod("CreateSessionsForInboundInvite", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
                     .Invoke(sessions, new object[] { invite, invite.RemoteSIPEndPoint, local });
-                var ok = Next<SIPResponse>(a_partner);
+                var ok = Next<SIPResponse>(a_partner, SIPMethodsEnum.INVITE);
                 Assert.Equal(200, ok.StatusCode);
                 Assert.Contains("m=message", ok.Body);
 
@@ -256,15 +253,16 @@ namespace Tests.Federation
                 do { Assert.True(a_requests.TryTake(out message, TimeSpan.FromSeconds(10))); } while (message.Method != SIPMethodsEnum.MESSAGE);
                 afterCheck.GetMethod("SendMessageAndCreateXPhoneChatSessionIfNeeded", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
                     .Invoke(sessions, new object[] { local, message.RemoteSIPEndPoint, message });
-                Assert.Equal(200, Next<SIPResponse>(a_partner).StatusCode);
+                Assert.Equal(200, Next<SIPResponse>(a_partner, SIPMethodsEnum.MESSAGE).StatusCode);
                 Assert.True(ImService.Calls.TryTake(out string created, TimeSpan.FromSeconds(10)));
                 Assert.Equal("session carol@partner.example -> alice@local.example: hi alice", created);
 
                 a_proxy.RequestReceived += (a_local, a_remote, a_request) => sessions.SipTransportRequestReceived(a_local, a_remote, a_request);
                 a_partner.Bye(callId);
-                Assert.Equal(200, Next<SIPResponse>(a_partner).StatusCode);
+                Assert.Equal(200, Next<SIPResponse>(a_partner, SIPMethodsEnum.BYE).StatusCode);
                 Assert.True(ImService.Calls.TryTake(out string closed, TimeSpan.FromSeconds(10)));
                 Assert.Equal("close carol@partner.example", closed);
+                IMServices.Instance.Deinitialize();
             });
         }
 
@@ -313,13 +311,15 @@ namespace Tests.Federation
             return (ATGuid)Assert.IsType<FederationDataPresenceState>(change.Data).Appointment.Fields["STATUS_GUID"];
         }
 
-        /// <summary>The next message of type T the partner receives (others and provisional responses skipped); fails after 10 s.</summary>
+        /// <summary>The next message of type T (of a_method: a request's method, a response's CSeq method) the partner receives, others and
+        /// provisional responses skipped; fails after 10 s.</summary>
         internal static T Next<T>(Partner a_partner, SIPMethodsEnum? a_method = null) where T : SIPMessage
         {
             DateTime end = DateTime.UtcNow.AddSeconds(10);
             while (a_partner.Received.TryTake(out SIPMessage message, end - DateTime.UtcNow > TimeSpan.Zero ? end - DateTime.UtcNow : TimeSpan.Zero))
             {
-                if (message is T found && (a_method == null || (found as SIPRequest)?.Method == a_method) && !((found as SIPResponse)?.StatusCode < 200)) { return found; }
+                if (message is T found && (a_method == null || (found as SIPRequest)?.Method == a_method || (found as SIPResponse)?.Header.CSeqMethod == a_method)
+                    && !((found as SIPResponse)?.StatusCode < 200)) { return found; }
             }
             throw new TimeoutException("nothing of " + typeof(T).Name + " reached the partner");
         }

@@ -52,7 +52,11 @@ namespace Tests.Federation
             public ATGuid UserGetGuid(string a_address, ATUserIncludeFlag a_flags) => a_address == "alice@" + LocalDomain ? Alice : ATGuid.Empty;
             public string UserGetDisplayName(ATGuid a_user, ATUserIncludeFlag a_flags, bool a_throw) => a_user == Alice ? "Alice" : null;
             public void AddUserManagerEvents(string a_moduleId) { }
-            public List<ATAdministrator> AdminQueryAll() => throw new NotSupportedException();
+            public List<ATAdministrator> AdminQueryAll() => new List<ATAdministrator>
+            {
+                new ATAdministrator { ObjectGuid = Alice, EMail = "admin@" + LocalDomain, AdminRole = ATAdministratorRole.AtAdminRealm },
+                new ATAdministrator { ObjectGuid = ATGuid.NewGuid(), EMail = "", AdminRole = ATAdministratorRole.AtAdminRealm }
+            };
             public bool HasAccess(ATGuid a_user, ATGuid a_otherUser, string a_right) => throw new NotSupportedException();
             public bool IsNormalUserCreated(ATGuid a_user) => throw new NotSupportedException();
             public (ATUserRelationshipType, List<ATUserRelationshipType>, object) RelationshipUserGetContactV6(ATGuid a_user, ATUri a_contact) => throw new NotSupportedException();
@@ -100,6 +104,21 @@ namespace Tests.Federation
 
         public static readonly UserService Presence = new UserService();
 
+        /// <summary>The server's mail sender: the mails the module sends.</summary>
+        public sealed class MailSender : CALBEREL.Atlas.MessageStore.IMessageStoreMailSender
+        {
+            public System.Collections.Concurrent.BlockingCollection<CALBEREL.Atlas.MessageStore.MailTemplates.MailItem> Sent { get; } =
+                new System.Collections.Concurrent.BlockingCollection<CALBEREL.Atlas.MessageStore.MailTemplates.MailItem>();
+
+            public System.Threading.Tasks.Task SendEmailAsync(CALBEREL.Atlas.MessageStore.MailTemplates.MailItem a_mail)
+            {
+                Sent.Add(a_mail);
+                return System.Threading.Tasks.Task.CompletedTask;
+            }
+        }
+
+        public static readonly MailSender Mail = new MailSender();
+
         private static readonly object s_lock = new object();
         private static bool s_done;
 
@@ -112,6 +131,7 @@ namespace Tests.Federation
                 ATObjectFactory.Instance.ServerObjectConfiguration.RegisterInstance<IUSMUserSearchService>(new UserSearch());
                 ATLoaderServices.RegisterObject(ATLoaderServices.ModuleIdAtlas, ATLoaderServices.ObjectNameUserManager, new UserManager());
                 ATLoaderServices.RegisterObject("UserService", "CreateUSMEventProxy", Presence);
+                ATLoaderServices.RegisterObject("MessageStore", "MessageStoreMailSender", Mail);
                 s_done = true;
             }
         }

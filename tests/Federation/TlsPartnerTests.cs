@@ -3,11 +3,13 @@ using System.Collections.Concurrent;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using CALBEREL.Atlas;
 using CALBEREL.Atlas.Federation;
 using CALBEREL.Atlas.Federation.Presence;
+using CALBEREL.Atlas.User;
 using CALBEREL.Atlas.Visualization.Config;
 using FederationPartnerStandIn;
 using SIPSorcery.SIP;
@@ -117,28 +119,9 @@ namespace Tests.Federation
             // and the end take the module's own way (a SUBSCRIBE in the dialogue is not gated).
             Activated((a_settings, a_proxy, a_requests, a_partner) =>
             {
-                UserServiceRegistrar.Instance.AttachUserServiceProxy();
-                var manager = new PresenceManager { SipTransport = a_proxy.Transport, Configuration = a_settings };
-                var registrations = new InboundSubscriptionsManager(manager);
-                var subscriptions = new InboundSubscriptionManagerSip(manager, registrations);
-                subscriptions.Start();
-                SIPEndPoint local = a_proxy.Transport.GetSIPChannels()[0].ListeningSIPEndPoint;
                 int before = FederationHost.Presence.Subscriptions;
-
-                string callId = a_partner.Subscribe("carol@" + FederationHost.PartnerDomain, "alice@" + FederationHost.LocalDomain);
-                Assert.True(a_requests.TryTake(out SIPRequest subscribe, TimeSpan.FromSeconds(10)));
-                a_proxy.RequestReceived += (a_local, a_remote, a_request) => subscriptions.AddSubscribeRequest(a_local, a_remote, a_request);
-                var inbound = new InboundSubscriptionSip(ATGuid.NewGuid(), FederationHost.Alice, subscribe, subscriptions, manager);
-                Assert.True(registrations.Register(inbound));
-                typeof(InboundSubscriptionManagerSip).GetMethod("AddSubscriptionToContainersSync", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
-                    .Invoke(subscriptions, new object[] { inbound });
-                inbound.Accept(subscribe, subscribe.RemoteSIPEndPoint, local);
-
-                Assert.Equal(200, Next<SIPResponse>(a_partner, SIPMethodsEnum.SUBSCRIBE).StatusCode);
+                string callId = SubscribedByPartner(a_settings, a_proxy, a_requests, a_partner, out _);
                 Assert.Equal(before + 1, FederationHost.Presence.Subscriptions);
-                var notify = Next<SIPRequest>(a_partner, SIPMethodsEnum.NOTIFY);
-                Assert.StartsWith("active", notify.Header.SubscriptionState);
-                Assert.Contains("<basic>open</basic>", notify.Body);
 
                 FederationHost.Presence.Change(FederationHost.Alice, UserPresenceServices.StdAwayStatusGuid);
                 Assert.Contains(">away<", Next<SIPRequest>(a_partner, SIPMethodsEnum.NOTIFY).Body);
@@ -149,6 +132,53 @@ namespace Tests.Federation
                 // Expires 0 ends the dialogue with a 200 OK and takes the subscription off the user service.
                 a_partner.Refresh(callId, 0);
                 Assert.Equal(200, Next<SIPResponse>(a_partner, SIPMethodsEnum.SUBSCRIBE).StatusCode);
+                for (int i = 0; i < 50 && FederationHost.Presence.Subscriptions != before; i++) { System.Threading.Thread.Sleep(100); }
+                Assert.Equal(before, FederationHost.Presence.Subscriptions);
+            });
+        }
+
+        /// <summary>
+        /// carol (partner) subscribed to alice as InboundSubscriptionManagerSip.Subscribe does it after the licence check, with the
+        /// presence manager's own subscription managers; the partner got the 200 OK and the first NOTIFY (alice signed on).
+        /// </summary>
+        private static string SubscribedByPartner(CFGFederationSettings a_settings, SipTransportProxy a_proxy, BlockingCollection<SIPRequest> a_requests,
+            Partner a_partner, out PresenceManager a_manager)
+        {
+            UserServiceRegistrar.Instance.AttachUserServiceProxy();
+            var manager = a_manager = new PresenceManager { SipTransport = a_proxy.Transport, Configuration = a_settings };
+            const BindingFlags Own = BindingFlags.NonPublic | BindingFlags.Instance;
+            var registrations = (InboundSubscriptionsManager)typeof(PresenceManager).GetField("m_inboundSubscriptionsManager", Own).GetValue(manager);
+            var subscriptions = (InboundSubscriptionManagerSip)typeof(PresenceManager).GetField("m_inboundSubscriptionManagerSip", Own).GetValue(manager);
+            subscriptions.Start();
+            SIPEndPoint local = a_proxy.Transport.GetSIPChannels()[0].ListeningSIPEndPoint;
+
+            string callId = a_partner.Subscribe("carol@" + FederationHost.PartnerDomain, "alice@" + FederationHost.LocalDomain);
+            Assert.True(a_requests.TryTake(out SIPRequest subscribe, TimeSpan.FromSeconds(10)));
+            a_proxy.RequestReceived += (a_local, a_remote, a_request) => subscriptions.AddSubscribeRequest(a_local, a_remote, a_request);
+            var inbound = new InboundSubscriptionSip(ATGuid.NewGuid(), FederationHost.Alice, subscribe, subscriptions, manager);
+            Assert.True(registrations.Register(inbound));
+            typeof(InboundSubscriptionManagerSip).GetMethod("AddSubscriptionToContainersSync", Own).Invoke(subscriptions, new object[] { inbound });
+            inbound.Accept(subscribe, subscribe.RemoteSIPEndPoint, local);
+
+            Assert.Equal(200, Next<SIPResponse>(a_partner, SIPMethodsEnum.SUBSCRIBE).StatusCode);
+            var notify = Next<SIPRequest>(a_partner, SIPMethodsEnum.NOTIFY);
+            Assert.StartsWith("active", notify.Header.SubscriptionState);
+            Assert.Contains("<basic>open</basic>", notify.Body);
+            return callId;
+        }
+
+        [Fact]
+        public void RemovedUserTemplateEndsThePartnersSubscription()
+        {
+            // J7 (user template change) on a subscription made behind the licence check as in the test above.
+            Activated((a_settings, a_proxy, a_requests, a_partner) =>
+            {
+                int before = FederationHost.Presence.Subscriptions;
+                SubscribedByPartner(a_settings, a_proxy, a_requests, a_partner, out PresenceManager manager);
+
+                manager.HandleUserTemplateChanged(null, new ATOnUserTemplateChangedEventArgs(FederationHost.Alice, ATOnUserTemplateChangedEventArgs.EnAction.Remove));
+
+                Assert.StartsWith("terminated", Next<SIPRequest>(a_partner, SIPMethodsEnum.NOTIFY).Header.SubscriptionState);
                 for (int i = 0; i < 50 && FederationHost.Presence.Subscriptions != before; i++) { System.Threading.Thread.Sleep(100); }
                 Assert.Equal(before, FederationHost.Presence.Subscriptions);
             });

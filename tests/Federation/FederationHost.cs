@@ -40,15 +40,23 @@ namespace Tests.Federation
         /// <summary>The local user of the tests: alice@local.example.</summary>
         public static readonly ATGuid Alice = new ATGuid("{0B7E3C1D-5A6F-4E2B-9C8D-1A2B3C4D5E6F}");
 
-        /// <summary>The user manager with one local user; what the presence jobs do not ask for is not supported.</summary>
-        private sealed class UserManager : IATUserManager
+        /// <summary>The user manager with one local user and the partner users it creates; what the jobs do not ask for is not supported.</summary>
+        private sealed class UserManager : IATUserManager, IATFederationExtUserManager
         {
+            private readonly System.Collections.Concurrent.ConcurrentDictionary<string, ATGuid> m_partners = new System.Collections.Concurrent.ConcurrentDictionary<string, ATGuid>();
+            public bool IsFedExtUserCreated(string a_address, ref ATGuid a_user) => m_partners.TryGetValue(a_address, out a_user);
+            public ATGuid FedExtUserCreate(string a_firstName, string a_lastName, string a_address) => m_partners.GetOrAdd(a_address, a => ATGuid.NewGuid());
+            public void FedExtUserSetActivity(ATGuid a_user) { }
             public event EventHandler<ATOnUserTemplateChangedEventArgs> OnUserTemplateChanged { add { } remove { } }
             public string UserGetAccountName(ATGuid a_user) => a_user == Alice ? "alice@" + LocalDomain : null;
             public ATGuid UserGetGuid(string a_address, ATUserIncludeFlag a_flags) => a_address == "alice@" + LocalDomain ? Alice : ATGuid.Empty;
             public string UserGetDisplayName(ATGuid a_user, ATUserIncludeFlag a_flags, bool a_throw) => a_user == Alice ? "Alice" : null;
             public void AddUserManagerEvents(string a_moduleId) { }
-            public List<ATAdministrator> AdminQueryAll() => throw new NotSupportedException();
+            public List<ATAdministrator> AdminQueryAll() => new List<ATAdministrator>
+            {
+                new ATAdministrator { ObjectGuid = Alice, EMail = "admin@" + LocalDomain, AdminRole = ATAdministratorRole.AtAdminRealm },
+                new ATAdministrator { ObjectGuid = ATGuid.NewGuid(), EMail = "", AdminRole = ATAdministratorRole.AtAdminRealm }
+            };
             public bool HasAccess(ATGuid a_user, ATGuid a_otherUser, string a_right) => throw new NotSupportedException();
             public bool IsNormalUserCreated(ATGuid a_user) => throw new NotSupportedException();
             public (ATUserRelationshipType, List<ATUserRelationshipType>, object) RelationshipUserGetContactV6(ATGuid a_user, ATUri a_contact) => throw new NotSupportedException();
@@ -58,6 +66,58 @@ namespace Tests.Federation
             public string UserGetCompanyName(ATGuid a_user, bool a_throw) => throw new NotSupportedException();
             public string UserGetEmailAddress(ATGuid a_user, bool a_throw) => throw new NotSupportedException();
         }
+
+        /// <summary>The server's user service: the local users' presence the module subscribes to, changed by the tests.</summary>
+        public sealed class UserService : IUSMEventProxy
+        {
+            private readonly System.Collections.Concurrent.ConcurrentDictionary<ulong, USMSubscription> m_subscriptions = new System.Collections.Concurrent.ConcurrentDictionary<ulong, USMSubscription>();
+            private readonly System.Collections.Concurrent.ConcurrentDictionary<ATGuid, ATGuid> m_states = new System.Collections.Concurrent.ConcurrentDictionary<ATGuid, ATGuid>();
+            private long m_nextId;
+
+            public event EventHandler<DataChangedEventArgs> DataChanged;
+
+            public ulong Register(USMSubscription a_subscription)
+            {
+                ulong id = (ulong)System.Threading.Interlocked.Increment(ref m_nextId);
+                m_subscriptions[id] = a_subscription;
+                return id;
+            }
+
+            public void Unregister(ulong a_subscriptionId) => m_subscriptions.TryRemove(a_subscriptionId, out _);
+
+            public object GetData(ulong a_subscriptionId) =>
+                m_subscriptions.TryGetValue(a_subscriptionId, out USMSubscription s)
+                    ? new System.Collections.ArrayList { new USMDataPresenceState { StateGuid = m_states.GetOrAdd(s.ObservedUser[0], CALBEREL.Atlas.Federation.UserPresenceServices.StdSignedOnStatusGuid), StateFlag = USMPresenceState.ClientFlag } }
+                    : new System.Collections.ArrayList();
+
+            public int Subscriptions => m_subscriptions.Count;
+
+            /// <summary>A local user's presence changes: the subscriptions to the user hear of it.</summary>
+            public void Change(ATGuid a_user, ATGuid a_state)
+            {
+                m_states[a_user] = a_state;
+                var ids = new List<ulong>();
+                foreach (var s in m_subscriptions) { if (s.Value.ObservedUser.Contains(a_user)) { ids.Add(s.Key); } }
+                DataChanged?.Invoke(this, new DataChangedEventArgs(a_user, ids));
+            }
+        }
+
+        public static readonly UserService Presence = new UserService();
+
+        /// <summary>The server's mail sender: the mails the module sends.</summary>
+        public sealed class MailSender : CALBEREL.Atlas.MessageStore.IMessageStoreMailSender
+        {
+            public System.Collections.Concurrent.BlockingCollection<CALBEREL.Atlas.MessageStore.MailTemplates.MailItem> Sent { get; } =
+                new System.Collections.Concurrent.BlockingCollection<CALBEREL.Atlas.MessageStore.MailTemplates.MailItem>();
+
+            public System.Threading.Tasks.Task SendEmailAsync(CALBEREL.Atlas.MessageStore.MailTemplates.MailItem a_mail)
+            {
+                Sent.Add(a_mail);
+                return System.Threading.Tasks.Task.CompletedTask;
+            }
+        }
+
+        public static readonly MailSender Mail = new MailSender();
 
         private static readonly object s_lock = new object();
         private static bool s_done;
@@ -70,6 +130,8 @@ namespace Tests.Federation
                 ATGeneralSettingsManager.Instance.XmppDomain = LocalDomain;
                 ATObjectFactory.Instance.ServerObjectConfiguration.RegisterInstance<IUSMUserSearchService>(new UserSearch());
                 ATLoaderServices.RegisterObject(ATLoaderServices.ModuleIdAtlas, ATLoaderServices.ObjectNameUserManager, new UserManager());
+                ATLoaderServices.RegisterObject("UserService", "CreateUSMEventProxy", Presence);
+                ATLoaderServices.RegisterObject("MessageStore", "MessageStoreMailSender", Mail);
                 s_done = true;
             }
         }

@@ -13,8 +13,9 @@ namespace AtlasHost
                 case "broadsoft": return BroadsoftVerb.Run(args);
                 case "fssippbx": return FsSipPbxVerb.Run(args);
                 case "federation": return FederationVerb.Run(args);
+                case "fsgateway": return FsGatewayPbxVerb.Run(args);
                 default:
-                    Console.Error.WriteLine("usage: AtlasHost <verb> [settings]; verbs: sipb2bua, broadsoft, fssippbx, federation");
+                    Console.Error.WriteLine("usage: AtlasHost <verb> [settings]; verbs: sipb2bua, broadsoft, fssippbx, fsgateway, federation");
                     return 2;
             }
         }

@@ -125,14 +125,15 @@ namespace CALBEREL.Atlas.Telephony.PBX.FreeSwitch
         public void HoldCall(AsyncCmd a_cmd)
             => Steps(a_cmd, a_cmd.BypassMediaChanged && a_cmd.UndoBypassMedia ? $"uuid_media {a_cmd.LegB}" : null, $"uuid_hold {a_cmd.LegB}");
 
-        /// <summary>Takes the held one of the call's legs off hold.</summary>
+        /// <summary>Takes the held one of the call's legs off hold and bridges the two again (the job is UnholdBridge).</summary>
         public void UnholdCall(AsyncCmd a_cmd)
         {
             var held = new[] { a_cmd.LegA, a_cmd.LegB }.Where(m_session.IsHeld).ToList();
+            var bridge = !string.IsNullOrEmpty(a_cmd.LegA) && !string.IsNullOrEmpty(a_cmd.LegB) ? $"uuid_bridge {a_cmd.LegA} {a_cmd.LegB}" : null;
             if (held.Count == 0)
-                Steps(a_cmd, $"uuid_hold off {a_cmd.LegB}");
+                Steps(a_cmd, $"uuid_hold off {a_cmd.LegB}", bridge);
             else
-                Steps(a_cmd, held.Select(l => $"uuid_hold off {l}").ToArray());
+                Steps(a_cmd, held.Select(l => $"uuid_hold off {l}").Concat(new[] { bridge }).ToArray());
         }
 
         /// <summary>Holds the active partner (B), takes the held partner (C) off hold and connects it with the own leg (A).</summary>
@@ -252,19 +253,27 @@ namespace CALBEREL.Atlas.Telephony.PBX.FreeSwitch
         public bool DeleteConferenceIVRExpression(string a_expression)
             => IsOk(m_session.Api($"{Module} config delete dialplan-expression {a_expression}"));
 
-        /// <summary>Writes the sofia profile and gateway of a SIP trunk (then the switch starts it).</summary>
-        public bool SetSofiaGateway(string a_profile, string a_server, string a_user, string a_password, string a_params, Dictionary<string, string> a_additional)
+        /// <summary>
+        /// Writes the sofia profile of a SIP trunk and its gateway (both as XML; the gateway gets the additional parameters, e.g.
+        /// "cnoID"), the B2BUA's profile and gateway when given, then starts the profile(s).
+        /// </summary>
+        public bool SetSofiaGateway(string a_profile, string a_profileXml, string a_gatewayXml, string a_b2buaProfileXml, string a_b2buaGatewayXml,
+            Dictionary<string, string> a_additional)
         {
-            var sb = new StringBuilder($"<gateway name=\"GW_{a_profile}\">");
-            void Param(string n, string v) { if (v != null) sb.Append($"<param name=\"{n}\" value=\"{SecurityElementEscape(v)}\"/>"); }
-            Param("realm", a_server);
-            Param("username", a_user);
-            Param("password", a_password);
-            Param("params", a_params);
+            if (string.IsNullOrEmpty(a_profileXml) || string.IsNullOrEmpty(a_gatewayXml))
+                return false;
+            var extra = new StringBuilder();
             foreach (var p in a_additional ?? new Dictionary<string, string>())
-                Param(p.Key, p.Value);
-            sb.Append("</gateway>");
-            return TrySetSofiaGatewayAsync(a_profile, sb.ToString(), null, null).Result;
+                extra.Append($"<param name=\"{SecurityElementEscape(p.Key)}\" value=\"{SecurityElementEscape(p.Value)}\"/>");
+            int end = a_gatewayXml.LastIndexOf("</", StringComparison.Ordinal);
+            var gateway = end > 0 ? a_gatewayXml.Insert(end, extra.ToString()) : a_gatewayXml;
+            if (!IsOk(m_session.Api($"{Module} config set Gateway {Escape(gateway)}")))
+                return false;
+            if (!string.IsNullOrEmpty(a_b2buaProfileXml) && !string.IsNullOrEmpty(a_b2buaGatewayXml)
+                && (!IsOk(m_session.Api($"{Module} config set Gateway {Escape(a_b2buaGatewayXml)}"))
+                    || !TrySetSofiaGatewayAsync(a_profile + "_B2Bua", a_b2buaProfileXml, null, null).Result))
+                return false;
+            return TrySetSofiaGatewayAsync(a_profile, a_profileXml, null, null).Result;
         }
 
         /// <summary>Writes a sofia profile (XML) and starts it.</summary>

@@ -1,0 +1,108 @@
+using System;
+using System.Linq;
+using System.Threading;
+using CALBEREL.Atlas.Telephony;
+using CALBEREL.Atlas.Telephony.PBX;
+using Xunit;
+
+namespace Tests.FreeSwitch
+{
+    /// <summary>The FMC line's calls through the gateway: the mobile phone first, then the destination, bridged by the switch.</summary>
+    [Collection("FreeSWITCH session")]
+    public class GatewayCallTests
+    {
+        private static bool Until(Func<bool> a_check)
+        {
+            var until = DateTime.UtcNow + GatewayRig.Wait;
+            while (!a_check() && DateTime.UtcNow < until)
+                Thread.Sleep(50);
+            return a_check();
+        }
+
+        [Fact]
+        public void Make_call_rings_the_mobile_then_the_destination_and_hold_dtmf_drop_act_on_its_legs()
+        {
+            using (var rig = new GatewayRig())
+            {
+                Assert.NotNull(rig.Start());
+                var line = rig.OpenLine("+49301234100", "+491701111");
+                Assert.Contains("gw1;+49301234100", rig.Server.Switch.Lines);
+
+                var guid = Guid.NewGuid();
+                line.MakeCall("+4930555", guid, "make");
+                Assert.True(Until(() => line.FindCall(guid) != null), "no call");
+                var call = line.FindCall(guid);
+                Assert.True(Until(() => call.State == enumCallStates.Connected), "connected " + call.State);
+                var legs = rig.Channels();
+                Assert.Contains(legs, c => c.Name == "sofia/gateway/GW_gw1/+491701111" && c.State == "ACTIVE");
+                var far = Assert.Single(legs, c => c.Name == "sofia/gateway/GW_gw1/+4930555");
+                Assert.Equal("ACTIVE", far.State);
+                Assert.Equal("+4930555", call.GetNumber(enumCallNumbers.Partner));
+
+                call.Hold("hold");
+                Assert.True(Until(() => call.State == enumCallStates.OnHold), "held " + call.State);
+                call.UnHold("unhold");
+                Assert.True(Until(() => call.State == enumCallStates.Connected), "retrieved " + call.State);
+
+                call.DialDigits("12", "dtmf");
+                Assert.True(Until(() => rig.Channels().Any(c => c.DtmfSent.Contains("12"))), "dtmf");
+
+                call.Drop("drop");
+                Assert.True(Until(() => rig.Channels().Length == 0), "dropped " + rig.Channels().Length);
+                Assert.True(Until(() => line.FindCall(guid) == null || call.State == enumCallStates.Idle));
+            }
+        }
+    
+        [Fact]
+        public void Incoming_call_for_the_line_is_offered_with_the_callers_number_and_connects_when_the_mobile_answers()
+        {
+            using (var rig = new GatewayRig())
+            {
+                Assert.NotNull(rig.Start());
+                var line = rig.OpenLine("+49301234100", "+491701111");
+
+                rig.Server.Switch.IncomingCall("gw1", "+4930777", "+49301234100");
+                var offered = rig.Next(e => e.Kind == TelEventKind.CallState && e.CallState == enumCallStates.Offering);
+                Assert.NotNull(offered);
+                var call = offered.Call;
+                Assert.True(Until(() => call.GetNumber(enumCallNumbers.Partner) == "+4930777"), "partner " + call.GetNumber(enumCallNumbers.Partner));
+                Assert.True(Until(() => call.State == enumCallStates.Connected), "connected " + call.State);
+                // The caller's leg is bridged to the leg the switch rang for the line.
+                Assert.True(Until(() => rig.Channels().Count(c => c.State == "ACTIVE" && c.Partner != null) == 2), "bridged");
+            }
+        }
+    
+        [Fact]
+        public void Consultation_transfer_and_blind_transfer_leave_the_partners_bridged_and_the_line_idle()
+        {
+            using (var rig = new GatewayRig())
+            {
+                Assert.NotNull(rig.Start());
+                var line = rig.OpenLine("+49301234100", "+491701111");
+                ICall Call(string a_destination)
+                {
+                    var guid = Guid.NewGuid();
+                    line.MakeCall(a_destination, guid, "make");
+                    Assert.True(Until(() => line.FindCall(guid)?.State == enumCallStates.Connected), "connected " + a_destination);
+                    return line.FindCall(guid);
+                }
+                bool Bridged(string a, string b) => rig.Channels().Any(c => c.Name.EndsWith("/" + a) && c.State == "ACTIVE"
+                    && rig.Channels().Any(o => o.Uuid == c.Partner && o.Name.EndsWith("/" + b)));
+
+                var first = Call("+4930555");
+                var consultGuid = Guid.NewGuid();
+                first.Consultation("+4930666", consultGuid, "consult");
+                Assert.True(Until(() => first.State == enumCallStates.OnHold), "held " + first.State);
+                Assert.True(Until(() => line.FindCall(consultGuid)?.State == enumCallStates.Connected), "consultation");
+                line.FindCall(consultGuid).ConsultationTransfer(first, "transfer");
+                Assert.True(Until(() => Bridged("+4930555", "+4930666")), "transferred");
+                Assert.True(Until(() => line.CountCalls == 0 || line.SnapshotCalls.All(c => c.State == enumCallStates.Idle)), "line idle");
+
+                var second = Call("+4930444");
+                second.BlindTransfer("+4930333", "blind");
+                Assert.True(Until(() => Bridged("+4930444", "+4930333")), "blind transferred");
+                Assert.DoesNotContain(rig.Channels(), c => c.Name.EndsWith("/+491701111"));
+            }
+        }
+}
+}

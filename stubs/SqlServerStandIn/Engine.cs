@@ -192,6 +192,7 @@ namespace SqlServerStandIn
                 case InsertStmt _: return "INSERT";
                 case UpdateStmt _: return "UPDATE";
                 case DeleteStmt _: return "DELETE";
+                case MergeStmt _: return "MERGE";
                 case KillStmt _: return "KILL";
                 case AlterDatabaseStmt _: return "ALTER DATABASE";
                 default: return "SELECT";
@@ -259,6 +260,15 @@ namespace SqlServerStandIn
                             lock (_e.Lock) n = Update(upd);
                             _s.RowCount = n;
                             _resp.Done(0xC5, _s.NoCount ? (int?)null : n, more);
+                            return;
+                        }
+                    case MergeStmt merge:
+                        {
+                            ResultSet rs;
+                            lock (_e.Lock) rs = Merge(merge);
+                            _s.RowCount = rs.Rows.Count;
+                            if (merge.OutputInserted) _resp.Rows(rs);
+                            _resp.Done(merge.OutputInserted ? (ushort)0xC1 : (ushort)0xC3, _s.NoCount ? (int?)null : rs.Rows.Count, more);
                             return;
                         }
                     case DeleteStmt del:
@@ -530,6 +540,60 @@ namespace SqlServerStandIn
                 t.Rows = after;
                 db.Save();
                 return changes.Count;
+            }
+
+            /// <summary>Each source row updates the target rows it matches, or is inserted when it matches none; the rows written.</summary>
+            private ResultSet Merge(MergeStmt m)
+            {
+                var db = DbOf(m.Table);
+                var t = TableOf(m.Table);
+                var written = new ResultSet { Names = t.Columns.Select(c => c.Name).ToList(), Types = t.Columns.Select(c => c.Type.ClrType).ToList() };
+                foreach (var sourceRow in m.Rows)
+                {
+                    var values = sourceRow.Select(x => Eval(x, new RowCtx())).ToArray();
+                    var source = new Binding { Alias = m.SourceAlias, Names = m.SourceColumns.ToArray(), Types = values.Select(v => v?.GetType() ?? typeof(object)).ToArray(), Values = values };
+                    var matched = t.Rows.Where(row => True(Eval(m.On, new RowCtx().With(TableBinding(t, m.TargetAlias, row)).With(source)))).ToList();
+                    if (matched.Count > 0 && m.Sets != null)
+                    {
+                        foreach (var row in matched)
+                        {
+                            var ctx = new RowCtx().With(TableBinding(t, m.TargetAlias, row)).With(source);
+                            var n = (object[])row.Clone();
+                            foreach (var kv in m.Sets)
+                            {
+                                int i = t.IndexOf(kv.Key);
+                                if (i < 0) throw new SqlError(207, "Invalid column name '" + kv.Key + "'.");
+                                n[i] = t.Columns[i].Type.Convert(Eval(kv.Value, ctx));
+                            }
+                            Check(t, n, t.Rows.Where(r => r != row));
+                            t.Rows[t.Rows.IndexOf(row)] = n;
+                            written.Rows.Add(n);
+                        }
+                    }
+                    else if (matched.Count == 0 && m.InsertColumns != null)
+                    {
+                        var ctx = new RowCtx().With(source);
+                        var row = new object[t.Columns.Count];
+                        for (int i = 0; i < m.InsertColumns.Count; i++)
+                        {
+                            int c = t.IndexOf(m.InsertColumns[i]);
+                            if (c < 0) throw new SqlError(207, "Invalid column name '" + m.InsertColumns[i] + "'.");
+                            row[c] = t.Columns[c].Type.Convert(Eval(m.InsertValues[i], ctx));
+                        }
+                        for (int i = 0; i < t.Columns.Count; i++)
+                            if (t.Columns[i].Identity)
+                            {
+                                row[i] = t.Columns[i].Type.Convert(t.NextIdentity);
+                                _s.LastIdentity = t.NextIdentity;
+                                t.NextIdentity += t.Columns[i].Step;
+                            }
+                        Check(t, row, t.Rows);
+                        t.Rows.Add(row);
+                        written.Rows.Add(row);
+                    }
+                }
+                db.Save();
+                return written;
             }
 
             private int Delete(DeleteStmt del)

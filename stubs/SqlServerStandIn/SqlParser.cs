@@ -143,6 +143,13 @@ namespace SqlServerStandIn
     internal class InsertStmt : Stmt { public string[] Table; public List<string> Columns; public List<List<Expr>> Values = new List<List<Expr>>(); public SelectStmt Select; }
     internal class UpdateStmt : Stmt { public string[] Table; public List<KeyValuePair<string, Expr>> Sets = new List<KeyValuePair<string, Expr>>(); public Expr Where; }
     internal class DeleteStmt : Stmt { public string[] Table; public Expr Where; }
+    /// <summary>MERGE INTO t [AS a] USING (VALUES (...)[, ...]) AS s (cols) ON cond [WHEN MATCHED THEN UPDATE SET ...]
+    /// [WHEN NOT MATCHED THEN INSERT (cols) VALUES (...)] [OUTPUT INSERTED.*]</summary>
+    internal class MergeStmt : Stmt
+    {
+        public string[] Table; public string TargetAlias, SourceAlias; public List<List<Expr>> Rows = new List<List<Expr>>(); public List<string> SourceColumns = new List<string>();
+        public Expr On; public List<KeyValuePair<string, Expr>> Sets; public List<string> InsertColumns; public List<Expr> InsertValues; public bool OutputInserted;
+    }
 
     internal class ColumnDef { public string Name; public SqlType Type; public bool Nullable = true; public bool Identity; public bool PrimaryKey; public long Seed = 1, Step = 1; }
 
@@ -318,6 +325,70 @@ namespace SqlServerStandIn
                     s.Sets.Add(new KeyValuePair<string, Expr>(name[name.Length - 1], Expression()));
                 } while (Accept(","));
                 if (Accept("WHERE")) s.Where = Expression();
+                return s;
+            }
+            if (Accept("MERGE"))
+            {
+                Accept("INTO");
+                var s = new MergeStmt { Table = MultiName() };
+                if (Accept("AS")) s.TargetAlias = Ident();
+                Expect("USING");
+                Expect("(");
+                Expect("VALUES");
+                do
+                {
+                    Expect("(");
+                    var row = new List<Expr>();
+                    do row.Add(Expression()); while (Accept(","));
+                    Expect(")");
+                    s.Rows.Add(row);
+                } while (Accept(","));
+                Expect(")");
+                Accept("AS");
+                s.SourceAlias = Ident();
+                Expect("(");
+                do s.SourceColumns.Add(Ident()); while (Accept(","));
+                Expect(")");
+                Expect("ON");
+                s.On = Expression();
+                while (Accept("WHEN"))
+                {
+                    bool notMatched = Accept("NOT");
+                    Expect("MATCHED");
+                    Expect("THEN");
+                    if (!notMatched)
+                    {
+                        Expect("UPDATE");
+                        Expect("SET");
+                        s.Sets = new List<KeyValuePair<string, Expr>>();
+                        do
+                        {
+                            var name = MultiName();
+                            Expect("=");
+                            s.Sets.Add(new KeyValuePair<string, Expr>(name[name.Length - 1], Expression()));
+                        } while (Accept(","));
+                    }
+                    else
+                    {
+                        Expect("INSERT");
+                        Expect("(");
+                        s.InsertColumns = new List<string>();
+                        do s.InsertColumns.Add(Ident()); while (Accept(","));
+                        Expect(")");
+                        Expect("VALUES");
+                        Expect("(");
+                        s.InsertValues = new List<Expr>();
+                        do s.InsertValues.Add(Expression()); while (Accept(","));
+                        Expect(")");
+                    }
+                }
+                if (Accept("OUTPUT"))
+                {
+                    Expect("INSERTED");
+                    Expect(".");
+                    Expect("*");
+                    s.OutputInserted = true;
+                }
                 return s;
             }
             if (Accept("DELETE"))

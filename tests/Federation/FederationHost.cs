@@ -41,8 +41,10 @@ namespace Tests.Federation
         public static readonly ATGuid Alice = new ATGuid("{0B7E3C1D-5A6F-4E2B-9C8D-1A2B3C4D5E6F}");
 
         /// <summary>The user manager with one local user and the partner users it creates; what the jobs do not ask for is not supported.</summary>
-        private sealed class UserManager : IATUserManager, IATFederationExtUserManager
+        private sealed class UserManager : IATUserManager, IATFederationExtUserManager, IATBranchManager
         {
+            public event EventHandler<ATOnTemplateChangedEventArgs> OnTemplateChanged { add { } remove { } }
+            public void LicenseReload() { }
             private readonly System.Collections.Concurrent.ConcurrentDictionary<string, ATGuid> m_partners = new System.Collections.Concurrent.ConcurrentDictionary<string, ATGuid>();
             public bool IsFedExtUserCreated(string a_address, ref ATGuid a_user) => m_partners.TryGetValue(a_address, out a_user);
             public ATGuid FedExtUserCreate(string a_firstName, string a_lastName, string a_address) => m_partners.GetOrAdd(a_address, a => ATGuid.NewGuid());
@@ -132,6 +134,7 @@ namespace Tests.Federation
                 ATLoaderServices.RegisterObject(ATLoaderServices.ModuleIdAtlas, ATLoaderServices.ObjectNameUserManager, new UserManager());
                 ATLoaderServices.RegisterObject("UserService", "CreateUSMEventProxy", Presence);
                 ATLoaderServices.RegisterObject("MessageStore", "MessageStoreMailSender", Mail);
+                ATObjectFactory.Instance.ServerObjectConfiguration.RegisterType<CALBEREL.Atlas.IM.IIMClientSrvContract, TlsPartnerTests.ImService>();
                 s_done = true;
             }
         }

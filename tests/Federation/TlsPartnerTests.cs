@@ -261,7 +261,6 @@ namespace Tests.Federation
             // SendMessageAndCreateXPhoneChatSessionIfNeeded; the BYE is not gated and takes the module's own path.
             Activated((a_settings, a_proxy, a_requests, a_partner) =>
             {
-                Unity.UnityContainerExtensions.RegisterType<CALBEREL.Atlas.IM.IIMClientSrvContract, ImService>(CALBEREL.Atlas.Loader.ATObjectFactory.Instance.ServerObjectConfiguration);
                 var context = new CALBEREL.Atlas.Federation.Chat.ChatManager { SipTransport = a_proxy.Transport, Configuration = a_settings, OwnRoute = a_settings.GetSIPRoute() };
                 while (ImService.Calls.TryTake(out _)) { }
                 IMServices.Instance.Initialize(context);

@@ -13,9 +13,10 @@ namespace AtlasHost
                 case "broadsoft": return BroadsoftVerb.Run(args);
                 case "fssippbx": return FsSipPbxVerb.Run(args);
                 case "fsinternalpbx": return FsInternalPbxVerb.Run(args);
+                case "federation": return FederationVerb.Run(args);
                 case "fsgateway": return FsGatewayPbxVerb.Run(args);
                 default:
-                    Console.Error.WriteLine("usage: AtlasHost <verb> [settings]; verbs: sipb2bua, broadsoft, fssippbx, fsinternalpbx, fsgateway");
+                    Console.Error.WriteLine("usage: AtlasHost <verb> [settings]; verbs: sipb2bua, broadsoft, fssippbx, fsinternalpbx, fsgateway, federation");
                     return 2;
             }
         }

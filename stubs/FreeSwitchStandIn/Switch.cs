@@ -22,6 +22,7 @@ namespace FreeSwitchStandIn
         public string State = "RINGING";           // RINGING, ACTIVE, HANGUP
         public bool Held, Bypass;
         public string Partner, Conference;
+        public Channel Dialling;                   // the leg its bridge rings (until answered, failed or transferred)
         public readonly Dictionary<string, string> Vars = new Dictionary<string, string>();
         public readonly List<string> DtmfSent = new List<string>();
         public readonly TaskCompletionSource<bool> Answered = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
@@ -480,8 +481,11 @@ namespace FreeSwitchStandIn
                 Hangup(a_ch, e.Message.Split(' ')[0]);
                 return;
             }
+            a_ch.Dialling = other;
             other.Answered.Task.ContinueWith(t =>
             {
+                if (Interlocked.CompareExchange(ref a_ch.Dialling, null, other) != other)
+                    return;
                 if (t.Result && a_ch.State != "HANGUP")
                 {
                     Answer(a_ch);
@@ -512,6 +516,8 @@ namespace FreeSwitchStandIn
             if (space < 0) return "-ERR Usage: uuid_transfer <uuid> <dest-exten> [<dialplan>] [<context>]";
             var ch = FindChannel(a_args.Substring(0, space));
             if (ch == null) return "-ERR No such channel!";
+            // A transfer ends the channel's bridge application: the leg it still rings no longer answers or fails for it.
+            ch.Dialling = null;
             string dest = a_args.Substring(space + 1).Trim();
             if (dest.EndsWith(" inline"))
             {

@@ -104,5 +104,25 @@ namespace Tests.FreeSwitch
                 Assert.DoesNotContain(rig.Channels(), c => c.Name.EndsWith("/+491701111"));
             }
         }
+
+        [Fact]
+        public void Redirect_of_an_offered_call_connects_the_caller_with_the_new_destination_and_releases_the_mobile()
+        {
+            using (var rig = new GatewayRig())
+            {
+                Assert.NotNull(rig.Start());
+                var line = rig.OpenLine("+49301234100", "+491701111");
+                rig.Server.Switch.NoAnswerNumbers.Add("+49301234100");
+
+                rig.Server.Switch.IncomingCall("gw1", "+4930777", "+49301234100");
+                var call = rig.Next(e => e.Kind == TelEventKind.CallState && e.CallState == enumCallStates.Offering)?.Call;
+                Assert.NotNull(call);
+                Assert.True(Until(() => rig.Channels().Any(c => c.Name.EndsWith("GW_gw1/+49301234100"))), "mobile rings");
+                call.Redirect("+4930888", "redirect");
+                Assert.True(Until(() => rig.Channels().Any(c => c.Name.EndsWith("/+4930777@127.0.0.1") && c.State == "ACTIVE"
+                    && rig.Channels().Any(o => o.Uuid == c.Partner && o.Name.EndsWith("/+4930888")))), "redirected");
+                Assert.True(Until(() => !rig.Channels().Any(c => c.Name.EndsWith("GW_gw1/+49301234100"))), "mobile released");
+            }
+        }
 }
 }

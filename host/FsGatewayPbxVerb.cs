@@ -160,7 +160,12 @@ namespace AtlasHost
                     if (a[0] == "fmc" && Arg(2) == "on")
                         data.SetInt("FollowMeState", (int)enumNumberFollowMe.ManualOn);
                     if (a[0] == "fwd" && Arg(2) == "on")
+                    {
+                        // One external always-forwarding, switched on (the items' format the line reads).
                         data.SetInt("Count", 1);
+                        data.SetInt("Flags0", (int)(enumFeatureForwardFlags.ForwardAlways | enumFeatureForwardFlags.ForwardExternal));
+                        data.SetString("State0", enumFeatureStates.On.ToString());
+                    }
                     L().SetFeature(a[0] == "fmc" ? enumFeatures.FMC_CONTROLL : enumFeatures.FORWARDING,
                         Arg(2) == "on" ? enumFeatureStates.Enabled : enumFeatureStates.Disabled, data.Options, async);
                     break;

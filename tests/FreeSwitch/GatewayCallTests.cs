@@ -124,5 +124,25 @@ namespace Tests.FreeSwitch
                 Assert.True(Until(() => !rig.Channels().Any(c => c.Name.EndsWith("GW_gw1/+49301234100"))), "mobile released");
             }
         }
+
+        [Fact]
+        public void Forwarding_set_as_the_host_sets_it_is_stored_by_the_module_and_read_back_with_its_number()
+        {
+            using (var rig = new GatewayRig())
+            {
+                Assert.NotNull(rig.Start());
+                var line = rig.OpenLine("+49301234100", "+491701111");
+                var data = new TelOptions();
+                data.SetInt("Count", 1);
+                data.SetString("Number0", "+4930999");
+                data.SetInt("Flags0", (int)(enumFeatureForwardFlags.ForwardAlways | enumFeatureForwardFlags.ForwardExternal));
+                data.SetString("State0", enumFeatureStates.On.ToString());
+                line.SetFeature(enumFeatures.FORWARDING, enumFeatureStates.Enabled, data.Options, "fwd");
+                var fwd = rig.Next(e => e.Kind == TelEventKind.LineFeature && e.Feature == enumFeatures.FMC_fwd);
+                Assert.NotNull(fwd);
+                line.GetFeature(enumFeatures.FORWARDING, out var state, out var value);
+                Assert.Contains("+4930999", value?.ToString());
+            }
+        }
 }
 }

@@ -7,11 +7,11 @@ namespace FreeSwitchStandIn
 {
     public static class Program
     {
-        /// <summary>FreeSwitchStandIn [--port 8021] [--password ClueCon] [--module managedcore] [--base-dir DIR]</summary>
+        /// <summary>FreeSwitchStandIn [--port 8021] [--password ClueCon] [--module managedcore] [--base-dir DIR] [--no-answer N1,N2]</summary>
         public static int Main(string[] args)
         {
             int port = 8021;
-            string password = "ClueCon", module = "managedcore", baseDir = null;
+            string password = "ClueCon", module = "managedcore", baseDir = null, noAnswer = "";
             for (int i = 0; i + 1 < args.Length; i += 2)
                 switch (args[i])
                 {
@@ -19,11 +19,13 @@ namespace FreeSwitchStandIn
                     case "--password": password = args[i + 1]; break;
                     case "--module": module = args[i + 1]; break;
                     case "--base-dir": baseDir = args[i + 1]; break;
+                    case "--no-answer": noAnswer = args[i + 1]; break;
                     default: Console.Error.WriteLine("unknown option " + args[i]); return 2;
                 }
             var server = new EventSocketServer(port, password, module);
             if (baseDir != null)
                 server.Switch.GlobalVars["base_dir"] = baseDir;
+            server.Switch.NoAnswerNumbers.UnionWith(noAnswer.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries));
             server.Log = Console.WriteLine;
             server.Start();
             Console.WriteLine($"FreeSWITCH stand-in listening on 127.0.0.1:{server.Port}; commands: call <profile> <from> <to>, hangup <uuid>, list, quit");

@@ -104,5 +104,45 @@ namespace Tests.FreeSwitch
                 Assert.DoesNotContain(rig.Channels(), c => c.Name.EndsWith("/+491701111"));
             }
         }
+
+        [Fact]
+        public void Redirect_of_an_offered_call_connects_the_caller_with_the_new_destination_and_releases_the_mobile()
+        {
+            using (var rig = new GatewayRig())
+            {
+                Assert.NotNull(rig.Start());
+                var line = rig.OpenLine("+49301234100", "+491701111");
+                rig.Server.Switch.NoAnswerNumbers.Add("+49301234100");
+
+                rig.Server.Switch.IncomingCall("gw1", "+4930777", "+49301234100");
+                var call = rig.Next(e => e.Kind == TelEventKind.CallState && e.CallState == enumCallStates.Offering)?.Call;
+                Assert.NotNull(call);
+                Assert.True(Until(() => rig.Channels().Any(c => c.Name.EndsWith("GW_gw1/+49301234100"))), "mobile rings");
+                call.Redirect("+4930888", "redirect");
+                Assert.True(Until(() => rig.Channels().Any(c => c.Name.EndsWith("/+4930777@127.0.0.1") && c.State == "ACTIVE"
+                    && rig.Channels().Any(o => o.Uuid == c.Partner && o.Name.EndsWith("/+4930888")))), "redirected");
+                Assert.True(Until(() => !rig.Channels().Any(c => c.Name.EndsWith("GW_gw1/+49301234100"))), "mobile released");
+            }
+        }
+
+        [Fact]
+        public void Forwarding_set_as_the_host_sets_it_is_stored_by_the_module_and_read_back_with_its_number()
+        {
+            using (var rig = new GatewayRig())
+            {
+                Assert.NotNull(rig.Start());
+                var line = rig.OpenLine("+49301234100", "+491701111");
+                var data = new TelOptions();
+                data.SetInt("Count", 1);
+                data.SetString("Number0", "+4930999");
+                data.SetInt("Flags0", (int)(enumFeatureForwardFlags.ForwardAlways | enumFeatureForwardFlags.ForwardExternal));
+                data.SetString("State0", enumFeatureStates.On.ToString());
+                line.SetFeature(enumFeatures.FORWARDING, enumFeatureStates.Enabled, data.Options, "fwd");
+                var fwd = rig.Next(e => e.Kind == TelEventKind.LineFeature && e.Feature == enumFeatures.FMC_fwd);
+                Assert.NotNull(fwd);
+                line.GetFeature(enumFeatures.FORWARDING, out var state, out var value);
+                Assert.Contains("+4930999", value?.ToString());
+            }
+        }
 }
 }

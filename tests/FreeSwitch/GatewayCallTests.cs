@@ -140,7 +140,9 @@ namespace Tests.FreeSwitch
                 line.SetFeature(enumFeatures.FORWARDING, enumFeatureStates.Enabled, data.Options, "fwd");
                 var fwd = rig.Next(e => e.Kind == TelEventKind.LineFeature && e.Feature == enumFeatures.FMC_fwd);
                 Assert.NotNull(fwd);
-                line.GetFeature(enumFeatures.FORWARDING, out var state, out var value);
+                object value = null;
+                for (int i = 0; i < 30 && (value?.ToString() ?? "").IndexOf("+4930999", StringComparison.Ordinal) < 0; i++, Thread.Sleep(100))
+                    line.GetFeature(enumFeatures.FORWARDING, out var state, out value);
                 Assert.Contains("+4930999", value?.ToString());
             }
         }

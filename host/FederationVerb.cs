@@ -39,7 +39,7 @@ namespace AtlasHost
   presence U on|off|away|booked
   watch U P | unwatch ID
   im U P TEXT | say S TEXT | typing S | close S
-  requests U [ID accepted|declined|deleted] | template FUNCTION | usertemplate U add|remove|delete | licence U | xmpp U NEWADDRESS";
+  requests U [ID accepted|declined|deleted] | template FUNCTION | usertemplate U add|remove|delete | xmpp U NEWADDRESS";
 
         public static int Run(string[] args)
         {

@@ -40,8 +40,11 @@ namespace Tests.Federation
         /// <summary>The local user of the tests: alice@local.example.</summary>
         public static readonly ATGuid Alice = new ATGuid("{0B7E3C1D-5A6F-4E2B-9C8D-1A2B3C4D5E6F}");
 
+        /// <summary>The functions alice's templates grant (none unless a test sets them).</summary>
+        public static List<string> Functions = new List<string>();
+
         /// <summary>The user manager with one local user and the partner users it creates; what the jobs do not ask for is not supported.</summary>
-        private sealed class UserManager : IATUserManager, IATFederationExtUserManager, IATBranchManager
+        private sealed class UserManager : IATUserManager, IATFederationExtUserManager, IATBranchManager, IATWorkstationManager
         {
             public event EventHandler<ATOnTemplateChangedEventArgs> OnTemplateChanged { add { } remove { } }
             public void LicenseReload() { }
@@ -64,7 +67,8 @@ namespace Tests.Federation
             public (ATUserRelationshipType, List<ATUserRelationshipType>, object) RelationshipUserGetContactV6(ATGuid a_user, ATUri a_contact) => throw new NotSupportedException();
             public bool? UserConvertToXmppAddress(ATUri a_uri, out ATUri a_xmppAddress, ATUserIncludeFlag a_flags, bool a_throw) => throw new NotSupportedException();
             public ATUser UserGet(ATGuid a_user, ATUserIncludeFlag a_flags, bool a_throw) => throw new NotSupportedException();
-            public List<ATGuid> UserGetByConfigGroup(List<ATGuid> a_configGroups) => throw new NotSupportedException();
+            public List<ATGuid> UserGetByConfigGroup(List<ATGuid> a_configGroups) => new List<ATGuid> { Alice };
+            public List<string> GetFunctionsForUser(ATGuid a_user) => new List<string>(Functions);
             public string UserGetCompanyName(ATGuid a_user, bool a_throw) => throw new NotSupportedException();
             public string UserGetEmailAddress(ATGuid a_user, bool a_throw) => throw new NotSupportedException();
         }
@@ -131,7 +135,9 @@ namespace Tests.Federation
                 if (s_done) { return; }
                 ATGeneralSettingsManager.Instance.XmppDomain = LocalDomain;
                 ATObjectFactory.Instance.ServerObjectConfiguration.RegisterInstance<IUSMUserSearchService>(new UserSearch());
-                ATLoaderServices.RegisterObject(ATLoaderServices.ModuleIdAtlas, ATLoaderServices.ObjectNameUserManager, new UserManager());
+                var users = new UserManager();
+                ATLoaderServices.RegisterObject(ATLoaderServices.ModuleIdAtlas, ATLoaderServices.ObjectNameUserManager, users);
+                ATLoaderServices.RegisterObject(ATLoaderServices.ModuleIdAtlas, ATLoaderServices.ObjectNameWorkstationManager, users);
                 ATLoaderServices.RegisterObject("UserService", "CreateUSMEventProxy", Presence);
                 ATLoaderServices.RegisterObject("MessageStore", "MessageStoreMailSender", Mail);
                 ATObjectFactory.Instance.ServerObjectConfiguration.RegisterType<CALBEREL.Atlas.IM.IIMClientSrvContract, TlsPartnerTests.ImService>();

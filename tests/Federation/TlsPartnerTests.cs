@@ -168,15 +168,38 @@ namespace Tests.Federation
         }
 
         [Fact]
-        public void RemovedUserTemplateEndsThePartnersSubscription()
+        public void RemovedUserTemplateEndsThePartnersSubscription() =>
+            EndsThePartnersSubscription(a_manager => a_manager.HandleUserTemplateChanged(null, new ATOnUserTemplateChangedEventArgs(FederationHost.Alice, ATOnUserTemplateChangedEventArgs.EnAction.Remove)));
+
+        [Fact]
+        public void BranchTemplateWithoutPresenceEndsThePartnersSubscription() =>
+            // alice's branch template no longer grants "Federation"/"Presence" (FederationHost.Functions is empty).
+            EndsThePartnersSubscription(a_manager => a_manager.HandleBranchTemplateChanged(null, new ATOnTemplateChangedEventArgs("Presence", new System.Collections.Generic.List<ATGuid> { ATGuid.NewGuid() })));
+
+        [Fact]
+        public void RemovedLicenceEndsThePartnersSubscription() =>
+            // The licence change as FederationLicenseManager hands it on (PresenceManager.HandleUserLicenseChanged).
+            EndsThePartnersSubscription(a_manager => a_manager.HandleUserLicenseChanged(CALBEREL.Atlas.License.ATLicenseServices.LicenseChangeFlags.LicenseRemoved,
+                CALBEREL.Atlas.License.ATSingleLicenseClient.enumLicenseState.NotAvailable, FederationHost.Alice));
+
+        [Fact]
+        public void ChangedXmppAddressEndsThePartnersSubscription() =>
+            // The old address's subscriptions end; the new outbound ones start behind the licence check (none here).
+            EndsThePartnersSubscription(a_manager => a_manager.HandleUserXmppAddressChanged(FederationHost.Alice,
+                new ATUri("alice2@" + FederationHost.LocalDomain, ATUri.UriKind.XMPP), new ATUri("alice@" + FederationHost.LocalDomain, ATUri.UriKind.XMPP)));
+
+        /// <summary>
+        /// J7 (template, licence and XMPP address changes) on a subscription made behind the licence check as above: the reaction
+        /// sends the partner a terminated NOTIFY and takes the subscription off the user service.
+        /// </summary>
+        private static void EndsThePartnersSubscription(Action<PresenceManager> a_change)
         {
-            // J7 (user template change) on a subscription made behind the licence check as in the test above.
             Activated((a_settings, a_proxy, a_requests, a_partner) =>
             {
                 int before = FederationHost.Presence.Subscriptions;
                 SubscribedByPartner(a_settings, a_proxy, a_requests, a_partner, out PresenceManager manager);
 
-                manager.HandleUserTemplateChanged(null, new ATOnUserTemplateChangedEventArgs(FederationHost.Alice, ATOnUserTemplateChangedEventArgs.EnAction.Remove));
+                a_change(manager);
 
                 Assert.StartsWith("terminated", Next<SIPRequest>(a_partner, SIPMethodsEnum.NOTIFY).Header.SubscriptionState);
                 for (int i = 0; i < 50 && FederationHost.Presence.Subscriptions != before; i++) { System.Threading.Thread.Sleep(100); }

@@ -724,11 +724,13 @@ namespace FreeSwitchStandIn
                         if (RunningProfiles.Contains(name) && p[2] == "start") return $"-ERR profile {name} is already running";
                         RunningProfiles.Add(name);
                     }
-                    // The gateway registers a moment after the profile started (as the switch does).
+                    // The gateway registers a moment after the profile started (as the switch does); the module reports the
+                    // gateway's configuration written once the gateway is up.
                     Task.Delay(RegisterDelayMs).ContinueWith(_ =>
                     {
                         ModuleEvent("sofia::gateway_add", ("Gateway", "GW_" + name), ("Profile-Name", name));
                         ModuleEvent("sofia::gateway_state", ("Gateway", "GW_" + name), ("Profile-Name", name), ("State", "REGED"), ("Ping-Status", "UP"));
+                        ConfigWritten("Gateway", "add", name, null);
                     });
                     return "+OK";
                 case "stop":
@@ -813,9 +815,8 @@ namespace FreeSwitchStandIn
                         catch (Exception e) { error = e.Message; }
                         if (error == null)
                             lock (m_lock) Configs[name == null ? section : "profile:" + name] = xml;
-                        ConfigWritten(type, "add", name, error);
-                        if (error == null && name != null && xml.Contains("<gateway"))
-                            ConfigWritten("Gateway", "add", name, null);
+                        if (type != "Gateway" || error != null)
+                            ConfigWritten(type, "add", name, error);
                         return error == null ? "+OK" : "-ERR " + error;
                     }
                 case "delete" when p.Length >= 2:

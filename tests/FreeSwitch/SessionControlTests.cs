@@ -162,8 +162,8 @@ namespace Tests.FreeSwitch
             StartSession();
             Assert.True(NextConnection()?.IsUp);
             Assert.True(m_session.LegControl.SetSofiaGateway("trunk", "<profile name=\"trunk\"><gateways/></profile>", "<gateway name=\"GW_trunk\"><param name=\"realm\" value=\"127.0.0.1\"/></gateway>", null, null, new Dictionary<string, string> { { "cnoID", "1" } }));
-            Assert.NotNull(Next<GatewayConfigEventArgs>(gateway, e => e.Message == GatewayControlMsg.ConfigurationWritten && e.Type == enumConfigurationType.Gateway && e.Success));
             Assert.NotNull(Next<GatewayStatusEventArgs>(gateway, e => e.IsUp));
+            Assert.NotNull(Next<GatewayConfigEventArgs>(gateway, e => e.Message == GatewayControlMsg.ConfigurationWritten && e.Type == enumConfigurationType.Gateway && e.Success));
 
             string legA = Guid.NewGuid().ToString(), legB = Guid.NewGuid().ToString();
             var callGuid = Guid.NewGuid();

@@ -120,6 +120,9 @@ namespace AtlasHost
             return line;
         }
 
+        /// <summary>The conference pbx's line the server books conferences on (the host runs no conference pbx: not started).</summary>
+        private static FsSipPbxLine s_conferenceLine;
+
         private static ICall Call(FsGatewayPbx a_pbx, string a_handle)
             => a_pbx.Lines.Snapshot.SelectMany(l => l.SnapshotCalls).FirstOrDefault(c => c.Handle.ToString() == a_handle)
                ?? throw new ArgumentException("no call " + a_handle);
@@ -189,7 +192,18 @@ namespace AtlasHost
                 case "transfer": C().ConsultationTransfer(Call(a_pbx, Arg(2)), async); break;
                 case "blind": C().BlindTransfer(Arg(2), async); break;
                 case "redirect": C().Redirect(Arg(2), async); break;
-                case "conference": C().Conference(Call(a_pbx, Arg(2)), id, async); break;
+                case "conference":
+                {
+                    var call = C();
+                    var other = Call(a_pbx, Arg(2));
+                    call.Conference(other, id, async);
+                    // The server's part: it books the ad-hoc conference of the line's calls, named by the conference call's guid, on
+                    // the conference pbx's line; the module reports the booked room to the waiting call, which then moves its legs in.
+                    s_conferenceLine = s_conferenceLine ?? (FsSipPbxLine)new FsSipPbx().AddLine("Conference");
+                    FsSipPbxVerb.BookRoom(s_conferenceLine, "ad-hoc", new[] { a_pbx.Lines.Snapshot.First(l => l.SnapshotCalls.Contains(call)).LineName, call.GetNumber(enumCallNumbers.Partner),
+                        other.GetNumber(enumCallNumbers.Partner) }, id);
+                    break;
+                }
                 case "dtmf": C().DialDigits(Arg(2), async); break;
                 case "handover": ((FsFmcCall)C()).SeamlessHandover(Arg(2), id, async); break;
                 default: return "unknown command; " + Help;

@@ -89,12 +89,15 @@ namespace AtlasHost
             return line;
         }
 
-        /// <summary>Books a conference room on a conference line: a moderator and members known by their numbers.</summary>
-        public static FsConferenceData BookRoom(FsSipPbxLine a_line, string a_subject, IEnumerable<string> a_numbers)
+        /// <summary>
+        /// Books a conference room on a conference line: a moderator and members known by their numbers. An ad-hoc conference of
+        /// calls is named (call and database guid) by the conference call's guid a_guid.
+        /// </summary>
+        public static FsConferenceData BookRoom(FsSipPbxLine a_line, string a_subject, IEnumerable<string> a_numbers, Guid? a_guid = null)
         {
             var data = new FsConferenceData
             {
-                CallGuid = Guid.NewGuid(), DBGuid = Guid.NewGuid(), Subject = a_subject, Culture = CultureInfo.GetCultureInfo("en"),
+                CallGuid = a_guid ?? Guid.NewGuid(), DBGuid = a_guid ?? Guid.NewGuid(), Subject = a_subject, Culture = CultureInfo.GetCultureInfo("en"),
                 StartTime = DateTime.Now, ExpectedEndTime = DateTime.Now.AddHours(1), ModeratorPassword = "4711", MemberPassword = "1234",
             };
             bool first = true;

@@ -64,6 +64,8 @@ namespace FreeSwitchStandIn
                         m.SetAttributeValue("result", string.IsNullOrEmpty((string)m.Attribute("name")) ? "Error" : "Ok");
                     lock (m_lock) DbConferences[name] = stored;
                     ConferenceXmlEvent("Init", false, stored, null);
+                    // The booked room's resource list (its members with their dial-in numbers), for the calls waiting for it.
+                    ConferenceXmlEvent("ResourceListE", false, stored, null);
                     break;
                 case "update" when stored != null:
                     if ((string)a_conf.Attribute("actionExtension") == "members")

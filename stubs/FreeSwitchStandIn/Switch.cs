@@ -444,22 +444,36 @@ namespace FreeSwitchStandIn
             Channel ch;
             try { ch = Dial(dial); }
             catch (InvalidOperationException e) { return "-ERR " + e.Message; }
-            if (!ch.Answered.Task.Wait(TimeSpan.FromSeconds(30)) || !ch.Answered.Task.Result)
+            bool ringReady;
+            lock (m_lock) ringReady = ch.Vars.TryGetValue("return_ring_ready", out var r) && r == "true";
+            // return_ring_ready: the job returns once the leg rings; the leg goes on to its target when it answers.
+            if (ringReady && !BusyNumbers.Contains(ch.Destination))
             {
-                Hangup(ch, "NO_ANSWER");
-                return "-ERR " + (BusyNumbers.Contains(ch.Destination) ? "USER_BUSY" : "NO_ANSWER");
+                Task.Run(() => Proceed(ch, target));
+                return "+OK " + ch.Uuid;
             }
-            if (target.StartsWith("&bridge("))
+            return Proceed(ch, target);
+        }
+
+        /// <summary>Waits for the originated leg's answer, then sends it to its target.</summary>
+        private string Proceed(Channel a_ch, string a_target)
+        {
+            if (!a_ch.Answered.Task.Wait(TimeSpan.FromSeconds(30)) || !a_ch.Answered.Task.Result)
             {
-                string other = target.Substring(8).TrimEnd(')');
-                RingAndBridge(ch, other, null);
+                Hangup(a_ch, "NO_ANSWER");
+                return "-ERR " + (BusyNumbers.Contains(a_ch.Destination) ? "USER_BUSY" : "NO_ANSWER");
             }
-            else if (!target.StartsWith("&park"))
+            if (a_target.StartsWith("&bridge("))
             {
-                var p = target.Split(' ');
-                RouteToExtension(ch, p[0], p.Length > 2 ? p[2] : ch.Profile);
+                string other = a_target.Substring(8).TrimEnd(')');
+                RingAndBridge(a_ch, other, null);
             }
-            return "+OK " + ch.Uuid;
+            else if (!a_target.StartsWith("&park"))
+            {
+                var p = a_target.Split(' ');
+                RouteToExtension(a_ch, p[0], p.Length > 2 ? p[2] : a_ch.Profile);
+            }
+            return "+OK " + a_ch.Uuid;
         }
 
         /// <summary>The dialplan of a profile: dials the extension through the profile's gateway and bridges it with the leg.</summary>

@@ -110,9 +110,12 @@ namespace CALBEREL.Atlas.Telephony.PBX.FreeSwitch
             m_session.BgApi($"originate {vars}{Endpoint(originateDataA.Destination, a_sipProfileName)} {destB} XML {a_sipProfileName}", asyncCmd);
         }
 
-        /// <summary>Rings a new leg (LegA, LegAData) and parks it when it answers.</summary>
+        /// <summary>
+        /// Rings a new leg (LegA, LegAData) and parks it when it answers. The job returns once the leg rings (return_ring_ready):
+        /// the caller registers the leg then and gets its answer (Active) as an event.
+        /// </summary>
         public void EstablishCallLeg(AsyncCmd a_cmd)
-            => m_session.BgApi($"originate {LegVars(a_cmd.LegAData)}{Endpoint(a_cmd.LegAData.Destination, a_cmd.Profile)} &park()", a_cmd);
+            => m_session.BgApi($"originate {LegVars(a_cmd.LegAData, ("return_ring_ready", "true"))}{Endpoint(a_cmd.LegAData.Destination, a_cmd.Profile)} &park()", a_cmd);
 
         public void DropCall(AsyncCmd a_cmd) => m_session.BgApi($"uuid_kill {a_cmd.LegA}", a_cmd);
 
@@ -188,9 +191,12 @@ namespace CALBEREL.Atlas.Telephony.PBX.FreeSwitch
             Steps(a_cmd, steps.ToArray());
         }
 
-        /// <summary>Bridges the answered handover leg (A) with the partner (B) and releases the old own leg (C).</summary>
+        /// <summary>
+        /// Bridges the partner (B) with the answered handover leg (A) and releases the old own leg (C). The partner is the bridge's
+        /// originator, so the switch reports the bridge (Join) on the partner's leg with the handover leg as the other one.
+        /// </summary>
         public void FinalizeHandoverFromAnyDevice(AsyncCmd a_cmd)
-            => Steps(a_cmd, $"uuid_bridge {a_cmd.LegA} {a_cmd.LegB}", $"uuid_kill {a_cmd.LegC}");
+            => Steps(a_cmd, $"uuid_bridge {a_cmd.LegB} {a_cmd.LegA}", $"uuid_kill {a_cmd.LegC}");
 
         /// <summary>Takes the switch out of the media path of leg A (or back in, with SetUndoBypassMedia).</summary>
         public void BypassMedia(AsyncCmd a_cmd)

@@ -82,7 +82,8 @@ namespace CALBEREL.Atlas.Telephony.PBX.FreeSwitch
                     : a_ev["Floor-Change"] == "true" ? new SessionConfChangeFloor(data, a_ev["Old-Floor"], a_ev["New-Floor"])
                     : a_ev["Hidden-Change"] == "true" ? new SessionConfChangeHiddenState(data)
                     : new SessionConferenceEventArgs(type, data);
-                foreach (var handler in new[] { m_conferenceSessionEvent, ConferenceSessionEvent })
+                // A booked room's resource list is for the calls waiting for their room only.
+                foreach (var handler in type == ConfSessionEventType.ResourceListE ? new[] { m_conferenceSessionEvent } : new[] { m_conferenceSessionEvent, ConferenceSessionEvent })
                     foreach (EventHandler<SessionConferenceEventArgs> h in handler?.GetInvocationList() ?? new Delegate[0])
                         Guarded(() => h(this, args));
             }

@@ -179,7 +179,7 @@ namespace AtlasHost
                     if (a.Length == 3)
                     {
                         L().GetFeature(feature, out var state, out var value);
-                        return $"feature {feature}: {state} {value}";
+                        return $"feature {Arg(2)}: {state} {value}";
                     }
                     L().SetFeature(feature, (enumFeatureStates)Enum.Parse(typeof(enumFeatureStates), Arg(3), true), string.Join(" ", a.Skip(4)), async);
                     break;

@@ -285,7 +285,7 @@ namespace CALBEREL.Atlas.Telephony.PBX
             {
               LineFmcForwardingEventArgs evtfmch = a_evt as LineFmcForwardingEventArgs;
               enumFeatureStates state = enumFeatureStates.Disabled;
-              ForwardingHelper.GetFwdItems(evtfmch.ForwardData).Serialize(enumFeatures.FMC_fwd, ref state, ref telOptions);
+              ForwardingHelper.GetFwdItems(evtfmch.ForwardData).Serialize(enumFeatures.Forwarding, ref state, ref telOptions);
               m_forwardings = evtfmch.ForwardData;
               if (!StoreForwarding())
                 Log.Write(nameof (OnLineEvent), 1, 4, "Could not store forwarding data!");

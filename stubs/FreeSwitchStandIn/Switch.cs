@@ -335,6 +335,10 @@ namespace FreeSwitchStandIn
             ch.Vars["sip_call_id"] = Guid.NewGuid().ToString("N") + "@127.0.0.1";
             lock (m_lock)
             {
+                // The module marks a leg to a line's FMC number (one-number settings: fmcNumber or the OutboundFmcNumber it dials) with it.
+                if (DbFmc.Values.Select(g => g.Element("FmcUser")).Any(u => u != null && ((string)u.Attribute("fmcNumber") == number
+                    || u.Elements("param").Any(x => (string)x.Attribute("name") == "OutboundFmcNumber" && (string)x.Attribute("value") == number))))
+                    ch.Vars["xcc_fmc_number"] = number;
                 if (Channels.ContainsKey(ch.Uuid))
                     throw new InvalidOperationException("uuid already in use");
                 Channels[ch.Uuid] = ch;
@@ -428,6 +432,10 @@ namespace FreeSwitchStandIn
             {
                 a_a.Partner = a_b.Uuid;
                 a_b.Partner = a_a.Uuid;
+                // Each leg of the bridge learns the FMC number of its other leg (none: the variable goes).
+                foreach (var (leg, other) in new[] { (a_a, a_b), (a_b, a_a) })
+                    if (other.Vars.TryGetValue("xcc_fmc_number", out var fmc)) leg.Vars["xcc_fmc_number_other_leg"] = fmc;
+                    else leg.Vars.Remove("xcc_fmc_number_other_leg");
             }
             ChannelEvent("CHANNEL_BRIDGE", a_a);
             ChannelEvent("CALL_UPDATE", a_a, ("Direction", "SEND"), ("Bridged-To", a_b.Uuid));

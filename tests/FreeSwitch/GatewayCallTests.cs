@@ -1,8 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using CALBEREL.Atlas.Telephony;
 using CALBEREL.Atlas.Telephony.PBX;
+using FreeSwitchStandIn;
 using Xunit;
 
 namespace Tests.FreeSwitch
@@ -125,6 +127,65 @@ namespace Tests.FreeSwitch
             }
         }
 
+        private static ICall ConnectedCall(Line a_line, string a_destination)
+        {
+            var guid = Guid.NewGuid();
+            a_line.MakeCall(a_destination, guid, "make");
+            Assert.True(Until(() => a_line.FindCall(guid)?.State == enumCallStates.Connected), "connected " + a_destination);
+            return a_line.FindCall(guid);
+        }
+
+        [Fact]
+        public void Conference_of_a_call_and_its_consultation_brings_the_mobile_and_both_partners_into_the_room_the_server_booked()
+        {
+            using (var rig = new GatewayRig())
+            {
+                Assert.NotNull(rig.Start());
+                var line = rig.OpenLine("+49301234100", "+491701111");
+                var first = ConnectedCall(line, "+4930555");
+                var consultGuid = Guid.NewGuid();
+                first.Consultation("+4930666", consultGuid, "consult");
+                Assert.True(Until(() => line.FindCall(consultGuid)?.State == enumCallStates.Connected), "consultation");
+                var consultation = line.FindCall(consultGuid);
+
+                var room = Guid.NewGuid();
+                consultation.Conference(first, room, "conference");
+                // The server's part: it books the ad-hoc conference, named by the conference call's guid, on the conference pbx's line.
+                var booking = new FsConferenceData { CallGuid = room, DBGuid = room, Subject = "ad-hoc" };
+                booking.Members.Add(new FsConferenceData.FsConferenceMemberData { DBGuid = Guid.NewGuid(), CallGuid = Guid.NewGuid(),
+                    MemberType = FsConferenceData.FsConferenceMemberData.enumMemberType.Moderator, PossibleFromNumbers = new List<string> { "+49301234100" } });
+                ((FsSipPbxLine)new FsSipPbx().AddLine("Conference")).FsInitConference(booking, "book");
+
+                Assert.NotNull(rig.Next(e => e.Kind == TelEventKind.Success && e.Async == "conference"));
+                Assert.True(Until(() => rig.Channels().Count(c => c.Conference == room.ToString()) == 3), "mobile and both partners in the room");
+                Assert.Equal(enumCallStates.Connected, consultation.State);
+                Assert.True(Until(() => line.FindCall(first.Guid) == null || first.State == enumCallStates.Idle), "the first call is the conference now");
+            }
+        }
+
+        [Fact]
+        public void Seamless_handover_bridges_the_new_leg_with_the_partner_and_releases_the_old_one()
+        {
+            using (var rig = new GatewayRig())
+            {
+                Assert.NotNull(rig.Start());
+                var line = rig.OpenLine("+49301234100", "+491701111");
+                var call = ConnectedCall(line, "+4930555");
+                var oldLeg = rig.Channels().Single(c => c.Name.EndsWith("/+491701111")).Uuid;
+
+                // Over to the mobile's other network: a new leg to the FMC number.
+                ((FsFmcCall)call).SeamlessHandover("sofia/gateway/GW_gw1/+491701111", Guid.NewGuid(), "handover");
+                Channel Far() => rig.Channels().FirstOrDefault(c => c.Name.EndsWith("/+4930555"));
+                Assert.True(Until(() => Far()?.Partner != null && Far().Partner != oldLeg && rig.Channels().All(c => c.Uuid != oldLeg)), "handed over");
+                Assert.Equal(enumCallStates.Connected, call.State);
+                Assert.Equal("+4930555", call.GetNumber(enumCallNumbers.Partner));
+
+                // The call goes on with the new leg.
+                call.Drop("drop");
+                Assert.True(Until(() => rig.Channels().Length == 0), "dropped " + rig.Channels().Length);
+            }
+        }
+
         [Fact]
         public void Forwarding_set_as_the_host_sets_it_is_stored_by_the_module_and_read_back_with_its_number()
         {
@@ -138,7 +199,8 @@ namespace Tests.FreeSwitch
                 data.SetInt("Flags0", (int)(enumFeatureForwardFlags.ForwardAlways | enumFeatureForwardFlags.ForwardExternal));
                 data.SetString("State0", enumFeatureStates.On.ToString());
                 line.SetFeature(enumFeatures.FORWARDING, enumFeatureStates.Enabled, data.Options, "fwd");
-                var fwd = rig.Next(e => e.Kind == TelEventKind.LineFeature && e.Feature == enumFeatures.FMC_fwd);
+                // The line reports the module's forwardings as its FMC_fwd feature, with their items.
+                var fwd = rig.Next(e => e.Kind == TelEventKind.LineFeature && e.Feature == enumFeatures.FMC_fwd && (e.Text ?? "").Contains("+4930999"));
                 Assert.NotNull(fwd);
                 object value = null;
                 for (int i = 0; i < 30 && (value?.ToString() ?? "").IndexOf("+4930999", StringComparison.Ordinal) < 0; i++, Thread.Sleep(100))

@@ -146,7 +146,8 @@ namespace Tests.FreeSwitch
             });
             Assert.Equal(enumJobResult.Success, made.JobResult);
             Assert.Equal("+OK " + leg, made.JobMessage);
-            Assert.Equal("ACTIVE", server.Switch.FindChannel(leg).State);
+            // The job returns once the leg rings (return_ring_ready); the leg answers after.
+            Assert.True(server.Switch.FindChannel(leg).Answered.Task.Wait(TimeSpan.FromSeconds(5)));
 
             var failed = RunJob(m_session.LegControl.DropCall, enumJobType.DropBridge, c => c.SetLegA(Guid.NewGuid().ToString()));
             Assert.Equal(enumJobResult.Error, failed.JobResult);

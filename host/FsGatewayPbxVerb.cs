@@ -32,6 +32,13 @@ namespace AtlasHost
             try
             {
                 Configure(pbx, opt);
+                // --set NAME=VALUE (repeatable): a pbx property as the server's configuration sets it.
+                for (int i = 1; i + 1 < args.Length; i++)
+                    if (args[i] == "--set")
+                    {
+                        var p = args[++i].Split(new[] { '=' }, 2);
+                        pbx.Properties[p[0]].Value = Convert.ChangeType(p[1], pbx.Properties[p[0]].Value.GetType(), System.Globalization.CultureInfo.InvariantCulture);
+                    }
                 Start(pbx, opt);
                 Console.WriteLine("pbx: " + pbx.State);
                 foreach (var l in lines)

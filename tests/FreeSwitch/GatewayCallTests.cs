@@ -136,6 +136,29 @@ namespace Tests.FreeSwitch
         }
 
         [Fact]
+        public void Make_call_dials_the_number_in_E164_and_shows_the_caller_id_the_rules_give_for_external_and_internal_destinations()
+        {
+            using (var rig = new GatewayRig())
+            {
+                rig.Pbx.Properties["XccFromHeaderFormat"].Value = 1;                   // E.164 ...
+                rig.Pbx.Properties["XccAdaptFromHeader"].Value = @"\+4930(.*)=030$1";  // ... adapted by the caller-ID rule
+                rig.Pbx.Properties["XccFromHeaderFormatIntern"].Value = 4;             // internal destinations see the extension
+                Assert.NotNull(rig.Start());
+                var line = rig.OpenLine("+49301234100", "+491701111");
+                // National and internal numbers, through the line's number service (country 49, area 30, home 1234).
+                foreach (var (dialled, e164, callerId) in new[] { ("0305555", "+49305555", "0301234100"), ("123", "+49301234123", "100") })
+                {
+                    var call = ConnectedCall(line, dialled);
+                    var far = rig.Channels().Single(c => !c.Name.EndsWith("/+491701111"));
+                    Assert.Equal("sofia/gateway/GW_gw1/" + e164, far.Name);
+                    Assert.Equal(callerId, far.CallerIdNumber);
+                    call.Drop("drop");
+                    Assert.True(Until(() => rig.Channels().Length == 0 && line.CountCalls == 0), "dropped");
+                }
+            }
+        }
+
+        [Fact]
         public void Conference_of_a_call_and_its_consultation_brings_the_mobile_and_both_partners_into_the_room_the_server_booked()
         {
             using (var rig = new GatewayRig())

@@ -106,7 +106,8 @@ namespace CALBEREL.Atlas.Telephony.PBX.FreeSwitch
             asyncCmd.SetProfile(a_sipProfileName);
             string vars = LegVars(originateDataA, ("xcc_other_leg_uuid", originateDataB.CallId),
                 ("xcc_other_leg_caller_id_number", originateDataB.Clip), ("xcc_other_leg_caller_id_name", originateDataB.CallerName));
-            string destB = originateDataB.E164DestinationNo ?? originateDataB.Destination?.Split('/').Last();
+            // The called number as the caller puts it on leg A (E.164, for the dialplan), else the end of B's dial string.
+            string destB = originateDataA.E164DestinationNo ?? originateDataB.Destination?.Split('/').Last();
             m_session.BgApi($"originate {vars}{Endpoint(originateDataA.Destination, a_sipProfileName)} {destB} XML {a_sipProfileName}", asyncCmd);
         }
 

@@ -180,7 +180,7 @@ namespace Tests.FreeSwitch
                 ((FsSipPbxLine)new FsSipPbx().AddLine("Conference")).FsInitConference(booking, "book");
 
                 Assert.NotNull(rig.Next(e => e.Kind == TelEventKind.Success && e.Async == "conference"));
-                Assert.True(Until(() => rig.Channels().Count(c => c.Conference == room.ToString()) == 3), "mobile and both partners in the room");
+                Assert.True(Until(() => rig.Channels().Count(c => c.Conference == room.ToString() && !c.Held) == 3), "mobile and both partners in the room, none held");
                 Assert.Equal(enumCallStates.Connected, consultation.State);
                 Assert.True(Until(() => line.FindCall(first.Guid) == null || first.State == enumCallStates.Idle), "the first call is the conference now");
             }

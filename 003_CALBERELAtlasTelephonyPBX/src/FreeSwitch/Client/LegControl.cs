@@ -176,13 +176,14 @@ namespace CALBEREL.Atlas.Telephony.PBX.FreeSwitch
 
         public void SendDTMF(AsyncCmd a_cmd) => m_session.BgApi($"uuid_send_dtmf {a_cmd.LegA} {a_cmd.Extended}", a_cmd);
 
-        /// <summary>Moves the member legs into the conference named by the call guid and drops obsolete legs.</summary>
+        /// <summary>Moves the member legs (a held one off hold) into the conference named by the call guid and drops obsolete legs.</summary>
         public void ConferenceCall(AsyncCmd a_cmd)
         {
             string room = a_cmd.CallGuids.FirstOrDefault().ToString();
             var steps = new List<string>();
             foreach (var member in a_cmd.AddMemberLegs ?? new Dictionary<string, string>())
             {
+                steps.Add(Unhold(member.Key));
                 if (!string.IsNullOrEmpty(member.Value))
                     steps.Add($"uuid_setvar {member.Key} conference_member_flags {member.Value}");
                 steps.Add($"uuid_transfer {member.Key} 'conference:{room}' inline");

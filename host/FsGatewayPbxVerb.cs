@@ -32,6 +32,13 @@ namespace AtlasHost
             try
             {
                 Configure(pbx, opt);
+                // --set NAME=VALUE (repeatable): a pbx property as the server's configuration sets it.
+                for (int i = 1; i + 1 < args.Length; i++)
+                    if (args[i] == "--set")
+                    {
+                        var p = args[++i].Split(new[] { '=' }, 2);
+                        pbx.Properties[p[0]].Value = Convert.ChangeType(p[1], pbx.Properties[p[0]].Value.GetType(), System.Globalization.CultureInfo.InvariantCulture);
+                    }
                 Start(pbx, opt);
                 Console.WriteLine("pbx: " + pbx.State);
                 foreach (var l in lines)
@@ -120,6 +127,9 @@ namespace AtlasHost
             return line;
         }
 
+        /// <summary>The conference pbx's line the server books conferences on (the host runs no conference pbx: not started).</summary>
+        private static FsSipPbxLine s_conferenceLine;
+
         private static ICall Call(FsGatewayPbx a_pbx, string a_handle)
             => a_pbx.Lines.Snapshot.SelectMany(l => l.SnapshotCalls).FirstOrDefault(c => c.Handle.ToString() == a_handle)
                ?? throw new ArgumentException("no call " + a_handle);
@@ -176,7 +186,7 @@ namespace AtlasHost
                     if (a.Length == 3)
                     {
                         L().GetFeature(feature, out var state, out var value);
-                        return $"feature {feature}: {state} {value}";
+                        return $"feature {Arg(2)}: {state} {value}";
                     }
                     L().SetFeature(feature, (enumFeatureStates)Enum.Parse(typeof(enumFeatureStates), Arg(3), true), string.Join(" ", a.Skip(4)), async);
                     break;
@@ -189,7 +199,18 @@ namespace AtlasHost
                 case "transfer": C().ConsultationTransfer(Call(a_pbx, Arg(2)), async); break;
                 case "blind": C().BlindTransfer(Arg(2), async); break;
                 case "redirect": C().Redirect(Arg(2), async); break;
-                case "conference": C().Conference(Call(a_pbx, Arg(2)), id, async); break;
+                case "conference":
+                {
+                    var call = C();
+                    var other = Call(a_pbx, Arg(2));
+                    call.Conference(other, id, async);
+                    // The server's part: it books the ad-hoc conference of the line's calls, named by the conference call's guid, on
+                    // the conference pbx's line; the module reports the booked room to the waiting call, which then moves its legs in.
+                    s_conferenceLine = s_conferenceLine ?? (FsSipPbxLine)new FsSipPbx().AddLine("Conference");
+                    FsSipPbxVerb.BookRoom(s_conferenceLine, "ad-hoc", new[] { a_pbx.Lines.Snapshot.First(l => l.SnapshotCalls.Contains(call)).LineName, call.GetNumber(enumCallNumbers.Partner),
+                        other.GetNumber(enumCallNumbers.Partner) }, id);
+                    break;
+                }
                 case "dtmf": C().DialDigits(Arg(2), async); break;
                 case "handover": ((FsFmcCall)C()).SeamlessHandover(Arg(2), id, async); break;
                 default: return "unknown command; " + Help;

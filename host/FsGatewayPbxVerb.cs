@@ -10,7 +10,7 @@ namespace AtlasHost
 {
     /// <summary>
     /// `AtlasHost fsgateway --host H --port P [--password W] [--module managedcore] [--profile NAME] [--pbx IP[:PORT]]
-    /// [--country CC --area AC] --line ADDRESS[=FMCNUMBER]... [--set NAME=VALUE]... [--log FILE] [--loglevel 0-4]`: does the
+    /// [--country CC --area AC] [--b2bua PORT --b2bua-remote PORT [--b2bua-udp] [--b2bua-log FILE]] --line ADDRESS[=FMCNUMBER]... [--set NAME=VALUE]... [--log FILE] [--loglevel 0-4]`: does the
     /// server's part for the SIP gateway plug-in (creates FsGatewayPbx, sets its properties, starts it, connects the
     /// FreeSWITCH session as the conference pbx would, opens the FMC lines), then reads one command a line (see Help) and
     /// prints every event the plug-in raises.
@@ -72,6 +72,19 @@ namespace AtlasHost
             a_pbx.Properties["XccGwCnoGuid"].Value = Guid.NewGuid().ToString();
             var cno = Cno(a_opt);
             a_pbx.CnoServiceCallback = g => System.Threading.Tasks.Task.FromResult(cno);
+            // The B2BUA (softphone lines): its SIP server on 127.0.0.1:b2bua towards the switch's B2BUA profile on 127.0.0.1:b2bua-remote.
+            if (Get("b2bua") != null)
+            {
+                a_pbx.Properties["XccB2BuaEnabled"].Value = true;
+                a_pbx.Properties["XccGwB2BuaLocalIP"].Value = "127.0.0.1";
+                a_pbx.Properties["GwB2BuaSetting_sip-ip"].Value = "127.0.0.1";
+                a_pbx.Properties["XccGwB2BuaLocalPort"].Value = int.Parse(Get("b2bua"));
+                a_pbx.Properties["XccGwB2BuaRemotePort"].Value = int.Parse(Get("b2bua-remote", "4899"));
+                // The B2BUA library's log, set before its first server is made (the conference pbx does it in the server).
+                CALBEREL.Atlas.SipB2Bua.SipB2Bua.Instance.ReInitializeLogging(Get("b2bua-log"), Get("b2bua-log") != null ? 0 : 6);
+                if (Get("b2bua-udp") == "true")
+                    a_pbx.Properties["XccB2BuaSipProtocol"].Value = (int)CALBEREL.Atlas.SipB2Bua.EnumSipProtocol.UDPv4;
+            }
             if (Get("log") != null)
             {
                 a_pbx.Properties["LogFile"].Value = Get("log");
@@ -137,7 +150,8 @@ namespace AtlasHost
             var async = "cmd-" + id.ToString("N").Substring(0, 6);
             switch (a[0])
             {
-                case "state": return string.Join(Environment.NewLine, a_pbx.StateDescription);
+                case "state": return string.Join(Environment.NewLine, a_pbx.StateDescription)
+                    + (a_pbx.B2BuaEnabled ? $"{Environment.NewLine}    B2BUA: started={a_pbx.B2BuaStarted} online={a_pbx.B2BuaOnline} status={a_pbx.B2BuaStatusMessage}" : "");
                 case "lines": return string.Join(Environment.NewLine, a_pbx.Lines.Snapshot.Select((l, i) => $"{i}: {l.LineName} {l.SimpleState} {l.StateObject.State}"));
                 case "calls": return string.Join(Environment.NewLine, a_pbx.Lines.Snapshot.SelectMany(l => l.SnapshotCalls.Select(c => $"{c.Handle}: {l.LineName} {c.State} {c.Flags} partner={c.GetNumber(enumCallNumbers.Partner)}")));
                 case "open": L().Open(false); return "open: " + L().SimpleState;

@@ -811,10 +811,26 @@ namespace FreeSwitchStandIn
                         string type = section == "profile" ? "Profile" : section;
                         if (!s_sections.Contains(type)) return "-ERR unknown configuration section " + section;
                         string error = null;
-                        try { XElement.Parse(xml); }
+                        XElement root = null;
+                        try { root = XElement.Parse(xml); }
                         catch (Exception e) { error = e.Message; }
+                        // A user of the directory (a softphone line's SIP user) is kept by its id and reported to its line
+                        // ("<pbx>;<line>" of its calberel_private part); a gateway also by its name.
+                        if (error == null && type == "Directory" && root.Name.LocalName == "user")
+                        {
+                            var own = root.Element("calberel_private");
+                            lock (m_lock) Configs["user:" + (string)root.Attribute("id")] = xml;
+                            ModuleEvent("xcc::config", ("Config-Event", "written"), ("Config-Type", "C4BFMCLine_USER_DIRECTORY"), ("Config-Action", "add"),
+                                ("Success", "true"), ("Line-Key", $"{own?.Element("pbx")?.Attribute("name")?.Value};{own?.Element("line")?.Attribute("name")?.Value}"));
+                            return "+OK";
+                        }
                         if (error == null)
-                            lock (m_lock) Configs[name == null ? section : "profile:" + name] = xml;
+                            lock (m_lock)
+                            {
+                                Configs[name == null ? section : "profile:" + name] = xml;
+                                if (type == "Gateway")
+                                    Configs["Gateway:" + (string)root.Attribute("name")] = xml;
+                            }
                         if (type != "Gateway" || error != null)
                             ConfigWritten(type, "add", name, error);
                         return error == null ? "+OK" : "-ERR " + error;

@@ -25,7 +25,8 @@ namespace Tests.FreeSwitch
         public readonly ConcurrentQueue<string> All = new ConcurrentQueue<string>();
         public readonly CnoServiceClass Cno = new CnoServiceClass { CountryCode = "49", AreaCode = "30", HomeNumber = "1234", InternalCnoLength = 3 };
 
-        public GatewayRig(string a_profile = "gw1")
+        /// <param name="a_b2buaRemotePort">above 0: the B2BUA on, its SIP server on a free port towards the switch's B2BUA profile on this port</param>
+        public GatewayRig(string a_profile = "gw1", int a_b2buaRemotePort = 0)
         {
             var l = new TcpListener(IPAddress.Loopback, 0);
             l.Start();
@@ -41,6 +42,15 @@ namespace Tests.FreeSwitch
             Pbx.Properties["XccGwLocalIP"].Value = "127.0.0.1";
             Pbx.Properties["XccGwCnoGuid"].Value = Guid.NewGuid().ToString();
             Pbx.CnoServiceCallback = g => System.Threading.Tasks.Task.FromResult(Cno);
+            if (a_b2buaRemotePort > 0)
+            {
+                if (Tests.SipB2Bua.SipB2BuaLogging.Once) { }
+                Pbx.Properties["XccB2BuaEnabled"].Value = true;
+                Pbx.Properties["XccGwB2BuaLocalIP"].Value = "127.0.0.1";
+                Pbx.Properties["GwB2BuaSetting_sip-ip"].Value = "127.0.0.1";
+                Pbx.Properties["XccGwB2BuaLocalPort"].Value = Tests.SipB2Bua.SippPeer.FreePort();
+                Pbx.Properties["XccGwB2BuaRemotePort"].Value = a_b2buaRemotePort;
+            }
         }
 
         /// <summary>Starts the pbx and connects the session; returns the in-service event (null if none came).</summary>

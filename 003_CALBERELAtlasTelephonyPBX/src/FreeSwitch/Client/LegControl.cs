@@ -273,6 +273,8 @@ namespace CALBEREL.Atlas.Telephony.PBX.FreeSwitch
                 && (!IsOk(m_session.Api($"{Module} config set Gateway {Escape(a_b2buaGatewayXml)}"))
                     || !TrySetSofiaGatewayAsync(a_profile + "_B2Bua", a_b2buaProfileXml, null, null).Result))
                 return false;
+            if (!string.IsNullOrEmpty(a_b2buaProfileXml))
+                lock (m_b2buaProfiles) m_b2buaProfiles.Add(a_profile);
             return TrySetSofiaGatewayAsync(a_profile, a_profileXml, null, null).Result;
         }
 
@@ -289,9 +291,16 @@ namespace CALBEREL.Atlas.Telephony.PBX.FreeSwitch
         /// <summary>Stops the profile (its gateway goes) and deletes its configuration.</summary>
         public async Task<bool> TryDeleteSofiaGatewayAsync(string a_profile, string a_domain)
         {
+            // A gateway written with its B2BUA profile loses both.
+            bool b2bua;
+            lock (m_b2buaProfiles) b2bua = m_b2buaProfiles.Remove(a_profile);
+            if (b2bua)
+                await TryDeleteSofiaGatewayAsync(a_profile + "_B2Bua", a_domain).ConfigureAwait(false);
             await m_session.ApiAsync($"sofia profile {a_profile} stop").ConfigureAwait(false);
             return IsOk(await m_session.ApiAsync($"{Module} config delete profile {a_profile} {a_domain}").ConfigureAwait(false));
         }
+
+        private readonly HashSet<string> m_b2buaProfiles = new HashSet<string>();
 
         private static string SecurityElementEscape(string a_value) => System.Security.SecurityElement.Escape(a_value);
 

@@ -10,7 +10,7 @@ namespace AtlasHost
 {
     /// <summary>
     /// `AtlasHost fsgateway --host H --port P [--password W] [--module managedcore] [--profile NAME] [--pbx IP[:PORT]]
-    /// [--country CC --area AC] [--b2bua PORT --b2bua-remote PORT [--b2bua-udp] [--b2bua-log FILE]] --line ADDRESS[=FMCNUMBER]... [--set NAME=VALUE]... [--log FILE] [--loglevel 0-4]`: does the
+    /// [--country CC --area AC] [--b2bua PORT --b2bua-remote PORT [--b2bua-udp] [--b2bua-log FILE] [--sp-password PW]] --line ADDRESS[=FMCNUMBER]... [--set NAME=VALUE]... [--log FILE] [--loglevel 0-4]`: does the
     /// server's part for the SIP gateway plug-in (creates FsGatewayPbx, sets its properties, starts it, connects the
     /// FreeSWITCH session as the conference pbx would, opens the FMC lines), then reads one command a line (see Help) and
     /// prints every event the plug-in raises.
@@ -22,7 +22,23 @@ namespace AtlasHost
   call L DEST | assisted L CALLING CALLED | fmc L on NUMBER | fmc L off | fwd L on NUMBER | fwd L off
   feature L NAME [STATE [DATA]] (get, or set: STATE Enabled|Disabled, DATA options text)
   drop C | hold C | retrieve C | swap C C2 | consult C DEST | transfer C C2 | blind C DEST | redirect C DEST
-  conference C C2 | dtmf C DIGITS | handover C DEST";
+  conference C C2 | dtmf C DIGITS | handover C DEST
+  softphone lines (with --b2bua every line is one): softphone L on [FMCDEVICEFLAGS]|off | spopen L CLIENT | spclose L CLIENT | spalive L CLIENT";
+
+        /// <summary>A softphone client's configuration: enabled, a desktop softphone (FMC device type 4), with keep-alive.</summary>
+        public const string SoftphoneConfig = "<configuration interfaceVersion=\"2\"><entry type=\"Enabled\" status=\"ON\"/>"
+            + "<entry type=\"FMCDeviceTypes\">4</entry><entry type=\"KeepAliveEnabled\" status=\"ON\"/></configuration>";
+
+        private static readonly Dictionary<string, Guid> s_clients = new Dictionary<string, Guid>();
+
+        /// <summary>A softphone client's id by a short name (or a GUID).</summary>
+        private static Guid Client(string a_name)
+        {
+            if (Guid.TryParse(a_name, out var id))
+                return id;
+            lock (s_clients)
+                return s_clients.TryGetValue(a_name, out id) ? id : s_clients[a_name] = Guid.NewGuid();
+        }
 
         public static int Run(string[] args)
         {
@@ -35,7 +51,7 @@ namespace AtlasHost
                 Start(pbx, opt);
                 Console.WriteLine("pbx: " + pbx.State);
                 foreach (var l in lines)
-                    OpenLine(pbx, l.Key, l.Value, Cno(opt));
+                    OpenLine(pbx, l.Key, l.Value, Cno(opt), opt.TryGetValue("sp-password", out var pw) ? pw : null);
                 Console.WriteLine(Help);
                 string command;
                 while ((command = Console.ReadLine()) != null && command.Trim() != "quit")
@@ -120,10 +136,13 @@ namespace AtlasHost
         }
 
         /// <summary>Adds an FMC line for an address (optional FMC number: the mobile phone) and opens it.</summary>
-        public static Line OpenLine(FsGatewayPbx a_pbx, string a_address, string a_fmcNumber, CnoServiceClass a_cno)
+        public static Line OpenLine(FsGatewayPbx a_pbx, string a_address, string a_fmcNumber, CnoServiceClass a_cno, string a_softphonePassword = null)
         {
             var line = a_pbx.AddLine(a_address);
             line.Properties[Prop.LineAddress].Value = a_address;
+            // The SIP password of the line's softphone client (else the line makes one).
+            if (a_softphonePassword != null)
+                line.Properties["XccSoftphonePw"].Value = a_softphonePassword;
             line.CnoService = a_cno;
             line.Open(false);
             Console.WriteLine($"line {a_pbx.Lines.Count - 1}: {a_address} {line.SimpleState}");
@@ -152,7 +171,7 @@ namespace AtlasHost
             {
                 case "state": return string.Join(Environment.NewLine, a_pbx.StateDescription)
                     + (a_pbx.B2BuaEnabled ? $"{Environment.NewLine}    B2BUA: started={a_pbx.B2BuaStarted} online={a_pbx.B2BuaOnline} status={a_pbx.B2BuaStatusMessage}" : "");
-                case "lines": return string.Join(Environment.NewLine, a_pbx.Lines.Snapshot.Select((l, i) => $"{i}: {l.LineName} {l.SimpleState} {l.StateObject.State}"));
+                case "lines": return string.Join(Environment.NewLine, a_pbx.Lines.Snapshot.Select((l, i) => $"{i}: {l.LineName} {l.SimpleState} {l.StateObject.State} phone={l.StateObject.PhoneState}"));
                 case "calls": return string.Join(Environment.NewLine, a_pbx.Lines.Snapshot.SelectMany(l => l.SnapshotCalls.Select(c => $"{c.Handle}: {l.LineName} {c.State} {c.Flags} partner={c.GetNumber(enumCallNumbers.Partner)}")));
                 case "open": L().Open(false); return "open: " + L().SimpleState;
                 case "close": L().Close(); return "closed";
@@ -206,6 +225,20 @@ namespace AtlasHost
                 case "conference": C().Conference(Call(a_pbx, Arg(2)), id, async); break;
                 case "dtmf": C().DialDigits(Arg(2), async); break;
                 case "handover": ((FsFmcCall)C()).SeamlessHandover(Arg(2), id, async); break;
+                case "softphone":
+                {
+                    // The softphone selected (or not) as the line's FMC device: the line starts (or stops) its SIP client.
+                    var data = new TelOptions();
+                    data.SetBool("Softphone", Arg(2) == "on");
+                    data.SetInt("FmcDeviceFlags", Arg(2) == "on" ? int.Parse(a.Length > 3 ? a[3] : "1028") : 0);
+                    L().SetFeature(enumFeatures.FMC_CONTROLL, Arg(2) == "on" ? enumFeatureStates.Enabled : enumFeatureStates.Disabled, data.Options, async);
+                    break;
+                }
+                case "spopen": ((FsFmcLine)L()).OpenSoftphone(Client(Arg(2)), Environment.MachineName, Guid.Empty, SoftphoneConfig, null, async); break;
+                case "spclose": ((FsFmcLine)L()).CloseSoftphone(Client(Arg(2)), null); return "closed " + Client(Arg(2));
+                case "spalive":
+                    ((FsFmcLine)L()).SoftphoneKeepAlive(Client(Arg(2)), null);
+                    return $"alive {Client(Arg(2))}: {((FsFmcLine)L()).IsSoftphoneAlive(Client(Arg(2)))}";
                 default: return "unknown command; " + Help;
             }
             return $"sent {a[0]} (async={async})";

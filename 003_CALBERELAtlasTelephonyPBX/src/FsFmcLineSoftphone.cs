@@ -206,7 +206,7 @@ namespace CALBEREL.Atlas.Telephony.PBX
                         }
                         return Task.FromResult(true);
                     }
-                    return FmcPbx.GenerateSoftphoneClient(EvtOnSoftphoneClientGenerated,
+                    return FmcPbx.GenerateSoftphoneClient(EvtOnGenerateSipClient,
                         LineAddressE164, Password, LineAddress, "",
                         SoftphoneAliveInterval, SoftphoneFailInterfal);
                 }).ConfigureAwait(false);

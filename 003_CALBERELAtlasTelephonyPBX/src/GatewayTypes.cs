@@ -34,20 +34,4 @@ namespace CALBEREL.Atlas.Telephony.PBX
         private const string LogPath = "FsGatewayPbxConfig";
         private string XccFileInfo => Log.FileInfo(nameof(FsGatewayPbx), LogPath);
     }
-
-    public partial class FsFmcLine
-    {
-        /// <summary>The B2BUA made (or failed to make) the line's softphone client: the line takes it and its events.</summary>
-        private void EvtOnSoftphoneClientGenerated(B2BuaEventArgs a_evt)
-        {
-            if (!(a_evt is GenerateSipClientEventArgs generated) || !generated.Generated || generated.Client == null)
-            {
-                Log.Write(Log.FileInfo(), Log.Prio.Error, "SipClient not generated: {0}", a_evt?.Message);
-                return;
-            }
-            generated.Client.OnCall += EvtOnSoftphoneCall;
-            generated.Client.OnConnectionState += EvtOnConnectionState;
-            SipClient = generated.Client;
-        }
-    }
 }

@@ -224,8 +224,14 @@ namespace CALBEREL.Atlas.Telephony.PBX
             return s;
         }
 
+        /// <summary>The pbx's part of its lines' state: availability and registration (PBX_INSERVICE, PBX_UNKNOWN, PBX_REG_*).</summary>
+        private const enumLineStates PbxPart = enumLineStates.LineAvailable | enumLineStates.LineOutOfService | (enumLineStates)0x600000;
+
         public bool FireOnLineState(enumLineStates a_state, object a_reason = null)
         {
+            // A line's own report (its calls, its phone) that says nothing of the pbx keeps what the pbx last reported.
+            if (a_state != 0 && (a_state & PbxPart) == 0)
+                a_state |= (Pbx?.LineStateOfPbx ?? 0) & PbxPart;
             if (StateObject.State == a_state)
                 return false;
             StateObject.State = a_state;

@@ -195,8 +195,12 @@ namespace CALBEREL.Atlas.Telephony.PBX
         }
 
         /// <summary>Sets the state of every line.</summary>
+        /// <summary>The state the pbx last gave all its lines (a line opened later takes its part too).</summary>
+        internal enumLineStates LineStateOfPbx { get; private set; }
+
         protected void FireOnLineState(enumLineStates a_state, object a_reason = null)
         {
+            LineStateOfPbx = a_state;
             foreach (var line in Lines.Snapshot)
                 line.FireOnLineStateFromPbx(a_state);
         }

@@ -37,7 +37,8 @@ namespace CALBEREL.Atlas.Telephony.PBX
 
         protected void AdaptFeatureForwardFlags(ref enumFeatureForwardFlags a_value) => a_value = Mask("MaskFeatureForwardFlags", a_value);
 
-        public bool FireOnLineState(enumLineStates a_state, bool q_bFromEvent) => FireOnLineState(a_state);
+        /// <summary>The line's call state (e.g. Idle: no calls) reported by its phone: the line stays as open as it is.</summary>
+        public bool FireOnLineState(enumLineStates a_state, bool q_bFromEvent) => FireOnLineState(a_state | (StateObject.State & enumLineStates.AccessEnabled));
 
         public void FireOnLineFeature(enumFeatures a_type, enumFeatureStates a_state, object a_data)
             => FireOnLineFeature(a_type, a_state, a_data?.ToString());

@@ -1,0 +1,92 @@
+using System;
+using System.Linq;
+using System.Threading;
+using System.Xml.Linq;
+using CALBEREL.Atlas.Telephony;
+using CALBEREL.Atlas.Telephony.PBX;
+using Tests.SipB2Bua;
+using Xunit;
+
+namespace Tests.FreeSwitch
+{
+    /// <summary>
+    /// A softphone line of the SIP gateway pbx (B2BUA on): its SIP user in the switch's directory, its SIP client registering
+    /// at the switch's B2BUA profile (sipp) when the softphone is selected, the softphone clients opened and closed with their
+    /// keep-alive, the client unregistered when the softphone is deselected.
+    /// </summary>
+    [Collection("FreeSWITCH session")]
+    public class GatewaySoftphoneTests
+    {
+        internal const string ClientConfig = "<configuration interfaceVersion=\"2\"><entry type=\"Enabled\" status=\"ON\"/>"
+            + "<entry type=\"FMCDeviceTypes\">4</entry><entry type=\"KeepAliveEnabled\" status=\"ON\"/></configuration>";
+
+        internal static bool Until(Func<bool> a_condition, int a_seconds = 10)
+        {
+            for (var until = DateTime.UtcNow.AddSeconds(a_seconds); DateTime.UtcNow < until; Thread.Sleep(50))
+                if (a_condition())
+                    return true;
+            return a_condition();
+        }
+
+        /// <summary>Opens a softphone line (every line of a B2BUA gateway is one) and selects its softphone: its SIP client starts.</summary>
+        internal static FsFmcLine OpenSoftphoneLine(GatewayRig a_rig, string a_address)
+        {
+            var line = (FsFmcLine)a_rig.Pbx.AddLine(a_address);
+            line.Properties[Prop.LineAddress].Value = a_address;
+            line.Properties["XccSoftphonePw"].Value = "secret";
+            line.CnoService = a_rig.Cno;
+            line.Open(false);
+            Assert.True(Until(() => a_rig.Config("user:" + a_address) != null), "no user directory entry");
+            line.SetFeature(enumFeatures.FMC_CONTROLL, enumFeatureStates.Enabled, Softphone(true), "sp");
+            Assert.True(Until(() => line.StateObject.PhoneState == enumPhoneStates.NowInservice), "SIP client not started: " + line.StateObject.PhoneState);
+            return line;
+        }
+
+        internal static string Softphone(bool a_on)
+        {
+            var data = new TelOptions();
+            data.SetBool("Softphone", a_on);
+            data.SetInt("FmcDeviceFlags", a_on ? 0x0404 : 0);   // ringing on and selected: the desktop softphone
+            return data.Options;
+        }
+
+        [Fact]
+        public void Softphone_line_writes_its_user_registers_takes_a_client_with_keep_alive_and_unregisters_when_deselected()
+        {
+            using (var peer = new SippPeer("b2bua_profile_registrar.xml", true, 0, null, 2))
+            using (var rig = new GatewayRig("gw1", peer.Port))
+            {
+                rig.Pbx.SetProperty("SpMobileKeepAliveTimeout", 1, false);   // a system setting, as the server loads it
+                Assert.NotNull(rig.Start());
+                var line = OpenSoftphoneLine(rig, "+49301234100");
+
+                var user = XElement.Parse(rig.Config("user:+49301234100"));
+                Assert.Equal("+49301234100", (string)user.Attribute("id"));
+                Assert.Equal("secret", (string)user.Element("params").Element("param").Attribute("value"));
+                var own = user.Element("calberel_private");
+                Assert.Equal("gw1", (string)own.Element("pbx").Attribute("name"));
+                Assert.Equal("+49301234100", (string)own.Element("line").Attribute("name"));
+                Assert.Equal("+49301234100@gw1.calberel", (string)own.Element("uri").Attribute("name"));
+
+                // A softphone client opened: the softphone is in service once the SIP client is registered; the client's
+                // keep-alive expires and is renewed.
+                var client = Guid.NewGuid();
+                line.OpenSoftphone(client, "pc1", Guid.Empty, ClientConfig, null, "open");
+                Assert.True(Until(() => line.StateObject.PhoneState == enumPhoneStates.InService), $"softphone not in service: {line.StateObject.PhoneState} line {line.StateObject.State}");
+                Assert.True(line.SimpleState.IsInservice());
+                Thread.Sleep(1100);
+                Assert.False(line.IsSoftphoneAlive(client));
+                line.SoftphoneKeepAlive(client, null);
+                Assert.True(line.IsSoftphoneAlive(client));
+                line.CloseSoftphone(client, null);
+                Assert.Equal(enumPhoneStates.OutOfService, line.StateObject.PhoneState);
+                Assert.Throws<ArgumentOutOfRangeException>(() => line.OpenSoftphone(client, "pc1", Guid.Empty, "<configuration>", null, "open"));
+
+                // Deselected: the SIP client unregisters (sipp checked the digest of the REGISTER and takes the Expires 0).
+                line.SetFeature(enumFeatures.FMC_CONTROLL, enumFeatureStates.Disabled, Softphone(false), "sp");
+                Assert.True(Until(() => line.StateObject.PhoneState == enumPhoneStates.None));
+                peer.AssertSucceeded(25);
+            }
+        }
+    }
+}

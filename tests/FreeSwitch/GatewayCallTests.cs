@@ -52,6 +52,26 @@ namespace Tests.FreeSwitch
                 call.Drop("drop");
                 Assert.True(Until(() => rig.Channels().Length == 0), "dropped " + rig.Channels().Length);
                 Assert.True(Until(() => line.FindCall(guid) == null || call.State == enumCallStates.Idle));
+
+                line.Close();
+                Assert.True(Until(() => !rig.Server.Switch.Lines.Contains("gw1;+49301234100")), "line unregistered");
+            }
+        }
+
+        [Fact]
+        public void Assisted_call_rings_the_calling_destination_first_and_bridges_it_with_the_called_one()
+        {
+            using (var rig = new GatewayRig())
+            {
+                Assert.NotNull(rig.Start());
+                var line = rig.OpenLine("+49301234100", "+491701111");
+
+                var guid = Guid.NewGuid();
+                line.MakeAssistedCall("+4930111", "+4930222", guid, TimeSpan.FromSeconds(30), "assisted");
+                Assert.True(Until(() => line.FindCall(guid)?.State == enumCallStates.Connected), "connected " + line.FindCall(guid)?.State);
+                Assert.True(Until(() => rig.Channels().Any(c => c.Name.EndsWith("/+4930111") && c.State == "ACTIVE"
+                    && rig.Channels().Any(o => o.Uuid == c.Partner && o.Name.EndsWith("/+4930222")))), "bridged");
+                Assert.DoesNotContain(rig.Channels(), c => c.Name.EndsWith("/+491701111"));
             }
         }
     
@@ -75,7 +95,7 @@ namespace Tests.FreeSwitch
         }
     
         [Fact]
-        public void Consultation_transfer_and_blind_transfer_leave_the_partners_bridged_and_the_line_idle()
+        public void Consultation_swap_hold_consultation_transfer_and_blind_transfer_leave_the_partners_bridged_and_the_line_idle()
         {
             using (var rig = new GatewayRig())
             {
@@ -96,7 +116,13 @@ namespace Tests.FreeSwitch
                 first.Consultation("+4930666", consultGuid, "consult");
                 Assert.True(Until(() => first.State == enumCallStates.OnHold), "held " + first.State);
                 Assert.True(Until(() => line.FindCall(consultGuid)?.State == enumCallStates.Connected), "consultation");
-                line.FindCall(consultGuid).ConsultationTransfer(first, "transfer");
+                var consult = line.FindCall(consultGuid);
+                consult.SwapHold(first, "swap");
+                Assert.True(Until(() => first.State == enumCallStates.Connected && consult.State == enumCallStates.OnHold), "swapped " + first.State + " " + consult.State);
+                Assert.True(Until(() => Bridged("+491701111", "+4930555")), "mobile with the first partner");
+                first.SwapHold(consult, "swap back");
+                Assert.True(Until(() => first.State == enumCallStates.OnHold && consult.State == enumCallStates.Connected), "swapped back");
+                consult.ConsultationTransfer(first, "transfer");
                 Assert.True(Until(() => Bridged("+4930555", "+4930666")), "transferred");
                 Assert.True(Until(() => line.CountCalls == 0 || line.SnapshotCalls.All(c => c.State == enumCallStates.Idle)), "line idle");
 

@@ -77,7 +77,7 @@ namespace FreeSwitchStandIn
         public readonly List<string> DbMessages = new List<string>();
         /// <summary>Settings pushed to the Linux satellite ("guid verb" to its argument).</summary>
         public readonly Dictionary<string, string> SatelliteSettings = new Dictionary<string, string>();
-        public readonly List<string> Commands = new List<string>();
+        public readonly ConcurrentQueue<string> Commands = new ConcurrentQueue<string>();
 
         public Channel FindChannel(string a_uuid) { lock (m_lock) return a_uuid != null && Channels.TryGetValue(a_uuid, out var c) ? c : null; }
 
@@ -171,7 +171,7 @@ namespace FreeSwitchStandIn
         /// <summary>Runs an api command and returns its reply ("+OK ..." / "-ERR ..." or the command's output).</summary>
         public string Execute(string a_command)
         {
-            lock (m_lock) Commands.Add(a_command);
+            Commands.Enqueue(a_command);
             string verb = a_command.Split(' ')[0];
             string rest = a_command.Length > verb.Length ? a_command.Substring(verb.Length + 1).Trim() : "";
             try

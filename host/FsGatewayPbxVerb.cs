@@ -23,13 +23,53 @@ namespace AtlasHost
   feature L NAME [STATE [DATA]] (get, or set: STATE Enabled|Disabled, DATA options text)
   drop C | hold C | retrieve C | swap C C2 | consult C DEST | transfer C C2 | blind C DEST | redirect C DEST
   conference C C2 | dtmf C DIGITS | handover C DEST
-  softphone lines (with --b2bua every line is one): softphone L on [FMCDEVICEFLAGS]|off | spopen L CLIENT | spclose L CLIENT | spalive L CLIENT";
+  softphone lines (with --b2bua every line is one): softphone L on [FMCDEVICEFLAGS]|off | spopen L CLIENT | spclose L CLIENT | spalive L CLIENT
+  spcall L CLIENT DEST (then drop C ...)";
 
         /// <summary>A softphone client's configuration: enabled, a desktop softphone (FMC device type 4), with keep-alive.</summary>
         public const string SoftphoneConfig = "<configuration interfaceVersion=\"2\"><entry type=\"Enabled\" status=\"ON\"/>"
             + "<entry type=\"FMCDeviceTypes\">4</entry><entry type=\"KeepAliveEnabled\" status=\"ON\"/></configuration>";
 
         private static readonly Dictionary<string, Guid> s_clients = new Dictionary<string, Guid>();
+
+        /// <summary>The SDP a softphone client offers (and answers with).</summary>
+        public const string ClientSdp = "v=0\r\no=- 1 1 IN IP4 127.0.0.1\r\ns=-\r\nc=IN IP4 127.0.0.1\r\nt=0 0\r\nm=audio 7000 RTP/AVP 0\r\n";
+
+        /// <summary>
+        /// Plays the softphone clients opened on the lines (the client program's part): each request the line sends them
+        /// with an operation id is answered OK, with the client's SDP where the line asks for one (a call's offer, an
+        /// incoming call's answer); with the partner's answer SDP the client reports its media connected (SetAsConnected).
+        /// </summary>
+        public static void SoftphoneClients(FsGatewayPbx a_pbx, Action<string> a_print)
+        {
+            a_pbx.OnSoftphoneDataEvent = (lineGuid, eventId, data) =>
+            {
+                var request = CALBEREL.Atlas.Telephony.SoftphoneXmlLib.OperationData.Deserialize(data.Item5);
+                a_print($"SOFTPHONE {data.Item2} {request?.Action} call={request?.ID} op={data.Item3} event={eventId}");
+                if (data.Item2 != "request" || data.Item3 == 0 || request == null)
+                    return;
+                var line = a_pbx.Lines.Snapshot.OfType<FsFmcLine>().FirstOrDefault(l => l.LineGuid == lineGuid);
+                var client = data.Item1 ?? request.ClientGuid;
+                var act = request.Action;
+                bool sdp = act == CALBEREL.Atlas.Telephony.SoftphoneXmlLib.Action.MakeCall || act == CALBEREL.Atlas.Telephony.SoftphoneXmlLib.Action.A_SET_INITIAL_SDP
+                    || act == CALBEREL.Atlas.Telephony.SoftphoneXmlLib.Action.A_SET_EARLY_INITIAL_SDP;
+                var response = new CALBEREL.Atlas.Telephony.SoftphoneXmlLib.OperationData(request.ID,
+                    sdp ? CALBEREL.Atlas.Telephony.SoftphoneXmlLib.DataType.SDP : CALBEREL.Atlas.Telephony.SoftphoneXmlLib.DataType.None,
+                    sdp ? ClientSdp : "", request.Action, client);
+                System.Threading.Tasks.Task.Run(() =>
+                {
+                    try
+                    {
+                        line?.SetSoftphoneData(client, "response", data.Item3, "xml", response.Serialize(), "sp-" + data.Item3);
+                        // With the partner's answer the client has its media connected.
+                        if (act == CALBEREL.Atlas.Telephony.SoftphoneXmlLib.Action.A_GET_ANSWERED_SDP)
+                            line?.SetSoftphoneData(client, "request", 0, "xml", new CALBEREL.Atlas.Telephony.SoftphoneXmlLib.OperationData(request.ID,
+                                CALBEREL.Atlas.Telephony.SoftphoneXmlLib.DataType.None, "", CALBEREL.Atlas.Telephony.SoftphoneXmlLib.Action.SetAsConnected, client).Serialize(), "sp-connected");
+                    }
+                    catch (Exception ex) { a_print("ERROR softphone client: " + ex.Message); }
+                });
+            };
+        }
 
         /// <summary>A softphone client's id by a short name (or a GUID).</summary>
         private static Guid Client(string a_name)
@@ -45,6 +85,7 @@ namespace AtlasHost
             var opt = BroadsoftVerb.Options(args.Skip(1).ToArray(), out var lines);
             var pbx = new FsGatewayPbx();
             pbx.OnTelEvent += (s, e) => Console.WriteLine("EVENT " + e);
+            SoftphoneClients(pbx, Console.WriteLine);
             try
             {
                 Configure(pbx, opt);
@@ -234,6 +275,12 @@ namespace AtlasHost
                     L().SetFeature(enumFeatures.FMC_CONTROLL, Arg(2) == "on" ? enumFeatureStates.Enabled : enumFeatureStates.Disabled, data.Options, async);
                     break;
                 }
+                case "spcall":
+                    // The call made from a softphone client (the server names it in the thread's context).
+                    TelThreadContext.SofthoneGuid = Client(Arg(2));
+                    try { L().MakeCall(string.Join(" ", a.Skip(3)), id, async); }
+                    finally { TelThreadContext.SofthoneGuid = null; }
+                    break;
                 case "spopen": ((FsFmcLine)L()).OpenSoftphone(Client(Arg(2)), Environment.MachineName, Guid.Empty, SoftphoneConfig, null, async); break;
                 case "spclose": ((FsFmcLine)L()).CloseSoftphone(Client(Arg(2)), null); return "closed " + Client(Arg(2));
                 case "spalive":

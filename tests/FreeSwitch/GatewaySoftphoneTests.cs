@@ -4,6 +4,8 @@ using System.Threading;
 using System.Xml.Linq;
 using CALBEREL.Atlas.Telephony;
 using CALBEREL.Atlas.Telephony.PBX;
+using CALBEREL.Atlas.Telephony.SoftphoneXmlLib;
+using SpAction = CALBEREL.Atlas.Telephony.SoftphoneXmlLib.Action;
 using Tests.SipB2Bua;
 using Xunit;
 
@@ -48,6 +50,64 @@ namespace Tests.FreeSwitch
             data.SetBool("Softphone", a_on);
             data.SetInt("FmcDeviceFlags", a_on ? 0x0404 : 0);   // ringing on and selected: the desktop softphone
             return data.Options;
+        }
+
+        /// <summary>Answers the line's requests to the softphone client as the client program does (with SDP where asked), and reports media connected with the partner's answer.</summary>
+        internal static void PlayClient(FsGatewayPbx a_pbx, System.Collections.Concurrent.ConcurrentQueue<string> a_seen)
+        {
+            a_pbx.OnSoftphoneDataEvent = (lineGuid, eventId, data) =>
+            {
+                var request = OperationData.Deserialize(data.Item5);
+                a_seen.Enqueue(data.Item2 + " " + request.Action);
+                if (data.Item2 != "request" || data.Item3 == 0)
+                    return;
+                var line = a_pbx.Lines.Snapshot.OfType<FsFmcLine>().Single(l => l.LineGuid == lineGuid);
+                bool sdp = request.Action == SpAction.MakeCall || request.Action == SpAction.A_SET_INITIAL_SDP;
+                System.Threading.Tasks.Task.Run(() =>
+                {
+                    line.SetSoftphoneData(request.ClientGuid, "response", data.Item3, "xml",
+                        new OperationData(request.ID, sdp ? DataType.SDP : DataType.None, sdp ? Sdp : "", request.Action, request.ClientGuid).Serialize(), "r");
+                    if (request.Action == SpAction.A_GET_ANSWERED_SDP)
+                        line.SetSoftphoneData(request.ClientGuid, "request", 0, "xml",
+                            new OperationData(request.ID, DataType.None, "", SpAction.SetAsConnected, request.ClientGuid).Serialize(), "c");
+                });
+            };
+        }
+
+        private const string Sdp = "v=0\r\no=- 1 1 IN IP4 127.0.0.1\r\ns=-\r\nc=IN IP4 127.0.0.1\r\nt=0 0\r\nm=audio 7000 RTP/AVP 0\r\n";
+
+        [Fact]
+        public void Softphone_call_is_made_through_the_sip_client_connected_with_the_partners_answer_and_dropped()
+        {
+            using (var peer = new SippPeer("b2bua_profile_call.xml", true, 0, null, 20))
+            using (var rig = new GatewayRig("gw1", peer.Port))
+            {
+                var seen = new System.Collections.Concurrent.ConcurrentQueue<string>();
+                PlayClient(rig.Pbx, seen);
+                Assert.NotNull(rig.Start());
+                var line = OpenSoftphoneLine(rig, "+49301234100");
+                var client = Guid.NewGuid();
+                line.OpenSoftphone(client, "pc1", Guid.Empty, ClientConfig, null, "open");
+                Assert.True(Until(() => line.StateObject.PhoneState == enumPhoneStates.InService));
+
+                // Made from the client: the line asks the client for its offer, the SIP client sends the INVITE; the partner's
+                // 200 goes to the client, whose media connect makes the call connected.
+                var id = Guid.NewGuid();
+                TelThreadContext.SofthoneGuid = client;
+                line.MakeCall("+4930555", id, "call");
+                TelThreadContext.SofthoneGuid = null;
+                var call = rig.Next(e => e.Kind == TelEventKind.CallState && e.Call.Guid == id && e.CallState == enumCallStates.CS_DIALING)?.Call;
+                Assert.NotNull(call);
+                Assert.NotNull(rig.Next(e => e.Kind == TelEventKind.CallState && e.Call == call && e.CallState == enumCallStates.Connected));
+                Assert.Equal("+4930555", call.GetNumber(enumCallNumbers.Partner));
+                Assert.Equal(new[] { "request MakeCall", "request A_GET_ANSWERED_SDP" }, seen.Take(2).Select(x => x.Replace("AddConfserviceuser", "MakeCall")));
+
+                // Dropped: BYE (the partner answers 200), the client is told, the call goes idle.
+                call.Drop("drop");
+                Assert.NotNull(rig.Next(e => e.Kind == TelEventKind.CallIdle && e.Call == call));
+                Assert.Contains("request A_DROP_CALL", seen);
+                Assert.Empty(line.SnapshotCalls);
+            }
         }
 
         [Fact]

@@ -243,8 +243,10 @@ namespace CALBEREL.Atlas.Telephony
         FMC_fwd = 1L << 43,
         FMC_na = 1L << 44,
         FORWARDED_CALL_LIST = 1L << 45,
-        FeatMute = 1L << 46,
-        FeatSpeaker = 1L << 47,
+        // Mute and speaker are features of a softphone line (its SIP softphone reads them): two of the bits the line adds
+        // for its softphone, the two its client may set (busy and logout are read-only).
+        FeatMute = FEATURE_17_AUTO_ANSWER,
+        FeatSpeaker = FEATURE_16_AUTO_ANSWER_RCV,
         Features_Consult = 1L << 48,
         Features_Consult2 = 1L << 49,
         Features_OneStepConference = 1L << 50,

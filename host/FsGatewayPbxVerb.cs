@@ -24,7 +24,7 @@ namespace AtlasHost
   drop C | hold C | retrieve C | swap C C2 | consult C DEST | transfer C C2 | blind C DEST | redirect C DEST
   conference C C2 | dtmf C DIGITS | handover C DEST
   softphone lines (with --b2bua every line is one): softphone L on [FMCDEVICEFLAGS]|off | spopen L CLIENT | spclose L CLIENT | spalive L CLIENT
-  spcall L CLIENT DEST (then drop C ...)";
+  spcall L CLIENT DEST | answer C [CLIENT] (then drop C ...)";
 
         /// <summary>A softphone client's configuration: enabled, a desktop softphone (FMC device type 4), with keep-alive.</summary>
         public const string SoftphoneConfig = "<configuration interfaceVersion=\"2\"><entry type=\"Enabled\" status=\"ON\"/>"
@@ -38,7 +38,8 @@ namespace AtlasHost
         /// <summary>
         /// Plays the softphone clients opened on the lines (the client program's part): each request the line sends them
         /// with an operation id is answered OK, with the client's SDP where the line asks for one (a call's offer, an
-        /// incoming call's answer); with the partner's answer SDP the client reports its media connected (SetAsConnected).
+        /// incoming call's answer); with the partner's answer SDP, or its own answer, the client reports its media connected
+        /// (SetAsConnected).
         /// </summary>
         public static void SoftphoneClients(FsGatewayPbx a_pbx, Action<string> a_print)
         {
@@ -62,7 +63,7 @@ namespace AtlasHost
                     {
                         line?.SetSoftphoneData(client, "response", data.Item3, "xml", response.Serialize(), "sp-" + data.Item3);
                         // With the partner's answer the client has its media connected.
-                        if (act == CALBEREL.Atlas.Telephony.SoftphoneXmlLib.Action.A_GET_ANSWERED_SDP)
+                        if (act == CALBEREL.Atlas.Telephony.SoftphoneXmlLib.Action.A_GET_ANSWERED_SDP || act == CALBEREL.Atlas.Telephony.SoftphoneXmlLib.Action.A_SET_INITIAL_SDP)
                             line?.SetSoftphoneData(client, "request", 0, "xml", new CALBEREL.Atlas.Telephony.SoftphoneXmlLib.OperationData(request.ID,
                                 CALBEREL.Atlas.Telephony.SoftphoneXmlLib.DataType.None, "", CALBEREL.Atlas.Telephony.SoftphoneXmlLib.Action.SetAsConnected, client).Serialize(), "sp-connected");
                     }
@@ -256,6 +257,12 @@ namespace AtlasHost
                     break;
                 }
                 case "drop": C().Drop(async); break;
+                case "answer":
+                    // Answered on a softphone client (named in the thread's context), else as the line's own device.
+                    TelThreadContext.SofthoneGuid = a.Length > 2 ? Client(a[2]) : (Guid?)null;
+                    try { C().Answer(async); }
+                    finally { TelThreadContext.SofthoneGuid = null; }
+                    break;
                 case "hold": C().Hold(async); break;
                 case "retrieve": C().UnHold(async); break;
                 case "swap": C().SwapHold(Call(a_pbx, Arg(2)), async); break;

@@ -52,7 +52,7 @@ namespace Tests.FreeSwitch
             return data.Options;
         }
 
-        /// <summary>Answers the line's requests to the softphone client as the client program does (with SDP where asked), and reports media connected with the partner's answer.</summary>
+        /// <summary>Answers the line's requests to the softphone client as the client program does (with SDP where asked), and reports media connected with the partner's or its own answer.</summary>
         internal static void PlayClient(FsGatewayPbx a_pbx, System.Collections.Concurrent.ConcurrentQueue<string> a_seen)
         {
             a_pbx.OnSoftphoneDataEvent = (lineGuid, eventId, data) =>
@@ -67,7 +67,7 @@ namespace Tests.FreeSwitch
                 {
                     line.SetSoftphoneData(request.ClientGuid, "response", data.Item3, "xml",
                         new OperationData(request.ID, sdp ? DataType.SDP : DataType.None, sdp ? Sdp : "", request.Action, request.ClientGuid).Serialize(), "r");
-                    if (request.Action == SpAction.A_GET_ANSWERED_SDP)
+                    if (request.Action == SpAction.A_GET_ANSWERED_SDP || request.Action == SpAction.A_SET_INITIAL_SDP)
                         line.SetSoftphoneData(request.ClientGuid, "request", 0, "xml",
                             new OperationData(request.ID, DataType.None, "", SpAction.SetAsConnected, request.ClientGuid).Serialize(), "c");
                 });
@@ -107,6 +107,42 @@ namespace Tests.FreeSwitch
                 Assert.NotNull(rig.Next(e => e.Kind == TelEventKind.CallIdle && e.Call == call));
                 Assert.Contains("request A_DROP_CALL", seen);
                 Assert.Empty(line.SnapshotCalls);
+            }
+        }
+
+        [Fact]
+        public void Incoming_softphone_call_is_offered_answered_on_the_client_and_ends_when_the_caller_hangs_up()
+        {
+            using (var peer = new SippPeer("b2bua_profile_call.xml", true, 0, null, 20))
+            using (var rig = new GatewayRig("gw1", peer.Port))
+            {
+                var seen = new System.Collections.Concurrent.ConcurrentQueue<string>();
+                PlayClient(rig.Pbx, seen);
+                Assert.NotNull(rig.Start());
+                var line = OpenSoftphoneLine(rig, "+49301234100");
+                var client = Guid.NewGuid();
+                line.OpenSoftphone(client, "pc1", Guid.Empty, ClientConfig, null, "open");
+                Assert.True(Until(() => line.StateObject.PhoneState == enumPhoneStates.InService));
+
+                // The switch's profile calls the line's SIP user: the call is offered with the caller's number.
+                using (var caller = new SippPeer("uac_call.xml", true, (int)rig.Pbx.Properties["XccGwB2BuaLocalPort"].Value, "+49301234100"))
+                {
+                    var call = rig.Next(e => e.Kind == TelEventKind.CallState && e.CallState == enumCallStates.CS_OFFERED)?.Call;
+                    Assert.NotNull(call);
+                    Assert.True(Until(() => call.GetNumber(enumCallNumbers.Partner) == "4711"), call.GetNumber(enumCallNumbers.Partner));
+
+                    // Answered on the client: the line asks it for its answer, its media connect answers the INVITE (200, ACK).
+                    TelThreadContext.SofthoneGuid = client;
+                    call.Answer("answer");
+                    TelThreadContext.SofthoneGuid = null;
+                    Assert.NotNull(rig.Next(e => e.Kind == TelEventKind.CallState && e.Call == call && e.CallState == enumCallStates.Connected));
+                    Assert.Contains("request " + SpAction.A_SET_INITIAL_SDP, seen);
+
+                    // The caller hangs up (BYE 3 s after its ACK): the call goes idle.
+                    Assert.NotNull(rig.Next(e => e.Kind == TelEventKind.CallIdle && e.Call == call));
+                    caller.AssertSucceeded();
+                    Assert.Contains("request " + SpAction.A_DROP_CALL, seen);
+                }
             }
         }
 

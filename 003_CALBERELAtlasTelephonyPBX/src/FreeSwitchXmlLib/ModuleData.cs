@@ -218,7 +218,9 @@ namespace CALBEREL.Atlas.Telephony.FreeSwitchXmlLib
     [Flags]
     public enum SoftphoneType
     {
-        None = 0, Desktop = 1, Mobile = 2, All = 4, All_CallOut = 8, Any = 16, Any_CallOut = 32,
+        // The line's checks (SoftphoneIsRingingTypeAvailable) read the types as sets: every type, and those reached by
+        // calling out (the mobile softphone, whose registration must be fresh).
+        None = 0, Desktop = 1, Mobile = 2, All = Desktop | Mobile, All_CallOut = Mobile, Any = Desktop | Mobile, Any_CallOut = Mobile,
         UNKNOWN = None, SOFTPHONE_DESKTOP = Desktop, SOFTPHONE_MOBILE = Mobile,
     }
 

@@ -445,7 +445,7 @@ namespace CALBEREL.Atlas.SipB2Bua.Client
 			FireCallEvent(call, new CallNewEventArgs(this,
 													 id,
 													 a_request.Header.To.ToString(),
-													 a_request.Header.From.ToString(),
+													 a_request.Header.From.FromURI?.User ?? a_request.Header.From.ToString(),
 													 a_request.Body,
 													 null,
 													 "",

@@ -335,6 +335,10 @@ namespace FreeSwitchStandIn
             ch.Vars["sip_call_id"] = Guid.NewGuid().ToString("N") + "@127.0.0.1";
             lock (m_lock)
             {
+                // The module marks a leg to a line's FMC number (one-number settings: fmcNumber or the OutboundFmcNumber it dials) with it.
+                if (DbFmc.Values.Select(g => g.Element("FmcUser")).Any(u => u != null && ((string)u.Attribute("fmcNumber") == number
+                    || u.Elements("param").Any(x => (string)x.Attribute("name") == "OutboundFmcNumber" && (string)x.Attribute("value") == number))))
+                    ch.Vars["xcc_fmc_number"] = number;
                 if (Channels.ContainsKey(ch.Uuid))
                     throw new InvalidOperationException("uuid already in use");
                 Channels[ch.Uuid] = ch;
@@ -428,6 +432,10 @@ namespace FreeSwitchStandIn
             {
                 a_a.Partner = a_b.Uuid;
                 a_b.Partner = a_a.Uuid;
+                // Each leg of the bridge learns the FMC number of its other leg (none: the variable goes).
+                foreach (var (leg, other) in new[] { (a_a, a_b), (a_b, a_a) })
+                    if (other.Vars.TryGetValue("xcc_fmc_number", out var fmc)) leg.Vars["xcc_fmc_number_other_leg"] = fmc;
+                    else leg.Vars.Remove("xcc_fmc_number_other_leg");
             }
             ChannelEvent("CHANNEL_BRIDGE", a_a);
             ChannelEvent("CALL_UPDATE", a_a, ("Direction", "SEND"), ("Bridged-To", a_b.Uuid));
@@ -444,22 +452,36 @@ namespace FreeSwitchStandIn
             Channel ch;
             try { ch = Dial(dial); }
             catch (InvalidOperationException e) { return "-ERR " + e.Message; }
-            if (!ch.Answered.Task.Wait(TimeSpan.FromSeconds(30)) || !ch.Answered.Task.Result)
+            bool ringReady;
+            lock (m_lock) ringReady = ch.Vars.TryGetValue("return_ring_ready", out var r) && r == "true";
+            // return_ring_ready: the job returns once the leg rings; the leg goes on to its target when it answers.
+            if (ringReady && !BusyNumbers.Contains(ch.Destination))
             {
-                Hangup(ch, "NO_ANSWER");
-                return "-ERR " + (BusyNumbers.Contains(ch.Destination) ? "USER_BUSY" : "NO_ANSWER");
+                Task.Run(() => Proceed(ch, target));
+                return "+OK " + ch.Uuid;
             }
-            if (target.StartsWith("&bridge("))
+            return Proceed(ch, target);
+        }
+
+        /// <summary>Waits for the originated leg's answer, then sends it to its target.</summary>
+        private string Proceed(Channel a_ch, string a_target)
+        {
+            if (!a_ch.Answered.Task.Wait(TimeSpan.FromSeconds(30)) || !a_ch.Answered.Task.Result)
             {
-                string other = target.Substring(8).TrimEnd(')');
-                RingAndBridge(ch, other, null);
+                Hangup(a_ch, "NO_ANSWER");
+                return "-ERR " + (BusyNumbers.Contains(a_ch.Destination) ? "USER_BUSY" : "NO_ANSWER");
             }
-            else if (!target.StartsWith("&park"))
+            if (a_target.StartsWith("&bridge("))
             {
-                var p = target.Split(' ');
-                RouteToExtension(ch, p[0], p.Length > 2 ? p[2] : ch.Profile);
+                string other = a_target.Substring(8).TrimEnd(')');
+                RingAndBridge(a_ch, other, null);
             }
-            return "+OK " + ch.Uuid;
+            else if (!a_target.StartsWith("&park"))
+            {
+                var p = a_target.Split(' ');
+                RouteToExtension(a_ch, p[0], p.Length > 2 ? p[2] : a_ch.Profile);
+            }
+            return "+OK " + a_ch.Uuid;
         }
 
         /// <summary>The dialplan of a profile: dials the extension through the profile's gateway and bridges it with the leg.</summary>

@@ -106,13 +106,17 @@ namespace CALBEREL.Atlas.Telephony.PBX.FreeSwitch
             asyncCmd.SetProfile(a_sipProfileName);
             string vars = LegVars(originateDataA, ("xcc_other_leg_uuid", originateDataB.CallId),
                 ("xcc_other_leg_caller_id_number", originateDataB.Clip), ("xcc_other_leg_caller_id_name", originateDataB.CallerName));
-            string destB = originateDataB.E164DestinationNo ?? originateDataB.Destination?.Split('/').Last();
+            // The called number as the caller puts it on leg A (E.164, for the dialplan), else the end of B's dial string.
+            string destB = originateDataA.E164DestinationNo ?? originateDataB.Destination?.Split('/').Last();
             m_session.BgApi($"originate {vars}{Endpoint(originateDataA.Destination, a_sipProfileName)} {destB} XML {a_sipProfileName}", asyncCmd);
         }
 
-        /// <summary>Rings a new leg (LegA, LegAData) and parks it when it answers.</summary>
+        /// <summary>
+        /// Rings a new leg (LegA, LegAData) and parks it when it answers. The job returns once the leg rings (return_ring_ready):
+        /// the caller registers the leg then and gets its answer (Active) as an event.
+        /// </summary>
         public void EstablishCallLeg(AsyncCmd a_cmd)
-            => m_session.BgApi($"originate {LegVars(a_cmd.LegAData)}{Endpoint(a_cmd.LegAData.Destination, a_cmd.Profile)} &park()", a_cmd);
+            => m_session.BgApi($"originate {LegVars(a_cmd.LegAData, ("return_ring_ready", "true"))}{Endpoint(a_cmd.LegAData.Destination, a_cmd.Profile)} &park()", a_cmd);
 
         public void DropCall(AsyncCmd a_cmd) => m_session.BgApi($"uuid_kill {a_cmd.LegA}", a_cmd);
 
@@ -172,13 +176,14 @@ namespace CALBEREL.Atlas.Telephony.PBX.FreeSwitch
 
         public void SendDTMF(AsyncCmd a_cmd) => m_session.BgApi($"uuid_send_dtmf {a_cmd.LegA} {a_cmd.Extended}", a_cmd);
 
-        /// <summary>Moves the member legs into the conference named by the call guid and drops obsolete legs.</summary>
+        /// <summary>Moves the member legs (a held one off hold) into the conference named by the call guid and drops obsolete legs.</summary>
         public void ConferenceCall(AsyncCmd a_cmd)
         {
             string room = a_cmd.CallGuids.FirstOrDefault().ToString();
             var steps = new List<string>();
             foreach (var member in a_cmd.AddMemberLegs ?? new Dictionary<string, string>())
             {
+                steps.Add(Unhold(member.Key));
                 if (!string.IsNullOrEmpty(member.Value))
                     steps.Add($"uuid_setvar {member.Key} conference_member_flags {member.Value}");
                 steps.Add($"uuid_transfer {member.Key} 'conference:{room}' inline");
@@ -188,9 +193,12 @@ namespace CALBEREL.Atlas.Telephony.PBX.FreeSwitch
             Steps(a_cmd, steps.ToArray());
         }
 
-        /// <summary>Bridges the answered handover leg (A) with the partner (B) and releases the old own leg (C).</summary>
+        /// <summary>
+        /// Bridges the partner (B) with the answered handover leg (A) and releases the old own leg (C). The partner is the bridge's
+        /// originator, so the switch reports the bridge (Join) on the partner's leg with the handover leg as the other one.
+        /// </summary>
         public void FinalizeHandoverFromAnyDevice(AsyncCmd a_cmd)
-            => Steps(a_cmd, $"uuid_bridge {a_cmd.LegA} {a_cmd.LegB}", $"uuid_kill {a_cmd.LegC}");
+            => Steps(a_cmd, $"uuid_bridge {a_cmd.LegB} {a_cmd.LegA}", $"uuid_kill {a_cmd.LegC}");
 
         /// <summary>Takes the switch out of the media path of leg A (or back in, with SetUndoBypassMedia).</summary>
         public void BypassMedia(AsyncCmd a_cmd)

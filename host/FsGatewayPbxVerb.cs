@@ -23,11 +23,13 @@ namespace AtlasHost
   feature L NAME [STATE [DATA]] (get, or set: STATE Enabled|Disabled, DATA options text)
   drop C | hold C | retrieve C | swap C C2 | consult C DEST | transfer C C2 | blind C DEST | redirect C DEST
   conference C C2 | dtmf C DIGITS | handover C DEST
-  softphone lines (with --b2bua every line is one): softphone L on [FMCDEVICEFLAGS]|off | spopen L CLIENT | spclose L CLIENT | spalive L CLIENT";
+  softphone lines (with --b2bua every line is one): softphone L on [FMCDEVICEFLAGS]|off | spopen L CLIENT | spclose L CLIENT | spalive L CLIENT
+  softphone calls: sppickup C CLIENT | mute L on|off | speaker L on|off (and hold, retrieve, dtmf, drop... above)";
 
-        /// <summary>A softphone client's configuration: enabled, a desktop softphone (FMC device type 4), with keep-alive.</summary>
+        /// <summary>A softphone client's configuration: enabled, a desktop softphone (FMC device type 4), with keep-alive, mute and speaker.</summary>
         public const string SoftphoneConfig = "<configuration interfaceVersion=\"2\"><entry type=\"Enabled\" status=\"ON\"/>"
-            + "<entry type=\"FMCDeviceTypes\">4</entry><entry type=\"KeepAliveEnabled\" status=\"ON\"/></configuration>";
+            + "<entry type=\"FMCDeviceTypes\">4</entry><entry type=\"KeepAliveEnabled\" status=\"ON\"/>"
+            + "<entry type=\"CanMute\" supported=\"true\"/><entry type=\"CanSpeaker\" supported=\"true\"/></configuration>";
 
         private static readonly Dictionary<string, Guid> s_clients = new Dictionary<string, Guid>();
 
@@ -255,6 +257,14 @@ namespace AtlasHost
                     L().SetFeature(enumFeatures.FMC_CONTROLL, Arg(2) == "on" ? enumFeatureStates.Enabled : enumFeatureStates.Disabled, data.Options, async);
                     break;
                 }
+                case "sppickup":
+                    // The offered call picked up (answered) by a softphone client (the server names it in the thread's context).
+                    TelThreadContext.SofthoneGuid = Client(Arg(2));
+                    try { C().Pickup(async); }
+                    finally { TelThreadContext.SofthoneGuid = null; }
+                    break;
+                case "mute": L().SetFeature(enumFeatures.LSM, Arg(2) == "on" ? enumFeatureStates.On : enumFeatureStates.Off, null, async); break;
+                case "speaker": L().SetFeature(enumFeatures.AS, Arg(2) == "on" ? enumFeatureStates.On : enumFeatureStates.Off, null, async); break;
                 case "spopen": ((FsFmcLine)L()).OpenSoftphone(Client(Arg(2)), Environment.MachineName, Guid.Empty, SoftphoneConfig, null, async); break;
                 case "spclose": ((FsFmcLine)L()).CloseSoftphone(Client(Arg(2)), null); return "closed " + Client(Arg(2));
                 case "spalive":

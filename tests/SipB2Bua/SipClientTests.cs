@@ -112,7 +112,8 @@ namespace Tests.SipB2Bua
                     client.AnswerCall(events.Add, call.ID, "v=0\r\n").Wait();
                     events.WaitFor(EnumEventArgsType.FinalResponse);
                     var established = (CallEstablishedEventArgs)events.WaitFor(EnumEventArgsType.CallEstablished);
-                    Assert.Equal(new[] { "leg-b", "leg-a" }, established.Uuids);
+                    // The legs came with the INVITE (CallNew); the ACK names none, so the call keeps them.
+                    Assert.Null(established.Uuids);
 
                     if (a_localHangup)
                     {

@@ -20,13 +20,13 @@ namespace Tests.SipB2Bua
         private readonly Task<string> m_output;
         public int Port { get; }
 
-        public SippPeer(string a_scenario, bool a_tcp, int a_serverPort = 0, string a_service = null, int a_calls = 1)
+        public SippPeer(string a_scenario, bool a_tcp, int a_serverPort = 0, string a_service = null, int a_calls = 1, string a_more = null)
         {
             Port = FreePort();
             var target = a_serverPort > 0 ? $"127.0.0.1:{a_serverPort} " : "";
             var service = a_service != null ? $"-s {a_service} " : "";
             var info = new ProcessStartInfo("sipp",
-                $"{target}{service}-sf \"{Scenario(a_scenario)}\" -i 127.0.0.1 -p {Port} -m {a_calls} -t {(a_tcp ? "t1" : "u1")} -nostdin -timeout 20s -timeout_error -max_socket 10")
+                $"{target}{service}-sf \"{Scenario(a_scenario)}\" -i 127.0.0.1 -p {Port} -m {a_calls} -t {(a_tcp ? "t1" : "u1")} -nostdin -timeout 20s -timeout_error -max_socket 10 {a_more}")
             { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
             m_process = Process.Start(info);
             m_output = Task.WhenAll(m_process.StandardOutput.ReadToEndAsync(), m_process.StandardError.ReadToEndAsync()).ContinueWith(t => string.Join("\n", t.Result));

@@ -218,7 +218,9 @@ namespace CALBEREL.Atlas.Telephony.FreeSwitchXmlLib
     [Flags]
     public enum SoftphoneType
     {
-        None = 0, Desktop = 1, Mobile = 2, All = 4, All_CallOut = 8, Any = 16, Any_CallOut = 32,
+        // The line tests the selected, registered and ringing types against these masks: All/Any are the softphone types,
+        // the CallOut ones those that must be called out to (a mobile softphone, reachable while its keep-alive is valid).
+        None = 0, Desktop = 1, Mobile = 2, All = Desktop | Mobile, All_CallOut = Mobile, Any = Desktop | Mobile, Any_CallOut = Mobile,
         UNKNOWN = None, SOFTPHONE_DESKTOP = Desktop, SOFTPHONE_MOBILE = Mobile,
     }
 

@@ -11,8 +11,11 @@ namespace CALBEREL.Atlas.Telephony.SoftphoneXmlLib
     public enum Action
     {
         A_INVALID, MakeCall, MessageError, Mute, Speaker, SDP, Refresh, SetAsConnected, SetAsDisconnected,
-        AddConfserviceuser, DeleteConfserviceuser, AddUserToConference, RemoveUserFromConference,
         A_SET_INITIAL_SDP, A_SET_EARLY_INITIAL_SDP, A_GET_ANSWERED_SDP, A_DROP_CALL,
+        // The names the line's response handling (SetSoftphoneData) gives the requests whose answer it hands back: the
+        // client's offer for a call, its answer for an incoming call (pickup: early), mute.
+        AddConfserviceuser = MakeCall, DeleteConfserviceuser = A_SET_INITIAL_SDP, AddUserToConference = A_SET_EARLY_INITIAL_SDP,
+        RemoveUserFromConference = Mute,
     }
 
     public enum DataType { None, SDP, SoftphoneCommand, DT_NONE = None, DT_SDP = SDP }

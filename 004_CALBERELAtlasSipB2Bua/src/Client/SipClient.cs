@@ -264,7 +264,7 @@ namespace CALBEREL.Atlas.SipB2Bua.Client
 			{
 				uas.ClientTransaction.OnAckReceived += (a_local, a_remote, a_tx, a_ack) =>
 				{
-					FireCallEvent(call, new CallEstablishedEventArgs(this, a_id, EnumCallDirection.INBOUND, a_ack.Body, null, "", GetUuids(uas.CallRequest.Header)));
+					FireCallEvent(call, new CallEstablishedEventArgs(this, a_id, EnumCallDirection.INBOUND, a_ack.Body, null, "", GetUuids(a_ack.Header)));
 					return Task.FromResult(SocketError.Success);
 				};
 				uas.ClientTransaction.UASInviteTransactionTimedOut += (a_tx) =>

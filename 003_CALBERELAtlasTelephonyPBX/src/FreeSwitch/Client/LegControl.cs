@@ -204,11 +204,12 @@ namespace CALBEREL.Atlas.Telephony.PBX.FreeSwitch
         public void BypassMedia(AsyncCmd a_cmd)
             => m_session.BgApi(a_cmd.UndoBypassMedia ? $"uuid_media {a_cmd.LegA}" : $"uuid_media off {a_cmd.LegA}", a_cmd);
 
+        /// <summary>Music on hold for the partner (B; the own leg A when there is none): it hears the music instead of the own side.</summary>
         public void HoldViaDisplace(AsyncCmd a_cmd)
-            => m_session.BgApi($"uuid_displace {a_cmd.LegA} start local_stream://moh 0 mux", a_cmd);
+            => m_session.BgApi($"uuid_displace {(string.IsNullOrEmpty(a_cmd.LegB) ? a_cmd.LegA : a_cmd.LegB)} start local_stream://moh 0 mux", a_cmd);
 
         public void UnHoldViaDisplace(AsyncCmd a_cmd)
-            => m_session.BgApi($"uuid_displace {a_cmd.LegA} stop", a_cmd);
+            => m_session.BgApi($"uuid_displace {(string.IsNullOrEmpty(a_cmd.LegB) ? a_cmd.LegA : a_cmd.LegB)} stop", a_cmd);
 
         public bool TerminateCallLeg(string a_uuid, string a_cause)
             => IsOk(m_session.Api($"uuid_kill {a_uuid}" + (string.IsNullOrEmpty(a_cause) ? "" : " " + a_cause)));

@@ -420,6 +420,10 @@ namespace CALBEREL.Atlas.Telephony.PBX.FreeSwitch
                     var msg = ChannelEventToMsg(name, a_ev);
                     if (msg.HasValue)
                         DispatchLegEvent(msg.Value, a_ev);
+                    // The end of a displace (music on hold) is read as MohStop by the FMC calls and as the media bug's stop by
+                    // the softphone calls: both get it.
+                    if (msg == CallLegMsg.MohStop)
+                        DispatchLegEvent(CallLegMsg.callMediaBugStop, a_ev);
                     break;
             }
         }

@@ -64,7 +64,7 @@ namespace Tests.FreeSwitch
         }
 
         [Fact]
-        public void Offered_call_is_picked_up_by_the_client_held_and_retrieved_with_music_on_hold_takes_DTMF_and_mute_and_is_dropped()
+        public void Offered_call_is_picked_up_by_the_client_held_and_retrieved_with_music_on_hold_takes_DTMF_and_mute_and_is_blind_transferred()
         {
             using (var peer = new SippPeer("b2bua_profile_incoming.xml", true, 0, null, 1, $"-key own {Own} -key other {Other} -d 1500"))
             using (var rig = new GatewayRig("gw1", peer.Port))
@@ -100,8 +100,38 @@ namespace Tests.FreeSwitch
                 Assert.NotNull(rig.Next(e => e.Kind == TelEventKind.LineFeature && e.Feature == enumFeatures.FeatMute && e.FeatureState == enumFeatureStates.On));
                 Assert.Contains(seen, s => s == $"request {Action.Mute} true");
 
-                call.Drop("drop");
-                Assert.True(GatewaySoftphoneTests.Until(() => line.SnapshotCalls.Count == 0 || call.State == enumCallStates.CS_IDLE));
+                // Blind transfer: the partner's leg learns the destination, the client's call is referred there (REFER); the
+                // switch then ends the softphone's call (BYE): disconnected towards the destination, idle.
+                call.BlindTransfer("+4930777", "blind");
+                Assert.NotNull(rig.Next(e => e.Kind == TelEventKind.CallState && e.CallState == enumCallStates.CS_DISCONNECTED));
+                Assert.True(GatewaySoftphoneTests.Until(() => call.State == enumCallStates.CS_IDLE), "not idle: " + call.State);
+                var partner = rig.Server.Switch.FindChannel(Other).Vars;
+                Assert.Equal("+4930777", partner["destination_number"]);
+                Assert.Equal("+4930555|+4930777", partner["calberel_post_consultation_transfer_numbers"]);
+                peer.AssertSucceeded(25);
+            }
+        }
+
+        [Fact]
+        public void Offered_call_is_redirected_to_another_destination()
+        {
+            using (var peer = new SippPeer("b2bua_profile_incoming.xml", true, 0, null, 1, $"-key own {Own} -key other {Other} -d 1500"))
+            using (var rig = new GatewayRig("gw1", peer.Port))
+            {
+                Assert.NotNull(rig.Start());
+                var line = GatewaySoftphoneTests.OpenSoftphoneLine(rig, "+49301234100");
+                SwitchLegs(rig, "+4930555");
+                var client = Guid.NewGuid();
+                PlayClient(rig, line, client);
+                line.OpenSoftphone(client, "pc1", Guid.Empty, ClientConfig, null, "open");
+
+                // The switch's B2BUA profile gets 302 to the destination (sipp ACKs it); the caller's leg learns it; the call goes idle.
+                var call = Call(line, enumCallStates.CS_OFFERED);
+                Assert.Throws<ArgumentNullException>(() => call.Redirect("+4930777", null));
+                call.Redirect("+4930777", "redirect");
+                Assert.NotNull(rig.Next(e => e.Kind == TelEventKind.CallState && e.CallState == enumCallStates.CS_DISCONNECTED));
+                Assert.True(GatewaySoftphoneTests.Until(() => call.State == enumCallStates.CS_IDLE), "not idle: " + call.State);
+                Assert.Equal("+4930777", rig.Server.Switch.FindChannel(Other).Vars["destination_number"]);
                 peer.AssertSucceeded(25);
             }
         }

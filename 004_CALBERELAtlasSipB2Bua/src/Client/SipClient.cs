@@ -444,8 +444,9 @@ namespace CALBEREL.Atlas.SipB2Bua.Client
 
 			FireCallEvent(call, new CallNewEventArgs(this,
 													 id,
-													 a_request.Header.To.ToString(),
-													 a_request.Header.From.ToString(),
+													 // The numbers of the called and the calling party (the line compares the caller's with "anonymous").
+													 a_request.Header.To.ToURI.User,
+													 a_request.Header.From.FromURI.User,
 													 a_request.Body,
 													 null,
 													 "",

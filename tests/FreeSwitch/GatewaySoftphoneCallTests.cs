@@ -20,11 +20,12 @@ namespace Tests.FreeSwitch
     public class GatewaySoftphoneCallTests
     {
         private const string Own = "5f0a0000-0000-4000-8000-0000000000a1", Other = "5f0a0000-0000-4000-8000-0000000000b2";
+        private const string Own2 = "5f0a0000-0000-4000-8000-0000000000a3", Other2 = "5f0a0000-0000-4000-8000-0000000000b4";
         private const string ClientSdp = "v=0\r\no=- 1 1 IN IP4 127.0.0.1\r\ns=-\r\nc=IN IP4 127.0.0.1\r\nt=0 0\r\nm=audio 7000 RTP/AVP 0\r\n";
         private const string ClientConfig = "<configuration interfaceVersion=\"2\"><entry type=\"Enabled\" status=\"ON\"/><entry type=\"FMCDeviceTypes\">4</entry>"
             + "<entry type=\"KeepAliveEnabled\" status=\"ON\"/><entry type=\"CanMute\" supported=\"true\"/><entry type=\"CanSpeaker\" supported=\"true\"/></configuration>";
 
-        /// <summary>The softphone client program: answers the line's requests; once it answered a call it reports it connected.</summary>
+        /// <summary>The softphone client program: answers the line's requests; it reports a call connected once its media flows.</summary>
         private static ConcurrentQueue<string> PlayClient(GatewayRig a_rig, FsFmcLine a_line, Guid a_client)
         {
             var seen = new ConcurrentQueue<string>();
@@ -39,7 +40,8 @@ namespace Tests.FreeSwitch
                 {
                     a_line.SetSoftphoneData(a_client, "response", data.Item3, "xml",
                         new OperationData(request.ID, sdp ? DataType.SDP : DataType.None, sdp ? ClientSdp : "", request.Action, a_client).Serialize(), "sp");
-                    if (request.Action == Action.A_SET_INITIAL_SDP)
+                    // Its media flows once it answered an offered call or got the answer of its own call.
+                    if (request.Action == Action.A_SET_INITIAL_SDP || request.Action == Action.A_GET_ANSWERED_SDP)
                         a_line.SetSoftphoneData(a_client, "request", 0, "xml",
                             new OperationData(request.ID, DataType.None, "", Action.SetAsConnected, a_client).Serialize(), "sp");
                 });
@@ -48,11 +50,35 @@ namespace Tests.FreeSwitch
         }
 
         /// <summary>The switch's legs of the softphone's call: its own leg on the B2BUA profile, bridged with the partner's.</summary>
-        private static void SwitchLegs(GatewayRig a_rig, string a_partner)
+        private static void SwitchLegs(GatewayRig a_rig, string a_partner, string a_own = Own, string a_other = Other)
         {
             Assert.StartsWith("+OK", a_rig.Server.Switch.Execute(
-                $"originate {{origination_uuid={Own}}}sofia/gw1_B2Bua/+49301234100@127.0.0.1 &bridge({{origination_uuid={Other}}}sofia/gateway/GW_gw1/{a_partner})"));
-            Assert.True(GatewaySoftphoneTests.Until(() => a_rig.Server.Switch.FindChannel(Own)?.Partner == Other));
+                $"originate {{origination_uuid={a_own}}}sofia/gw1_B2Bua/+49301234100@127.0.0.1 &bridge({{origination_uuid={a_other}}}sofia/gateway/GW_gw1/{a_partner})"));
+            Assert.True(GatewaySoftphoneTests.Until(() => a_rig.Server.Switch.FindChannel(a_own)?.Partner == a_other));
+        }
+
+        /// <summary>sipp as the switch's B2BUA profile: it offers a call from +4930555 (legs Own|Other) 1.5 s after the line registered.</summary>
+        private static SippPeer Profile(int a_calls = 1)
+            => new SippPeer("b2bua_profile_incoming.xml", true, 0, null, a_calls, $"-key own {Own} -key other {Other} -key own2 {Own2} -key other2 {Other2} -d 1500");
+
+        /// <summary>Starts the gateway, opens the softphone line with a client; returns the call the switch offers it.</summary>
+        private static ICall Offered(GatewayRig a_rig, out FsFmcLine a_line, out Guid a_client, out ConcurrentQueue<string> a_seen)
+        {
+            Assert.NotNull(a_rig.Start());
+            a_line = GatewaySoftphoneTests.OpenSoftphoneLine(a_rig, "+49301234100");
+            SwitchLegs(a_rig, "+4930555");
+            a_client = Guid.NewGuid();
+            a_seen = PlayClient(a_rig, a_line, a_client);
+            a_line.OpenSoftphone(a_client, "pc1", Guid.Empty, ClientConfig, null, "open");
+            return Call(a_line, enumCallStates.CS_OFFERED);
+        }
+
+        private static void PickUp(ICall a_call, Guid a_client)
+        {
+            TelThreadContext.SofthoneGuid = a_client;
+            try { a_call.Pickup("pickup"); }
+            finally { TelThreadContext.SofthoneGuid = null; }
+            Assert.True(GatewaySoftphoneTests.Until(() => a_call.State == enumCallStates.CS_CONNECTED), "not connected: " + a_call.State);
         }
 
         private static ICall Call(Line a_line, enumCallStates a_state)
@@ -66,23 +92,13 @@ namespace Tests.FreeSwitch
         [Fact]
         public void Offered_call_is_picked_up_by_the_client_held_and_retrieved_with_music_on_hold_takes_DTMF_and_mute_and_is_blind_transferred()
         {
-            using (var peer = new SippPeer("b2bua_profile_incoming.xml", true, 0, null, 1, $"-key own {Own} -key other {Other} -d 1500"))
+            using (var peer = Profile())
             using (var rig = new GatewayRig("gw1", peer.Port))
             {
-                Assert.NotNull(rig.Start());
-                var line = GatewaySoftphoneTests.OpenSoftphoneLine(rig, "+49301234100");
-                SwitchLegs(rig, "+4930555");
-                var client = Guid.NewGuid();
-                var seen = PlayClient(rig, line, client);
-                line.OpenSoftphone(client, "pc1", Guid.Empty, ClientConfig, null, "open");
-
                 // Offered by the switch; picked up by the client (the server names it in the thread's context).
-                var call = Call(line, enumCallStates.CS_OFFERED);
+                var call = Offered(rig, out var line, out var client, out var seen);
                 Assert.Throws<ArgumentNullException>(() => call.Pickup("no-client"));
-                TelThreadContext.SofthoneGuid = client;
-                try { call.Pickup("pickup"); }
-                finally { TelThreadContext.SofthoneGuid = null; }
-                Call(line, enumCallStates.CS_CONNECTED);
+                PickUp(call, client);
                 Assert.Contains(seen, s => s.StartsWith($"request {Action.A_SET_INITIAL_SDP} v=0"));
 
                 // Hold: music on hold for the partner (the switch reports the displace on the caller's leg); retrieved: off again.
@@ -115,23 +131,48 @@ namespace Tests.FreeSwitch
         [Fact]
         public void Offered_call_is_redirected_to_another_destination()
         {
-            using (var peer = new SippPeer("b2bua_profile_incoming.xml", true, 0, null, 1, $"-key own {Own} -key other {Other} -d 1500"))
+            using (var peer = Profile())
             using (var rig = new GatewayRig("gw1", peer.Port))
             {
-                Assert.NotNull(rig.Start());
-                var line = GatewaySoftphoneTests.OpenSoftphoneLine(rig, "+49301234100");
-                SwitchLegs(rig, "+4930555");
-                var client = Guid.NewGuid();
-                PlayClient(rig, line, client);
-                line.OpenSoftphone(client, "pc1", Guid.Empty, ClientConfig, null, "open");
-
                 // The switch's B2BUA profile gets 302 to the destination (sipp ACKs it); the caller's leg learns it; the call goes idle.
-                var call = Call(line, enumCallStates.CS_OFFERED);
+                var call = Offered(rig, out _, out _, out _);
                 Assert.Throws<ArgumentNullException>(() => call.Redirect("+4930777", null));
                 call.Redirect("+4930777", "redirect");
                 Assert.NotNull(rig.Next(e => e.Kind == TelEventKind.CallState && e.CallState == enumCallStates.CS_DISCONNECTED));
                 Assert.True(GatewaySoftphoneTests.Until(() => call.State == enumCallStates.CS_IDLE), "not idle: " + call.State);
                 Assert.Equal("+4930777", rig.Server.Switch.FindChannel(Other).Vars["destination_number"]);
+                peer.AssertSucceeded(25);
+            }
+        }
+
+        [Fact]
+        public void Picked_up_call_consults_swaps_hold_and_transfers_its_partner_to_the_consulted_one()
+        {
+            using (var peer = Profile(2))
+            using (var rig = new GatewayRig("gw1", peer.Port))
+            {
+                var call = Offered(rig, out var line, out var client, out var seen);
+                PickUp(call, client);
+
+                // Consultation: the call is held, the client makes the consultation call (its INVITE; the switch's legs Own2|Other2).
+                SwitchLegs(rig, "+4930777", Own2, Other2);
+                var guid = Guid.NewGuid();
+                call.Consultation("+4930777", guid, "consult");
+                Assert.True(GatewaySoftphoneTests.Until(() => call.State == enumCallStates.CS_HELD), "not held: " + call.State);
+                ICall consult = null;
+                Assert.True(GatewaySoftphoneTests.Until(() => (consult = line.FindCall(guid))?.State == enumCallStates.CS_CONNECTED), "consultation: " + consult?.State);
+                Assert.Contains(seen, s => s.StartsWith($"request {Action.MakeCall}"));
+
+                // Swap hold: the consultation held, the first call back.
+                consult.SwapHold(call, "swap");
+                Assert.True(GatewaySoftphoneTests.Until(() => consult.State == enumCallStates.CS_HELD && call.State == enumCallStates.CS_CONNECTED), $"swap: {consult.State} {call.State}");
+                Assert.Contains("moh", rig.Server.Switch.FindChannel(Other2).Vars["displace_target"]);
+
+                // Consultation transfer: the two partners are connected with each other.
+                call.ConsultationTransfer(consult, "transfer");
+                Assert.True(GatewaySoftphoneTests.Until(() => rig.Server.Switch.FindChannel(Other)?.Partner == Other2), "partners not bridged");
+                call.Drop("drop");
+                consult.Drop("drop2");
                 peer.AssertSucceeded(25);
             }
         }

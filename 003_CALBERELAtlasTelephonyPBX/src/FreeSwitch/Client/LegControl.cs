@@ -153,10 +153,10 @@ namespace CALBEREL.Atlas.Telephony.PBX.FreeSwitch
             => Steps(a_cmd, PostTransferVar(a_cmd.LegB, a_cmd.LegCData), PostTransferVar(a_cmd.LegC, a_cmd.LegCData),
                 Unhold(a_cmd.LegB), Unhold(a_cmd.LegC), $"uuid_bridge {a_cmd.LegB} {a_cmd.LegC}", $"uuid_kill {a_cmd.LegA}");
 
-        /// <summary>As TransferConsultationCall; the softphone's own legs are released by its SIP client.</summary>
+        /// <summary>The softphone's calls: connects their partners (A, the held call's, and B) with each other.</summary>
         public void TransferConsultationSpCall(AsyncCmd a_cmd)
-            => Steps(a_cmd, PostTransferVar(a_cmd.LegB, a_cmd.LegCData), PostTransferVar(a_cmd.LegC, a_cmd.LegCData),
-                Unhold(a_cmd.LegB), Unhold(a_cmd.LegC), $"uuid_bridge {a_cmd.LegB} {a_cmd.LegC}");
+            => Steps(a_cmd, PostTransferVar(a_cmd.LegA, a_cmd.LegCData), PostTransferVar(a_cmd.LegB, a_cmd.LegCData),
+                Unhold(a_cmd.LegA), Unhold(a_cmd.LegB), $"uuid_bridge {a_cmd.LegA} {a_cmd.LegB}");
 
         /// <summary>"uuid_hold off" for a leg the switch reported held, else no step.</summary>
         private string Unhold(string a_leg) => m_session.IsHeld(a_leg) ? $"uuid_hold off {a_leg}" : null;

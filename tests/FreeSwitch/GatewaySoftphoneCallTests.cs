@@ -176,5 +176,39 @@ namespace Tests.FreeSwitch
                 peer.AssertSucceeded(25);
             }
         }
+
+        [Fact]
+        public void Consultation_and_its_held_call_become_a_conference_in_the_room_the_server_booked()
+        {
+            using (var peer = Profile(2))
+            using (var rig = new GatewayRig("gw1", peer.Port))
+            {
+                var call = Offered(rig, out var line, out var client, out _);
+                PickUp(call, client);
+                SwitchLegs(rig, "+4930777", Own2, Other2);
+                var guid = Guid.NewGuid();
+                call.Consultation("+4930777", guid, "consult");
+                ICall consult = null;
+                Assert.True(GatewaySoftphoneTests.Until(() => (consult = line.FindCall(guid))?.State == enumCallStates.CS_CONNECTED), "consultation: " + consult?.State);
+
+                // The server books the ad-hoc room named by the conference call's guid; the module's answer (the members' dial-in
+                // numbers) moves the softphone's leg (moderator) and both partners into it; the held call's own leg goes.
+                var room = Guid.NewGuid();
+                consult.Conference(call, room, "conference");
+                var booking = new FsConferenceData { CallGuid = room, DBGuid = room, Subject = "ad-hoc" };
+                booking.Members.Add(new FsConferenceData.FsConferenceMemberData { DBGuid = Guid.NewGuid(), CallGuid = Guid.NewGuid(),
+                    MemberType = FsConferenceData.FsConferenceMemberData.enumMemberType.Moderator, PossibleFromNumbers = new System.Collections.Generic.List<string> { "+49301234100" },
+                    DialInData = new System.Collections.Generic.List<FsConferenceData.FsConferenceDialInEntry> { new FsConferenceData.FsConferenceDialInEntry { Extern = "+4930111", Language = "en" } } });
+                ((FsSipPbxLine)new FsSipPbx().AddLine("Conference")).FsInitConference(booking, "book");
+                Assert.NotNull(rig.Next(e => e.Kind == TelEventKind.Success && e.Async == "conference"));
+                Assert.True(GatewaySoftphoneTests.Until(() => rig.Channels().Where(c => c.Conference == room.ToString()).Select(c => c.Uuid).OrderBy(u => u)
+                    .SequenceEqual(new[] { Own2, Other, Other2 }.OrderBy(u => u))), "the softphone's leg and both partners in the room: " + string.Join(",", rig.Channels().Select(c => c.Uuid.Substring(34) + ":" + c.Conference)));
+                Assert.Null(rig.Server.Switch.FindChannel(Own));
+                Assert.Equal(enumCallStates.CS_CONFERENCED, consult.State);
+                consult.Drop("drop");
+                call.Drop("drop2");
+                peer.AssertSucceeded(25);
+            }
+        }
     }
 }

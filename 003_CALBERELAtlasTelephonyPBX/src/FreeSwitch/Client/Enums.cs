@@ -24,7 +24,9 @@ namespace CALBEREL.Atlas.Telephony.PBX.FreeSwitch
     /// <summary>Conference session events (names as the conference module and its callers spell them).</summary>
     public enum ConfSessionEventType
     {
-        Init, New, Change, Delete, Added, Deleted, Kicked, Ringing, Join, EnergyLevel, VideoFloorChange, FilesEnd, Discoved, ResourceListE
+        Init, New, Change, Delete, Added, Deleted, Kicked, Ringing, EnergyLevel, VideoFloorChange, FilesEnd, Discoved, ResourceListE,
+        // The module's answer to a booked ad-hoc room (its members' dial-in numbers), as the softphone calls wait for it.
+        Join = ResourceListE,
     }
 
     /// <summary>Configuration sections the call controller's module takes as XML (FreeSWITCH's own names, lower case, where callers use them).</summary>

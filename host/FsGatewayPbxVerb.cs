@@ -51,6 +51,8 @@ namespace AtlasHost
                     return;
                 var line = a_pbx.Lines.Snapshot.OfType<FsFmcLine>().FirstOrDefault(l => l.LineGuid == lineGuid);
                 var client = data.Item1 ?? request.ClientGuid;
+                if (client == Guid.Empty)   // a request to any client: the host's first one answers
+                    lock (s_clients) client = s_clients.Values.FirstOrDefault();
                 var act = request.Action;
                 bool sdp = act == CALBEREL.Atlas.Telephony.SoftphoneXmlLib.Action.MakeCall || act == CALBEREL.Atlas.Telephony.SoftphoneXmlLib.Action.A_SET_INITIAL_SDP
                     || act == CALBEREL.Atlas.Telephony.SoftphoneXmlLib.Action.A_SET_EARLY_INITIAL_SDP;
@@ -201,6 +203,9 @@ namespace AtlasHost
             return line;
         }
 
+        /// <summary>The conference pbx's dial-in number the server gives the booked rooms (a softphone conference call shows it).</summary>
+        private const string ConferenceDialIn = "+4930111";
+
         /// <summary>The conference pbx's line the server books conferences on (the host runs no conference pbx: not started).</summary>
         private static FsSipPbxLine s_conferenceLine;
 
@@ -283,7 +288,7 @@ namespace AtlasHost
                     // the conference pbx's line; the module reports the booked room to the waiting call, which then moves its legs in.
                     s_conferenceLine = s_conferenceLine ?? (FsSipPbxLine)new FsSipPbx().AddLine("Conference");
                     FsSipPbxVerb.BookRoom(s_conferenceLine, "ad-hoc", new[] { a_pbx.Lines.Snapshot.First(l => l.SnapshotCalls.Contains(call)).LineName, call.GetNumber(enumCallNumbers.Partner),
-                        other.GetNumber(enumCallNumbers.Partner) }, id);
+                        other.GetNumber(enumCallNumbers.Partner) }, id, ConferenceDialIn);
                     break;
                 }
                 case "dtmf": C().DialDigits(Arg(2), async); break;

@@ -93,7 +93,7 @@ namespace AtlasHost
         /// Books a conference room on a conference line: a moderator and members known by their numbers. An ad-hoc conference of
         /// calls is named (call and database guid) by the conference call's guid a_guid.
         /// </summary>
-        public static FsConferenceData BookRoom(FsSipPbxLine a_line, string a_subject, IEnumerable<string> a_numbers, Guid? a_guid = null)
+        public static FsConferenceData BookRoom(FsSipPbxLine a_line, string a_subject, IEnumerable<string> a_numbers, Guid? a_guid = null, string a_dialIn = null)
         {
             var data = new FsConferenceData
             {
@@ -108,6 +108,8 @@ namespace AtlasHost
                     DBGuid = Guid.NewGuid(), CallGuid = Guid.NewGuid(), UserId = Guid.NewGuid(), DisplayName = number,
                     MemberType = first ? FsConferenceData.FsConferenceMemberData.enumMemberType.Moderator : FsConferenceData.FsConferenceMemberData.enumMemberType.Member,
                     PossibleFromNumbers = new List<string> { number },
+                    // The room's dial-in number (the conference pbx's access number), when the server has one.
+                    DialInData = a_dialIn == null ? null : new List<FsConferenceData.FsConferenceDialInEntry> { new FsConferenceData.FsConferenceDialInEntry { Extern = a_dialIn, Language = "en" } },
                 });
                 first = false;
             }

@@ -90,7 +90,7 @@ namespace Tests.FreeSwitch
         }
 
         [Fact]
-        public void Offered_call_is_picked_up_by_the_client_held_and_retrieved_with_music_on_hold_takes_DTMF_and_mute_and_is_blind_transferred()
+        public void Offered_call_is_picked_up_by_the_client_held_and_retrieved_with_music_on_hold_takes_DTMF_mute_and_speaker_and_is_blind_transferred()
         {
             using (var peer = Profile())
             using (var rig = new GatewayRig("gw1", peer.Port))
@@ -109,12 +109,14 @@ namespace Tests.FreeSwitch
                 Call(line, enumCallStates.CS_CONNECTED);
                 Assert.False(rig.Server.Switch.FindChannel(Other).Vars.ContainsKey("displace_target"));
 
-                // DTMF on the softphone's own leg; mute by the client (the line reports it once the client confirmed).
+                // DTMF on the softphone's own leg; mute and speaker by the client (the line reports each once the client confirmed).
                 call.DialDigits("12#", "dtmf");
                 Assert.True(GatewaySoftphoneTests.Until(() => rig.Server.Switch.FindChannel(Own).DtmfSent.Any(d => d.StartsWith("12#"))));
                 line.SetFeature(enumFeatures.LSM, enumFeatureStates.On, null, "mute");
                 Assert.NotNull(rig.Next(e => e.Kind == TelEventKind.LineFeature && e.Feature == enumFeatures.FeatMute && e.FeatureState == enumFeatureStates.On));
                 Assert.Contains(seen, s => s == $"request {Action.Mute} true");
+                line.SetFeature(enumFeatures.AS, enumFeatureStates.On, null, "speaker");
+                Assert.NotNull(rig.Next(e => e.Kind == TelEventKind.LineFeature && e.Feature == enumFeatures.FeatSpeaker && e.FeatureState == enumFeatureStates.On));
 
                 // Blind transfer: the partner's leg learns the destination, the client's call is referred there (REFER); the
                 // switch then ends the softphone's call (BYE): disconnected towards the destination, idle.

@@ -13,8 +13,8 @@ namespace CALBEREL.Atlas.Telephony.SoftphoneXmlLib
         A_INVALID, MakeCall, MessageError, Mute, Speaker, SDP, Refresh, SetAsConnected, SetAsDisconnected,
         A_SET_INITIAL_SDP, A_SET_EARLY_INITIAL_SDP, A_GET_ANSWERED_SDP, A_DROP_CALL,
         // The names the line's response handling (SetSoftphoneData) gives the requests whose answer it hands back: the
-        // client's offer for a call, its answer for an incoming call (pickup: early), mute.
-        AddConfserviceuser = MakeCall, DeleteConfserviceuser = A_SET_INITIAL_SDP, AddUserToConference = A_SET_EARLY_INITIAL_SDP,
+        // client's offer for a call, its answer for an incoming call (pickup), mute, speaker (the early SDP goes as an event, unanswered).
+        AddConfserviceuser = MakeCall, DeleteConfserviceuser = A_SET_INITIAL_SDP, AddUserToConference = Speaker,
         RemoveUserFromConference = Mute,
     }
 

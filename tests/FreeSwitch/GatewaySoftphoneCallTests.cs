@@ -79,6 +79,9 @@ namespace Tests.FreeSwitch
             try { a_call.Pickup("pickup"); }
             finally { TelThreadContext.SofthoneGuid = null; }
             Assert.True(GatewaySoftphoneTests.Until(() => a_call.State == enumCallStates.CS_CONNECTED), "not connected: " + a_call.State);
+            // The client's SetAsConnected sends the 200; the switch's ACK then establishes the call (Connected once more): a hold
+            // before would be undone by it.
+            System.Threading.Thread.Sleep(1000);
         }
 
         private static ICall Call(Line a_line, enumCallStates a_state)

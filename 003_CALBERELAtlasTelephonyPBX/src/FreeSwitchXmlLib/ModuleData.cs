@@ -218,8 +218,8 @@ namespace CALBEREL.Atlas.Telephony.FreeSwitchXmlLib
     [Flags]
     public enum SoftphoneType
     {
-        // The line tests the selected, registered and ringing types against these masks: All/Any are the softphone types,
-        // the CallOut ones those that must be called out to (a mobile softphone, reachable while its keep-alive is valid).
+        // The line's checks (SoftphoneIsRingingTypeAvailable) read the types as sets: every type, and those reached by
+        // calling out (the mobile softphone, whose registration must be fresh).
         None = 0, Desktop = 1, Mobile = 2, All = Desktop | Mobile, All_CallOut = Mobile, Any = Desktop | Mobile, Any_CallOut = Mobile,
         UNKNOWN = None, SOFTPHONE_DESKTOP = Desktop, SOFTPHONE_MOBILE = Mobile,
     }

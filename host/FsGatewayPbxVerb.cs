@@ -24,11 +24,12 @@ namespace AtlasHost
   drop C | hold C | retrieve C | swap C C2 | consult C DEST | transfer C C2 | blind C DEST | redirect C DEST
   conference C C2 | dtmf C DIGITS | handover C DEST
   softphone lines (with --b2bua every line is one): softphone L on [FMCDEVICEFLAGS]|off | spopen L CLIENT | spclose L CLIENT | spalive L CLIENT
-  spcall L CLIENT DEST | answer C [CLIENT] (then drop C ...)";
+  spcall L CLIENT DEST | answer C [CLIENT] | sppickup C CLIENT | mute L on|off | speaker L on|off (then hold, retrieve, dtmf, drop C ...)";
 
-        /// <summary>A softphone client's configuration: enabled, a desktop softphone (FMC device type 4), with keep-alive.</summary>
+        /// <summary>A softphone client's configuration: enabled, a desktop softphone (FMC device type 4), with keep-alive, mute and speaker.</summary>
         public const string SoftphoneConfig = "<configuration interfaceVersion=\"2\"><entry type=\"Enabled\" status=\"ON\"/>"
-            + "<entry type=\"FMCDeviceTypes\">4</entry><entry type=\"KeepAliveEnabled\" status=\"ON\"/></configuration>";
+            + "<entry type=\"FMCDeviceTypes\">4</entry><entry type=\"KeepAliveEnabled\" status=\"ON\"/>"
+            + "<entry type=\"CanMute\" supported=\"true\"/><entry type=\"CanSpeaker\" supported=\"true\"/></configuration>";
 
         private static readonly Dictionary<string, Guid> s_clients = new Dictionary<string, Guid>();
 
@@ -51,6 +52,8 @@ namespace AtlasHost
                     return;
                 var line = a_pbx.Lines.Snapshot.OfType<FsFmcLine>().FirstOrDefault(l => l.LineGuid == lineGuid);
                 var client = data.Item1 ?? request.ClientGuid;
+                if (client == Guid.Empty)   // a request to any client: the host's first one answers
+                    lock (s_clients) client = s_clients.Values.FirstOrDefault();
                 var act = request.Action;
                 bool sdp = act == CALBEREL.Atlas.Telephony.SoftphoneXmlLib.Action.MakeCall || act == CALBEREL.Atlas.Telephony.SoftphoneXmlLib.Action.A_SET_INITIAL_SDP
                     || act == CALBEREL.Atlas.Telephony.SoftphoneXmlLib.Action.A_SET_EARLY_INITIAL_SDP;
@@ -62,7 +65,7 @@ namespace AtlasHost
                     try
                     {
                         line?.SetSoftphoneData(client, "response", data.Item3, "xml", response.Serialize(), "sp-" + data.Item3);
-                        // With the partner's answer the client has its media connected.
+                        // With the partner's answer (or its own answer of an offered call) the client has its media connected.
                         if (act == CALBEREL.Atlas.Telephony.SoftphoneXmlLib.Action.A_GET_ANSWERED_SDP || act == CALBEREL.Atlas.Telephony.SoftphoneXmlLib.Action.A_SET_INITIAL_SDP)
                             line?.SetSoftphoneData(client, "request", 0, "xml", new CALBEREL.Atlas.Telephony.SoftphoneXmlLib.OperationData(request.ID,
                                 CALBEREL.Atlas.Telephony.SoftphoneXmlLib.DataType.None, "", CALBEREL.Atlas.Telephony.SoftphoneXmlLib.Action.SetAsConnected, client).Serialize(), "sp-connected");
@@ -201,6 +204,9 @@ namespace AtlasHost
             return line;
         }
 
+        /// <summary>The conference pbx's dial-in number the server gives the booked rooms (a softphone conference call shows it).</summary>
+        private const string ConferenceDialIn = "+4930111";
+
         /// <summary>The conference pbx's line the server books conferences on (the host runs no conference pbx: not started).</summary>
         private static FsSipPbxLine s_conferenceLine;
 
@@ -289,7 +295,7 @@ namespace AtlasHost
                     // the conference pbx's line; the module reports the booked room to the waiting call, which then moves its legs in.
                     s_conferenceLine = s_conferenceLine ?? (FsSipPbxLine)new FsSipPbx().AddLine("Conference");
                     FsSipPbxVerb.BookRoom(s_conferenceLine, "ad-hoc", new[] { a_pbx.Lines.Snapshot.First(l => l.SnapshotCalls.Contains(call)).LineName, call.GetNumber(enumCallNumbers.Partner),
-                        other.GetNumber(enumCallNumbers.Partner) }, id);
+                        other.GetNumber(enumCallNumbers.Partner) }, id, ConferenceDialIn);
                     break;
                 }
                 case "dtmf": C().DialDigits(Arg(2), async); break;
@@ -309,6 +315,14 @@ namespace AtlasHost
                     try { L().MakeCall(string.Join(" ", a.Skip(3)), id, async); }
                     finally { TelThreadContext.SofthoneGuid = null; }
                     break;
+                case "sppickup":
+                    // The offered call picked up (answered) by a softphone client (the server names it in the thread's context).
+                    TelThreadContext.SofthoneGuid = Client(Arg(2));
+                    try { C().Pickup(async); }
+                    finally { TelThreadContext.SofthoneGuid = null; }
+                    break;
+                case "mute": L().SetFeature(enumFeatures.LSM, Arg(2) == "on" ? enumFeatureStates.On : enumFeatureStates.Off, null, async); break;
+                case "speaker": L().SetFeature(enumFeatures.AS, Arg(2) == "on" ? enumFeatureStates.On : enumFeatureStates.Off, null, async); break;
                 case "spopen": ((FsFmcLine)L()).OpenSoftphone(Client(Arg(2)), Environment.MachineName, Guid.Empty, SoftphoneConfig, null, async); break;
                 case "spclose": ((FsFmcLine)L()).CloseSoftphone(Client(Arg(2)), null); return "closed " + Client(Arg(2));
                 case "spalive":

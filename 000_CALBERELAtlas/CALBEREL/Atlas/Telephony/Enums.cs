@@ -237,7 +237,8 @@ namespace CALBEREL.Atlas.Telephony
         FEATURE_29_SET_BUSY = 1L << 29,
         FEATURE_39_LOGOUT = 1L << 39,
         FORWARDING = FEATURE_04_FORWARD,
-        AS = 1L << 40,
+        // The features the softphone line's handlers set mute (LSM) and speaker (AS) by: the bits it reports them as.
+        AS = FEATURE_16_AUTO_ANSWER_RCV,
         FEATURE_FLASHING = 1L << 41,
         FMC = 1L << 42,
         FMC_fwd = 1L << 43,
@@ -253,7 +254,7 @@ namespace CALBEREL.Atlas.Telephony
         Features_OneStepTransfer = 1L << 51,
         Features_Transfer = 1L << 52,
         Features_Transfer2 = 1L << 53,
-        LSM = 1L << 54,
+        LSM = FEATURE_17_AUTO_ANSWER,
         SELECT_SOFTPHONE_SIP = 1L << 55,
         SoftphoneClientConfig = 1L << 56,
         XpectPhoneFeature = 1L << 57,

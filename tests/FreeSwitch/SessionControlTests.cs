@@ -262,11 +262,10 @@ namespace Tests.FreeSwitch
                 Assert.Contains("trunk;100", server.Switch.Lines);
                 server.Switch.NoAnswerNumbers.Add("300");
                 var pending = new BlockingCollection<AsyncCmd>();
-                var ringing = new AsyncCmd(enumJobType.BridgeSeamless, "ring", (s, c) => pending.Add(c));
-                string leg = Guid.NewGuid().ToString();
-                ringing.SetLegA(leg);
-                ringing.LegAData = new OriginateData("sofia/internal/300@127.0.0.1", "100", "", leg, "");
-                m_session.LegControl.EstablishCallLeg(ringing);
+                var ringing = new AsyncCmd(enumJobType.Call, "ring", (s, c) => pending.Add(c));
+                var a = new OriginateData("sofia/internal/300@127.0.0.1", "100", "", Guid.NewGuid().ToString(), "");
+                var b = new OriginateData("sofia/internal/400@127.0.0.1", "100", "", Guid.NewGuid().ToString(), "");
+                m_session.LegControl.EstablishCallLegAndGoToDialplan(a, b, ringing, "trunk");
 
                 server.Stop();
                 var down = NextConnection();

@@ -194,10 +194,10 @@ namespace CALBEREL.Atlas.Telephony.PBX
             return true;
         }
 
-        /// <summary>Sets the state of every line.</summary>
         /// <summary>The state the pbx last gave all its lines (a line opened later takes its part too).</summary>
         internal enumLineStates LineStateOfPbx { get; private set; }
 
+        /// <summary>Sets the state of every line.</summary>
         protected void FireOnLineState(enumLineStates a_state, object a_reason = null)
         {
             LineStateOfPbx = a_state;

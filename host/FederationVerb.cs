@@ -45,7 +45,7 @@ namespace AtlasHost
         {
             var opt = BroadsoftVerb.Options(args.Skip(1).ToArray(), out _);
             var server = new Server(opt.TryGetValue("domain", out var d) ? d : "local.example",
-                args.SkipWhile(a => a != "--user").Where((a, i) => i % 2 == 1 && !a.StartsWith("--")));
+                args.Where((a, i) => i > 0 && args[i - 1] == "--user" && !a.StartsWith("--")));
             var module = new FederationModuleInfo();
             try
             {
@@ -83,7 +83,7 @@ namespace AtlasHost
             private readonly Dictionary<ATGuid, string> m_partners = new Dictionary<ATGuid, string>();
             private readonly Dictionary<ATGuid, ATGuid> m_presence = new Dictionary<ATGuid, ATGuid>();
             private readonly Dictionary<ulong, USMSubscription> m_subscriptions = new Dictionary<ulong, USMSubscription>();
-            private readonly List<DateTime> m_sessions = new List<DateTime>();
+            private readonly List<(DateTime Id, ATUri User)> m_sessions = new List<(DateTime Id, ATUri User)>();
             private readonly AUPUserPresenceServices m_states = new AUPUserPresenceServices();
             private IFederationEventProxy m_federationProxy;
             private ulong m_nextId;
@@ -161,22 +161,31 @@ namespace AtlasHost
                     case "im":
                         {
                             var session = DateTime.UtcNow;
-                            lock (m_lock) { m_sessions.Add(session); }
                             var from = new ATUri(m_users[User(p[1])], ATUri.UriKind.XMPP);
-                            var info = ImService.Callback.NewSession(session, Tuple.Create(from, p[1]), new List<ATUri> { new ATUri(p[2], ATUri.UriKind.XMPP) },
-                                new IMSessionInfo { Channel = IMChannels.Chat }, Message(from, string.Join(" ", p.Skip(3))), null, from).Result;
+                            lock (m_lock) { m_sessions.Add((session, from)); }
+                            // The IM service's session: XMPP channel, the sender and the partner as members in their XMPP user form.
+                            var info = ImService.Callback.NewSession(session, Tuple.Create(from, p[1]), new List<ATUri> { from.ToXMPPUser(), new ATUri(p[2], ATUri.UriKind.XMPP).ToXMPPUser() },
+                                new IMSessionInfo { Channel = IMChannels.XMPP }, Message(from, string.Join(" ", p.Skip(3))), null, from).Result;
                             return "session " + (m_sessions.Count - 1) + ": " + Describe(info);
                         }
                     case "say":
                         {
                             var session = m_sessions[int.Parse(p[1])];
-                            var info = ImService.Callback.NewMessage(session, new List<IMMessage> { Message(null, string.Join(" ", p.Skip(2))) }).Result;
+                            var info = ImService.Callback.NewMessage(session.Id, new List<IMMessage> { Message(session.User, string.Join(" ", p.Skip(2))) }).Result;
                             return "sent: " + Describe(info);
                         }
                     case "typing":
-                        ImService.Callback.MemberStateChanged(m_sessions[int.Parse(p[1])], new Dictionary<ATUri, IMChatState> { [null] = IMChatState.Composing });
-                        return "typing sent";
-                    case "close": ImService.Callback.CloseSession(m_sessions[int.Parse(p[1])], null); return "closed";
+                        {
+                            var session = m_sessions[int.Parse(p[1])];
+                            ImService.Callback.MemberStateChanged(session.Id, new Dictionary<ATUri, IMChatState> { [session.User.ToXMPPUser()] = IMChatState.Composing });
+                            return "typing sent";
+                        }
+                    case "close":
+                        {
+                            var session = m_sessions[int.Parse(p[1])];
+                            ImService.Callback.CloseSession(session.Id, session.User.ToXMPPUser());
+                            return "closed";
+                        }
                     case "requests":
                         {
                             var client = Client(User(p[1]));

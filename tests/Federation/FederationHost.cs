@@ -134,6 +134,9 @@ namespace Tests.Federation
             {
                 if (s_done) { return; }
                 ATGeneralSettingsManager.Instance.XmppDomain = LocalDomain;
+                // The module's texts and mail templates in the output folder (the runner loads the assemblies from a shadow copy).
+                CALBEREL.Atlas.Resource.ATResourceServices.ResourceDirectory = AppDomain.CurrentDomain.BaseDirectory;
+                CALBEREL.Atlas.MessageStore.MailTemplates.MailTemplateLoader.TemplateDirectory = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MailTemplates");
                 ATObjectFactory.Instance.ServerObjectConfiguration.RegisterInstance<IUSMUserSearchService>(new UserSearch());
                 var users = new UserManager();
                 ATLoaderServices.RegisterObject(ATLoaderServices.ModuleIdAtlas, ATLoaderServices.ObjectNameUserManager, users);

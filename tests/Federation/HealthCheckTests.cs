@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Reflection;
 using CALBEREL.Atlas;
 using CALBEREL.Atlas.Federation;
@@ -17,15 +16,10 @@ namespace Tests.Federation
         public void DailyCheckMailsTheAdminsAndReportsAnErrorWhenTheNetworkInterfaceIsGone()
         {
             // J8: the daily check (HealthManager.Check, which the schedule runs at the server's clean-up time) on the stored
-            // certificate, two days from its end, with the module's address on no network interface.
+            // certificate, two days from its end, with the module's address on no network interface; the mail from the template the
+            // module ships (MailTemplates/FedAdminAlert.en.xml in the output folder).
             FederationHost.Set();
             AtlasConfig.CountOfDaysCertificateIsValidBeforeNotification = 14;
-            string templates = Path.Combine(Path.GetTempPath(), "fed-mail-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(templates);
-            string saved = MailTemplateLoader.TemplateDirectory;
-            File.WriteAllText(Path.Combine(templates, "FedAdminAlert.en.xml"),
-                "<MailTemplate><Subject>Federation alert</Subject><Body>%XP_FED_CERTIFICATE%|%XP_FED_NETWORK%</Body></MailTemplate>");
-            MailTemplateLoader.TemplateDirectory = templates;
             var health = new HealthManager();
             try
             {
@@ -43,9 +37,8 @@ namespace Tests.Federation
                     Assert.True(FederationHost.Mail.Sent.TryTake(out MailItem mail, TimeSpan.FromSeconds(5)));
                     Assert.Equal("admin@" + FederationHost.LocalDomain, mail.To);
                     Assert.Equal("Federation alert", mail.Subject);
-                    string[] parts = mail.Body.Split('|');
-                    Assert.NotEqual(string.Empty, parts[0]);
-                    Assert.NotEqual(string.Empty, parts[1]);
+                    Assert.Matches("Certificate: .*" + own.Certificate.Thumbprint, mail.Body);
+                    Assert.Contains("Network interface: The SIP Network Interface is not available.", mail.Body);
                     Assert.False(FederationHost.Mail.Sent.TryTake(out _), "the administrator without an address got a mail");
                     Assert.NotNull(error);
                 }
@@ -53,8 +46,6 @@ namespace Tests.Federation
             finally
             {
                 health.Stop();
-                MailTemplateLoader.TemplateDirectory = saved;
-                Directory.Delete(templates, true);
             }
         }
     }

@@ -208,6 +208,24 @@ namespace Tests.Federation
         }
 
         [Fact]
+        public async System.Threading.Tasks.Task LocalUsersImEndsAtTheLicenceCheckWithTheModulesText()
+        {
+            // J4's gates: the session as the server's IM service hands it over (XMPP channel, sender and partner as members in
+            // their XMPP user form) runs to FederationLicenseManager.HasValidLicense, which refuses; the sender gets the shipped text.
+            FederationHost.Set();
+            var context = new CALBEREL.Atlas.Federation.Chat.ChatManager();
+            var sessions = new CALBEREL.Atlas.Federation.Chat.SessionManager(context, new CALBEREL.Atlas.Federation.Chat.SessionManagerSip(context));
+            var alice = new ATUri("alice@" + FederationHost.LocalDomain, ATUri.UriKind.XMPP);
+            var members = new System.Collections.Generic.List<ATUri> { alice.ToXMPPUser(), new ATUri("dave@" + FederationHost.PartnerDomain, ATUri.UriKind.XMPP).ToXMPPUser() };
+
+            var info = await sessions.NewSession(DateTime.UtcNow, Tuple.Create(alice, "alice"), members, new CALBEREL.Atlas.IM.IMSessionInfo { Channel = CALBEREL.Atlas.IM.IMChannels.XMPP },
+                new CALBEREL.Atlas.IM.IMMessage { MessageId = "m1", Sender = alice, RawMessage = "hello" }, null, alice, false);
+
+            Assert.Equal(CALBEREL.Atlas.IM.IMMessageState.RcvError, info.State);
+            Assert.Equal("You don't have a license for federation.", info.ErrorMessage);
+        }
+
+        [Fact]
         public void LocalUsersImReachesThePartnerAsInviteMessageTypingAndBye()
         {
             // J4 behind the gates of SessionManager.NewSession (licence client refuses): the SIP side as it is driven after them.

@@ -441,6 +441,9 @@ namespace BroadWorksStandIn
         {
             if (string.IsNullOrWhiteSpace(a_address))
                 return Error(400, "address missing");
+            // A new call holds the user's active call first (automatic hold), as Retrieve does.
+            foreach (var other in a_user.Legs.Where(l => l.State == "Active" && !(a_user.Conference?.Participants.Contains(l) ?? false)).ToList())
+                HoldLeg(other);
             var a = NewLeg(a_user, "Originator", "Alerting", new Party { Number = Bare(a_address) });
             Push(a_user, Data("CallOriginatingEvent", CallXml(a, "Click-to-Dial")));
             a.State = "Active";

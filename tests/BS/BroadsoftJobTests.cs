@@ -265,8 +265,6 @@ namespace Tests.BS
             using (var rig = new BsRig())
             {
                 var (a, b) = rig.Connect(rig.Alice, rig.Bob);
-                a.Hold("h");
-                rig.WaitCall(rig.Alice, enumCallStates.OnHold);
                 var cg = Guid.NewGuid();
                 a.Consultation("1003", cg, "cs");
                 rig.WaitSuccess("cs");

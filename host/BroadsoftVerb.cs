@@ -16,7 +16,7 @@ namespace AtlasHost
     public static class BroadsoftVerb
     {
         private const string Help = @"commands (L = line number, C = call handle):
-  state | lines | calls | test | valid ADDRESS | config | log FILE LEVEL | quit
+  state | lines | calls | test PASSWORD | valid ADDRESS | config | log FILE LEVEL | quit
   call L DEST | vmcall L | pickup L USER_OR_NUMBER | dnd L on|off | fwd L on NUMBER | fwd L vm | fwd L off
   answer C | drop C | clear C | dtmf C DIGITS | hold C | retrieve C | swap C C2 | reconnect C
   blind C DEST | redirect C DEST | vmtransfer C | consult C DEST | transfer C C2
@@ -79,6 +79,12 @@ namespace AtlasHost
         public static void Configure(BroadsoftPbx a_pbx, IDictionary<string, string> a_opt)
         {
             string Get(string n, string d = null) => a_opt.TryGetValue(n, out var v) ? v : d;
+            if (Get("log") != null)
+            {
+                a_pbx.Properties["LogFile"].Value = Get("log");
+                a_pbx.Properties["LogLevel"].Value = int.Parse(Get("loglevel", "4"));
+                a_pbx.Properties["LogMode2"].Value = (int)enumLogModes2.Normal;
+            }
             if (Get("regcfg") == "true")
             {
                 a_pbx.Properties["EnableRegCfg"].Value = true;
@@ -93,12 +99,6 @@ namespace AtlasHost
             a_pbx.Properties["BSEnterpriseUserName"].Value = Get("enterprise", Get("user", string.Empty));
             if (Get("timeout") != null)
                 a_pbx.Properties["ConnectionTimeout"].Value = int.Parse(Get("timeout"));
-            if (Get("log") != null)
-            {
-                a_pbx.Properties["LogFile"].Value = Get("log");
-                a_pbx.Properties["LogLevel"].Value = int.Parse(Get("loglevel", "4"));
-                a_pbx.Properties["LogMode2"].Value = (int)enumLogModes2.Normal;
-            }
         }
 
         /// <summary>Adds a line for a user and opens it (the address is optional).</summary>

@@ -409,6 +409,8 @@ namespace CALBEREL.Atlas.Telephony.PBX
                 }
 
                 this.FireOnCallState(callChange, callState, callFlags, transferModes);
+                if (callState == enumCallStates.CS_IDLE)
+                    base.FireOnCallIdle();
             }
             catch (Exception ex)
             {

@@ -134,19 +134,30 @@ namespace Tests.FreeSwitch
         }
 
         [Fact]
-        public void Offered_call_is_redirected_to_another_destination()
+        public void Offered_call_is_redirected_to_another_destination_and_a_call_declined_meanwhile_leaves_the_line()
         {
             using (var peer = Profile())
             using (var rig = new GatewayRig("gw1", peer.Port))
             {
+                var call = Offered(rig, out var line, out _, out _);
+                int port = (int)rig.Pbx.Properties["XccGwB2BuaLocalPort"].Value;
+
+                // A second offer while the first rings is declined (603): it goes idle and leaves the line.
+                using (new SippPeer("uac_call.xml", true, port, "+49301234100"))
+                    Assert.NotNull(rig.Next(e => e.Kind == TelEventKind.CallIdle && e.Call != call));
+                Assert.Equal(new[] { call }, line.SnapshotCalls);
+
                 // The switch's B2BUA profile gets 302 to the destination (sipp ACKs it); the caller's leg learns it; the call goes idle.
-                var call = Offered(rig, out _, out _, out _);
                 Assert.Throws<ArgumentNullException>(() => call.Redirect("+4930777", null));
                 call.Redirect("+4930777", "redirect");
                 Assert.NotNull(rig.Next(e => e.Kind == TelEventKind.CallState && e.CallState == enumCallStates.CS_DISCONNECTED));
                 Assert.True(GatewaySoftphoneTests.Until(() => call.State == enumCallStates.CS_IDLE), "not idle: " + call.State);
                 Assert.Equal("+4930777", rig.Server.Switch.FindChannel(Other).Vars["destination_number"]);
                 peer.AssertSucceeded(25);
+
+                // The next offer is taken.
+                using (new SippPeer("uac_call.xml", true, port, "+49301234100"))
+                    Call(line, enumCallStates.CS_OFFERED).Drop("drop");
             }
         }
 

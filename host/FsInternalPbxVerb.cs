@@ -74,6 +74,7 @@ namespace AtlasHost
             {
                 a_pbx.Properties["LogFile"].Value = Get("log");
                 a_pbx.Properties["LogLevel"].Value = int.Parse(Get("loglevel", "4"));
+                a_pbx.Properties["LogMode2"].Value = (int)CALBEREL.Atlas.Telephony.enumLogModes2.LOG_MODE2_NORMAL;
             }
         }
 

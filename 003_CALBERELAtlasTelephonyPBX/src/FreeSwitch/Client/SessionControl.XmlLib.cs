@@ -61,7 +61,7 @@ namespace CALBEREL.Atlas.Telephony.PBX.FreeSwitch
 
         /// <summary>Gives a member another role (moderator, participant...) in the conference's database.</summary>
         public bool ConferenceChangeMemberRole(Guid? a_conferenceDbGuid, List<string> a_channelUuids, List<string> a_memberIds, Role a_role)
-            => Api($"{XccCALBERELCommand} conference role <role conference=\"{a_conferenceDbGuid}\" uuid=\"{string.Join(",", a_channelUuids ?? new List<string>())}\" members=\"{string.Join(",", a_memberIds ?? new List<string>())}\" role=\"{a_role}\"/>")
+            => Api($"{XccCALBERELCommand} conference role <role conference=\"{a_conferenceDbGuid}\" uuid=\"{string.Join(",", a_channelUuids ?? new List<string>())}\" members=\"{string.Join(",", a_memberIds ?? new List<string>())}\" role=\"{(a_role == Role.moderator ? nameof(Role.moderator) : a_role.ToString())}\"/>")
                 ?.StartsWith("+OK", StringComparison.Ordinal) == true;
 
         partial void OnOtherCustomEvent(string a_subclass, EslMessage a_ev)

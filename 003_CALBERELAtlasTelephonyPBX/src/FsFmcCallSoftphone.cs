@@ -1585,7 +1585,8 @@ namespace CALBEREL.Atlas.Telephony.PBX
                             var evtMbStop = a_event as CallLegMediaBugStopEventArgs;
                             if (evtMbStop.IsMusicOnHold)
                             {
-                                if (a_event.LegInfo.Uuid == (IsInbound ? LegA : LegB) && evtMbStop.Function == "displace")
+                                // Retrieved only when held: a conferenced call's partner has its music stopped in the room.
+                                if (a_event.LegInfo.Uuid == (IsInbound ? LegA : LegB) && evtMbStop.Function == "displace" && m_currentState == enumCallStates.CS_HELD)
                                 {
                                     FireCallState(enumCallStates.CS_CONNECTED, enumMediaStates.MS_UNKNOWN);
                                     FmcLine.FireOnLineState();

@@ -184,9 +184,10 @@ namespace Tests.FreeSwitch
                 Assert.True(GatewaySoftphoneTests.Until(() => consult.State == enumCallStates.CS_HELD && call.State == enumCallStates.CS_CONNECTED), $"swap: {consult.State} {call.State}");
                 Assert.Contains("moh", rig.Server.Switch.FindChannel(Other2).Vars["displace_target"]);
 
-                // Consultation transfer: the two partners are connected with each other.
+                // Consultation transfer: the two partners are connected with each other, the held one without its music.
                 call.ConsultationTransfer(consult, "transfer");
                 Assert.True(GatewaySoftphoneTests.Until(() => rig.Server.Switch.FindChannel(Other)?.Partner == Other2), "partners not bridged");
+                Assert.False(rig.Server.Switch.FindChannel(Other2).Vars.ContainsKey("displace_target"), "music on hold stays");
                 call.Drop("drop");
                 consult.Drop("drop2");
                 peer.AssertSucceeded(25);
@@ -220,6 +221,7 @@ namespace Tests.FreeSwitch
                 Assert.True(GatewaySoftphoneTests.Until(() => rig.Channels().Where(c => c.Conference == room.ToString()).Select(c => c.Uuid).OrderBy(u => u)
                     .SequenceEqual(new[] { Own2, Other, Other2 }.OrderBy(u => u))), "the softphone's leg and both partners in the room: " + string.Join(",", rig.Channels().Select(c => c.Uuid.Substring(34) + ":" + c.Conference)));
                 Assert.Null(rig.Server.Switch.FindChannel(Own));
+                Assert.DoesNotContain(rig.Channels(), c => c.Vars.ContainsKey("displace_target"));
                 Assert.Equal(enumCallStates.CS_CONFERENCED, consult.State);
                 consult.Drop("drop");
                 call.Drop("drop2");

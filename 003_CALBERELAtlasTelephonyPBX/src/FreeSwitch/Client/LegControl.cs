@@ -156,10 +156,13 @@ namespace CALBEREL.Atlas.Telephony.PBX.FreeSwitch
         /// <summary>The softphone's calls: connects their partners (A, the held call's, and B) with each other.</summary>
         public void TransferConsultationSpCall(AsyncCmd a_cmd)
             => Steps(a_cmd, PostTransferVar(a_cmd.LegA, a_cmd.LegCData), PostTransferVar(a_cmd.LegB, a_cmd.LegCData),
-                Unhold(a_cmd.LegA), Unhold(a_cmd.LegB), $"uuid_bridge {a_cmd.LegA} {a_cmd.LegB}");
+                Unhold(a_cmd.LegA), Unhold(a_cmd.LegB), StopMusic(a_cmd.LegA), StopMusic(a_cmd.LegB), $"uuid_bridge {a_cmd.LegA} {a_cmd.LegB}");
 
         /// <summary>"uuid_hold off" for a leg the switch reported held, else no step.</summary>
         private string Unhold(string a_leg) => m_session.IsHeld(a_leg) ? $"uuid_hold off {a_leg}" : null;
+
+        /// <summary>"uuid_displace stop" (as the softphone's retrieve) for a leg hearing its music on hold, else no step.</summary>
+        private string StopMusic(string a_leg) => m_session.HasMusicOnHold(a_leg) ? $"uuid_displace {a_leg} stop" : null;
 
         private static string PostTransferVar(string a_leg, OriginateData a_data)
             => string.IsNullOrEmpty(a_leg) || a_data?.PostConsultationTransferNumbers == null ? null
@@ -184,6 +187,7 @@ namespace CALBEREL.Atlas.Telephony.PBX.FreeSwitch
             foreach (var member in a_cmd.AddMemberLegs ?? new Dictionary<string, string>())
             {
                 steps.Add(Unhold(member.Key));
+                steps.Add(StopMusic(member.Key));
                 if (!string.IsNullOrEmpty(member.Value))
                     steps.Add($"uuid_setvar {member.Key} conference_member_flags {member.Value}");
                 steps.Add($"uuid_transfer {member.Key} 'conference:{room}' inline");

@@ -33,6 +33,7 @@ namespace CALBEREL.Atlas.Telephony.PBX.FreeSwitch
         private readonly AsyncJob m_jobs = new AsyncJob(JobTimeout);
         private readonly ConcurrentDictionary<string, List<SipGwNwInfoDto>> m_sipGwNetworkInfo = new ConcurrentDictionary<string, List<SipGwNwInfoDto>>(StringComparer.OrdinalIgnoreCase);
         private readonly ConcurrentDictionary<string, bool> m_heldLegs = new ConcurrentDictionary<string, bool>();
+        private readonly ConcurrentDictionary<string, bool> m_mohLegs = new ConcurrentDictionary<string, bool>();
 
         private EslConnection m_connection;
         private Thread m_connectThread;
@@ -75,6 +76,8 @@ namespace CALBEREL.Atlas.Telephony.PBX.FreeSwitch
 
         /// <summary>Whether the switch reported the leg on hold (CHANNEL_HOLD without CHANNEL_UNHOLD since).</summary>
         internal bool IsHeld(string a_legUuid) => !string.IsNullOrEmpty(a_legUuid) && m_heldLegs.ContainsKey(a_legUuid);
+        /// <summary>Whether the leg hears music on hold by displace (the softphone's hold; its media bug started, not stopped since).</summary>
+        internal bool HasMusicOnHold(string a_legUuid) => !string.IsNullOrEmpty(a_legUuid) && m_mohLegs.ContainsKey(a_legUuid);
 
         public void SetLogging(XccLog a_log) => m_log = a_log ?? XccLog.Null;
 
@@ -415,6 +418,14 @@ namespace CALBEREL.Atlas.Telephony.PBX.FreeSwitch
                 case "CHANNEL_UNHOLD":
                 case "CHANNEL_DESTROY":
                     m_heldLegs.TryRemove(a_ev["Unique-ID"] ?? "", out _);
+                    if (name == "CHANNEL_DESTROY")
+                        m_mohLegs.TryRemove(a_ev["Unique-ID"] ?? "", out _);
+                    goto default;
+                case "MEDIA_BUG_START" when IsMoh(a_ev):
+                    m_mohLegs[a_ev["Unique-ID"] ?? ""] = true;
+                    goto default;
+                case "MEDIA_BUG_STOP":
+                    m_mohLegs.TryRemove(a_ev["Unique-ID"] ?? "", out _);
                     goto default;
                 default:
                     var msg = ChannelEventToMsg(name, a_ev);

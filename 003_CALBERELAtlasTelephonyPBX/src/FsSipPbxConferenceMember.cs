@@ -428,6 +428,12 @@ public sealed class FsSipPbxConferenceMember : ConferenceMemberCall
                     memberStateFlags |= enumConferenceMemberStateFlags.Talking;
                     memberCaps |= enumConferenceMemberCaps.Talking;
                 }
+                // A member the switch made moderator (its role changed) is one from then on, as at its join.
+                if (!memberStateFlags.HasFlag(enumConferenceMemberStateFlags.Moderator) && a_member.property.flags.HasFlag(ConfMemberFlags.moderator))
+                {
+                    memberStateFlags |= enumConferenceMemberStateFlags.Moderator;
+                    this.OneWayMemberStateFlags |= enumConferenceMemberStateFlags.Moderator;
+                }
                 Log.Write(Log.FileInfo(), Log.Prio.High, "End update ConferenceMemberStateFlags");
                 Log.Write(Log.FileInfo(), Log.Prio.High, memberStateFlags.ToString());
 

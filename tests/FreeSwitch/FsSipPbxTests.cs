@@ -157,6 +157,15 @@ namespace Tests.FreeSwitch
             Assert.NotNull(Next(TelEventKind.ConferenceMemberState, moderator, e => !moderator.ConferenceMemberStateFlags.HasFlag(enumConferenceMemberStateFlags.Mute)));
             Assert.True(moderator.ConferenceMemberStateFlags.HasFlag(enumConferenceMemberStateFlags.Deaf));
 
+            // A member made moderator: the switch flags it, and so does its state.
+            DialIn(data, "+4930222");
+            var member = (FsSipPbxConferenceMember)room.ConferenceMembers[1];
+            Assert.NotNull(Next(TelEventKind.ConferenceMemberState, member, e => member.ConferenceMemberState == enumConferenceMemberStates.Connecting));
+            Assert.False(member.ConferenceMemberStateFlags.HasFlag(enumConferenceMemberStateFlags.Moderator));
+            member.ChangeRole("moderator", "role");
+            Assert.NotNull(Next(TelEventKind.ConferenceMemberState, member, e => member.ConferenceMemberStateFlags.HasFlag(enumConferenceMemberStateFlags.Moderator)));
+            Assert.True(m_server.Switch.Rooms[data.DBGuid.ToString()].Members.Single(m => member.ChannelUuid.Contains(m.Uuid)).Moderator);
+
             room.Lock("lock");
             Assert.NotNull(Next(TelEventKind.ConferenceRoomState, room, e => room.ConferenceRoomStateFlags.HasFlag(enumConferenceRoomStateFlags.Locked)));
             Assert.True(m_server.Switch.Rooms[data.DBGuid.ToString()].Locked);

@@ -1585,8 +1585,8 @@ namespace CALBEREL.Atlas.Telephony.PBX
                             var evtMbStop = a_event as CallLegMediaBugStopEventArgs;
                             if (evtMbStop.IsMusicOnHold)
                             {
-                                // Retrieved only when held: a conferenced call's partner has its music stopped in the room.
-                                if (a_event.LegInfo.Uuid == (IsInbound ? LegA : LegB) && evtMbStop.Function == "displace" && m_currentState == enumCallStates.CS_HELD)
+                                // Retrieved only when held and not transferred: a conferenced or transferred call's partner has its music stopped when moved on.
+                                if (a_event.LegInfo.Uuid == (IsInbound ? LegA : LegB) && evtMbStop.Function == "displace" && m_currentState == enumCallStates.CS_HELD && !m_transferred)
                                 {
                                     FireCallState(enumCallStates.CS_CONNECTED, enumMediaStates.MS_UNKNOWN);
                                     FmcLine.FireOnLineState();

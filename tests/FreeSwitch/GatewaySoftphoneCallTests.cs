@@ -188,6 +188,7 @@ namespace Tests.FreeSwitch
                 call.ConsultationTransfer(consult, "transfer");
                 Assert.True(GatewaySoftphoneTests.Until(() => rig.Server.Switch.FindChannel(Other)?.Partner == Other2), "partners not bridged");
                 Assert.False(rig.Server.Switch.FindChannel(Other2).Vars.ContainsKey("displace_target"), "music on hold stays");
+                Assert.False(GatewaySoftphoneTests.Until(() => consult.State != enumCallStates.CS_HELD, 1), "the music's stop retrieved the transferred call");
                 call.Drop("drop");
                 consult.Drop("drop2");
                 peer.AssertSucceeded(25);

@@ -409,6 +409,8 @@ namespace CALBEREL.Atlas.Telephony.PBX
                 }
 
                 this.FireOnCallState(callChange, callState, callFlags, transferModes);
+                if (callState == enumCallStates.CS_IDLE)
+                    base.FireOnCallIdle();
             }
             catch (Exception ex)
             {
@@ -1583,7 +1585,8 @@ namespace CALBEREL.Atlas.Telephony.PBX
                             var evtMbStop = a_event as CallLegMediaBugStopEventArgs;
                             if (evtMbStop.IsMusicOnHold)
                             {
-                                if (a_event.LegInfo.Uuid == (IsInbound ? LegA : LegB) && evtMbStop.Function == "displace")
+                                // Retrieved only when held and not transferred: a conferenced or transferred call's partner has its music stopped when moved on.
+                                if (a_event.LegInfo.Uuid == (IsInbound ? LegA : LegB) && evtMbStop.Function == "displace" && m_currentState == enumCallStates.CS_HELD && !m_transferred)
                                 {
                                     FireCallState(enumCallStates.CS_CONNECTED, enumMediaStates.MS_UNKNOWN);
                                     FmcLine.FireOnLineState();

@@ -134,19 +134,30 @@ namespace Tests.FreeSwitch
         }
 
         [Fact]
-        public void Offered_call_is_redirected_to_another_destination()
+        public void Offered_call_is_redirected_to_another_destination_and_a_call_declined_meanwhile_leaves_the_line()
         {
             using (var peer = Profile())
             using (var rig = new GatewayRig("gw1", peer.Port))
             {
+                var call = Offered(rig, out var line, out _, out _);
+                int port = (int)rig.Pbx.Properties["XccGwB2BuaLocalPort"].Value;
+
+                // A second offer while the first rings is declined (603): it goes idle and leaves the line.
+                using (new SippPeer("uac_call.xml", true, port, "+49301234100"))
+                    Assert.NotNull(rig.Next(e => e.Kind == TelEventKind.CallIdle && e.Call != call));
+                Assert.Equal(new[] { call }, line.SnapshotCalls);
+
                 // The switch's B2BUA profile gets 302 to the destination (sipp ACKs it); the caller's leg learns it; the call goes idle.
-                var call = Offered(rig, out _, out _, out _);
                 Assert.Throws<ArgumentNullException>(() => call.Redirect("+4930777", null));
                 call.Redirect("+4930777", "redirect");
                 Assert.NotNull(rig.Next(e => e.Kind == TelEventKind.CallState && e.CallState == enumCallStates.CS_DISCONNECTED));
                 Assert.True(GatewaySoftphoneTests.Until(() => call.State == enumCallStates.CS_IDLE), "not idle: " + call.State);
                 Assert.Equal("+4930777", rig.Server.Switch.FindChannel(Other).Vars["destination_number"]);
                 peer.AssertSucceeded(25);
+
+                // The next offer is taken.
+                using (new SippPeer("uac_call.xml", true, port, "+49301234100"))
+                    Call(line, enumCallStates.CS_OFFERED).Drop("drop");
             }
         }
 
@@ -173,9 +184,11 @@ namespace Tests.FreeSwitch
                 Assert.True(GatewaySoftphoneTests.Until(() => consult.State == enumCallStates.CS_HELD && call.State == enumCallStates.CS_CONNECTED), $"swap: {consult.State} {call.State}");
                 Assert.Contains("moh", rig.Server.Switch.FindChannel(Other2).Vars["displace_target"]);
 
-                // Consultation transfer: the two partners are connected with each other.
+                // Consultation transfer: the two partners are connected with each other, the held one without its music.
                 call.ConsultationTransfer(consult, "transfer");
                 Assert.True(GatewaySoftphoneTests.Until(() => rig.Server.Switch.FindChannel(Other)?.Partner == Other2), "partners not bridged");
+                Assert.False(rig.Server.Switch.FindChannel(Other2).Vars.ContainsKey("displace_target"), "music on hold stays");
+                Assert.False(GatewaySoftphoneTests.Until(() => consult.State != enumCallStates.CS_HELD, 1), "the music's stop retrieved the transferred call");
                 call.Drop("drop");
                 consult.Drop("drop2");
                 peer.AssertSucceeded(25);
@@ -209,6 +222,7 @@ namespace Tests.FreeSwitch
                 Assert.True(GatewaySoftphoneTests.Until(() => rig.Channels().Where(c => c.Conference == room.ToString()).Select(c => c.Uuid).OrderBy(u => u)
                     .SequenceEqual(new[] { Own2, Other, Other2 }.OrderBy(u => u))), "the softphone's leg and both partners in the room: " + string.Join(",", rig.Channels().Select(c => c.Uuid.Substring(34) + ":" + c.Conference)));
                 Assert.Null(rig.Server.Switch.FindChannel(Own));
+                Assert.DoesNotContain(rig.Channels(), c => c.Vars.ContainsKey("displace_target"));
                 Assert.Equal(enumCallStates.CS_CONFERENCED, consult.State);
                 consult.Drop("drop");
                 call.Drop("drop2");

@@ -22,7 +22,7 @@ namespace AtlasHost
             "commands: client <user> <password> [name] | delete <user> | clients | start <user> | stop <user>\n" +
             "  call <user> <destination> | init <user> [id] | preanswer <user> [id] | answer <user> [id]\n" +
             "  drop <user> [id] [busy|timeout|terminated] | redirect <user> <destination> [id] | transfer <user> <destination> [id]\n" +
-            "  update <user> [id] | candidate <user> <candidate> [id] | startserver | stopserver | quit   ([id] or . is the user's last call)";
+            "  update <user> [id] | candidate <user> <id|.> <candidate ...> | startserver | stopserver | quit   ([id] or . is the user's last call)";
 
         private static SipServer s_server;
         private static readonly ConcurrentDictionary<string, SipClient> s_clients = new ConcurrentDictionary<string, SipClient>();
@@ -149,7 +149,7 @@ namespace AtlasHost
                 case "redirect": Client(user).RedirectCall(print, CallId(user, w, 3), w[2]); break;
                 case "transfer": Client(user).TransferCall(print, CallId(user, w, 3), w[2]); break;
                 case "update": Client(user).UpdateMedia(print, CallId(user, w, 2), Sdp.Replace("40000", "40002")); break;
-                case "candidate": Client(user).AddCandidate(print, CallId(user, w, 3), w[2]); break;
+                case "candidate": Client(user).AddCandidate(print, CallId(user, w, 2), string.Join(" ", w, 3, w.Length - 3)); break;
                 case "startserver": StartServer(); break;
                 case "stopserver": s_server.Stop(a => Print("server", a)).Wait(); break;
                 default: Console.WriteLine($"unknown command {w[0]}; {Help}"); break;

@@ -105,7 +105,7 @@ namespace Tests.FreeSwitch
                 // Dropped: BYE (the partner answers 200), the client is told, the call goes idle.
                 call.Drop("drop");
                 Assert.NotNull(rig.Next(e => e.Kind == TelEventKind.CallIdle && e.Call == call));
-                Assert.Contains("request A_DROP_CALL", seen);
+                Assert.True(Until(() => seen.Contains("request A_DROP_CALL")));
                 Assert.Empty(line.SnapshotCalls);
             }
         }
@@ -141,7 +141,7 @@ namespace Tests.FreeSwitch
                     // The caller hangs up (BYE 3 s after its ACK): the call goes idle.
                     Assert.NotNull(rig.Next(e => e.Kind == TelEventKind.CallIdle && e.Call == call));
                     caller.AssertSucceeded();
-                    Assert.Contains("request " + SpAction.A_DROP_CALL, seen);
+                    Assert.True(Until(() => seen.Contains("request " + SpAction.A_DROP_CALL)));
                 }
             }
         }

@@ -40,10 +40,14 @@ namespace Tests.FreeSwitch
                 {
                     a_line.SetSoftphoneData(a_client, "response", data.Item3, "xml",
                         new OperationData(request.ID, sdp ? DataType.SDP : DataType.None, sdp ? ClientSdp : "", request.Action, a_client).Serialize(), "sp");
-                    // Its media flows once it answered an offered call or got the answer of its own call.
+                    // Its media flows a moment after it answered an offered call (the line's 183 with its SDP has gone out) or got
+                    // the answer of its own call.
                     if (request.Action == Action.A_SET_INITIAL_SDP || request.Action == Action.A_GET_ANSWERED_SDP)
+                    {
+                        System.Threading.Thread.Sleep(300);
                         a_line.SetSoftphoneData(a_client, "request", 0, "xml",
                             new OperationData(request.ID, DataType.None, "", Action.SetAsConnected, a_client).Serialize(), "sp");
+                    }
                 });
             };
             return seen;

@@ -67,9 +67,13 @@ namespace Tests.FreeSwitch
                 {
                     line.SetSoftphoneData(request.ClientGuid, "response", data.Item3, "xml",
                         new OperationData(request.ID, sdp ? DataType.SDP : DataType.None, sdp ? Sdp : "", request.Action, request.ClientGuid).Serialize(), "r");
+                    // Its media flows a moment after its answer (the line's 183 with its SDP has gone out).
                     if (request.Action == SpAction.A_GET_ANSWERED_SDP || request.Action == SpAction.A_SET_INITIAL_SDP)
+                    {
+                        Thread.Sleep(300);
                         line.SetSoftphoneData(request.ClientGuid, "request", 0, "xml",
                             new OperationData(request.ID, DataType.None, "", SpAction.SetAsConnected, request.ClientGuid).Serialize(), "c");
+                    }
                 });
             };
         }

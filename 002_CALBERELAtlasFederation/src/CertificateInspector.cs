@@ -61,7 +61,9 @@ namespace CALBEREL.Atlas.Federation
         /// The store's certificate joined with its private key. Windows' store links a certificate to its key container;
         /// Mono's X509Store hands certificates out without their keys, which it keeps in the machine key store
         /// (/usr/share/.mono/keypairs) under the certificate's thumbprint. A key joins only where that container exists
-        /// and holds the certificate's key pair; otherwise the certificate comes back as it was.
+        /// and holds the certificate's key pair; otherwise the certificate comes back as it was. The key joins as
+        /// <see cref="MinimalRsa"/>: Mono hands a joined key to its TLS library as DER, which refuses a key value padded
+        /// with a leading zero byte, as RSACryptoServiceProvider exports about one key in twenty-five.
         /// </summary>
         internal static X509Certificate2 WithMachineKey(X509Certificate2 a_certificate)
         {
@@ -83,12 +85,43 @@ namespace CALBEREL.Atlas.Federation
                         return a_certificate;
                     }
                 }
-                return a_certificate.CopyWithPrivateKey(key);
+                return a_certificate.CopyWithPrivateKey(new MinimalRsa(key));
             }
             catch (CryptographicException)
             {
                 return a_certificate;
             }
+        }
+
+        /// <summary>A key whose private values are exported without leading zero bytes.</summary>
+        private sealed class MinimalRsa : RSA
+        {
+            private readonly RSA m_key;
+
+            public MinimalRsa(RSA a_key)
+            {
+                m_key = a_key;
+                KeySizeValue = a_key.KeySize;
+            }
+
+            public override RSAParameters ExportParameters(bool a_includePrivateParameters)
+            {
+                RSAParameters parameters = m_key.ExportParameters(a_includePrivateParameters);
+                if (a_includePrivateParameters)
+                {
+                    parameters.D = Minimal(parameters.D);
+                    parameters.P = Minimal(parameters.P);
+                    parameters.Q = Minimal(parameters.Q);
+                    parameters.DP = Minimal(parameters.DP);
+                    parameters.DQ = Minimal(parameters.DQ);
+                    parameters.InverseQ = Minimal(parameters.InverseQ);
+                }
+                return parameters;
+            }
+
+            public override void ImportParameters(RSAParameters a_parameters) => m_key.ImportParameters(a_parameters);
+
+            private static byte[] Minimal(byte[] a_value) => a_value?.SkipWhile(a_byte => a_byte == 0).ToArray();
         }
 
         public (bool, ATResourceString) IsValid(X509Certificate2 a_certificate)

@@ -4,6 +4,7 @@ using Org.BouncyCastle.Asn1.X509;
 using Org.BouncyCastle.Crypto;
 using Org.BouncyCastle.Crypto.Generators;
 using Org.BouncyCastle.Crypto.Operators;
+using Org.BouncyCastle.Crypto.Parameters;
 using Org.BouncyCastle.Math;
 using Org.BouncyCastle.Pkcs;
 using Org.BouncyCastle.Security;
@@ -19,11 +20,21 @@ namespace Tests.Federation
     [Collection("Federation")]
     public class CertificateInspectorTests
     {
+        /// <summary>
+        /// A key whose private exponent exports with a leading zero byte (as about one key in a hundred does), so that each test
+        /// of a stored certificate takes the key join that Mono's TLS library used to refuse for such keys.
+        /// </summary>
         private static readonly Lazy<AsymmetricCipherKeyPair> s_pair = new Lazy<AsymmetricCipherKeyPair>(() =>
         {
             var keys = new RsaKeyPairGenerator();
             keys.Init(new KeyGenerationParameters(new SecureRandom(), 1024));
-            return keys.GenerateKeyPair();
+            AsymmetricCipherKeyPair pair;
+            do
+            {
+                pair = keys.GenerateKeyPair();
+            }
+            while (((RsaPrivateCrtKeyParameters)pair.Private).Exponent.BitLength > 1015);
+            return pair;
         });
 
         internal const string ServerAuth = "1.3.6.1.5.5.7.3.1", ClientAuth = "1.3.6.1.5.5.7.3.2";

@@ -197,12 +197,13 @@ namespace CALBEREL.Atlas.Telephony.PBX
         /// <summary>The state the pbx last gave all its lines (a line opened later takes its part too).</summary>
         internal enumLineStates LineStateOfPbx { get; private set; }
 
-        /// <summary>Sets the state of every line.</summary>
+        /// <summary>Sets the state of every open line (a line not yet opened takes it when it opens).</summary>
         protected void FireOnLineState(enumLineStates a_state, object a_reason = null)
         {
             LineStateOfPbx = a_state;
             foreach (var line in Lines.Snapshot)
-                line.FireOnLineStateFromPbx(a_state);
+                if (line.SimpleState != Line.LineState.Closed)
+                    line.FireOnLineStateFromPbx(a_state);
         }
 
         public static void RegisterComCat(Guid a_clsid, Guid a_category)

@@ -206,8 +206,9 @@ namespace CALBEREL.Atlas.Telephony.PBX.Broadsoft
                     else if (a_line.Pbx?.Connection.Pbx.Item3?.Key == key)
                     {
                         authentication = new BSAuthentication(userId, a_line.Pbx?.Connection.Pbx.Item3?.Password);
-                        raiseFailed = () =>RaiseUserAuthenticationChanged(authentication.Authentication, false, null,
-                            a_line.LineGuid);
+                        if (!authentication.IsPasswordValid)
+                            raiseFailed = () =>RaiseUserAuthenticationChanged(authentication.Authentication, false, null,
+                                a_line.LineGuid);
                         Trace.TRACE_Information(()=>$"Created with pbx-password: {authentication}");
                     }
                     else

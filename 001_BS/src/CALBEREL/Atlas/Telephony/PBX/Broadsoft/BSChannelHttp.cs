@@ -42,11 +42,15 @@ namespace CALBEREL.Atlas.Telephony.PBX.Broadsoft
                 this.m_disposed = true;
                 // m_disposed is already set at this point, so a_checkDisposed must be false or the
                 // disconnect would return at once. Wait(50) bounds how long Dispose blocks; a
-                // disconnect that takes longer keeps running after the lock and ack handler are
-                // disposed.
-                this.DisconnectAsync(a_checkDisposed: false).Wait(50);
-                this.m_lockConnect.SafeDispose();
-                this.m_httpClientAck.SafeDispose();
+                // disconnect that takes longer keeps running, and the lock and ack handler are
+                // disposed once it ends.
+                var disconnect = this.DisconnectAsync(a_checkDisposed: false);
+                disconnect.Wait(50);
+                disconnect.ContinueWith(_ =>
+                {
+                    this.m_lockConnect.SafeDispose();
+                    this.m_httpClientAck.SafeDispose();
+                }, TaskScheduler.Default);
             }
         }
 
@@ -128,8 +132,8 @@ namespace CALBEREL.Atlas.Telephony.PBX.Broadsoft
 
                     this.Trace.TRACE_Verbose(() => $"CHN-OUT POST {this.m_httpClient.BaseAddress}{uri} pending: {xml}");
 
-                    // A non-success status only traces and leaves the state at Connecting, with no
-                    // receive task started.
+                    // A non-success status traces and sets the state to Failed, with no receive
+                    // task started.
                     var response = await task.ConfigureAwait(false);
                     this.m_response = response;
                     if (this.m_response.StatusCode.IsSuccess())
@@ -146,6 +150,7 @@ namespace CALBEREL.Atlas.Telephony.PBX.Broadsoft
                     else
                     {
                         this.Trace.TRACE_Error(() => $"Connect failed: status={this.m_response.StatusCode}, reason={this.m_response.ReasonPhrase}");
+                        this.SetState(BSConnectionState.Failed);
                     }
                 }
             }

@@ -213,7 +213,7 @@ namespace CALBEREL.Atlas.Telephony.PBX.Broadsoft
             catch(Exception e)
             {
                 a_operation.TrySetError(e.Message);
-                Trace.TRACE_Error(() => $"Operation {a_operation.ToString(true, m_httpClient.BaseAddress)} failed while initializing HttpClient for {Authentication}: {e}");
+                Trace.TRACE_Error(() => $"Operation {a_operation.ToString(true, m_httpClient?.BaseAddress)} failed while initializing HttpClient for {Authentication}: {e}");
                 return false;
             }
 

@@ -425,8 +425,8 @@ namespace CALBEREL.Atlas.Telephony.PBX.Broadsoft
                 {
                     if (!await this.SendHeartbeatAsync().ConfigureAwait(false))
                     {
-                        // The counter is never reset after a success, so it counts all failures
-                        // over the loop's life. The fourth failure terminates the channel.
+                        // The counter is reset after a success, so the fourth failure in a row
+                        // terminates the channel.
                         if (failed++ < 3)
                         {
                             this.Trace.TRACE_Warning(() => $"Failed retry={failed}");
@@ -440,6 +440,7 @@ namespace CALBEREL.Atlas.Telephony.PBX.Broadsoft
                         break;
                     }
 
+                    failed = 0;
                     await Task.WhenAny(Task.Delay(cycle), taskReceiveEvents).ConfigureAwait(false);
                 }
             }
@@ -485,7 +486,7 @@ namespace CALBEREL.Atlas.Telephony.PBX.Broadsoft
                     if (expires == null)
                     {
                         // A failed update is retried after KeepAliveFailedRetry and not the full
-                        // cycle. As with the heartbeat, the fourth failure in total terminates the
+                        // cycle. As with the heartbeat, the fourth failure in a row terminates the
                         // channel.
                         if (failed++ < 3)
                         {
@@ -500,6 +501,7 @@ namespace CALBEREL.Atlas.Telephony.PBX.Broadsoft
 
                     // The cycle follows the expiry the server returned, so a shortened lifetime
                     // also shortens the renewal interval.
+                    failed = 0;
                     cycle = TimeSpan.FromSeconds(expires.Value.TotalSeconds * 0.5);
                     this.Trace.TRACE_Information(() => $"Continue with cycle-time {cycle.TotalSeconds} s");
                 }

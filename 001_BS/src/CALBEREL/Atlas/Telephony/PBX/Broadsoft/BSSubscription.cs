@@ -181,7 +181,7 @@ namespace CALBEREL.Atlas.Telephony.PBX.Broadsoft
             {
                 if (setDisconnected)
                 {
-                    SetState(BSConnectionState.Disconnected);
+                    SetState(BSConnectionState.Disconnected, BSConnectionState.Connecting, BSConnectionState.Connected);
                     Root.Connection.RemoveSubscription(this);
                 }
             }
@@ -529,8 +529,8 @@ namespace CALBEREL.Atlas.Telephony.PBX.Broadsoft
                     {
                         failed += 1;
                         // The first three failures each retry after KeepAliveFailedRetry (30 s).
-                        // The fourth failure marks the subscription Failed, but only if it is
-                        // still Connected.
+                        // The fourth failure in a row marks the subscription Failed, but only if
+                        // it is still Connected.
                         if (failed <= 3)
                         {
                             Trace.TRACE_Warning(() => $"{this} failed retry={failed}");
@@ -545,6 +545,7 @@ namespace CALBEREL.Atlas.Telephony.PBX.Broadsoft
                     {
                         // The next cycle comes from the lifetime the server granted, not from the
                         // requested one.
+                        failed = 0;
                         cycle = TimeSpan.FromSeconds(expires.Value.TotalSeconds * 0.5);
                         Trace.TRACE_Information(() => $"{this} continue with cycle-time {cycle.TotalSeconds} s");
                     }

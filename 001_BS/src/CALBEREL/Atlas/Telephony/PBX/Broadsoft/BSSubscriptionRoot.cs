@@ -27,6 +27,7 @@ namespace CALBEREL.Atlas.Telephony.PBX.Broadsoft
         volatile Object m_state = BSConnectionState.Disconnected;
         volatile bool m_enableQueueWhenConnected = true;
         readonly Object m_lockQueueWhenConnected = new Object();
+        readonly Object m_lockRefreshState = new Object();
 
         public BSSubscriptionRoot(BSConnection a_connection, ITelTrace a_trace = null)
         {
@@ -137,6 +138,13 @@ namespace CALBEREL.Atlas.Telephony.PBX.Broadsoft
         }
 
         void RefreshState()
+        {
+            // Refreshes run one at a time, so the snapshot and the state it sets stay together.
+            lock (m_lockRefreshState)
+                RefreshStateCore();
+        }
+
+        void RefreshStateCore()
         {
             var states = m_subscriptions.Values.Where(x => x != null).Select(x => x.State).ToList();
             if (states.Count == 0)

@@ -75,15 +75,16 @@ namespace CALBEREL.Atlas.Telephony.PBX.Broadsoft
         void btOK_Click(object sender, EventArgs e)
         {
             if (!m_initialized) return;
-            // Fields are written in order. If a port is empty or not a number, Convert throws, the
-            // earlier fields keep their new values, the later ones are left unchanged, and the
-            // error is only traced.
+            // Ports are converted before any field is written. If a port is empty or not a number,
+            // Convert throws, nothing is saved, the error is shown and the dialog stays open.
             try
             {
+                var port = System.Convert.ToInt32(txtPort.Text);
+                var proxyPort = System.Convert.ToInt32(txtProxyPort.Text);
                 // If nothing is selected, unboxing null throws and nothing is saved.
                 m_config.ConnectionType = (BSConnectionType)cbConnectionType.SelectedItem;
                 m_config.ConnectionHost = txtHost.Text;
-                m_config.ConnectionPort = System.Convert.ToInt32(txtPort.Text);
+                m_config.ConnectionPort = port;
                 m_config.AuthName = txtAuthName.Text;
                 m_config.AuthPwd = txtAuthPwd.Text;
                 m_config.UriPrefix = txtUriPrefix.Text;
@@ -93,7 +94,7 @@ namespace CALBEREL.Atlas.Telephony.PBX.Broadsoft
                 m_config.ProxyEnabled = ckProxyEnabled.Checked;
                 // Proxy values are saved even when the proxy is disabled.
                 m_config.ProxyHost = txtProxyHost.Text;
-                m_config.ProxyPort = System.Convert.ToInt32(txtProxyPort.Text);
+                m_config.ProxyPort = proxyPort;
                 m_config.ProxyUserName = txtProxyUserName.Text;
                 m_config.ProxyUserPwd = txtProxyUserPwd.Text;
 
@@ -105,6 +106,8 @@ namespace CALBEREL.Atlas.Telephony.PBX.Broadsoft
             catch (Exception ex)
             {
                 Trace.TRACE_Error(ex);
+                MessageBox.Show(this, ex.Message, Text, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                DialogResult = DialogResult.None;
             }
         }
 

@@ -89,7 +89,7 @@ namespace CALBEREL.Atlas.Telephony.PBX.Broadsoft
             return m_serializerNamespaces.GetOrAdd(a_type, t =>
             {
                 var xra = t.GetCustomAttribute<XmlRootAttribute>();
-                if (xra == null)
+                if (xra == null || xra.Namespace == null)
                 {
                     return m_nsUnknown;
                 }

@@ -361,6 +361,7 @@ namespace CALBEREL.Atlas.Federation.Chat
             {
                 m_sessionManagerSip.SessionOpenedOrOpenFailed(IMChatSession.FormatSessionId(XPhoneSessionId));
                 m_inviteInProgress = false;
+                SendEnqueuedRequests();
             }
         }
 
@@ -434,6 +435,11 @@ namespace CALBEREL.Atlas.Federation.Chat
                                 // reused, so the MESSAGE result settles it.
                                 m_queuedRequests.Insert(0, new QueuedMessageRequest(a_message, a_tcs));
                             }
+                        }
+                        else
+                        {
+                            a_tcs.SetResultSafe(new IMSendMessageInfo(a_message.MessageId, IMMessageState.Success, IMSendMessageProtocol.Sip,
+                                a_answeredResponse.StatusCode, a_answeredResponse.ReasonPhrase));
                         }
                     }
                     else if (a_answeredResponse.StatusCode == 480)
@@ -660,7 +666,7 @@ namespace CALBEREL.Atlas.Federation.Chat
             sipRequest.Header.CSeq = m_sipDialogue.CSeq++;
             sipRequest.Header.CSeqMethod = SIPMethodsEnum.MESSAGE;
             sipRequest.Header.MaxForwards = 70;
-            sipRequest.Header.ContentLength = a_message.Length;
+            sipRequest.Header.ContentLength = Encoding.UTF8.GetByteCount(a_message);
             sipRequest.Header.ContentType = "text/plain";
 
             sipRequest.Body = a_message;

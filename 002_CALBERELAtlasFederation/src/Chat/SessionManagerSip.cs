@@ -396,6 +396,8 @@ namespace CALBEREL.Atlas.Federation.Chat
                                                                // DateTime.MinValue marks a SIP session not yet
                                                                // bound to an XPhone chat session, as with an INVITE
                                                                // that carried no embedded message.
+                                                               lock (a_sipSession)
+                                                               {
                                                                if (a_sipSession.XPhoneSessionId == DateTime.MinValue)
                                                                {
                                                                     CreateXPhoneChatSession(fromUri, toUri, a_sipRequest.Body, a_sipSession);
@@ -404,6 +406,7 @@ namespace CALBEREL.Atlas.Federation.Chat
                                                                {
                                                                    m_sessionManager.SendMessageToXPhoneUser(fromUri, a_sipSession.XPhoneSessionId, a_sipRequest.Body);
                                                                 }
+                                                               }
 
                                                                 return a_sipSession;
                                                            });
@@ -720,7 +723,7 @@ namespace CALBEREL.Atlas.Federation.Chat
             {
                 var allTasks = a_closingTasks.ToArray();
                 // Waits up to two minutes in total for all BYEs.
-                Task.WaitAll(allTasks, TimeSpan.FromMinutes(2));
+                if (!Task.WaitAll(allTasks, TimeSpan.FromMinutes(2))) return false;
                 // Success means every task reported true. An empty list counts as success.
                 return a_closingTasks.Count(t => t.Result != true) <= 0;
             }
@@ -820,8 +823,8 @@ namespace CALBEREL.Atlas.Federation.Chat
 
         private void RemoveTimedOut(List<DateTime> a_sessionIds)
         {
-            m_sessionsInOpening.Where(a_idToAddedTime => a_idToAddedTime.Value.AddSeconds(10) > DateTime.Now 
-                                                   && a_sessionIds.Any(s => s == a_idToAddedTime.Value))
+            m_sessionsInOpening.Where(a_idToAddedTime => a_idToAddedTime.Value.AddSeconds(10) <= DateTime.Now 
+                                                   && a_sessionIds.Any(s => IMChatSession.FormatSessionId(s) == a_idToAddedTime.Key))
                                .ForEach(a_idToAddedTime =>
                                {
                                    m_sessionsInOpening.TryRemove(a_idToAddedTime.Key, out var session);
@@ -830,7 +833,7 @@ namespace CALBEREL.Atlas.Federation.Chat
 
         private bool HasOpeningDialogs(List<DateTime> a_sessionIds)
         {
-            var count = m_sessionsInOpening.Count(x => a_sessionIds.Any(s => s == x.Value));
+            var count = m_sessionsInOpening.Count(x => a_sessionIds.Any(s => IMChatSession.FormatSessionId(s) == x.Key));
             var result = count > 0;
             Log.Chat.TRACE($"SipDialogs in opening state count: '{count}' HasOpeningDialogs: '{result}'");
             return result;

@@ -95,7 +95,7 @@ namespace CALBEREL.Atlas.Federation
       {
          // All Lines not beginning with # are theoretically configurations
          //203.0.113.10	host.example
-         var regex = new Regex(@"(?<ip>[0-9.]+?)\s+?(?<domain>\S+)");
+         var regex = new Regex(@"^\s*(?<ip>[0-9.]+?)\s+?(?<domain>\S+)");
 
          // Entries are gathered into a fresh dictionary and swapped in whole under the write lock,
          // so readers see either the old set or the new one and never a half-parsed file.

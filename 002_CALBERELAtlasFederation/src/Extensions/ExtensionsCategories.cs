@@ -95,19 +95,19 @@ namespace CALBEREL.Atlas.Federation.Extensions
             }
             if (a_category.Name == "contactCard")
             {
-                return a_category.ContactCard != null;
+                return a_category.ContactCard == null;
             }
             if (a_category.Name == "calendarData")
             {
-                return a_category.CalendarData != null;
+                return a_category.CalendarData == null;
             }
             if (a_category.Name == "note")
             {
-                return a_category.Note != null;
+                return a_category.Note == null;
             }
             if (a_category.Name == "services")
             {
-                return a_category.Services?.Service?.Capabilities != null;
+                return a_category.Services?.Service?.Capabilities == null;
             }
             // Categories with any other name count as empty, so UpdateTo never copies them.
             return true;

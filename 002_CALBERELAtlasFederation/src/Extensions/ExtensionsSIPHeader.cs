@@ -277,10 +277,16 @@ namespace CALBEREL.Atlas.Federation.Extensions
 
             if (l_index < 0) return false;
 
-            // Everything after ms-body= is taken as Base64; invalid Base64 throws a
-            // FormatException to the caller.
+            // Everything after ms-body= is taken as Base64; invalid Base64 returns false.
             string l_messageEncoded = l_textFormat.Substring(l_index + "ms-body=".Length)?.Trim();
-            a_message = Encoding.UTF8.GetString(Convert.FromBase64String(l_messageEncoded));
+            try
+            {
+                a_message = Encoding.UTF8.GetString(Convert.FromBase64String(l_messageEncoded));
+            }
+            catch (FormatException)
+            {
+                return false;
+            }
             return true;
         }
 

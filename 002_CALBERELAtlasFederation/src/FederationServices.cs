@@ -420,10 +420,9 @@ namespace CALBEREL.Atlas.Federation
 		{
 			try
 			{
-				// Guards against a second start. The flag is set only after a successful
-				// activation, so when federation is deactivated the function returns early without
-				// setting it, and the event handlers added above would be added a second time on a
-				// later call.
+				// Guards against a second start. The flag is set as soon as the event handlers
+				// below are added, so a later call never adds them a second time, even when
+				// federation is deactivated and the function returns early.
 				if (m_isStarted)
 				{
 					return;
@@ -437,13 +436,14 @@ namespace CALBEREL.Atlas.Federation
 				FederationLicenseManager.OnUserLicenseChanged += FederationLicenseManager_OnUserLicenseChanged;
 				UserManagerEvents.Instance.OnUserXmppAddressChanged += UserManagerEvents_OnUserXmppAddressChanged;
 				UserServiceRegistrar.Instance.AttachUserServiceProxy();
+				m_isStarted = true;
 
 				CFGFederationSettings settings = FederationSettingsManager.Instance.Load();
 				Log.Common.TRACE(() => "FederationSettings from database:" + settings.GetLogMessage());
 				if (!settings.IsFederationActive())
 				{
 					// Stop is still sent when federation is off, so the state machine ends up in a
-					// defined stopped state even though the module does not count as started.
+					// defined stopped state.
 					Stop();
 					Log.Common.TRACE(() => "Exit init because Federation is deactivated");
 					return;

@@ -201,6 +201,7 @@ namespace CALBEREL.Atlas.Federation
     private void CheckForTimeouts()
     {
       KeyValuePair<DateTime, List<TimeoutEntry>> item;
+      bool due;
 
       do
       {
@@ -213,11 +214,12 @@ namespace CALBEREL.Atlas.Federation
 
           // Removing the slot under the lock lets its entries be completed outside it, so new
           // timeouts can be added meanwhile.
-          if (item.Key < DateTime.UtcNow)
+          due = item.Key < DateTime.UtcNow;
+          if (due)
             m_timeoutEntries.Remove(item.Key);
         }
 
-        if (item.Key < DateTime.UtcNow)
+        if (due)
         {
           foreach (TimeoutEntry timeoutEntry in item.Value)
           {

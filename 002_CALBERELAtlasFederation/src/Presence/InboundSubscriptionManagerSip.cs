@@ -521,10 +521,10 @@ namespace CALBEREL.Atlas.Federation.Presence
                     else              // dupplicate subscribe
                     {
                         // The losing instance was registered with m_inboundSubscriptionsManager,
-                        // so it is stopped there. Removing it by call id does not remove the
-                        // existing entry here only because RemoveSubscription looks up the call
-                        // id; see AddSubscriptionToContainersSync.
-                        this.RemoveSubscription(subscription);
+                        // so it is stopped there. It was never added to the local maps, which
+                        // hold the existing entry under the same call id, so they stay as they
+                        // are; see AddSubscriptionToContainersSync.
+                        m_inboundSubscriptionsManager.StopSubscription(subscription);
                         // The same call id with the same CSeq is treated as a retransmission and
                         // gets 200 OK again. A different CSeq on a new dialog with a known call id
                         // is refused.

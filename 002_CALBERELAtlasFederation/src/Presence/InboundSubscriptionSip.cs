@@ -323,7 +323,7 @@ namespace CALBEREL.Atlas.Federation.Presence
                     response.Header.SetMsPiggybackCseq(m_cseq);
                     response.Header.AddSupportedMsPiggybackFirstNotify();
                     response.Body = GetNotifyBody(sipEvent, true);
-                    response.Header.ContentLength = response.Body.Length;
+                    response.Header.ContentLength = Encoding.UTF8.GetByteCount(response.Body);
                     response.Header.Event = SubscriptionEventPackage.ToString();
                     if (AcceptEnhancedPresence())
                     {
@@ -418,13 +418,17 @@ namespace CALBEREL.Atlas.Federation.Presence
 
         /// <summary>
         /// The queue lock is held so the read and enqueue happen as one step with respect to the
-        /// drain task; the Monitor is reentrant, so AddEvent can lock it again.
+        /// drain task; the Monitor is reentrant, so AddEvent can lock it again. The dialog lock is
+        /// taken first, in the same order as SendSubscribeOkResponse.
         /// </summary>
         private void TriggerNotifyActualPresenceState()
         {
-            lock (m_queuedEvents)
+            lock (m_dialogStateLock)
             {
-                AddEvent(GetActualPresenceState());
+                lock (m_queuedEvents)
+                {
+                    AddEvent(GetActualPresenceState());
+                }
             }
         }
 
@@ -531,6 +535,10 @@ namespace CALBEREL.Atlas.Federation.Presence
             catch (Exception exc)
             {
                 Log.Presence.ERROR(() => string.Format("Exception in SendNotifyForTerminate\r\nException: {0}", exc));
+                if (!m_terminateDone.Task.IsCompleted)
+                {
+                    Terminate_Done(null, false);
+                }
                 return false;
             }
         }
@@ -594,7 +602,7 @@ namespace CALBEREL.Atlas.Federation.Presence
                 notifyRequest.Header.SubscriptionState = string.Format("active;expires={0}", (DateTime.UtcNow - m_lastSubscribe).TotalSeconds);
                 notifyRequest.Header.Vias.PushViaHeader(new SIPViaHeader(localEndpoint, CallProperties.CreateBranchId()));
                 notifyRequest.Body = GetNotifyBody(a_presence);
-                notifyRequest.Header.ContentLength = notifyRequest.Body.Length;
+                notifyRequest.Header.ContentLength = Encoding.UTF8.GetByteCount(notifyRequest.Body);
                 if (AcceptEnhancedPresence())
                 {
                     notifyRequest.Header.ContentType = "application/msrtc-event-categories+xml";

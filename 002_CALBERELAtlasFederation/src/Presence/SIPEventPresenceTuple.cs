@@ -116,10 +116,10 @@ namespace CALBEREL.Atlas.Federation.Presence
             // More accurate status determination
             result.Status = GetStatusGuidByActivity(result.BasicStatus, a_tupleElement.Element(pidf + "status"));
             // Priority and avatar are read only when a contact element exists. The priority
-            // attribute goes through decimal.Parse with the current culture and throws on a
+            // attribute goes through decimal.Parse with the invariant culture and throws on a
             // malformed value.
             result.ContactURI = a_tupleElement.Element(pidf + "contact") != null ? SIPURI.ParseSIPURI( a_tupleElement.Element(pidf + "contact").Value ) : null;
-            result.ContactPriority = ( result.ContactURI != null && a_tupleElement.Element(pidf + "contact").Attribute("priority") != null ) ? decimal.Parse(a_tupleElement.Element(pidf + "contact").Attribute("priority").Value) : decimal.Zero;
+            result.ContactPriority = ( result.ContactURI != null && a_tupleElement.Element(pidf + "contact").Attribute("priority") != null ) ? decimal.Parse(a_tupleElement.Element(pidf + "contact").Attribute("priority").Value, System.Globalization.CultureInfo.InvariantCulture) : decimal.Zero;
             result.AvatarURL = ( result.ContactURI != null && a_tupleElement.Element(pidf + "contact").Attribute("avatarurl") != null ) ? a_tupleElement.Element(pidf + "contact").Attribute("avatarurl").Value : null;
             return result;
         }

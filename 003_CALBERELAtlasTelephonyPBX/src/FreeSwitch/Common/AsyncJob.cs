@@ -183,9 +183,24 @@ namespace CALBEREL.Atlas.Telephony.PBX.FreeSwitch.Common
 		{
 			lock (m_syncRoot)
 			{
-				// Clears all jobs without invoking callbacks and without disposing timers, so
-				// awaiting tasks never complete.
-				m_jobs.Clear();
+				// Clears all jobs, disposing their timers and invoking each callback with a
+				// failed result, so awaiting tasks complete.
+				foreach (var key in m_jobs.Keys)
+				{
+					Tuple<Timer, Action<AsyncJobResultEventArgs>> tmp;
+					if (m_jobs.TryRemove(key, out tmp))
+					{
+						tmp.Item1.Dispose();
+						if (tmp.Item2 != null)
+						{
+							var jobId = key;
+							Task.Run(() =>
+							{
+								tmp.Item2(new AsyncJobResultEventArgs(jobId, false, "Reset!"));
+							});
+						}
+					}
+				}
 			}
 		}
 	}

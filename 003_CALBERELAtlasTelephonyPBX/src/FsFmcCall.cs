@@ -982,6 +982,16 @@ namespace CALBEREL.Atlas.Telephony.PBX
                                 SetCallStateConnected();
                             }
 
+                            // After the other leg hung up in AB_CONNECTED, the new other leg is
+                            // taken over from this update on OwnLeg.
+                            if (m_state == FmcCallState.AB_CONNECTED && !CallFlags.HasFlag(enumFsFmcCallFlags.Handover)
+                                && m_otherLegHangup && OwnLeg == legUpdateEvent.LegInfo.Uuid && legUpdateEvent.LegInfoOther != null)
+                            {
+                                OtherLeg = legUpdateEvent.LegInfoOther.Uuid;
+                                m_otherLegHangup = false;
+                                FmcLine.XccPbx.XccSession.AddCall(new CallIds(OtherLeg, null, Guid), OnCallEvent);
+                            }
+
                             if (legUpdateEvent.IgnoreNumberUpdate)
                             {
                                 Log.Write(Log.FileInfo("OnCallEvent", 887), Log.Prio.Debug, "Ignore number update!");

@@ -1898,9 +1898,8 @@ namespace CALBEREL.Atlas.Telephony.PBX
                     {
                         string lang = FreeSwitchXmlLib.ConferenceHelper.FsXmlLibConference.LanguageToString(a_event.ConferenceData.language);
                         // The dial-in number for the room's language is used first, then the first
-                        // non-empty number. FirstOrDefault returns null when no member matches,
-                        // and .DialInNumber on that null throws, so the exception handler ends
-                        // setup.
+                        // non-empty number. FirstOrDefault returns a tuple of nulls when no member
+                        // matches, and the number is then taken as empty.
                         prefLang = members.FirstOrDefault(x => lang == x.DialInLanguage).DialInNumber;
                         if (string.IsNullOrEmpty(prefLang))
                         {

@@ -170,6 +170,7 @@ namespace CALBEREL.Atlas.Telephony.PBX
                 this.m_plainFmcNumber = null;
                 OneNumber = "";
                 DisplayName = "";
+                string previousRedirectionId = RedirectionId;
                 RedirectionId = "";
                 this.m_tag = evtNum.FmcData.FmcUser.tag;
                 this.SoftphoneSelectedAck = evtNum.FmcData.FmcUser.isSoftphoneEnabled;
@@ -201,8 +202,10 @@ namespace CALBEREL.Atlas.Telephony.PBX
                   // skipped.
                   if (this.SoftphoneSelectedAck && !string.IsNullOrEmpty((string) ((Pbx) this.GatewayPbx).Properties["XccTestCallNumbers"].Value))
                     this.m_extended.Add("TestCallNumbers", (string) ((Pbx) this.GatewayPbx).Properties["XccTestCallNumbers"].Value);
-                  if (!string.IsNullOrEmpty(RedirectionId) && RedirectionId != evtNum.FmcData.FmcUser.redirectingId)
-                    this.XccPbx.XccSession.DeleteLine(this.GatewayPbx.SipProfileName + ";" + RedirectionId);
+                  // An id that is also one of the line's own addresses stays registered for the line.
+                  if (!string.IsNullOrEmpty(previousRedirectionId) && previousRedirectionId != evtNum.FmcData.FmcUser.redirectingId
+                      && previousRedirectionId != LineAddress && previousRedirectionId != LineAddressE164)
+                    this.XccPbx.XccSession.DeleteLine(this.GatewayPbx.SipProfileName + ";" + previousRedirectionId);
                   RedirectionId = evtNum.FmcData.FmcUser.redirectingId;
                   // The redirecting ID is registered as an extra line key, in the form
                   // "profile;id", routed to this same handler.

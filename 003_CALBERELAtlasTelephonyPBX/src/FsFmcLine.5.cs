@@ -590,6 +590,10 @@ namespace CALBEREL.Atlas.Telephony.PBX
         {
             CnoServiceClass csvClass = GatewayPbx.GwCnoServiceClass;
             string n4 = this.LineAddressExt;                                            //EXTENSION
+            if (n4 == null) {
+                OwnNumbers = new string[0];
+                return;
+            }
             string n3 = (csvClass.HomeNumber ?? string.Empty) + n4;                     //HOME     EXTENSION
             string n2 = (csvClass.AreaCode ?? string.Empty) + n3;                       //AREA HOME EXTENSION
             string n1 = (csvClass.CountryCode ?? string.Empty) + n2;                    //COUNTRY AREA HOME EXTENSION

@@ -119,7 +119,7 @@ namespace CALBEREL.Atlas.Telephony.PBX
               {
                 diversionHeader = diversionHeader.TrimStart().Substring(
                                                                         diversionPrefixLen,
-                                                                        diversionHeader.Length - diversionPrefixLen
+                                                                        diversionHeader.TrimStart().Length - diversionPrefixLen
                                                                        );
                 string divertingNumber, divertingName;
                 if (this.GatewayPbx.TryGetInternalDiversionNumber(diversionHeader, out divertingNumber, out divertingName))

@@ -99,6 +99,17 @@ namespace CALBEREL.Atlas.Telephony.PBX
             catch (Exception ex)
             {
                 Log.Write(TraceLevel.Error, "{0}.Stop exception:{1}", ToString(), ex.Message);
+                if (done && m_stopping)
+                {
+                    try
+                    {
+                        CompleteStoppingPbx();
+                    }
+                    catch (Exception ex2)
+                    {
+                        Log.Write(ex2);
+                    }
+                }
             }
             finally
             {
@@ -536,8 +547,9 @@ namespace CALBEREL.Atlas.Telephony.PBX
                             case (int)FsPbx.ConfigCommandType.FmcGetConfig:
                                 a_allowed = State.HasFlag(Pbx.PbxState.Available);
                                 // Snapshots every property before the edit, to compare against
-                                // later. Add throws on a duplicate name, so a second FmcGetConfig
-                                // without an FmcSetConfig between them fails.
+                                // later. A second FmcGetConfig without an FmcSetConfig between
+                                // them replaces the earlier snapshot.
+                                m_propsBeforeChange.Clear();
                                 for (int i = 0; i < Properties.Count; i++)
                                 {
                                     m_propsBeforeChange.Add(Properties[i].Name, Properties[i].Value.ToString());

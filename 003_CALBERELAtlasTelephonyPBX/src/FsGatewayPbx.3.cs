@@ -126,7 +126,7 @@ namespace CALBEREL.Atlas.Telephony.PBX
                     GatewayConfigEventArgs l_ev = a_ev as GatewayConfigEventArgs;
 
                     // Initial transition to InService after we received a GatewayConfigEventArgs for the gateway
-                    if (ConfigWrittenCompleted == false && l_ev.Type == enumConfigurationType.Gateway)
+                    if (ConfigWrittenCompleted == false && l_ev.Type == enumConfigurationType.Gateway && l_ev.Success)
                     {
                         Log.Write(Log.FileInfo(), Log.iPrio.LOG_NOTICE, "setting gateway " + l_ev.Name + " in service");                            
                         this.SetInService(true);

@@ -1431,7 +1431,7 @@ namespace CALBEREL.Atlas.Telephony.PBX
                     @break = "never",
                     action = new dialplanContextExtensionConditionAction[]
                     {
-                        new dialplanContextExtensionConditionAction() { application="set", data=$"apiresult=${{uuid_record ${{uuid}} start '${{sip_h_X-calberel-recordPath}}/{SipProfileName}_${{caller_id_number}}_testcall.wav'"}
+                        new dialplanContextExtensionConditionAction() { application="set", data=$"apiresult=${{uuid_record ${{uuid}} start '${{sip_h_X-calberel-recordPath}}/{SipProfileName}_${{caller_id_number}}_testcall.wav'}}"}
                      }
                 };
 

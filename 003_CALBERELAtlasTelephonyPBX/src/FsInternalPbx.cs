@@ -217,9 +217,8 @@ namespace CALBEREL.Atlas.Telephony.PBX
 
                 using (TimedLock.Lock(m_internalSync))
                 {
-                    // The handler is attached once for the life of this object. InternalStop
-                    // detaches it, but the flag is never cleared, so after a stop, node-status
-                    // events no longer trigger restarts.
+                    // The handler is attached here if it is not attached yet. InternalStop
+                    // detaches it and clears the flag, so the next start attaches it again.
                     if(!m_onLegControlEventInitialized)
                     {
                         XccSession.LegControlEvent += OnLegControlEvent;
@@ -285,6 +284,7 @@ namespace CALBEREL.Atlas.Telephony.PBX
                     // for the teardown. Its result is not added to the gateway stop task.
                     if (m_nextJob == NextJob.Stopping)
                     {
+                        m_nextJob = NextJob.Unknown;
                         Task.Run(() => { InternalStop(); }).ConfigureAwait(false);
                     }
                 }
@@ -405,6 +405,7 @@ namespace CALBEREL.Atlas.Telephony.PBX
                     if (m_onLegControlEventInitialized)
                     {
                         XccSession.LegControlEvent -= OnLegControlEvent;
+                        m_onLegControlEventInitialized = false;
                     }
                 }
 
@@ -1067,7 +1068,7 @@ namespace CALBEREL.Atlas.Telephony.PBX
                             new FreeSwitchXmlLib.dialplanContextExtensionConditionAction
                             {
                                 application = "set",
-                                data = "apiresult=${uuid_record ${uuid} start '${sip_h_X-calberel-recordPath}/" + SipProfileName + "_${caller_id_number}_testcall.wav'"
+                                data = "apiresult=${uuid_record ${uuid} start '${sip_h_X-calberel-recordPath}/" + SipProfileName + "_${caller_id_number}_testcall.wav'}"
                             }
                         }
                     },

@@ -329,7 +329,21 @@ namespace CALBEREL.Atlas.Telephony.PBX.Internal
             if (m_closed) return;
             Log.Write(Log.FileInfo(), CALBEREL.Atlas.Telephony.PBX.FreeSwitch.Log.Log.Prio.Default, () => $"Close the internal session manager!");
             // Fire out of service service event only when closing the session manager.
-            FireServiceState(ServiceState.OutOfService, "Closed");
+            var serviceHandler = OnServiceStateChanged;
+            if (serviceHandler != null)
+            {
+                m_eventQueue.PostRequest((object s, DateTime t) =>
+                {
+                    try
+                    {
+                        serviceHandler.Invoke(this, (ServiceEventArgs)s);
+                    }
+                    catch (Exception ex)
+                    {
+                        Log.Write(Log.FileInfo(), ex);
+                    }
+                }, new OutOfServiceEventArgs("Closed"));
+            }
             lock (m_syncRoot)
             {
                 if (m_closed) return;

@@ -88,6 +88,7 @@ namespace CALBEREL.Atlas.SipB2Bua.Client
 				inviteRequest.Header.ProxySendFrom = a_dialog.ProxySendFrom;
 				SIPViaHeader viaRequest = new SIPViaHeader(a_localEndpoint, CallProperties.CreateBranchId());
 				inviteRequest.Header.Vias.PushViaHeader(viaRequest);
+				inviteRequest.Header.ContentType = "application/sdp";
 				inviteRequest.Body = a_sdp;
 
 				// The callback fires only on the final response, and a null action is allowed.

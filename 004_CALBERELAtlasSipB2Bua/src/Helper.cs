@@ -34,9 +34,9 @@ namespace CALBEREL.Atlas.SipB2Bua
 						dict = new Dictionary<string, string>();
 					}
 					// First occurrence of a key wins; later duplicates are dropped.
-					if (!dict.ContainsKey(splited[0]))
+					if (!dict.ContainsKey(splited[0].Trim()))
 					{
-						dict.Add(splited[0], splited[1]);
+						dict.Add(splited[0].Trim(), splited[1]);
 					}
 				}
 			}

@@ -207,8 +207,7 @@ namespace CALBEREL.Atlas.SipB2Bua.Server
                 try
                 {
                     // The lock is only tried for Constants.MonitorTimeOut; if it is not obtained
-                    // an exception is logged and the callback is never invoked, so TryStart then
-                    // reports its 20 second timeout.
+                    // an exception is logged and the callback reports the failure.
                     Monitor.TryEnter(this.m_syncRoot, Constants.MonitorTimeOut, ref lockTaken);
                     if (lockTaken)
                     {
@@ -294,6 +293,14 @@ namespace CALBEREL.Atlas.SipB2Bua.Server
                 {
                     Logger.LogError(Constants.StrException, x);
                     Started = false;
+
+                    if (lockTaken)
+                    {
+                        Monitor.Exit(m_syncRoot);
+                        lockTaken = false;
+                    }
+
+                    FireCommonEvent(new StartEventArgs(Name, false, null, x.Message), a_action);
                 }
                 finally
                 {
@@ -786,8 +793,8 @@ namespace CALBEREL.Atlas.SipB2Bua.Server
 
             try
             {
-                // The whole dispatch, including sending the 200 response, runs while the lock is
-                // held, which blocks client creation and deletion until the send completes.
+                // The dispatch runs while the lock is held; it is released before the 200
+                // response is sent.
                 Monitor.TryEnter(m_syncRoot, Constants.MonitorTimeOut, ref lockTaken);
                 if (lockTaken)
                 {
@@ -801,7 +808,10 @@ namespace CALBEREL.Atlas.SipB2Bua.Server
                                 // OPTIONS and SUBSCRIBE get a plain 200 OK from the server itself
                                 // and never reach a client.
                                 SIPResponse sipResponse = SIPResponse.GetResponse(a_sipRequest, SIPResponseStatusCodesEnum.Ok, null);
-                                await m_sipTransport.SendResponseAsync(sipResponse);
+                                var transport = m_sipTransport;
+                                Monitor.Exit(m_syncRoot);
+                                lockTaken = false;
+                                await transport.SendResponseAsync(sipResponse);
                                 break;
                             }
                         case SIPMethodsEnum.BYE:

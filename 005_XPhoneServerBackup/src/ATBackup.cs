@@ -179,7 +179,7 @@ namespace XPhoneServerBackup
                 CalculateFilesAmount();
                 if (this._isCanceled) throw new BackupCanceledException(ResX.Err_BackupCanceledByUser);
 
-                // A true result here means a listed file was not found. The job then continues,
+                // A true result here means a listed file was not found or could not be copied. The job then continues,
                 // but it is marked failed and old backups are kept.
                 bool anyFileMissing = CopyAndZipFiles(a_comment, out _filesAmount);
                 CalculateFilesAmount();
@@ -228,7 +228,7 @@ namespace XPhoneServerBackup
                 //***********************
                 CopyArchiveToDestination();
 
-                // Pruning runs only when every listed file was found, so an incomplete backup
+                // Pruning runs only when every listed file was found and copied, so an incomplete backup
                 // never causes older complete archives to be removed.
                 if (!anyFileMissing)
                 {
@@ -524,8 +524,7 @@ namespace XPhoneServerBackup
         {
             StringCollection fileNames = ATBackupFiles.Files2beSaved(_configuration, OutLog);
             // The flag is read right after the file list is built, so it reflects files the list
-            // reported as not found. Copy failures inside the loop are only logged and do not
-            // change it.
+            // reported as not found. Copy failures inside the loop also set it.
             bool isSwitchDeactivated = ATBackupFiles.AnyFileNotFound;
             
             string destFileName = string.Empty;
@@ -592,10 +591,11 @@ namespace XPhoneServerBackup
                             }
                         }
                         // A file that cannot be copied is logged but is not counted or zipped, and
-                        // the job is still reported as successful.
+                        // the job is then marked failed and old backups are kept.
                         if (trys < 0)
                         {
                             OutErrorLog(String.Format(ResX.Cap_FileCouldNotBeCopied, sourceFileInfo.Name));
+                            isSwitchDeactivated = true;
                         }
                         else
                         {
@@ -798,6 +798,7 @@ namespace XPhoneServerBackup
                 OutLog(string.Format(ResX.Err_BackupDirNotAvailable, _configuration.BackupDir, myZipFileName), enLogMode.EventWarning);
                 OutLog(string.Format(e.Message), enLogMode.Warning);
                 OutLog(string.Format(ResX.Err_BackupDirNotAvailable, _configuration.BackupDir, myZipFileName), enLogMode.Warning);
+                throw;
             }
         }
         //**************************************

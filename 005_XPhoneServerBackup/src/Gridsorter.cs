@@ -4,8 +4,8 @@ using System.Windows.Forms;
 namespace XPhoneServerBackup
 {
    /// <summary>
-   /// Same comparison as NodeSorter, with the same 0 result for a node with children against a
-   /// childless one. Arguments must be TreeNodes.
+   /// Same comparison as NodeSorter: a node with children sorts before a childless one.
+   /// Arguments must be TreeNodes.
    /// </summary>
    public class Gridsorter : IComparer
    {
@@ -17,7 +17,7 @@ namespace XPhoneServerBackup
             if (nodeX.Nodes.Count > 0)
             {
                 if (nodeY.Nodes.Count == 0)
-                    return 0;
+                    return -1;
                 return string.Compare(nodeX.Text, nodeY.Text);
             }
             if (nodeY.Nodes.Count > 0)

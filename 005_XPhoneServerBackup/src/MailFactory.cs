@@ -153,12 +153,16 @@ namespace XPhoneServerBackup
                         OutLog(string.Format("Exception type: {0}", e.GetType().ToString()), enLogMode.Log);
                         OutLog(string.Format("Exception message text: {0}", e.Message), enLogMode.Log);
 
-                        // ErrorMessage is updated only for exceptions that have an inner
-                        // exception, so a failure without one keeps the earlier message.
+                        // ErrorMessage takes the inner exception's message if there is one,
+                        // otherwise the exception's own message.
                         if (e.InnerException != null)
                         {
                             OutErrorLog(string.Format("{0}.{1} {2}", LogPrefix, MethodInfo.GetCurrentMethod().Name, e));
                             m_lastError = e.InnerException.Message;
+                        }
+                        else
+                        {
+                            m_lastError = e.Message;
                         }
                     }
                 }

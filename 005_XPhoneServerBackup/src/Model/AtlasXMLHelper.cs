@@ -40,7 +40,7 @@ namespace XPhoneServerBackup.Model
 
         /// <summary>
         /// Returns true only when both Data Source and Initial Catalog are found. Keys are matched
-        /// by case-insensitive prefix, so padding before a key stops it from matching. Only the
+        /// by case-insensitive prefix after surrounding whitespace is removed. Only the
         /// text between the first and the second '=' is kept, so a value that contains '=' is cut
         /// short. If a key appears more than once, the last one wins.
         /// </summary>
@@ -53,7 +53,7 @@ namespace XPhoneServerBackup.Model
                 return false;
             }
             string[] splitted = a_connectionString.Split(';');
-            foreach (var item in splitted)
+            foreach (var item in Array.ConvertAll(splitted, s => s.Trim()))
             {
                 // split entry with identifier eg "Data Source=..."
                 if (item.ToUpper().StartsWith("Initial Catalog".ToUpper()))

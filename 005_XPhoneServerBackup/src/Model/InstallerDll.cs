@@ -68,15 +68,21 @@ namespace XPhoneServerBackup.Model
                     process.StartInfo.RedirectStandardError = true;
                     process.StartInfo.CreateNoWindow = true;
                     process.Start();
+                    // Both streams are read while waiting, so a process that fills a pipe buffer
+                    // does not block. If the process is still running after 20 seconds, it is
+                    // killed and treated as failed.
+                    var outputTask = process.StandardOutput.ReadToEndAsync();
+                    var errorTask = process.StandardError.ReadToEndAsync();
                     // wait for max 20 second because dll could ask yes/no to set up eCommerce database of newer versions
-                    process.WaitForExit(20000);
+                    if (!process.WaitForExit(20000))
+                    {
+                        process.Kill();
+                        OutErrorLog($"InstallerDll {installerDllPath} did not exit within 20 seconds and was terminated.");
+                        return false;
+                    }
 
-                    // Both streams are read only after the wait, so a process that fills a pipe
-                    // buffer can block until the timeout. If the process is still running after 20
-                    // seconds, reading blocks until it exits, and ExitCode would throw if it had
-                    // not exited.
-                    string output = process.StandardOutput.ReadToEnd();
-                    string error = process.StandardError.ReadToEnd();
+                    string output = outputTask.Result;
+                    string error = errorTask.Result;
 
                     if (process.ExitCode != 0)
                     {

@@ -162,10 +162,20 @@ namespace XPhoneServerBackup.Model
                 // the backup command.
                 cmd.CommandTimeout = a_timeout;
 
+                var backupEnded = new CancellationTokenSource();
                 if (this.OutUpdateProgress != null)
-                    this.ShowBackupProgress(ConnectionString, a_database);
+                    this.ShowBackupProgress(ConnectionString, a_database, backupEnded.Token);
 
-                cmd.ExecuteNonQuery();
+                try
+                {
+                    cmd.ExecuteNonQuery();
+                }
+                finally
+                {
+                    // The watcher stops once the backup command has returned, whether or not it
+                    // saw the backup's row.
+                    backupEnded.Cancel();
+                }
 
                 conn.Close();
 
@@ -222,17 +232,17 @@ namespace XPhoneServerBackup.Model
             }
         }
 
-        private void ShowBackupProgress(string a_connectionString, string a_databaseName)
+        private void ShowBackupProgress(string a_connectionString, string a_databaseName, CancellationToken a_backupEnded)
         {
             // Starts the watcher before ExecuteNonQuery, so it polls on its own thread while the
             // backup runs; LongRunning keeps it off the thread pool.
             new Task(() =>
             {
-                this.WatchBackupProgress(a_connectionString, a_databaseName);
+                this.WatchBackupProgress(a_connectionString, a_databaseName, a_backupEnded);
             }, TaskCreationOptions.LongRunning).Start();
         }
 
-        private void WatchBackupProgress(string a_connectionString, string a_databaseName)
+        private void WatchBackupProgress(string a_connectionString, string a_databaseName, CancellationToken a_backupEnded)
         {
             SqlCommand cmd = new SqlCommand(@"SELECT command,session_id,
                                             s.text,
@@ -303,8 +313,8 @@ namespace XPhoneServerBackup.Model
                         }
 
                         // Stops after the first poll that saw the cancel, whether or not a backup
-                        // row was found to kill.
-                        if (isCancelledChecked | isSucceeded)
+                        // row was found to kill, and once the backup command has returned.
+                        if (isCancelledChecked | isSucceeded | a_backupEnded.IsCancellationRequested)
                             break;
                     }
                     catch

@@ -4,8 +4,8 @@ using System.Windows.Forms;
 namespace XPhoneServerBackup
 {
    /// <summary>
-   /// Orders tree nodes by text. Comparing a node that has children with a childless node returns
-   /// 0, not a real ordering. Arguments must be TreeNodes, or the cast yields null and throws.
+   /// Orders tree nodes by text. Nodes that have children sort before childless
+   /// nodes. Arguments must be TreeNodes, or the cast yields null and throws.
    /// </summary>
    public class NodeSorter : IComparer
    {
@@ -17,7 +17,7 @@ namespace XPhoneServerBackup
            if (nodeX.Nodes.Count > 0)
            {
                if (nodeY.Nodes.Count == 0)
-                   return 0;
+                   return -1;
                return string.Compare(nodeX.Text, nodeY.Text);
            }
            if (nodeY.Nodes.Count > 0)

@@ -2,6 +2,7 @@ using Microsoft.Win32;
 using System;
 using System.IO;
 using System.Management;
+using System.Net;
 using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Xml;
@@ -126,10 +127,13 @@ namespace XPhoneServerBackup
                         _xmlWriter.WriteStartElement("KeyValue");
                         _xmlWriter.WriteElementString("Name", valueName);
                         _xmlWriter.WriteElementString("Kind", key.GetValueKind(valueName).ToString());
-                        // Every value kind is stored as its ToString() text. A MultiString or
-                        // Binary value therefore keeps only its type name, and AddRegistryValue
-                        // later writes that text back.
-                        _xmlWriter.WriteElementString("Value", key.GetValue(valueName).ToString());
+                        // Binary values are stored as Base64 and MultiString values as one line
+                        // per entry. Every other kind is stored as its ToString() text.
+                        object rawValue = key.GetValue(valueName);
+                        string valueText = rawValue is byte[] ? Convert.ToBase64String((byte[])rawValue)
+                            : rawValue is string[] ? string.Join(Environment.NewLine, (string[])rawValue)
+                            : rawValue.ToString();
+                        _xmlWriter.WriteElementString("Value", valueText);
                         _xmlWriter.WriteEndElement();
                     }
 
@@ -246,12 +250,24 @@ namespace XPhoneServerBackup
                 string keyKey = "";
                 string keyKind = "";
                 string keyvalue = "";
+                bool inValue = false;
 
                 foreach (string s in a_keyElements)
                 {
                     // Strips the indentation spaces and the '\r' that is left from splitting CRLF
                     // line ends on '\n'.
                     string curVal = s.TrimStart(' ').TrimEnd(' ').TrimEnd('\r');
+
+                    if (inValue)
+                    {
+                        // Further lines of a multi-line value are taken as they are until the
+                        // closing tag.
+                        string line = s.TrimEnd('\r');
+                        int endPos = line.IndexOf(string.Format("</{0}>", "Value"));
+                        inValue = endPos < 0;
+                        keyvalue += Environment.NewLine + WebUtility.HtmlDecode(inValue ? line : line.Substring(0, endPos));
+                        continue;
+                    }
 
                     if (!string.IsNullOrEmpty(curVal))
                     {
@@ -261,17 +277,18 @@ namespace XPhoneServerBackup
                         if (curVal.IndexOf(string.Format("<{0}", "Name")) > -1)
                         {
                             charPos = curVal.IndexOf(">") + 1;
-                            keyKey = curVal.Substring(charPos, curVal.Length - charPos).Replace(string.Format("</{0}>", "Name"), "");
+                            keyKey = WebUtility.HtmlDecode(curVal.Substring(charPos, curVal.Length - charPos).Replace(string.Format("</{0}>", "Name"), ""));
                         }
                         if (curVal.IndexOf(string.Format("<{0}", "Kind")) > -1)
                         {
                             charPos = curVal.IndexOf(">") + 1;
-                            keyKind = curVal.Substring(charPos, curVal.Length - charPos).Replace(string.Format("</{0}>", "Kind"), "");
+                            keyKind = WebUtility.HtmlDecode(curVal.Substring(charPos, curVal.Length - charPos).Replace(string.Format("</{0}>", "Kind"), ""));
                         }
                         if (curVal.IndexOf(string.Format("<{0}", "Value")) > -1)
                         {
                             charPos = curVal.IndexOf(">") + 1;
-                            keyvalue = curVal.Substring(charPos, curVal.Length - charPos).Replace(string.Format("</{0}>", "Value"), "");
+                            keyvalue = WebUtility.HtmlDecode(curVal.Substring(charPos, curVal.Length - charPos).Replace(string.Format("</{0}>", "Value"), ""));
+                            inValue = curVal.IndexOf(string.Format("</{0}>", "Value")) < 0 && !curVal.EndsWith("/>");
                         }
                     }
                 }
@@ -322,9 +339,21 @@ namespace XPhoneServerBackup
                     case "Unknown":
                         break;
                 }
-                // The value is passed as a string for every kind, so the registry must convert it,
-                // e.g. "42" for DWord. Text it cannot convert throws into the catch.
-                regKey.SetValue(a_valuename, a_value, valueKind);
+                // The value is passed as a string for every kind except Binary and MultiString, so
+                // the registry must convert it, e.g. "42" for DWord. Text it cannot convert throws
+                // into the catch.
+                object valueData = a_value;
+                if (valueKind == RegistryValueKind.Binary)
+                {
+                    valueData = Convert.FromBase64String(a_value);
+                }
+                else if (valueKind == RegistryValueKind.MultiString && a_value != typeof(string[]).ToString())
+                {
+                    // Older archives hold only the type name for a MultiString value; that text is
+                    // passed on as it is, so the registry refuses it and the live value stays.
+                    valueData = a_value.Length == 0 ? new string[0] : a_value.Split(new[] { Environment.NewLine }, StringSplitOptions.None);
+                }
+                regKey.SetValue(a_valuename, valueData, valueKind);
             }
             catch (Exception ex)
             {

@@ -432,9 +432,9 @@ namespace XPhoneServerBackup
 
                 foreach (DriveInfo d in allDrives)
                 {
-                    // Reading TotalFreeSpace of a drive that is not ready, such as an empty
-                    // optical drive, throws and aborts the whole search with null.
-                    if (d.TotalFreeSpace > emptiestDrive.TotalFreeSpace)
+                    // Drives that are not ready, such as an empty optical drive, are skipped
+                    // because reading their TotalFreeSpace throws.
+                    if (d.IsReady && d.TotalFreeSpace > emptiestDrive.TotalFreeSpace)
                     { emptiestDrive = d; }
                 }
                 return emptiestDrive;

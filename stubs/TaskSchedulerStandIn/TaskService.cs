@@ -25,9 +25,20 @@ namespace Microsoft.Win32.TaskScheduler
 
     public class DailyTrigger : Trigger { public DailyTrigger() : base(TaskTriggerType.Daily) { } }
 
-    public class WeeklyTrigger : Trigger { public WeeklyTrigger() : base(TaskTriggerType.Weekly) { } }
+    [Flags]
+    public enum DaysOfTheWeek : short { Sunday = 1, Monday = 2, Tuesday = 4, Wednesday = 8, Thursday = 16, Friday = 32, Saturday = 64 }
 
-    public class MonthlyTrigger : Trigger { public MonthlyTrigger() : base(TaskTriggerType.Monthly) { } }
+    public class WeeklyTrigger : Trigger
+    {
+        public WeeklyTrigger(DaysOfTheWeek a_daysOfWeek = DaysOfTheWeek.Sunday) : base(TaskTriggerType.Weekly) { DaysOfWeek = a_daysOfWeek; }
+        public DaysOfTheWeek DaysOfWeek { get; }
+    }
+
+    public class MonthlyTrigger : Trigger
+    {
+        public MonthlyTrigger(int a_dayOfMonth = 1) : base(TaskTriggerType.Monthly) { DaysOfMonth = new[] { a_dayOfMonth }; }
+        public int[] DaysOfMonth { get; }
+    }
 
     public abstract class Action { }
 
@@ -120,7 +131,8 @@ namespace Microsoft.Win32.TaskScheduler
                     new XAttribute("description", a_task.Definition.RegistrationInfo.m_description ?? ""),
                     a_task.Definition.Triggers.Select(t => new XElement("Trigger", new XAttribute("type", t.TriggerType),
                         new XAttribute("enabled", t.Enabled), new XAttribute("start", t.StartBoundary),
-                        new XAttribute("limit", t.ExecutionTimeLimit))),
+                        new XAttribute("limit", t.ExecutionTimeLimit), new XAttribute("days", (t as WeeklyTrigger)?.DaysOfWeek.ToString()
+                            ?? (t as MonthlyTrigger)?.DaysOfMonth[0].ToString() ?? ""))),
                     a_task.Definition.Actions.OfType<ExecAction>().Select(a => new XElement("Exec",
                         new XAttribute("path", a.Path), new XAttribute("arguments", a.Arguments ?? "")))));
                 doc.Save(StoreFile);
@@ -136,7 +148,9 @@ namespace Microsoft.Win32.TaskScheduler
             foreach (XElement t in a_element.Elements("Trigger"))
             {
                 var type = (TaskTriggerType)Enum.Parse(typeof(TaskTriggerType), (string)t.Attribute("type"));
-                Trigger trigger = type == TaskTriggerType.Daily ? new DailyTrigger() : type == TaskTriggerType.Weekly ? (Trigger)new WeeklyTrigger() : new MonthlyTrigger();
+                string days = (string)t.Attribute("days");
+                Trigger trigger = type == TaskTriggerType.Daily ? new DailyTrigger() : type == TaskTriggerType.Weekly
+                    ? (Trigger)new WeeklyTrigger((DaysOfTheWeek)Enum.Parse(typeof(DaysOfTheWeek), days)) : new MonthlyTrigger(int.Parse(days));
                 trigger.Enabled = (bool)t.Attribute("enabled");
                 trigger.StartBoundary = (DateTime)t.Attribute("start");
                 trigger.ExecutionTimeLimit = (TimeSpan)t.Attribute("limit");

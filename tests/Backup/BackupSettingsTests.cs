@@ -51,6 +51,7 @@ namespace Tests.Backup
                 form.Initialize();
                 Assert.True(Field<Button>(form, "btn_CreateBackupTask").Enabled);
                 Field<RadioButton>(form, "rbWeekly").Checked = true;
+                Field<DateTimePicker>(form, "dtpActivationDateTime").Value = new DateTime(2030, 1, 2, 3, 0, 0);
                 Field<TextBox>(form, "tb_Username").Text = "backupuser";
                 Field<TextBox>(form, "tb_Userpassword").Text = "pw";
 
@@ -59,6 +60,7 @@ namespace Tests.Backup
                 Task task = new TaskService().FindTask("XPhone Connect Server Backup", true);
                 Assert.Equal(TaskTriggerType.Weekly, task.Definition.Triggers[0].TriggerType);
                 Assert.True(task.Definition.Triggers[0].Enabled);
+                Assert.Equal(DaysOfTheWeek.Wednesday, ((WeeklyTrigger)task.Definition.Triggers[0]).DaysOfWeek);
                 var action = (ExecAction)task.Definition.Actions[0];
                 Assert.Equal("/backup", action.Arguments);
                 Assert.Equal("backupuser", task.Definition.Principal.ToString());

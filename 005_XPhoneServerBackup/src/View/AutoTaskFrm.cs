@@ -216,7 +216,7 @@ namespace XPhoneServerBackup.View
 
                 if (rbWeekly.Checked)
                     {
-                        trigger          = new WeeklyTrigger();
+                        trigger          = new WeeklyTrigger((DaysOfTheWeek)(1 << (int)dtpActivationDateTime.Value.DayOfWeek));
                         trigger.Enabled  = true;
                         trigger.ExecutionTimeLimit  = new TimeSpan(2, 0, 0);
                         trigger.StartBoundary            = dtpActivationDateTime.Value ;
@@ -224,7 +224,7 @@ namespace XPhoneServerBackup.View
 
                 if (rbMonthly.Checked)
                     {
-                        trigger = new MonthlyTrigger();
+                        trigger = new MonthlyTrigger(dtpActivationDateTime.Value.Day);
                         trigger.Enabled  = true;
                         trigger.ExecutionTimeLimit = new TimeSpan(2, 0, 0);
                         trigger.StartBoundary      = dtpActivationDateTime.Value;

@@ -19,6 +19,8 @@ namespace XPhoneServerBackup.View
         public event Action<BackupConfig> OutSettingsSaved;
         private BackupConfig _config;
         private bool m_isDifferentSharePaths = false;
+        private string m_prevShareRemote = string.Empty;
+        private string m_prevShareLocal = string.Empty;
         private IContainer components = null;
         private TextBox tb_RemotePath;
         private TextBox tb_LocalPath;
@@ -86,6 +88,8 @@ namespace XPhoneServerBackup.View
 
             try
             {
+                m_prevShareRemote = _config.SQLBackupShareRemote;
+                m_prevShareLocal = _config.SQLBackupShareLocal;
                 if (m_isDifferentSharePaths == true)
                 {
                     // The config is overwritten before the test runs, so an unsaved edit stays in
@@ -162,10 +166,9 @@ namespace XPhoneServerBackup.View
 
         private void TestFailed()
         {
-            // A failed test blanks both paths in the shared config; reopening the dialog then
-            // shows empty boxes, and since the two empty strings match, the local box is hidden.
-            _config.SQLBackupShareLocal = string.Empty;
-            _config.SQLBackupShareRemote = string.Empty;
+            // A failed test puts back the paths the shared config held before the test ran.
+            _config.SQLBackupShareLocal = m_prevShareLocal;
+            _config.SQLBackupShareRemote = m_prevShareRemote;
             MessageBox.Show("Test " + ResX.Cap_Failed);
             btn_SaveAndClose.Enabled = false;
         }

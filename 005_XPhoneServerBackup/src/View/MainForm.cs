@@ -156,15 +156,14 @@ namespace XPhoneServerBackup.View
             uint Msg, IntPtr wParam, IntPtr lParam);
 
         /// <summary>
-        /// Win32 button message that toggles the UAC shield icon. The value must stay 0x1604 for
+        /// Win32 button message that toggles the UAC shield icon. The value must stay 0x160C for
         /// SendMessage to be understood by the button control.
         /// </summary>
-        private uint BCM_SETSHIELD = 0x00001604;
+        private uint BCM_SETSHIELD = 0x0000160C;
 
         /// <summary>
-        /// Takes over the loaded configuration, starts filling the archive list on a worker thread
-        /// and, in "ModeRestore", preselects the archive named on the command line and starts the
-        /// restore for it.
+        /// Takes over the loaded configuration, fills the archive list and, in "ModeRestore",
+        /// preselects the archive named on the command line and starts the restore for it.
         /// </summary>
         public void Initialize(BackupConfigResult a_configresult, string a_mode, string[] a_args)
         {
@@ -174,9 +173,9 @@ namespace XPhoneServerBackup.View
 
                 SetRemoteSQLServer();
 
-                // FillBackupList marshals its own control access, so it may run on a pool thread
-                // while this method continues.
-                var task = System.Threading.Tasks.Task.Factory.StartNew(FillBackupList);
+                // The list is filled before this method continues, so the archive search below
+                // sees every entry.
+                FillBackupList();
 
                 SetIsBackupTaskTextEnabledCaption();
 
@@ -298,9 +297,10 @@ namespace XPhoneServerBackup.View
             // name to Tools.StartMeAsAdminAndRestore on a separate thread and exits this instance.
             if (!Tools.IsAnAdministrator())
             {
+                var selectedArchive = lb_Backuplist.SelectedItem.ToString();
                 Thread thr = new Thread(() =>
                 {
-                    Tools.StartMeAsAdminAndRestore(lb_Backuplist.SelectedItem.ToString());
+                    Tools.StartMeAsAdminAndRestore(selectedArchive);
                 });
                 thr.Start();
                 Application.Exit();
@@ -399,9 +399,8 @@ namespace XPhoneServerBackup.View
                         File.Delete(Path.Combine(txt_BackupDir.Text, lb_Backuplist.SelectedItem.ToString()));
                     }
 
-                    // The reload runs on a worker thread. The code below reads the list from the
-                    // UI thread while that reload may still be in progress.
-                    var tas = System.Threading.Tasks.Task.Factory.StartNew(FillBackupList);
+                    // The list is reloaded before the code below reads it.
+                    FillBackupList();
 
                     if (lb_Backuplist.Items.Count > 0)
                     {

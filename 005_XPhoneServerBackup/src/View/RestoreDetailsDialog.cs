@@ -67,10 +67,13 @@ namespace XPhoneServerBackup.View
             PreviewFiles();
             // Marking must run after PreviewFiles, because MarkNodes reads each node's FullPath,
             // which only exists once the tree is built.
-            ForAllNodes(m_tvFiles2Restore.TopNode, Marktype.Missing);
             // TopNode is null when the archive has no entries, because RebuildTree adds no root in
             // that case.
-            m_tvFiles2Restore.TopNode.Expand();
+            if (m_tvFiles2Restore.TopNode != null)
+            {
+                ForAllNodes(m_tvFiles2Restore.TopNode, Marktype.Missing);
+                m_tvFiles2Restore.TopNode.Expand();
+            }
             m_tvFiles2Restore.EndUpdate();
         }
 

@@ -137,7 +137,7 @@ namespace XPhoneServerBackup
 
                         ZipArchiveEntry entryToExtract = archive.Entries[i];
 
-                        if (m_extractedFilesSingle.Contains(entryToExtract.FullName))
+                        if (m_extractedFilesSingle.Contains(entryToExtract.FullName) || string.IsNullOrEmpty(entryToExtract.Name))
                         {
                             m_lastExtractedFileIndex = i;
                             continue;

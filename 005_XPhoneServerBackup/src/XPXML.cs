@@ -160,7 +160,7 @@ namespace XPhoneServerBackup
                     string partialPath = destinationDirectoryName;
                     //Create folder if not existing
                     //Note - not every containing folder is part of the filename
-                    foreach (string path in file.FullName.Replace(file.Name, "").Split('\\'))
+                    foreach (string path in file.FullName.Substring(0, file.FullName.Length - file.Name.Length).Split('\\'))
                     {
                         if (!string.IsNullOrEmpty(path))
                         {
@@ -179,7 +179,10 @@ namespace XPhoneServerBackup
 
                     // Any exception stops the loop, leaving earlier entries extracted and later
                     // ones not; the user sees only the message box.
-                    file.ExtractToFile(completeFileName, true);
+                    if (!string.IsNullOrEmpty(file.Name))
+                    {
+                        file.ExtractToFile(completeFileName, true);
+                    }
                 }
 
 
@@ -228,7 +231,7 @@ namespace XPhoneServerBackup
                     string partialPath = destinationDirectoryName;
                     //Create folder if not existing
                     //Note - not every containing folder is part of the filename
-                    foreach (string path in file.FullName.Replace(file.Name, "").Split('\\'))
+                    foreach (string path in file.FullName.Substring(0, file.FullName.Length - file.Name.Length).Split('\\'))
                     {
                         // The check is repeated per folder because each new folder costs a 300 ms
                         // pause.

@@ -105,6 +105,20 @@ namespace Tests.BS
         }
 
         [Fact]
+        public void FailedSubscriptionCanBeMadeAgain()
+        {
+            using (var rig = new BsRig(a_start: false))
+            {
+                rig.Pbx.Start();
+                using (var subscription = new BSSubscription(new BSSubscriptionRoot(rig.Pbx.Connection), global::BS.EventPackage.DoNotDisturb, global::BS.EntityType.User))
+                {
+                    Assert.False(subscription.SubscribeAsync("nobody@example.com").Result);
+                    Assert.True(subscription.SubscribeAsync("alice@example.com").Result);
+                }
+            }
+        }
+
+        [Fact]
         public void MakeCallDialsAndRingsTheCallee()
         {
             using (var rig = new BsRig())

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.Diagnostics;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
@@ -210,9 +211,11 @@ namespace Tests.Backup
         [Fact]
         public void RestoreOfAChosenArchiveBringsBackFilesRegistryAndDatabaseAndRestartsTheServer()
         {
+            SetRegistryValue(UmsProfiles + @"\Profile1", "Name", "Sales & Support");
             string archive = BackupNow();
             File.WriteAllText(Path.Combine(m_installDir, "Licenses", "license.xml"), "license 2");
             SetRegistryValue(UmsProfiles + @"\Profile1", "Prefix", "0041");
+            SetRegistryValue(UmsProfiles + @"\Profile1", "Name", "Sales");
             Sql("Atlas", "DELETE FROM Contacts WHERE name = 'Bob'; INSERT INTO Contacts (name) VALUES ('Eve')");
 
             BackupModel model = NewModel();
@@ -220,6 +223,8 @@ namespace Tests.Backup
 
             Assert.Equal("license 1", File.ReadAllText(Path.Combine(m_installDir, "Licenses", "license.xml")));
             Assert.Equal("0049", ProfilePrefix());
+            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(UmsProfiles + @"\Profile1"))
+                Assert.Equal("Sales & Support", key.GetValue("Name"));
             Assert.Equal(new[] { "Ann", "Bob" }, Sql("Atlas", "SELECT name FROM Contacts ORDER BY id"));
             Assert.Equal("Running", File.ReadAllText(Path.Combine(m_servicesDir, "AtlasService")));
         }
@@ -302,6 +307,36 @@ namespace Tests.Backup
 
             Assert.Empty(Archives());
             Assert.Contains("ATBackup.StartBackup Saving Database failed.", ReadLogs("XPhoneServerBackup_BackupJob_*.log"));
+        }
+
+        [Fact]
+        public void ConnectionStringWithSpacesAfterItsSeparatorsNamesTheDatabase()
+        {
+            File.WriteAllText(Path.Combine(m_installDir, "Atlas.xml"),
+                $"<configuration><Databases><Main connection=\"Data Source=(local),{m_sqlPort}; Initial Catalog=Atlas; User id=atlas; Password=x\" /></Databases></configuration>");
+
+            BackupNow();
+        }
+
+        [Fact]
+        public void ArchiveWithAFolderEntryIsUnpackedWhole()
+        {
+            string zip = Path.Combine(m_workDir, "folders.zip");
+            using (ZipArchive archive = ZipFile.Open(zip, ZipArchiveMode.Create))
+            {
+                archive.CreateEntry("Logs/");
+                using (var writer = new StreamWriter(archive.CreateEntry("Logs/a.txt").Open()))
+                    writer.Write("a");
+            }
+            string unzipped = Path.Combine(m_workDir, "unzipped");
+            var unzip = new RestoreZipFile(zip, unzipped) { OutLog = (x, y) => { }, OutErrorLog = x => { }, OutUpdateProgress = (x, y) => { } };
+            using (var answerer = new MessageBoxAnswerer(System.Windows.Forms.DialogResult.OK))
+            {
+                unzip.CreateDirectories();
+                while (unzip.ExtractPortion()) { }
+                Assert.Empty(answerer.Texts);
+            }
+            Assert.Equal("a", File.ReadAllText(Path.Combine(unzipped, "Logs", "a.txt")));
         }
 
         [Fact]

@@ -95,6 +95,33 @@ namespace Tests.Federation
         }
 
         [Fact]
+        public void PartnersContactCardGivesTheDisplayName()
+        {
+            var presence = new CALBEREL.Atlas.Federation.EnhancedPresence.EnhancedPresence(SIPURI.ParseSIPURI("sip:bob@partner.example"), SIPURI.ParseSIPURI("sip:alice@local.example"));
+            presence.LoadNewInfoFromNotifyWithPresenceUpdate("<categories xmlns=\"http://schemas.microsoft.com/2006/09/sip/categories\" uri=\"sip:bob@partner.example\">"
+                + "<category name=\"contactCard\"><contactCard xmlns=\"http://schemas.microsoft.com/2006/09/sip/contactcard\"><identity><name>"
+                + "<displayName>Bob Partner</displayName></name></identity></contactCard></category></categories>");
+            Assert.Contains(">Bob Partner</", presence.GetSipEventPresence().ToXmlText());
+        }
+
+        [Fact]
+        public void ContactPriorityReadsTheSameInEveryCulture()
+        {
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = CultureInfo.GetCultureInfo("de-DE");
+            try
+            {
+                var presence = SIPEventPresence.Parse("<presence xmlns=\"urn:ietf:params:xml:ns:pidf\" entity=\"sip:bob@partner.example\"><tuple id=\"t1\">"
+                    + "<status><basic>open</basic></status><contact priority=\"0.8\">sip:bob@partner.example</contact></tuple></presence>");
+                Assert.Equal(0.8m, Assert.Single(presence.Tuples).ContactPriority);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
+        }
+
+        [Fact]
         public void UnreadableOrEmptyDocumentIsSignedOff()
         {
             var state = SIPEventPresence.Parse("<presence xmlns=\"urn:ietf:params:xml:ns:pidf\" entity=\"sip:bob@partner.example\"/>")

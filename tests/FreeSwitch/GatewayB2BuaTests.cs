@@ -57,6 +57,9 @@ namespace Tests.FreeSwitch
                 Assert.Equal("10.0.0.0/8", (string)list.Element("node").Attribute("cidr"));
                 Assert.Equal("allow", (string)list.Element("node").Attribute("type"));
 
+                // The test call records through an api variable that the switch expands.
+                Assert.Contains(XElement.Parse(rig.Config("dialplan")).Descendants("action"), x => ((string)x.Attribute("data") ?? "").EndsWith("_testcall.wav'}"));
+
                 var t = DateTime.UtcNow;
                 rig.Pbx.Stop();
                 Assert.True(DateTime.UtcNow - t < TimeSpan.FromSeconds(10), "stop waited for the B2BUA gateway to go");

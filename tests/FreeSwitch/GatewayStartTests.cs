@@ -42,6 +42,11 @@ namespace Tests.FreeSwitch
                 Assert.Equal("30", (string)cno.Attribute("areaCode"));
                 Assert.Contains("gw1", rig.Server.Switch.RunningProfiles);
 
+                // The settings are read for the configuration dialog each time it opens, also after a cancelled one.
+                rig.Pbx.Properties["ConfigCommand"].Value = (int)FsPbx.ConfigCommandType.FmcGetConfig;
+                rig.Pbx.Properties["ConfigCommand"].Value = (int)FsPbx.ConfigCommandType.FmcGetConfig;
+                Assert.Equal(-1, (int)rig.Pbx.Properties["ConfigCommand"].Value);
+
                 var t = DateTime.UtcNow;
                 rig.Pbx.Stop();
                 Assert.True(DateTime.UtcNow - t < TimeSpan.FromSeconds(10), "stop waited for the gateway to go");

@@ -54,6 +54,7 @@ namespace Tests.SipB2Bua
             Assert.True(CALBEREL.Atlas.SipB2Bua.SipB2Bua.Instance.TryGenerateSipServer(name, new IPEndPoint(IPAddress.Loopback, SippPeer.FreePort()),
                 new IPEndPoint(IPAddress.Loopback, 5061), null, 20, 20000, EnumSipProtocol.TLS, out var server, out var msg), msg);
             Assert.False(server.TryStart(out msg));
+            Assert.Equal("\"TLS\" is not supported!", msg);
             Assert.False(server.Started);
             CALBEREL.Atlas.SipB2Bua.SipB2Bua.Instance.DeleteSipServer(a => { }, name).Wait(5000);
         }

@@ -1,4 +1,4 @@
-// The gateway data that needs the telephony framework's RegExpArray (000_CALBERELAtlas).
+// The gateway data that needs the telephony framework's RegExpArray (CALBERELAtlas).
 using System;
 
 namespace CALBEREL.Atlas.Telephony.PBX.FreeSwitch

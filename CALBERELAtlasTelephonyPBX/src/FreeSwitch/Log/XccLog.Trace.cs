@@ -1,4 +1,4 @@
-// The logs on the telephony framework's traces (000_CALBERELAtlas): a log with a trace writes its lines there.
+// The logs on the telephony framework's traces (CALBERELAtlas): a log with a trace writes its lines there.
 using System.Diagnostics;
 
 namespace CALBEREL.Atlas.Telephony.PBX.FreeSwitch.Log

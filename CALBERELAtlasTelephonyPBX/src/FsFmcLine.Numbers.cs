@@ -235,7 +235,7 @@ namespace CALBEREL.Atlas.Telephony.PBX
                 }
 
                 Log.Write(Log.Prio.Info, "fmcNumber:[{0}] RedirectId:[{1}] OneNumber:[{2}] FromName:[{3}] FollowMe:[{4}] Softphone:[{5}] VideoSupport:[{6}] Tag:[{7}]!",
-                (object)a_gw.FmcUser.fmcNumber, (object)a_gw.FmcUser.redirectingId, (object)a_gw.FmcUser.fromNumber, (object)a_gw.FmcUser.fromName, (object)a_gw.FmcUser.isFollowMeEnabled, (object)a_gw.FmcUser.isSoftphoneEnabled, (object)a_gw.FmcUser.isVideoSupported, (object)a_gw.FmcUser.tag);
+                a_gw.FmcUser.fmcNumber, a_gw.FmcUser.redirectingId, a_gw.FmcUser.fromNumber, a_gw.FmcUser.fromName, a_gw.FmcUser.isFollowMeEnabled, a_gw.FmcUser.isSoftphoneEnabled, a_gw.FmcUser.isVideoSupported, a_gw.FmcUser.tag);
 
                 return true;
             }

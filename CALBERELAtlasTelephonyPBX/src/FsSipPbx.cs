@@ -1573,8 +1573,7 @@ namespace CALBEREL.Atlas.Telephony.PBX
       {
         // The local addresses come from resolving this machine's own host name, filtered to IPv4.
         // Any failure returns null.
-        var l_localIpsFromDns = Dns.GetHostEntry(Dns.GetHostName()).AddressList?.Where(x => x.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork).ToList();
-        return l_localIpsFromDns;
+        return Dns.GetHostEntry(Dns.GetHostName()).AddressList?.Where(x => x.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork).ToList();
       }
       catch (Exception e)
       {
@@ -2166,7 +2165,7 @@ namespace CALBEREL.Atlas.Telephony.PBX
       }
       catch (Exception e)
       {
-        Log.Write(Log.FileInfo(), Log.Prio.Crit, "Exception occurred: {0}", (object)e.Message);
+        Log.Write(Log.FileInfo(), Log.Prio.Crit, "Exception occurred: {0}", e.Message);
         Stop();
         throw;
       }

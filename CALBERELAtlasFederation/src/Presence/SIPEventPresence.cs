@@ -52,7 +52,7 @@ namespace CALBEREL.Atlas.Federation.Presence
         {
             try
             {
-                XNamespace pidfNamespace = (XNamespace)CALBEREL.Atlas.Federation.Presence.SIPEventConstants.PIDF_XML_NAMESPACE_URN;
+                XNamespace pidfNamespace = SIPEventConstants.PIDF_XML_NAMESPACE_URN;
                 XDocument presenceDoc = XDocument.Parse(a_presenceXmlStr);
                 // Takes the entity of the first node. This fails for a missing attribute or a
                 // leading comment, and the error is logged and rethrown.

@@ -725,7 +725,7 @@ namespace CALBEREL.Atlas.SipB2Bua.Server
                 }
                 // A due time of 0 sends the first ping as soon as the timer starts, then repeats
                 // every KeepAliveInterval ms.
-                m_keepAliveTimer = new Timer(EvtOnKeepAliveTimerElapsed, (object)null, 0, this.KeepAliveInterval);
+                m_keepAliveTimer = new Timer(EvtOnKeepAliveTimerElapsed, null, 0, this.KeepAliveInterval);
             }
             catch (Exception x)
             {

@@ -34,8 +34,7 @@ namespace XPhoneServerBackup.Model
                     path = "//configuration/Databases/Stats/@connection";
                     break;
             }
-            var connectionString = m_configReader.ReadDataString(path, string.Empty);
-            return connectionString;
+            return m_configReader.ReadDataString(path, string.Empty);
         }
 
         /// <summary>

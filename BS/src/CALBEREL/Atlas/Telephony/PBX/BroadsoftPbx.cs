@@ -174,8 +174,8 @@ namespace CALBEREL.Atlas.Telephony.PBX
 				// Important: Is currently used to verify presence of a register configuration.
                 new TelProperty("LineAddress", Property.PropertyType.String, Property.PropertyFlag.Empty, string.Empty),
 				new TelProperty("LineAddress0", Property.PropertyType.String, Property.PropertyFlag.AlwaysReadOnly, string.Empty), // synonym for LineAdresses[0]
-				new TelProperty("LineAddresses", Property.PropertyType.Integer, Property.PropertyFlag.AlwaysReadOnly, (int)1), // numbers of *LineAddress* variations, default 1.
-				new TelProperty("LineAddressID", Property.PropertyType.Integer, Property.PropertyFlag.Empty, (int)0),
+				new TelProperty("LineAddresses", Property.PropertyType.Integer, Property.PropertyFlag.AlwaysReadOnly, 1), // numbers of *LineAddress* variations, default 1.
+				new TelProperty("LineAddressID", Property.PropertyType.Integer, Property.PropertyFlag.Empty, 0),
 
 				// Public remark: Note the setter automatically increments the address database (e.g. *BSExtension1*, *BSExtension2*, ..)
 				new TelProperty("BSUserId", Property.PropertyType.String, Property.PropertyFlag.Empty, string.Empty),
@@ -193,7 +193,7 @@ namespace CALBEREL.Atlas.Telephony.PBX
 				new TelProperty("CnoServiceStream", Property.PropertyType.String, Property.PropertyFlag.Empty, string.Empty),
 
 				new TelProperty("TagString", Property.PropertyType.String, Property.PropertyFlag.Empty, string.Empty),
-				new TelProperty("TagLong", Property.PropertyType.Integer, Property.PropertyFlag.Empty, (int)0),
+				new TelProperty("TagLong", Property.PropertyType.Integer, Property.PropertyFlag.Empty, 0),
                 
 				// Default
 				//	  LineFlags = Observed |
@@ -281,8 +281,8 @@ namespace CALBEREL.Atlas.Telephony.PBX
 				new TelProperty("UTCTime", Property.PropertyType.Boolean, Property.PropertyFlag.Empty, false),
 				new TelProperty("DisablePBXTime", Property.PropertyType.Boolean, Property.PropertyFlag.Empty, false),
 				new TelProperty("OpenTimeout", Property.PropertyType.Integer, Property.PropertyFlag.Empty, 10000),
-				new TelProperty("UpdateCapsTimeout", Property.PropertyType.Integer, Property.PropertyFlag.Empty, (int)4000),
-				new TelProperty("CloseTimeout", Property.PropertyType.Integer, Property.PropertyFlag.Empty, (int)2000),
+				new TelProperty("UpdateCapsTimeout", Property.PropertyType.Integer, Property.PropertyFlag.Empty, 4000),
+				new TelProperty("CloseTimeout", Property.PropertyType.Integer, Property.PropertyFlag.Empty, 2000),
 
 			}; // propLine.
 

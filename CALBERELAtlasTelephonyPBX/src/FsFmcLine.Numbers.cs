@@ -404,12 +404,12 @@ namespace CALBEREL.Atlas.Telephony.PBX
 
         public string GetFollowMeNumber()
         {
-            string sTraget;
+            string sTarget;
             string anyDeviceIndepNumber;
             // The independent number overrides the line extension and all global follow-me
             // settings.
             if (!string.IsNullOrEmpty(anyDeviceIndepNumber = (string)Properties["AnyDeviceIndependentNumber"].Value)) {
-                sTraget = GetNumberFromatFromCanonical(anyDeviceIndepNumber, (int)GatewayPbx.Properties["XccFollowMeFormat"].Value);
+                sTarget = GetNumberFromatFromCanonical(anyDeviceIndepNumber, (int)GatewayPbx.Properties["XccFollowMeFormat"].Value);
             }
             else 
             {
@@ -430,9 +430,9 @@ namespace CALBEREL.Atlas.Telephony.PBX
                     sTargetNumber = this.LineAddressExt;
                 }
                 // An empty target yields an empty string rather than a bare prefix.
-                sTraget = (string.IsNullOrEmpty(sTargetNumber) ? "" : string.Format("{0}{1}", bSuppressInPrefix ? "" : sInPrefix, sTargetNumber));
+                sTarget = (string.IsNullOrEmpty(sTargetNumber) ? "" : string.Format("{0}{1}", bSuppressInPrefix ? "" : sInPrefix, sTargetNumber));
             }
-            return sTraget;
+            return sTarget;
         }
 
         #endregion

@@ -25,7 +25,7 @@ namespace XPhoneServerBackup
         }
 
         // WMI Class for Network Shares
-        private ManagementClass _mClass = new ManagementClass("Win32_Share");
+        private ManagementClass _shareClass = new ManagementClass("Win32_Share");
 
         public ShareFolder(string a_FolderPath, string a_ShareName, string a_Description)
         {
@@ -40,14 +40,14 @@ namespace XPhoneServerBackup
         {
             try
             {
-                ManagementBaseObject mboShareParams = _mClass.GetMethodParameters("Create");
+                ManagementBaseObject mboShareParams = _shareClass.GetMethodParameters("Create");
                 mboShareParams["Description"] = Description;
                 mboShareParams["Name"] = ShareName;
                 mboShareParams["Path"] = FolderPath;
                 // Type 0 creates an ordinary disk share.
                 mboShareParams["Type"] = 0; // 0=Disk Drive
 
-                ManagementBaseObject mboShare = _mClass.InvokeMethod("Create", mboShareParams, null);
+                ManagementBaseObject mboShare = _shareClass.InvokeMethod("Create", mboShareParams, null);
                 // Win32_Share.Create reports failure through ReturnValue, not by throwing. Any
                 // non-zero value, including "share already exists", counts as failure.
                 if ((uint) mboShare.Properties["ReturnValue"].Value != 0)
@@ -120,7 +120,7 @@ namespace XPhoneServerBackup
         private ManagementObject GetManagementObject()
         {
             // Linear search over all shares on the machine. The match on Name is case-sensitive.
-            foreach (ManagementObject share in _mClass.GetInstances())
+            foreach (ManagementObject share in _shareClass.GetInstances())
             {
                 if (share["Name"].ToString() == ShareName)
                 {

@@ -261,10 +261,10 @@ namespace XPhoneServerBackup
                 // XPhoneBackupInfo element.
                 using (ZipArchive myarchive = ZipFile.Open(a_zipFilePath, ZipArchiveMode.Read))
                 {
-                    ZipArchiveEntry TempImg = myarchive.GetEntry(@"ArchiveInfo.xml");
-                    if (TempImg != null)
+                    ZipArchiveEntry archiveInfoEntry = myarchive.GetEntry(@"ArchiveInfo.xml");
+                    if (archiveInfoEntry != null)
                     {
-                        archiveAtlasVersion = XPhoneServerBackup.XPXML.ReadXMLElement(TempImg, "Version", "XPhoneBackupInfo", null);
+                        archiveAtlasVersion = XPhoneServerBackup.XPXML.ReadXMLElement(archiveInfoEntry, "Version", "XPhoneBackupInfo", null);
                     }
                 }
 

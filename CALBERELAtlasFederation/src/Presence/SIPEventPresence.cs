@@ -93,17 +93,17 @@ namespace CALBEREL.Atlas.Federation.Presence
             // Only the first tuple's status is used; later tuples are ignored.
             if ((this.Tuples != null) && (this.Tuples.Count > 0))
             {
-                SIPEventPresenceTuple sipEventPresenceTuple1 = this.Tuples[0];
+                SIPEventPresenceTuple firstTuple = this.Tuples[0];
 
-                if (sipEventPresenceTuple1 != null)
+                if (firstTuple != null)
                 {
-                    AUPAppointmentStatus status1 = UserPresenceServices.FindStatus(sipEventPresenceTuple1.Status);
+                    AUPAppointmentStatus tupleStatus = UserPresenceServices.FindStatus(firstTuple.Status);
 
-                    if (status1 != null)
+                    if (tupleStatus != null)
                     {
-                        table["STATUS_FLAGS"] = status1.Flags;
-                        table["STATUS_GUID"] = status1.StatusGuid;
-                        table["STATUS_NAME"] = status1.GetName(a_cultureInfo);
+                        table["STATUS_FLAGS"] = tupleStatus.Flags;
+                        table["STATUS_GUID"] = tupleStatus.StatusGuid;
+                        table["STATUS_NAME"] = tupleStatus.GetName(a_cultureInfo);
                         if (string.IsNullOrWhiteSpace(a_userAgentInfo))
                         {
                             table["APPOINTMENT_TEXT_TEAM"] = ResX.Ids_PresenceState_ExternalNetworkObj(table["STATUS_NAME"]).GetInUserLanguage(a_cultureInfo);
@@ -113,7 +113,7 @@ namespace CALBEREL.Atlas.Federation.Presence
                             table["APPOINTMENT_TEXT_TEAM"] = ResX.Ids_PresenceState_ExternalNetworkWithClientInfoObj(table["STATUS_NAME"], a_userAgentInfo).GetInUserLanguage(a_cultureInfo);
                         }
 
-                        table["STATUS_ICONID"] = status1.IconId;
+                        table["STATUS_ICONID"] = tupleStatus.IconId;
                         table["APPOINTMENT_PERIOD"] = AUPPeriod.NewPeriodUnlimited;
                     }
                 }
@@ -123,10 +123,10 @@ namespace CALBEREL.Atlas.Federation.Presence
             // standard signed-off status is shown instead.
             if (table.Count == 0)
             {
-                AUPAppointmentStatus status2 = UserPresenceServices.FindStatus(UserPresenceServices.StdSignedOffStatusGuid);
-                table["STATUS_FLAGS"] = status2.Flags;
-                table["STATUS_GUID"] = status2.StatusGuid;
-                table["STATUS_NAME"] = status2.GetName(a_cultureInfo);
+                AUPAppointmentStatus signedOffStatus = UserPresenceServices.FindStatus(UserPresenceServices.StdSignedOffStatusGuid);
+                table["STATUS_FLAGS"] = signedOffStatus.Flags;
+                table["STATUS_GUID"] = signedOffStatus.StatusGuid;
+                table["STATUS_NAME"] = signedOffStatus.GetName(a_cultureInfo);
                 if (string.IsNullOrWhiteSpace(a_userAgentInfo))
                 {
                     table["APPOINTMENT_TEXT_TEAM"] = ResX.Ids_PresenceState_ExternalNetworkObj(table["STATUS_NAME"]).GetInUserLanguage(a_cultureInfo);
@@ -136,7 +136,7 @@ namespace CALBEREL.Atlas.Federation.Presence
                     table["APPOINTMENT_TEXT_TEAM"] = ResX.Ids_PresenceState_ExternalNetworkWithClientInfoObj(table["STATUS_NAME"], a_userAgentInfo).GetInUserLanguage(a_cultureInfo);
                 }
 
-                table["STATUS_ICONID"] = status2.IconId;
+                table["STATUS_ICONID"] = signedOffStatus.IconId;
                 table["APPOINTMENT_PERIOD"] = AUPPeriod.NewPeriodUnlimited;
             }
 

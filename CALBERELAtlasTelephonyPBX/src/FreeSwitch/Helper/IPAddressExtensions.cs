@@ -20,9 +20,9 @@ namespace CALBEREL.Atlas.Telephony.PBX.FreeSwitch.Helper
                 return false;
             }
 
-            IPAddress localhost_v4Pattern = IPAddress.Parse("127.0.0.1");
+            IPAddress localhostV4 = IPAddress.Parse("127.0.0.1");
 
-            if (!ipAddress.Equals(localhost_v4Pattern))
+            if (!ipAddress.Equals(localhostV4))
             {
                 return false;
             }

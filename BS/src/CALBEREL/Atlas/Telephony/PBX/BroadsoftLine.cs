@@ -457,12 +457,12 @@ namespace CALBEREL.Atlas.Telephony.PBX
 								Task.WhenAll( tasks ),
 								timeout ).ConfigureAwait( false );
 
-							bool    timeout2    = timeout == completed;
+							bool    timedOut    = timeout == completed;
 							bool    success     = false;
-							if( !timeout2 )
+							if( !timedOut )
 								success = tasks.OfType<Task<bool>>().All( t => t.Result );
 
-							Trace.TRACE_Information( ()=> $"Exit: timeout={timeout2}, success={success}" );
+							Trace.TRACE_Information( ()=> $"Exit: timeout={timedOut}, success={success}" );
 						}
 						finally
 						{
@@ -480,12 +480,12 @@ namespace CALBEREL.Atlas.Telephony.PBX
 					cont();
 				else
 				{
-					var     timeout2 = !Task.WhenAll( tasks ).Wait( openTimeout );
+					var     timedOut = !Task.WhenAll( tasks ).Wait( openTimeout );
 					bool    success  = false;
-					if( !timeout2 )
+					if( !timedOut )
 						success = tasks.OfType<Task<bool>>().All( t => t.Result );
 
-					Trace.TRACE_Information( ()=> $"Exit: timeout={timeout2}, success={success}" );
+					Trace.TRACE_Information( ()=> $"Exit: timeout={timedOut}, success={success}" );
 				}
 			}
 			catch( Exception exc )

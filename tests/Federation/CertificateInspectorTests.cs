@@ -70,7 +70,7 @@ namespace Tests.Federation
         [Fact]
         public void OnlyACurrentCertificateWithKeyAndTlsUsagesPasses()
         {
-            // The checks J1 (activation) and J8 (daily health check) rest on.
+            // The checks the activation and the daily health check rest on.
             var inspector = new CertificateInspector();
             var now = DateTimeOffset.Now;
             const string server = ServerAuth, client = ClientAuth;

@@ -31,7 +31,7 @@ namespace Tests.Federation
         [Fact]
         public void PartnersSubscriptionBecomesAContactRequestTheUserAnswers()
         {
-            // J6: the contact request InboundSubscriptionManagerSip.Subscribe records after the licence check (the licence client
+            // Contact requests: the one InboundSubscriptionManagerSip.Subscribe records after the licence check (the licence client
             // refuses), in the table PersistentData creates at the start, against the SQL Server stand-in; the user's client
             // reads and answers it through the module's client contract.
             FederationHost.Set();

@@ -79,7 +79,7 @@ namespace Tests.Federation
         [MemberData(nameof(Statuses))]
         public void PidfDocumentCarriesTheStatusToThePartnerAndBack(string a_status, string a_basic)
         {
-            // What a local user's NOTIFY carries (J2) is what a partner's NOTIFY is read back into (J3).
+            // What a local user's NOTIFY carries is what a partner's NOTIFY is read back into.
             ATGuid status = StatusOf(a_status);
             var entity = SIPURI.ParseSIPURI("sip:alice@local.example");
             var presence = new SIPEventPresence(entity, "Alice");

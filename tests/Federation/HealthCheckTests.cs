@@ -15,7 +15,7 @@ namespace Tests.Federation
         [Fact]
         public void DailyCheckMailsTheAdminsAndReportsAnErrorWhenTheNetworkInterfaceIsGone()
         {
-            // J8: the daily check (HealthManager.Check, which the schedule runs at the server's clean-up time) on the stored
+            // The daily health check (HealthManager.Check, which the schedule runs at the server's clean-up time) on the stored
             // certificate, two days from its end, with the module's address on no network interface; the mail from the template the
             // module ships (MailTemplates/FedAdminAlert.en.xml in the output folder).
             FederationHost.Set();

@@ -14,7 +14,7 @@ namespace Tests.Federation
         [Fact]
         public void LocalUserSubscribesToAPartnerUserAndGetsItsPresence()
         {
-            // J3 behind the licence check (the licence client refuses): the SIP side is attached the way
+            // Subscribing to a partner user's presence behind the licence check (the licence client refuses): the SIP side is attached the way
             // PresenceManager.OutboundSubscriptionAttachTransport does after it.
             FederationHost.Set();
             using (var probe = new SipProbe())

@@ -26,7 +26,7 @@ namespace Tests.Federation
         [Fact]
         public void SavedSettingsActivateAndDeactivateTheModule()
         {
-            // J10 and J1 through the module's own path: FederationSettingsManager.Save (EF6 on the SQL Server stand-in) ->
+            // The settings change and the activation through the module's own path: FederationSettingsManager.Save (EF6 on the SQL Server stand-in) ->
             // OnConfigurationChanged -> activation (certificate and endpoint checks, TLS transport) or stop. No licence check on it.
             FederationHost.Set();
             AtlasConfig.IsFederationActivated = true;

@@ -67,14 +67,14 @@ namespace Tests.Federation
         [Fact]
         public void ActivatedTransportCarriesPresenceBothWaysWithAPartnerOverTls()
         {
-            // J1: the certificate check and the TLS transport the activation opens (SipTransportProxy.Open, as
-            // StateWaitingForActive does after ValidateConfig); J2 and J3 behind the licence check (the licence client
+            // The activation: the certificate check and the TLS transport the activation opens (SipTransportProxy.Open, as
+            // StateWaitingForActive does after ValidateConfig); publishing and subscribing presence behind the licence check (the licence client
             // refuses): the subscriptions as InboundSubscriptionManagerSip.Subscribe and PresenceManager create them after it.
             Activated((a_settings, a_proxy, a_requests, a_partner) =>
             {
                 var manager = new PresenceManager { SipTransport = a_proxy.Transport, Configuration = a_settings };
 
-                // J2: a partner user subscribes to alice, over TLS, and gets the 200 OK back on its connection.
+                // A partner user subscribes to alice, over TLS, and gets the 200 OK back on its connection.
                 string callId = a_partner.Subscribe("carol@" + FederationHost.PartnerDomain, "alice@" + FederationHost.LocalDomain);
                 Assert.True(a_requests.TryTake(out SIPRequest subscribe, TimeSpan.FromSeconds(10)));
                 Assert.Equal(SIPMethodsEnum.SUBSCRIBE, subscribe.Method);
@@ -85,7 +85,7 @@ namespace Tests.Federation
                 Assert.Equal(200, ok.StatusCode);
                 Assert.Equal(callId, ok.Header.CallId);
 
-                // J3: alice subscribes to a partner user; the module connects out to the partner by its static route.
+                // Alice subscribes to a partner user; the module connects out to the partner by its static route.
                 var subscriptions = new OutboundSubscriptionsManager(manager);
                 var subscriptionsSip = new OutboundSubscriptionsManagerSip(manager);
                 a_proxy.RequestReceived += (a_local, a_remote, a_request) => { if (a_request.Method == SIPMethodsEnum.NOTIFY) { subscriptionsSip.HandleNotification(a_request); } };
@@ -114,7 +114,7 @@ namespace Tests.Federation
         [Fact]
         public void PartnerGetsNotifiesOfALocalUsersPresenceRefreshesAndEnds()
         {
-            // J2 behind the licence check of InboundSubscriptionManagerSip.Subscribe (the licence client refuses): the steps after
+            // Publishing a local user's presence behind the licence check of InboundSubscriptionManagerSip.Subscribe (the licence client refuses): the steps after
             // it (the subscription, its registration with the user service, AddSubscriptionToContainersSync, Accept); the refresh
             // and the end take the module's own way (a SUBSCRIBE in the dialogue is not gated).
             Activated((a_settings, a_proxy, a_requests, a_partner) =>
@@ -189,7 +189,7 @@ namespace Tests.Federation
                 new ATUri("alice2@" + FederationHost.LocalDomain, ATUri.UriKind.XMPP), new ATUri("alice@" + FederationHost.LocalDomain, ATUri.UriKind.XMPP)));
 
         /// <summary>
-        /// J7 (template, licence and XMPP address changes) on a subscription made behind the licence check as above: the reaction
+        /// The reaction to host changes (template, licence and XMPP address changes) on a subscription made behind the licence check as above: the reaction
         /// sends the partner a terminated NOTIFY and takes the subscription off the user service.
         /// </summary>
         private static void EndsThePartnersSubscription(Action<PresenceManager> a_change)
@@ -210,7 +210,7 @@ namespace Tests.Federation
         [Fact]
         public async System.Threading.Tasks.Task LocalUsersImEndsAtTheLicenceCheckWithTheModulesText()
         {
-            // J4's gates: the session as the server's IM service hands it over (XMPP channel, sender and partner as members in
+            // The gates of sending an IM to a partner: the session as the server's IM service hands it over (XMPP channel, sender and partner as members in
             // their XMPP user form) runs to FederationLicenseManager.HasValidLicense, which refuses; the sender gets the shipped text.
             FederationHost.Set();
             var context = new CALBEREL.Atlas.Federation.Chat.ChatManager();
@@ -228,7 +228,7 @@ namespace Tests.Federation
         [Fact]
         public void LocalUsersImReachesThePartnerAsInviteMessageTypingAndBye()
         {
-            // J4 behind the gates of SessionManager.NewSession (licence client refuses): the SIP side as it is driven after them.
+            // Sending an IM to a partner behind the gates of SessionManager.NewSession (licence client refuses): the SIP side as it is driven after them.
             Activated((a_settings, a_proxy, a_requests, a_partner) =>
             {
                 var context = new CALBEREL.Atlas.Federation.Chat.ChatManager { SipTransport = a_proxy.Transport, Configuration = a_settings, OwnRoute = a_settings.GetSIPRoute() };
@@ -297,7 +297,7 @@ namespace Tests.Federation
         [Fact]
         public void PartnersImReachesTheLocalUserThroughTheImService()
         {
-            // J5 behind the licence checks of SessionManagerSip.Invite and of its in-dialogue MESSAGE (the licence client
+            // Receiving an IM from a partner behind the licence checks of SessionManagerSip.Invite and of its in-dialogue MESSAGE (the licence client
             // refuses): the private steps that run after them, CreateSessionsForInboundInvite and
             // SendMessageAndCreateXPhoneChatSessionIfNeeded; the BYE is not gated and takes the module's own path.
             Activated((a_settings, a_proxy, a_requests, a_partner) =>
@@ -337,7 +337,7 @@ namespace Tests.Federation
         }
 
         /// <summary>
-        /// J1 as StateWaitingForActive does it after ValidateConfig: the certificate check on the module's stored certificate,
+        /// The activation as StateWaitingForActive does it after ValidateConfig: the certificate check on the module's stored certificate,
         /// then the TLS transport (SipTransportProxy.Open) on a free port, with a partner stand-in behind the static route.
         /// </summary>
         private static void Activated(Action<CFGFederationSettings, SipTransportProxy, BlockingCollection<SIPRequest>, Partner> a_job)

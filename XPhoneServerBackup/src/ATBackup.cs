@@ -123,7 +123,7 @@ namespace XPhoneServerBackup
                 // second would collide when the archive is created in Create mode.
                 this.myZipFileName = Path.Combine(_configuration.WorkingDirectory_ZipDir, String.Format("{0}{1:yyyyMMdd_HHmmss}.zip", "XPhoneServerBackup_", _creationDateTime));
 
-                UpdateProgressGui(string.Format(ResX.Cap_ProgressPrepareFiles), 1);
+                UpdateProgressGui(string.Format(ResX.Cap_ProgressPrepareFiles), Consts.BackupProgressSteps.PrepareFiles);
                 // Any working directory left from an earlier run is deleted first and then created
                 // again, so this run starts with empty work folders.
                 this.CleanTempDir(false);
@@ -238,7 +238,7 @@ namespace XPhoneServerBackup
                 CleanTempDir(true);
 
                 OutLog(string.Format(ResX.Err_BackupSuccessfull), enLogMode.LogAndEvent);
-                UpdateProgressGui(string.Format(ResX.Err_BackupSuccessfull), 20);
+                UpdateProgressGui(string.Format(ResX.Err_BackupSuccessfull), Consts.BackupProgressSteps.BackupFinished);
             }
             catch (BackupCanceledException)
             {
@@ -249,7 +249,7 @@ namespace XPhoneServerBackup
                 // BackupDir. CleanTempDir at the start of the next job deletes it.
                 CreateArchiveInfo(false, _currentBackupMode, a_comment);
                 _zip.Dispose();
-                UpdateProgressGui(string.Format(ResX.Err_BackupCanceledByUser), 58);
+                UpdateProgressGui(string.Format(ResX.Err_BackupCanceledByUser), Consts.BackupProgressSteps.BackupCanceled);
             }
             catch (Exception e)
             {
@@ -265,7 +265,7 @@ namespace XPhoneServerBackup
                 {
                     _zip.Dispose();
                 }
-                UpdateProgressGui(string.Format(ResX.Err_BackupFailedCheckLogfile), 59);
+                UpdateProgressGui(string.Format(ResX.Err_BackupFailedCheckLogfile), Consts.BackupProgressSteps.BackupFailed);
             }
             finally
             {
@@ -309,7 +309,7 @@ namespace XPhoneServerBackup
             {
                 if (a_updategui)
                 {
-                    UpdateProgressGui(string.Format(ResX.Cap_ProgressCleanTempFolder), 6);
+                    UpdateProgressGui(string.Format(ResX.Cap_ProgressCleanTempFolder), Consts.BackupProgressSteps.CleanFilessystem);
                 }
                 OutLog(ResX.Cap_ProgressCleanTempFolder, enLogMode.Log);
                 if (Directory.Exists(_configuration.WorkingDirectory))
@@ -321,7 +321,7 @@ namespace XPhoneServerBackup
                 }
                 if (a_updategui)
                 {
-                    UpdateProgressGui(string.Format(ResX.Cap_TempDataDeleted), 6);
+                    UpdateProgressGui(string.Format(ResX.Cap_TempDataDeleted), Consts.BackupProgressSteps.CleanFilessystem);
                 }
             }
             catch (Exception e)
@@ -438,7 +438,7 @@ namespace XPhoneServerBackup
             {
                 if (_currentBackupMode == enBackupMode.Automatic)
                 {
-                    UpdateProgressGui(string.Format(ResX.Cap_ProgressPrepareFiles), 6);
+                    UpdateProgressGui(string.Format(ResX.Cap_ProgressPrepareFiles), Consts.BackupProgressSteps.CleanFilessystem);
                     // Archives are keyed by creation time, and SortedList.Add throws on a
                     // duplicate key. Two archives with the same CreationTime abort the whole
                     // pruning through the outer catch.
@@ -485,7 +485,7 @@ namespace XPhoneServerBackup
 
             try
             {
-                UpdateProgressGui(string.Format(ResX.Cap_ProgressPrepareFiles), 6);
+                UpdateProgressGui(string.Format(ResX.Cap_ProgressPrepareFiles), Consts.BackupProgressSteps.CleanFilessystem);
                 Int32 deleteLogDiff = _configuration.DeleteLogsAfterXDays;
                 // A log is removed once its last write is DeleteLogsAfterXDays or more days ago.
                 // With 30 days, a log last written 30 days and 1 minute ago is removed. A value of
@@ -575,7 +575,7 @@ namespace XPhoneServerBackup
                         // lock. When all attempts fail, trys ends at -1, and that is the value
                         // tested below.
                         Int32 trys = 5;
-                        UpdateProgressGui(string.Format(ResX.Cap_FileCopying, sourceFileInfo.Name), 4);
+                        UpdateProgressGui(string.Format(ResX.Cap_FileCopying, sourceFileInfo.Name), Consts.BackupProgressSteps.CopyFiles);
                         while (trys-- > 0)
                         {
                             try
@@ -672,7 +672,7 @@ namespace XPhoneServerBackup
                         string fileNameOnly = Path.GetFileName(fileName);
                         string driveLetter = Path.GetPathRoot(fileName);
                         string targetDir = "";
-                        UpdateProgressGui(string.Format(ResX.Cap_AddingFileToZipArchive, fileNameOnly), 5);
+                        UpdateProgressGui(string.Format(ResX.Cap_AddingFileToZipArchive, fileNameOnly), Consts.BackupProgressSteps.CreateZipArchive);
                         try
                         {
                             string actualDirName = Path.GetDirectoryName(fileName);

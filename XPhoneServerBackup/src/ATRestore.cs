@@ -147,7 +147,7 @@ namespace XPhoneServerBackup
 				#endregion
 
 				#region 3 clean temp
-				OutUpdateProgress(String.Format(ResX.Cap_ProgressCheckArchive), 31);
+				OutUpdateProgress(String.Format(ResX.Cap_ProgressCheckArchive), Consts.RestoreProgressSteps.CheckArchive);
 				// The temp folder is emptied and removed before the disk-space check, so leftovers
 				// from an earlier restore do not count against free space.
 				ClearTempRestoreFolder(Path.Combine(_configuration.WorkingDirectory_DataDir, "restore"), false);
@@ -173,7 +173,7 @@ namespace XPhoneServerBackup
 				#endregion
 
 				#region 4	Unzip
-				OutUpdateProgress(string.Format(ResX.Cap_ProgressUnzipArchive), 32);
+				OutUpdateProgress(string.Format(ResX.Cap_ProgressUnzipArchive), Consts.RestoreProgressSteps.UnzipArchive);
 				OutLog(string.Format("Extracting files from archive '{0}'", a_zipFileName), enLogMode.Log);
 
 				// The archive name is resolved relative to BackupDir, not used as given.
@@ -194,7 +194,7 @@ namespace XPhoneServerBackup
 				#endregion
 
 				#region 5	SQL
-				OutUpdateProgress(String.Format(ResX.Cap_ProgressRestoreDatabase), 33);
+				OutUpdateProgress(String.Format(ResX.Cap_ProgressRestoreDatabase), Consts.RestoreProgressSteps.RestoreDatabase);
 
 				//Extract AtlasXML from archive 
 				_restoreZipFile.ExtractFile("Atlas.xml",null, false);
@@ -329,7 +329,7 @@ namespace XPhoneServerBackup
 				#endregion
 
 				#region 8	End
-				OutUpdateProgress(String.Format(ResX.Cap_ProgressCleanFileSystem), 35);
+				OutUpdateProgress(String.Format(ResX.Cap_ProgressCleanFileSystem), Consts.RestoreProgressSteps.CleanFilessystem);
 				//delete temp restorePath
 				ClearTempRestoreFolder(_configuration.WorkingDirectory);
 				if (_xphoneServiceWasRunning)
@@ -338,7 +338,7 @@ namespace XPhoneServerBackup
 				}
 				else
 				{
-					OutUpdateProgress(String.Format(ResX.Cap_RestoreSuccessfullNoServerStart), 40);
+					OutUpdateProgress(String.Format(ResX.Cap_RestoreSuccessfullNoServerStart), Consts.RestoreProgressSteps.RestoreFinished);
 					OutLog(String.Format(ResX.Cap_RestoreSuccessfullNoServerStart), enLogMode.LogAndEvent);
 				}
 
@@ -366,14 +366,14 @@ namespace XPhoneServerBackup
 			}
 			catch (RestoreCanceledException)
 			{
-				OutUpdateProgress(String.Format(ResX.Err_BackupCanceledByUser), 88);
+				OutUpdateProgress(String.Format(ResX.Err_BackupCanceledByUser), Consts.RestoreProgressSteps.RestoreCanceled);
 				OutLog(String.Format(ResX.Err_RestoreCanceledByUser), enLogMode.Warning);
 				OutLog(String.Format(ResX.Err_RestoreCanceledByUser), enLogMode.EventWarning);
 			}
 			catch (Exception e)
 			{
 				OutLog(String.Format(ResX.Err_RestoreFailed, Environment.MachineName, e.Message), enLogMode.EventError);
-				OutUpdateProgress(String.Format(ResX.Err_RestoreFailedCheckLogfile), 89);
+				OutUpdateProgress(String.Format(ResX.Err_RestoreFailedCheckLogfile), Consts.RestoreProgressSteps.RestoreFailed);
 				OutErrorLog(string.Format("{0}.{1} {2}", LogPrefix, MethodBase.GetCurrentMethod().Name, e));
 			}
 			finally
@@ -514,7 +514,7 @@ namespace XPhoneServerBackup
 			try
 			{
 				OutLog(String.Format(ResX.Cap_ProgressRestoreFiles), enLogMode.Log);
-				OutUpdateProgress(String.Format(ResX.Cap_ProgressRestoreFiles), 34);
+				OutUpdateProgress(String.Format(ResX.Cap_ProgressRestoreFiles), Consts.RestoreProgressSteps.RestoreFiles);
 				var extractedFilesSource = Tools.GetFilesRecursive(restorePath);
 				var extractedFileDestination = string.Empty;
 				var extractedFileName = string.Empty;
@@ -567,7 +567,7 @@ namespace XPhoneServerBackup
 
 						//copy file to server directory
 						extractedFileInfo.CopyTo(extractedFileDestination, true);
-						OutUpdateProgress(string.Format(ResX.Cap_RestoringFile, Path.GetFileName(extractedFileDestination)), 34);
+						OutUpdateProgress(string.Format(ResX.Cap_RestoringFile, Path.GetFileName(extractedFileDestination)), Consts.RestoreProgressSteps.RestoreFiles);
 						OutLog(string.Format(ResX.Cap_RestoringFile, extractedFileDestination), enLogMode.Log);
 					}
 					catch (Exception e)
@@ -619,7 +619,7 @@ namespace XPhoneServerBackup
 		{
 			try
 			{
-				OutUpdateProgress(String.Format(ResX.Cap_ProgressRestoreStartXPhoneServer), 35);
+				OutUpdateProgress(String.Format(ResX.Cap_ProgressRestoreStartXPhoneServer), Consts.RestoreProgressSteps.CleanFilessystem);
 				OutLog(String.Format(ResX.Cap_ProgressRestoreStartXPhoneServer), enLogMode.Log);
 				if (_serviceCtrl != null)
 				{
@@ -654,7 +654,7 @@ namespace XPhoneServerBackup
 
 			// Success is reported even when the service start above failed, because that branch
 			// returns false without throwing.
-			OutUpdateProgress(String.Format(ResX.Cap_RestoreSuccessfullWithServerStart), 40);
+			OutUpdateProgress(String.Format(ResX.Cap_RestoreSuccessfullWithServerStart), Consts.RestoreProgressSteps.RestoreFinished);
 			OutLog(string.Format(ResX.Cap_RestoreSuccessfullWithServerStart), enLogMode.LogAndEvent);
 			return true;
 		}
@@ -669,7 +669,7 @@ namespace XPhoneServerBackup
 		{
 			try
 			{
-				OutUpdateProgress(String.Format(ResX.Cap_ProgressStopServices), 30);
+				OutUpdateProgress(String.Format(ResX.Cap_ProgressStopServices), Consts.RestoreProgressSteps.StopServices);
 				OutLog(String.Format(ResX.Cap_ProgressStopServices), enLogMode.Log);
 
 				// The service is looked up by name. A missing service throws on Status and is

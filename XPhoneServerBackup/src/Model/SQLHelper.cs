@@ -32,7 +32,7 @@ namespace XPhoneServerBackup.Model
             try
             {
                 if (this.OutUpdateProgress != null)
-                    this.OutUpdateProgress(String.Format(ResX.Cap_ProgressPrepareDatabase), 2);
+                    this.OutUpdateProgress(String.Format(ResX.Cap_ProgressPrepareDatabase), Consts.BackupProgressSteps.PrepareDatabase);
 
                 // Returns false when nothing is selected, so the caller cannot tell this apart
                 // from a failure except through the log.
@@ -131,7 +131,7 @@ namespace XPhoneServerBackup.Model
                     Cursor.Current = Cursors.WaitCursor;
 
                 if (this.OutUpdateProgress != null)
-                    this.OutUpdateProgress(String.Format(ResX.Cap_SavingDatabase, a_database), 3);
+                    this.OutUpdateProgress(String.Format(ResX.Cap_SavingDatabase, a_database), Consts.BackupProgressSteps.CopyDatabase);
 
                 string ConnectionString = GetConnectionString(a_database, a_instanceName, a_timeout);
                 if (string.IsNullOrEmpty(ConnectionString))
@@ -194,7 +194,7 @@ namespace XPhoneServerBackup.Model
                 this.OutLog(String.Format(ResX.Cap_DatabaseSuccessfullySaved, a_database), enLogMode.Log);
 
                 if (this.OutUpdateProgress != null)
-                    this.OutUpdateProgress(String.Format(ResX.Cap_DatabaseSuccessfullySaved, a_database), 3);
+                    this.OutUpdateProgress(String.Format(ResX.Cap_DatabaseSuccessfullySaved, a_database), Consts.BackupProgressSteps.CopyDatabase);
 
                 return true;
             }
@@ -300,7 +300,7 @@ namespace XPhoneServerBackup.Model
                                 // A 0 percent row is not reported, so the bar never shows 0% while
                                 // the backup is starting.
                                 if ((percent != 0) && (this.OutUpdateProgress != null))
-                                    this.OutUpdateProgress(String.Format(ResX.Cap_SavingDatabase + " ({1}%) \r\n {2}", a_databaseName, percent, info), 3);
+                                    this.OutUpdateProgress(String.Format(ResX.Cap_SavingDatabase + " ({1}%) \r\n {2}", a_databaseName, percent, info), Consts.BackupProgressSteps.CopyDatabase);
 
                                 if (isCancelledChecked)
                                 {
@@ -380,7 +380,7 @@ namespace XPhoneServerBackup.Model
                     if (File.Exists(Path.Combine(a_backupConfig.WorkingDirectory, a_backupConfig.DatabaseXPhone)))
                     {
                         if (this.OutUpdateProgress != null)
-                            this.OutUpdateProgress(String.Format(ResX.Cap_FoundPreviousDatabase, a_backupConfig.DatabaseXPhone), 3);
+                            this.OutUpdateProgress(String.Format(ResX.Cap_FoundPreviousDatabase, a_backupConfig.DatabaseXPhone), Consts.BackupProgressSteps.CopyDatabase);
                         this.OutLog(String.Format(ResX.Cap_FoundPreviousDatabase, a_backupConfig.DatabaseXPhone), enLogMode.Log);
                         File.Delete(Path.Combine(a_backupConfig.WorkingDirectory, a_backupConfig.DatabaseXPhone));
                     }
@@ -388,7 +388,7 @@ namespace XPhoneServerBackup.Model
                     if (File.Exists(Path.Combine(a_backupConfig.WorkingDirectory, a_backupConfig.DatabaseAnalytics)))
                     {
                         if (this.OutUpdateProgress != null)
-                            this.OutUpdateProgress(String.Format(ResX.Cap_FoundPreviousDatabase, a_backupConfig.DatabaseAnalytics), 3);
+                            this.OutUpdateProgress(String.Format(ResX.Cap_FoundPreviousDatabase, a_backupConfig.DatabaseAnalytics), Consts.BackupProgressSteps.CopyDatabase);
                         this.OutLog(String.Format(ResX.Cap_FoundPreviousDatabase, a_backupConfig.DatabaseAnalytics), enLogMode.Log);
                         File.Delete(Path.Combine(a_backupConfig.WorkingDirectory, a_backupConfig.DatabaseAnalytics));
                     }

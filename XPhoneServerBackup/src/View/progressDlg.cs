@@ -52,37 +52,37 @@ namespace XPhoneServerBackup.View
 				// bolds the next row. For example, code 3 ticks row 2, sets the bar to 32, and
 				// bolds row 3. Codes 1 to 6 and 20, 58 and 59 drive a backup; codes 30 to 35 and
 				// 40, 88 and 89 drive a restore. Any other code only updates the status line.
-				if (a_step == 1) BackupPrepareFiles();
-				else if (a_step == 2) BackupPrepareDatabase();
-				else if (a_step == 3) BackupCopyDatabase();
-				else if (a_step == 4) BackupCopyFiles();
-				else if (a_step == 5) BackupCreateZipArchive();
-				else if (a_step == 6) BackupCleanFileSystem();
-				else if (a_step == 20) BackupFinished();
-				else if (a_step == 59)
+				if (a_step == Consts.BackupProgressSteps.PrepareFiles) BackupPrepareFiles();
+				else if (a_step == Consts.BackupProgressSteps.PrepareDatabase) BackupPrepareDatabase();
+				else if (a_step == Consts.BackupProgressSteps.CopyDatabase) BackupCopyDatabase();
+				else if (a_step == Consts.BackupProgressSteps.CopyFiles) BackupCopyFiles();
+				else if (a_step == Consts.BackupProgressSteps.CreateZipArchive) BackupCreateZipArchive();
+				else if (a_step == Consts.BackupProgressSteps.CleanFilessystem) BackupCleanFileSystem();
+				else if (a_step == Consts.BackupProgressSteps.BackupFinished) BackupFinished();
+				else if (a_step == Consts.BackupProgressSteps.BackupFailed)
 				{
 					// The flag is set before the failure display runs, so a report arriving while
 					// that display is still being drawn is already ignored.
 					_backupOrRestoreFailed = true;
 					BackupFailed();
 				}
-				else if (a_step == 58) BackupCanceled();
+				else if (a_step == Consts.BackupProgressSteps.BackupCanceled) BackupCanceled();
 
-				else if (a_step == 30) RestoreStopServices();
-				else if (a_step == 31) RestoreCheckArchive();
-				else if (a_step == 32) RestoreUnzipArchive();
-				else if (a_step == 33) RestoreRestoreDatabase();
-				else if (a_step == 34) RestoreRestoreFiles();
-				else if (a_step == 35) RestoreCleanFilesystem();
-				else if (a_step == 40) RestoreFinished();
-				else if (a_step == 89)
+				else if (a_step == Consts.RestoreProgressSteps.StopServices) RestoreStopServices();
+				else if (a_step == Consts.RestoreProgressSteps.CheckArchive) RestoreCheckArchive();
+				else if (a_step == Consts.RestoreProgressSteps.UnzipArchive) RestoreUnzipArchive();
+				else if (a_step == Consts.RestoreProgressSteps.RestoreDatabase) RestoreRestoreDatabase();
+				else if (a_step == Consts.RestoreProgressSteps.RestoreFiles) RestoreRestoreFiles();
+				else if (a_step == Consts.RestoreProgressSteps.CleanFilessystem) RestoreCleanFilesystem();
+				else if (a_step == Consts.RestoreProgressSteps.RestoreFinished) RestoreFinished();
+				else if (a_step == Consts.RestoreProgressSteps.RestoreFailed)
 				{
 					// The flag is set before the failure display runs, so a report arriving while
 					// that display is still being drawn is already ignored.
 					_backupOrRestoreFailed = true;
 					RestoreFailed();
 				}
-				else if (a_step == 88) RestoreCanceled();
+				else if (a_step == Consts.RestoreProgressSteps.RestoreCanceled) RestoreCanceled();
 			}
 			catch (Exception f)
 			{

@@ -93,7 +93,7 @@ namespace Tests.FreeSwitch
         {
             for (int i = 0; ; i++)
                 try { return Server.Switch.Channels.Values.ToArray(); }
-                catch (InvalidOperationException) when (i < 10) { Thread.Sleep(10); }
+                catch (Exception e) when (i < 10 && (e is InvalidOperationException || e is ArgumentException)) { Thread.Sleep(10); }
         }
 
         public TelEventArgs Next(Func<TelEventArgs, bool> a_match, TimeSpan? a_wait = null)

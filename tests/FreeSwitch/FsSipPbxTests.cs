@@ -60,8 +60,12 @@ namespace Tests.FreeSwitch
 
         private static void WaitFor(Func<bool> a_condition, string a_what)
         {
-            for (var end = DateTime.Now + Wait; !a_condition(); Thread.Sleep(20))
+            for (var end = DateTime.Now + Wait; ; Thread.Sleep(20))
+            {
+                try { if (a_condition()) return; }
+                catch (InvalidOperationException) { } // the stand-in changed a collection while it was read
                 Assert.True(DateTime.Now < end, "timed out waiting for " + a_what);
+            }
         }
 
         private void StartInService()

@@ -105,6 +105,18 @@ namespace Tests.BS
         }
 
         [Fact]
+        public void LineReopensWithoutTheForwardingService()
+        {
+            using (var rig = new BsRig(a_lines: "alice@example.com"))
+            {
+                rig.Alice.Close();
+                rig.Server.User("alice@example.com").Services.Remove("Call Forwarding Always");
+                rig.Alice.Open(false);
+                BsRig.WaitFor(() => rig.Alice.SimpleState == Line.LineState.Inservice, "alice in service again");
+            }
+        }
+
+        [Fact]
         public void FailedSubscriptionCanBeMadeAgain()
         {
             using (var rig = new BsRig(a_start: false))
@@ -378,6 +390,10 @@ namespace Tests.BS
                 rig.WaitSuccess("vmfwd");
                 BsRig.WaitFor(() => rig.Server.User("alice@example.com").VmAlways && !rig.Server.User("alice@example.com").CfaActive, "voice mail forwarding on the server");
                 BsRig.WaitFor(() => line.GetFwd(enumFeatures.AlwaysForward).Any(x => x.State == enumFeatureStates.Enabled && x.FwdNumber == "*86" && x.Flags.HasFlag(enumFeatureForwardFlags.VoiceMail)), "voice mail forwarding reported");
+
+                // The user's voice mail is turned off elsewhere: its forwarding ends with it.
+                rig.Pbx.Connection.SetVoiceMailForwardingAsync(((BroadsoftLine)line).Authentication, true, new global::BS.VoiceMessaging { active = false, activeSpecified = true }).Wait();
+                BsRig.WaitFor(() => line.GetFwd(enumFeatures.AlwaysForward).Any(x => x.State == enumFeatureStates.Disabled), "voice mail forwarding ended");
             }
         }
 

@@ -383,7 +383,9 @@ namespace CALBEREL.Atlas.Telephony.PBX
 				m_monitorCalls  = new BSSubscription( this.m_monitorRoot, callEventPackage, BS.EntityType.User );
 				m_monitorCalls.EventReceived    += HandleMonitorCallEvent;
 				m_monitorFwdAlways?.SafeDispose();
+				m_monitorFwdAlways  = null;
 				m_monitorDnd?.SafeDispose();
+				m_monitorDnd  = null;
 				m_monitorVoiceMessaging?.SafeDispose();
 				m_monitorThirdPartyVoiceMailSupport?.SafeDispose();
 				m_monitorVoiceMailMessageSummary?.SafeDispose();
@@ -1567,13 +1569,14 @@ namespace CALBEREL.Atlas.Telephony.PBX
                 if( evt == null )
                     return;
 
+                var     wasVoiceMailForwardingEnabled = IsVoiceMailForwardingEnabled;
                 if( evt.info?.activeSpecified   == true )
                     m_lastVoiceMessagingActive  = evt.info.active;
 
                 // A voicemail change also affects the always-forward state, so it is evaluated
-                // again from the last always-forward event. Before any such event arrived,
-                // EvaluateForwarding does nothing.
-                if( IsVoiceMailForwardingEnabled )
+                // again from the last always-forward event, also when voicemail has just become
+                // inactive. Before any such event arrived, EvaluateForwarding does nothing.
+                if( wasVoiceMailForwardingEnabled || IsVoiceMailForwardingEnabled )
                     EvaluateForwarding( m_lastCallForwardingEvent );
             }
             catch( Exception exc )

@@ -192,11 +192,9 @@ namespace CALBEREL.Atlas.Telephony.PBX.Broadsoft
                         await Task.WhenAny(this.m_taskReceiveEvents.GetTaskOrCompleted(), Task.Delay(DisconnectTimeout)).ConfigureAwait(false);
                     }
 
-                    // Cancelling the token and the client's pending requests is what ends a read
-                    // that is blocked in ReceiveEvents. Both happen before the second wait, so
-                    // that wait can see the task finish.
+                    // Cancelling the token ends this channel's own request only; the other
+                    // requests on the shared client go on.
                     this.m_cancel?.Cancel();
-                    this.m_httpClient.CancelPendingRequests();
 
                     // Receive 'Channel 404' heartbeat 
                     await Task.WhenAny(this.m_taskReceiveEvents.GetTaskOrCompleted(), Task.Delay(DisconnectTimeout)).ConfigureAwait(false);

@@ -205,12 +205,12 @@ namespace CALBEREL.Atlas.Telephony.PBX
 
             // DependGuid information has to be added to the FsFmcCallSoftphone object before the fsCall.AddFsCallFlags(enumFsFmcCallFlags.Outgoing).
             // The congestion change event requires the DependInformation
-            fsCall.AddFsCallFlags(enumFsFmcCallFlags.Outgoing);
             if (a_dependGuid != null)
             {
                 fsCall.AddFsCallFlags(enumFsFmcCallFlags.Consulted);
                 fsCall.DependCall = a_dependGuid;
             }
+            fsCall.AddFsCallFlags(enumFsFmcCallFlags.Outgoing);
 
             // Identity information
             string displayName = GetOwnerDisplayName();

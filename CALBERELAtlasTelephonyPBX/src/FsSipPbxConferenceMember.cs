@@ -194,7 +194,9 @@ public sealed class FsSipPbxConferenceMember : ConferenceMemberCall
                 }
 
                 ConferenceMemberData.UpdateData updateData = this.ConferenceMemberData.BeginUpdate();
-                this.ChannelUuid.Add(a_member.uuid);
+                // A channel that rang before it joined is already listed.
+                if (!this.ChannelUuid.Contains(a_member.uuid))
+                    this.ChannelUuid.Add(a_member.uuid);
                 this.FsMemberId.Add(a_member.id);
                 updateData.EnergyLvl = a_member.property.energy;
                 String fromHeaderTemp = "";
@@ -753,7 +755,7 @@ public sealed class FsSipPbxConferenceMember : ConferenceMemberCall
         SessionControl.Instance.ConferenceChangeMemberRole(this.ConferenceRoom.ConferenceRoomData.DBGuid,
             this.ChannelUuid,
             this.FsMemberId,
-            Role.moderator);
+            FreeSwitchXmlLib.ConferenceHelper.FsXmlLibConference.StringToRole(a_role));
     }
     public override void DropChannel(String a_async)
     {

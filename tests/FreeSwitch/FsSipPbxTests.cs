@@ -136,6 +136,16 @@ namespace Tests.FreeSwitch
             Assert.NotNull(Next(TelEventKind.ConferenceRoomState, room, e => room.ConferenceRoomStateFlags.HasFlag(enumConferenceRoomStateFlags.ModeratorPresent)));
             Assert.Equal(enumConferenceRoomStates.Held, room.ConferenceRoomState);
 
+            // The member's leg rings (as on the module's Ringing event), joins and leaves: no channel of it is left.
+            var member = (FsSipPbxConferenceMember)room.ConferenceMembers[1];
+            string uuid = m_server.Switch.Execute("originate {origination_caller_id_number=+4930222}sofia/conf/200@127.0.0.1 &park()").Substring(4);
+            member.OnNewRinging(new global::CALBEREL.Atlas.Telephony.FreeSwitchXmlLib.ConferenceMember { uuid = uuid });
+            m_server.Switch.Execute($"uuid_transfer {uuid} 'conference:{data.DBGuid}@default' inline");
+            Assert.NotNull(Next(TelEventKind.ConferenceMemberState, member, e => member.ConferenceMemberState == enumConferenceMemberStates.Connecting));
+            m_server.Switch.Execute("uuid_kill " + uuid);
+            Assert.NotNull(Next(TelEventKind.ConferenceMemberState, member, e => member.ConferenceMemberState == enumConferenceMemberStates.Connected));
+            Assert.Empty(member.ChannelUuid);
+
             // The last caller hangs up: the switch's conference ends and so does the room.
             m_server.Switch.Execute("uuid_kill " + SwitchMember(data).Uuid);
             Assert.NotNull(Next(TelEventKind.ConferenceRoomClose, room));
@@ -169,6 +179,8 @@ namespace Tests.FreeSwitch
             member.ChangeRole("moderator", "role");
             Assert.NotNull(Next(TelEventKind.ConferenceMemberState, member, e => member.ConferenceMemberStateFlags.HasFlag(enumConferenceMemberStateFlags.Moderator)));
             Assert.True(m_server.Switch.Rooms[data.DBGuid.ToString()].Members.Single(m => member.ChannelUuid.Contains(m.Uuid)).Moderator);
+            member.ChangeRole("member", "member");
+            WaitFor(() => !m_server.Switch.Rooms[data.DBGuid.ToString()].Members.Single(m => member.ChannelUuid.Contains(m.Uuid)).Moderator, "the member a member again");
 
             room.Lock("lock");
             Assert.NotNull(Next(TelEventKind.ConferenceRoomState, room, e => room.ConferenceRoomStateFlags.HasFlag(enumConferenceRoomStateFlags.Locked)));

@@ -35,25 +35,8 @@ namespace CALBEREL.Atlas.Federation.Chat
         public override IChatState ErrorOccured(IChatStateMachine a_machine, ATResourceString a_error)
         {
             Log.Chat.TRACEHIGH(() => "ErrorOccured in " + Name);
-            // raise an event will cause to set a new state (synchronously). Because we are here in a state change there will happen big trouble.
-            // 1. Stack overflow because of recoursion
-            // 2. race conditions if a new state is given and we continue here
-            // Because of that create own Task.
-            Task.Run(() => 
-            {
-                try
-                {
-                    a_machine.Context.StartReading();
-                    // Dialogs are closed before NotifyErrorDone so the Error state is entered with
-                    // no open SIP dialogs.
-                    a_machine.Context.CloseAllDialoges();
-                    a_machine.NotifyErrorDone();
-                }
-                finally
-                {
-                    a_machine.Context.FinishReading();
-                }
-            });
+            // WaitingGoingToError closes the dialogs and signals error-done on its own task when
+            // it becomes current, so the Error state is entered with no open SIP dialogs.
             return a_machine.StateWaitingGoingToError;
         }
     }

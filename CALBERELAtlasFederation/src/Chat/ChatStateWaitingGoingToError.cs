@@ -1,3 +1,4 @@
+using System;
 using System.Threading.Tasks;
 using CALBEREL.Atlas.Federation.Extensions;
 using CALBEREL.Atlas.Federation.StateMachine;
@@ -30,13 +31,17 @@ namespace CALBEREL.Atlas.Federation.Chat
 
                     a_machine.Context.CloseAllDialoges();
                 }
+                catch (Exception exc)
+                {
+                    Log.Chat.ERROR(exc);
+                }
                 finally
                 {
                     a_machine.Context.FinishReading();
                 }
 
-                // This is outside the try, so an exception from closing skips the notification and
-                // the state machine stays in this state.
+                // This is outside the read section, so entering Error can take the write lock; an
+                // exception from closing is logged above and does not skip the notification.
                 a_machine.NotifyErrorDone();
             });
         }

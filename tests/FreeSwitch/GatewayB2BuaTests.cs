@@ -90,7 +90,8 @@ namespace Tests.FreeSwitch
             {
                 Assert.NotNull(rig.Start());
                 Assert.True(Until(() => rig.Pbx.B2BuaStarted), "B2BUA server not started");
-                Assert.True(Until(() => !rig.Pbx.B2BuaOnline), "B2BUA still online");
+                // Offline from the start: wait for the refused keep-alive's message.
+                Assert.True(Until(() => !rig.Pbx.B2BuaOnline && rig.Pbx.B2BuaStatusMessage != ""), "B2BUA still online");
                 Assert.Equal($"XCC is on [127.0.0.1:{peer.Port}] not available!", rig.Pbx.B2BuaStatusMessage);
                 Assert.True(rig.Pbx.B2BuaStarted);
             }

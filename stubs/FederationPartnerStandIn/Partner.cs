@@ -126,15 +126,16 @@ namespace FederationPartnerStandIn
 
         private void OnResponse(SIPResponse a_response)
         {
-            Received.Add(a_response);
             Print?.Invoke($"received {a_response.StatusCode} {a_response.ReasonPhrase} to {a_response.Header.CSeqMethod} {a_response.Header.CallId}");
-            if (!m_dialogues.TryGetValue(a_response.Header.CallId, out var d) || a_response.StatusCode < 200) { return; }
+            if (!m_dialogues.TryGetValue(a_response.Header.CallId, out var d) || a_response.StatusCode < 200) { Received.Add(a_response); return; }
             if (a_response.StatusCode < 300)
             {
                 d.RemoteTag = a_response.Header.To.ToTag;
                 var contact = a_response.Header.Contact.FirstOrDefault();
                 if (contact != null) { d.RemoteTarget = contact.ContactURI.ToString(); }
             }
+            // Seen by a waiting caller only once the dialogue has the server's tag, so its next request carries it.
+            Received.Add(a_response);
             if (a_response.Header.CSeqMethod == SIPMethodsEnum.INVITE)
             {
                 Send(d, SIPMethodsEnum.ACK, null, null, null);
